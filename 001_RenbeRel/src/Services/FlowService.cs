@@ -1,0 +1,266 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using RenbeRel.Services.Logging;
+using System.Linq.Expressions;
+using Vanara.PInvoke;
+using static Vanara.PInvoke.FwpUClnt;
+using System.Net;
+using RenbeRel.Models;
+using RenbeRel.Utils;
+using Microsoft.Win32.SafeHandles;
+using RenbeRel.Services.Cloud.Models;
+
+namespace RenbeRel.Services
+{
+    public partial class FlowService
+    {
+
+        /// <summary>Creates the end point list.</summary>
+        /// <param name="destinationDetails">The destination details.</param>
+        private List<EndPoint> CreateEndPointList(List<DestinationDetails> destinationDetails)
+        {
+            // Entries that fail to parse are skipped with continue, so the result can be shorter
+            // than the input. An empty input gives an empty list.
+            List<EndPoint> data = new List<EndPoint>();
+
+            foreach (var destinationData in destinationDetails)
+            {
+                EndPoint endPoint = new EndPoint();
+                endPoint.flags = destinationData.flags;
+
+                // Parse the IP address
+                if (IPAddress.TryParse(destinationData.destination, out var ipadr))
+                {
+                    endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipadr.GetAddressBytes()));
+                    endPoint.addressEnd = 0;
+                    endPoint.subnet = (ushort)0x20;
+                }
+                else
+                {
+                    if (destinationData.destination.Contains("-"))
+                    {
+                        var ipaddrs = destinationData.destination.Split("-");
+                        var firstResult = IPAddress.TryParse(ipaddrs[0], out var ipstart);
+                        var secondResult = IPAddress.TryParse(ipaddrs[1], out var ipendr);
+
+                        if (firstResult && secondResult)
+                        {
+                            endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipstart.GetAddressBytes()));
+                            endPoint.addressEnd = UlongByteSwap(BitConverter.ToUInt32(ipendr.GetAddressBytes()));
+                            endPoint.subnet = (ushort)0x20;
+                        }
+                        else
+                        {
+                            _logService.LogError($"failed to convert destination = {destinationData.destination},{destinationData.protocol},{destinationData.ports}");
+                            continue;
+                        }
+                    }
+                    else if (destinationData.destination.Contains("/"))
+                    {
+                        var ipsubaddr = destinationData.destination.Split("/");
+                        var firstResult = IPAddress.TryParse(ipsubaddr[0], out var ipadread);
+                        var secondResult = int.TryParse(ipsubaddr[1], out var subParsing);
+
+                        if (firstResult && secondResult)
+                        {
+                            endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipadread.GetAddressBytes()));
+                            endPoint.subnet = (ushort)subParsing;
+                            endPoint.addressEnd = 0;
+
+                        }
+                        else
+                        {
+                            continue;
+                        }
+
+                    }
+                    else
+                    {
+                        _logService.LogError($"failed to convert destination = {destinationData.destination},{destinationData.protocol},{destinationData.ports}");
+                        continue;
+                    }
+                }
+
+                // Parse the port range
+                if (destinationData.ports == null && destinationData.protocol.Equals(PROTOCOL_TYPE.ICMP.ToString()))
+                {
+                    endPoint.port = 0;
+                    endPoint.portEnd = 0;
+                }
+                else if (ushort.TryParse(destinationData.ports, out var port1))
+                {
+                    endPoint.port = port1;
+                    endPoint.portEnd = 0;
+                }
+                else
+                {
+                    // "1000-2000" gives port 1000, portEnd 2000. Each end must fit in a ushort.
+                    if (destinationData.ports.Contains("-"))
+                    {
+                        var ports = destinationData.ports.Split("-");
+                        var first1 = ushort.TryParse(ports[0], out var port);
+                        var secondRes1 = ushort.TryParse(ports[1], out var portend);
+
+                        if (first1 && secondRes1)
+                        {
+                            endPoint.port = port;
+                            endPoint.portEnd = portend;
+                        }
+                        else
+                        {
+                            _logService.LogError($"failed to convert port = {destinationData.destination},{destinationData.protocol},{destinationData.ports}");
+                            continue;
+                        }
+                    }
+                    else
+                    {
+                        _logService.LogError($"failed to convert port = {destinationData.destination},{destinationData.protocol},{destinationData.ports}");
+                        continue;
+                    }
+                }
+
+                // Parse the protocol
+                if (Enum.TryParse<PROTOCOL_TYPE>(destinationData.protocol, true, out var protocol))
+                {
+                    endPoint.protocol = protocol;
+                }
+
+                data.Add(endPoint);
+            }
+
+            return data;
+        }
+
+        /// <summary>Creates the end point list for DNS context.</summary>
+        /// <param name="localServers">The local servers.</param>
+        private static List<EndPoint> CreateEndPointListForDnsContext(List<string> localServers)
+        {
+            // Each parsable server becomes a UDP port 53 host entry (/32). Strings that don't
+            // parse as addresses are skipped without logging.
+            List<EndPoint> data = new List<EndPoint>();
+            foreach (var localServer in localServers)
+            {
+                // Parse the IP address
+                if (IPAddress.TryParse(localServer, out var ipadr))
+                {
+                    EndPoint endPoint = new EndPoint();
+                    endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipadr.GetAddressBytes()));
+                    endPoint.addressEnd = 0;
+
+                    endPoint.port = 53;
+                    endPoint.portEnd = 0;
+                    endPoint.protocol = PROTOCOL_TYPE.UDP;
+                    endPoint.subnet = (ushort)0x20;
+
+                    data.Add(endPoint);
+                }
+            }
+
+            return data;
+        }
+
+        /// <summary>Creates the end point list for ts context.</summary>
+        /// <param name="destinationDetails">The destination details.</param>
+        private List<EndPoint> CreateEndPointListForTsContext(List<DestinationDetails> destinationDetails, List<string> exemptedNetworks)
+        {
+            // Only single-port destinations are accepted here. A range or a missing port is logged
+            // and the entry skipped.
+            List<EndPoint> data = new List<EndPoint>();
+
+            foreach (var destinationData in destinationDetails)
+            {
+                EndPoint endPoint = new EndPoint();
+                endPoint.flags = destinationData.flags;
+
+                // Parse the IP address
+                if (IPAddress.TryParse(destinationData.destination, out var ipadr))
+                {
+                    endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipadr.GetAddressBytes()));
+                    endPoint.addressEnd = 0;
+                    endPoint.subnet = (ushort)0x20;
+                }
+
+                // Parse the port range
+                if (ushort.TryParse(destinationData.ports, out var port1))
+                {
+                    endPoint.port = port1;
+                    endPoint.portEnd = 0;
+                }
+                else
+                {
+                    _logService.LogError($"failed to convert port = {destinationData.destination},{destinationData.protocol},{destinationData.ports}");
+                    continue;
+                }
+
+                // Parse the protocol
+                if (Enum.TryParse<PROTOCOL_TYPE>(destinationData.protocol, true, out var protocol))
+                {
+                    endPoint.protocol = protocol;
+                }
+
+                // Every destination entry leaves with flags 1, whatever was copied above. Exempted
+                // networks below get 16, so the two kinds differ by flags.
+                endPoint.flags = 1;
+                data.Add(endPoint);
+            }
+
+            // Each exempted network must be in "address/prefix" form, because n0[1] goes to
+            // short.Parse, which throws instead of skipping. Entries whose address doesn't parse
+            // are skipped.
+            foreach (var n in exemptedNetworks)
+            {
+                var n0 = n.Split("/");
+                var ipadr = IPAddress.TryParse(n0[0], out var ipadread);
+                if (ipadr)
+                {
+                    // Exempted entries carry no ports and use the IPv4 protocol value.
+                    EndPoint endPoint = new EndPoint
+                    {
+                        address =
+                            UlongByteSwap(BitConverter.ToUInt32(ipadread.GetAddressBytes()
+                                )),
+                        addressEnd = 0,
+                        subnet = (ushort)short.Parse(n0[1]),
+                        port = (ushort)0,
+                        portEnd = (ushort)0,
+                        protocol = PROTOCOL_TYPE.IPv4,
+                        flags = 16
+                    };
+
+                    data.Add(endPoint);
+                }
+            }
+
+            return data;
+        }
+
+        /// <summary>Creates the bind address.</summary>
+        private static UInt32 CreateBindAddress()
+        {
+            if (IPAddress.TryParse(ControllerBase<DeviceManager>.GetInstance.LocalInterfaceAddress, out var ipadr))
+            {
+                var adr = BitConverter.ToUInt32(ipadr.GetAddressBytes());
+                return adr;
+            }
+
+            return 0;
+        }
+
+        /// <summary>Gets the tunnel MTU.</summary>
+        private static uint GetTunnelMtu()
+        {
+
+            var mtu = ControllerBase<DeviceManager>.GetInstance.LocalInterfaceMtu;
+
+            // A zero MTU is returned unchanged. Otherwise 1500 becomes 1444 − WIREGUARD_OVERHEAD.
+            if (mtu > 0)
+            {
+                mtu -= WIREGUARD_OVERHEAD + 56;
+            }
+
+            return mtu;
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using RenbeRel.Services.Proxy;
+using System.Diagnostics.Metrics;
+
+namespace RenbeRel.Services.Logging
+{
+    [Serializable]
+    public class ExecuteCommandsException : Exception
+    {
+        public ExecuteCommandsException() { }
+        public ExecuteCommandsException(string message) : base(message) { }
+        /// <summary>
+        /// Keeps the underlying failure as InnerException so callers can report its cause.
+        /// </summary>
+        public ExecuteCommandsException(string message, Exception inner) : base(message, inner) { }
+    }
+
+
+}
