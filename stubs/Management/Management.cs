@@ -1,0 +1,72 @@
+// Stand-in for WMI (System.Management), used off Windows: queries return no instances,
+// event watchers start and never fire.
+using System.Collections;
+
+namespace System.Management
+{
+    public class ManagementException : SystemException
+    {
+        public ManagementException(string message) : base(message) { }
+    }
+
+    public class WqlEventQuery
+    {
+        public WqlEventQuery(string queryOrEventClassName) => QueryString = queryOrEventClassName;
+        public string QueryString { get; set; }
+    }
+
+    public class ManagementBaseObject
+    {
+        private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
+
+        public object this[string propertyName]
+        {
+            get => _properties.TryGetValue(propertyName, out var value) ? value : throw new ManagementException("Not found");
+            set => _properties[propertyName] = value;
+        }
+
+        public object GetPropertyValue(string propertyName) => this[propertyName];
+    }
+
+    public class ManagementObject : ManagementBaseObject { }
+
+    public class ManagementObjectCollection : IEnumerable, IDisposable
+    {
+        private readonly List<ManagementBaseObject> _items = new List<ManagementBaseObject>();
+
+        public int Count => _items.Count;
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        public void Dispose() { }
+    }
+
+    public class ManagementClass : ManagementObject, IDisposable
+    {
+        public ManagementClass(string path) => Path = path;
+        public string Path { get; }
+
+        /// <summary>No WMI provider here: no instances.</summary>
+        public ManagementObjectCollection GetInstances() => new ManagementObjectCollection();
+        public void Dispose() { }
+    }
+
+    public class EventArrivedEventArgs : EventArgs
+    {
+        public ManagementBaseObject NewEvent { get; init; }
+    }
+
+    public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
+
+    public class ManagementEventWatcher : IDisposable
+    {
+        public ManagementEventWatcher(WqlEventQuery query) => Query = query;
+        public WqlEventQuery Query { get; }
+
+#pragma warning disable CS0067 // never raised here: no WMI events off Windows
+        public event EventArrivedEventHandler EventArrived;
+#pragma warning restore CS0067
+
+        public void Start() { }
+        public void Stop() { }
+        public void Dispose() { }
+    }
+}
