@@ -1,5 +1,5 @@
 using ObdeVio.Common;
-using ObdeVio.Common.Message;
+using static ObdeVio.Common.Message;
 using MelteRex.Properties.Languages;
 using System;
 using System.Linq;

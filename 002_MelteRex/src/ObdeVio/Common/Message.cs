@@ -2,7 +2,6 @@ using ObdeVio.Models;
 using ObdeVio.UI;
 using MelteRex.Helpers;
 using MelteRex.Properties.Languages;
-using MelteRex.UC;
 using Newtonsoft.Json;
 using System;
 using System.Drawing;

@@ -9,7 +9,7 @@ using System.IO.Pipes;
 using System.Management;
 using System.Threading;
 using System.Windows;
-using ObdeVio.Common.Constant;
+using static ObdeVio.Common.Constant;
 using Languages = MelteRex.Properties.Languages;
 using ObdeVio.ViewModels;
 using Forms = System.Windows.Forms;

@@ -11,7 +11,6 @@ using System.Collections.Concurrent;
 using ObdeVio.Common;
 using ObdeVio.Models;
 using ObdeVio.UI.Dialogs;
-using ObdeVio.Enums;
 using MelteRex.Properties.Languages;
 
 namespace ObdeVio.UI

@@ -1,4 +1,3 @@
-using ObdeVio.Agent.Utils;
 using MelteRex.ViewModel;
 using System;
 using System.Windows;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using ObdeVio.UI;
-using MelteRex.Engines;
 using MelteRex.Helpers;
 using MelteRex.Models;
 

@@ -1,5 +1,4 @@
 using ObdeVio.UI;
-using MelteRex.Services.Connections;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -2,8 +2,8 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 
-using ObdeVio.Common.Message;
-using ObdeVio.Common.StatusEnum;
+using static ObdeVio.Common.Message;
+using static ObdeVio.Common.StatusEnum;
 using MelteRex.UI.Dialogs;
 using MelteRex.ViewModel;
 
