@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using static RenbeRel.Services.ServiceStatusController;
-using Service = RenbeRel.Models.Service;
+using Service = RenbeRel.Service;
 using Authentication = RenbeRel.Models.Authentication;
 using State = RenbeRel.Models.State;
 using Configuration = RenbeRel.Models.Configuration;
@@ -344,7 +344,7 @@ namespace RenbeRel
                             _authenticationState.State = State.REAUTHENTICATE;
                             CalculateRemaingTimeOfAllSessions(_authenticationState, true, false);
                             _authenticationState.Timeout = 0;
-                            var publish = new PubSub.PubSubEventArgs<Models.Authentication>(_authenticationState, "Mpa auth data notify");
+                            var publish = new PubSub.PubSubEventArgs<Models.Authentication>(_authenticationState);
                             this.Publish(publish);
                             RemoveSecureStorageAuthentication();
                         }

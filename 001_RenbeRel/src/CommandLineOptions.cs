@@ -19,10 +19,7 @@ namespace RenbeRel
         public string ProvisioningServer { get; set; }
         [Option('a', "authentication", Required = false, HelpText = "Authentication Server.")]
         public string AuthenticationServer { get; set; }
-        /// <summary>
-        /// Shares the short name 't' with EnableSso, so '-t' cannot be resolved to a single option.
-        /// </summary>
-        [Option('t', "test mode for CI tests", Required = false, HelpText = "Run service in ci test mode.")]
+        [Option("test mode for CI tests", Required = false, HelpText = "Run service in ci test mode.")]
         public bool CiMode { get; set; }
         [Option('n', "notrust", Required = false, HelpText = "Skip trust network checks.")]
         public bool NoTrust { get; set; }
@@ -61,9 +58,6 @@ namespace RenbeRel
         public string AppCatalogPath { get; set; }
         [Option('o', "args", Required = false, HelpText = "WebView2 chromium command line args")]
         public string WebView2Cmdline { get; set; }
-        /// <summary>
-        /// Shares the short name 't' with CiMode; use "--sso" to set this one by its long name.
-        /// </summary>
         [Option('t', "sso", Required = false, HelpText = "Enable SSO")]
         public bool EnableSso { get; set; }
     }

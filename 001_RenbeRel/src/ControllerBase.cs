@@ -407,6 +407,11 @@ namespace RenbeRel
             return PubSub.GetInstance.Publish(e);
         }
 
+        public bool Publish<TE>(TE e) where TE : BasePubSubEventArgs
+        {
+            return PubSub.GetInstance.Publish(e);
+        }
+
         /// <summary>
         /// Async void: these run on the publisher's call and only enqueue; an exception from
         /// WriteAsync, such as after the queue is gone, cannot be observed by the caller.

@@ -16,10 +16,10 @@ using RenbeRel.Services.Logging;
 using RenbeRel.Services.Network;
 using RenbeRel.Services.PowerMode;
 using RenbeRel.Services.RegistryUtils;
-using PubSub;
 using RenbeRel.Services;
 using static RenbeRel.Models.DeviceStatus;
 using RenbeRel.Services.TrustNetworkDetector;
+using RenbeRel.Services.Tunnel;
 
 namespace RenbeRel
 {
@@ -113,6 +113,9 @@ namespace RenbeRel
         /// </summary>
         private void Initialize()
         {
+            // The stored configuration's settings apply until a ConfigUpdate changes them.
+            _trustedNetworkSettings = StateStore.GetInstance.ConfigurationData?.ts?.connection_profile?.trusted_network_settings ?? _trustedNetworkSettings;
+
             // When the state store already holds a status, a clone is used so the store's copy is
             // not modified in place.
             if (StateStore.GetInstance.DeviceStatusData == null)
@@ -203,7 +206,7 @@ namespace RenbeRel
         ///
         private void Start()
         {
-            PubSubEventArgs<DeviceStatus> deviceStateEventArgs = new PubSubEventArgs<DeviceStatus>(_deviceState);
+            PubSubEventArgs<DeviceStatus> deviceStateEventArgs = new PubSubEventArgs<DeviceStatus>(_deviceState.Clone());
             
             Publish(deviceStateEventArgs);
 
@@ -280,7 +283,7 @@ namespace RenbeRel
                 };
                 _deviceState.NetworkStatus = networkStatus;
 
-                PubSubEventArgs<DeviceStatus> deviceStateEventArgs = new PubSubEventArgs<DeviceStatus>(_deviceState);
+                PubSubEventArgs<DeviceStatus> deviceStateEventArgs = new PubSubEventArgs<DeviceStatus>(_deviceState.Clone());
                 Publish(deviceStateEventArgs);
             }
 
@@ -340,7 +343,7 @@ namespace RenbeRel
                 //
                 DeviceStatus deviceStatusClone = new DeviceStatus 
                 {
-                    NetworkStatus = _deviceState.NetworkStatus
+                    NetworkStatus = _deviceState.Clone().NetworkStatus
                 };
                 deviceStatusClone.NetworkStatus.ActionChanged = ActionChanged.DefaultRouteChange;
                 // An old MTU of 0 means none was known yet, so the first lookup is not reported as
@@ -351,7 +354,7 @@ namespace RenbeRel
                     deviceStatusClone.NetworkStatus.ActionChanged |= ActionChanged.MtuChange;
                 }
 
-                PubSubEventArgs<DeviceStatus> deviceStateEventArgs = new PubSubEventArgs<DeviceStatus>(_deviceState);
+                PubSubEventArgs<DeviceStatus> deviceStateEventArgs = new PubSubEventArgs<DeviceStatus>(deviceStatusClone);
                 Publish(deviceStateEventArgs);
             }
             //  Make sure that even if unchanged, start the checking
@@ -553,7 +556,7 @@ namespace RenbeRel
                     };
                     _deviceState.NetworkStatus = networkStatus;
 
-                    PubSubEventArgs<DeviceStatus> deviceStateEventArgs = new PubSubEventArgs<DeviceStatus>(_deviceState);
+                    PubSubEventArgs<DeviceStatus> deviceStateEventArgs = new PubSubEventArgs<DeviceStatus>(_deviceState.Clone());
                     Publish(deviceStateEventArgs);
 
                     // Polling starts only when the internet is unreachable on an available
@@ -648,7 +651,7 @@ namespace RenbeRel
                         };
                         _deviceState.NetworkStatus = networkStatus;
 
-                        PubSubEventArgs<DeviceStatus> deviceStateEventArgs = new PubSubEventArgs<DeviceStatus>(_deviceState);
+                        PubSubEventArgs<DeviceStatus> deviceStateEventArgs = new PubSubEventArgs<DeviceStatus>(_deviceState.Clone());
                         Publish(deviceStateEventArgs);
                     }
                 }
@@ -809,7 +812,7 @@ namespace RenbeRel
             }
             catch (Exception e)
             {
-                _logService.LogError($"TunnelService: SetIPv6State exception {e}");
+                _logService.LogError($"DumpAllNetworkInterfaces exception {e}");
             }
         }
 

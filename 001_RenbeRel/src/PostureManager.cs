@@ -1,7 +1,6 @@
 namespace RenbeRel
 {
     using System.Threading.Tasks;
-    using PubSub;
     using RenbeRel.EnumHelpers;
     using RenbeRel.Models;
     using RenbeRel.Services.PostureCheck;
@@ -285,7 +284,7 @@ namespace RenbeRel
             base.StopProcessing();
             UnSubscribe(typeof(Configuration));
             UnSubscribe(typeof(Models.TamperProof));
-            UnSubscribe(typeof(Authentication));
+            UnSubscribe(typeof(Models.RegisterResponse));
 
             AVSecurityAgent.GetInstance.AntivirusStatusChanged -= HandleAntivirusStatusChanged;
             Firewall.GetInstance.FirewallEnableChanged -= HandleFirewallEnableChanged;
@@ -309,7 +308,7 @@ namespace RenbeRel
                 $"CrowdStrike is {(postureDetails.detect_crowdstrike.enabled? "installed" : "not installed")}, " +
                 $"CrowdStrike data: {postureDetails.crowdstrike_zta?.crowdstrike_zta_file}" );
 
-            var args = new PubSubEventArgs<Models.Posture>(_postureState, "");
+            var args = new PubSubEventArgs<Models.Posture>(_postureState.Clone(), "");
             Publish(args);
         }
 

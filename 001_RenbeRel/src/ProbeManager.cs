@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using RenbeRel.Models;
 using RenbeRel.Services;
 using RenbeRel.Services.Logging;
-using PubSub;
 
 namespace RenbeRel;
 
@@ -14,7 +13,7 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
     private ISecureStorageService _secureStorageService;
     private Tunnel _tunnelState = new ();
     private Configuration _configurationState = new();
-    private Authentication _authenticationState = new();
+    private Authentication _authenticationState = new() { State = "UNAUTHENTICATED" };
     private readonly Dictionary<string,ProbeState> _probeStates = new();
     private readonly ILogService _logService = LogService.GetInstance;
 
@@ -56,6 +55,7 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
     
     public override void StopProcessing()
     {
+        base.StopProcessing();
         //stop all tunnel probing
         StopAllProbes();
         
@@ -219,8 +219,8 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
                 // FAILED is raised again every fourth error after that.
                 if (persistentSocketErrorCount > PERSISTENT_SOCKET_ERROR_FAIL_TRIGGER)
                 {
-                    persistentSocketErrorCount = 0;
                     _logService.LogError($"Probe to {prober.Destination.ip} exceeded socket error count {persistentSocketErrorCount} ");
+                    persistentSocketErrorCount = 0;
 
                     HandleProbeResult(prober, null, tunnelName);
                 }
@@ -457,7 +457,7 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
         {
             lock (_probeStates[tunnelName])
             {
-                var e  = new PubSubEventArgs<ProbeState>(_probeStates[tunnelName].Clone(), state: state);
+                var e  = new PubSubEventArgs<ProbeState>(_probeStates[tunnelName].Clone(), action: state);
                 Publish(e);
             }
         }

@@ -17,9 +17,7 @@ namespace RenbeRel
     using RenbeRel.Services.Logging;
     using RenbeRel.Services.Provisioning;
     using RenbeRel.Services.RegistryUtils;
-    using PubSub;
-    using TunnelConfig;
-    using UpdateSettings;
+    using static RenbeRel.TunnelConfig;
     using System.Management;
 
     public class ProvisioningManager : ControllerBase<ProvisioningManager>
@@ -188,6 +186,7 @@ namespace RenbeRel
             Subscribe(typeof(UICommandAppMessage));
             Subscribe(typeof(FlowData));
             Subscribe(typeof(DeviceStatus));
+            Subscribe(typeof(ProbeState));
             SubcribeStsChangeEvent();
 
             // A restart keeps the state in memory instead of reloading it from the store.
@@ -212,6 +211,7 @@ namespace RenbeRel
             UnSubscribe(typeof(UICommandAppMessage));
             UnSubscribe(typeof(FlowData));
             UnSubscribe(typeof(DeviceStatus));
+            UnSubscribe(typeof(ProbeState));
         }
 
         protected override Task HandleUICommandLoginEvent(PubSubEventArgs<UICommandLoginMessage> e)
@@ -381,6 +381,9 @@ namespace RenbeRel
                 {
                     _logService.LogInfo($"Continue session");
                     _sessionToken = _authenticationState.Token;
+                    // With -k the store restores that login token here, so it is also the token a
+                    // later re-registration needs.
+                    _authToken = Service.Options.Token;
                     _logService.LogInfo($"Session token restored");
                     HttpService.GetInstance.ProxyUrl = ProxyUrl;
                     InitializeProvisioningService(_baseUrl, _sessionToken);
@@ -650,7 +653,7 @@ namespace RenbeRel
             _logService.LogInfo($"Resume Polling");
 
             // Configuration should be valid
-            if (_configurationState == null)
+            if (_configurationState?.isValid() != true)
             {
                 // Cancel any in-progress tasks
                 StopPolling();
@@ -843,7 +846,7 @@ namespace RenbeRel
             // client details
             try
             {
-                regRequest.client_details.host_name = Dns.GetHostName();
+                regRequest.client_details.host_name = System.Net.Dns.GetHostName();
                 regRequest.client_details.local_ip = DeviceManager.GetInstance.LocalInterfaceAddress;
                 var reqInfo = JsonSerializer.Serialize(regRequest.client_details, new JsonSerializerOptions {});
                 _logService.LogInfo($"Client Details= {reqInfo}");
@@ -1837,12 +1840,12 @@ namespace RenbeRel
 
             if (stsEnabled == false)
             {
-                // applications must be non-null here, or Find throws. Once added, the STS entry is
-                // the same stsApp instance, so Remove by reference finds it.
+                // applications must be non-null here, or Find throws. The STS entry is removed by
+                // id, because a configuration cloned from the store holds a copy of stsApp.
                 if (_configurationState.applications.Find(i => i.id == stsApp.id) != null)
                 {
                     _logService.LogInfo($"Remove sts app");
-                    _configurationState.applications.Remove(stsApp);
+                    _configurationState.applications.RemoveAll(i => i.id == stsApp.id);
                     return false;
                 }
 
@@ -2071,7 +2074,7 @@ namespace RenbeRel
         {
             var proxyUrl = proxy.StartsWith("http") ? proxy : "http://" + proxy;
             UriBuilder uriBuilder = new UriBuilder(proxyUrl);
-            if (!proxyUrl.Contains(uriBuilder.Port.ToString()))
+            if (!proxyUrl.Contains(":" + uriBuilder.Port.ToString()))
             {
                 uriBuilder.Port = DEFAULT_PROXY_PORT;
             }

@@ -4,7 +4,6 @@ using RenbeRel.Services.IPC ;
 using RenbeRel.Services.Logging ;
 using RenbeRel.Services.RegistryUtils ;
 using RenbeRel.Services.StateStore;
-using PubSub;
 using System ;
 using System.Collections.Generic;
 using System.IO ;
@@ -23,7 +22,7 @@ namespace RenbeRel
         #endregion
 
         #region Private variables
-        private readonly ISecureStorageService _secureStorageService;
+        private ISecureStorageService _secureStorageService;
         private IStateStoreService _stateStoreService ;
         private const int CHECKPOINT_RANGE = 100 ;
         private const int MAX_EVENTS_QUANTITY = 1000 ;
@@ -73,9 +72,8 @@ namespace RenbeRel
         {
             try 
             {
-                // Without a logged-in user SID there is no per-user storage yet. The store service
-                // is created only at logon, and the secure storage service is never created on
-                // that path.
+                // Without a logged-in user SID there is no per-user storage yet. The secure storage
+                // and the store service are then created at logon.
                 if (string.IsNullOrEmpty(TamperProofingManager.GetLoginUserSid())) 
                 {
                     _logService.LogError("Login user SID not found, wait for login to create StateStoreService") ;
@@ -119,6 +117,7 @@ namespace RenbeRel
         private void Service_WindowsLogon(object sender, EventArgs e)
         {
             Service.WindowsLogon -= Service_WindowsLogon ;
+            _secureStorageService = new SecureStorageService(TamperProofingManager.GetLoginUserSid());
             // Initialize StateStore Service
             SetStateStorePath(ControllerBase<TamperProofingManager>.GetInstance.GetProgramDataForLoginUser()) ;
             _stateStoreService = new StateStoreService(STATE_STORE_PATH, CHECKPOINT_RANGE, MAX_EVENTS_QUANTITY);
@@ -217,6 +216,9 @@ namespace RenbeRel
                         break ;
                     case "UICommandTunnelMessage":
                         var uiCommandTunnelMessage = (PubSubEventArgs<UICommandTunnelMessage>)e ;
+                        // The reply bookkeeping is not a user command, so it does not replace the
+                        // saved one that recovery reads.
+                        if (uiCommandTunnelMessage.State.Params.Type == "response_sent") return ;
                         UICommandTunnelMessageData = uiCommandTunnelMessage.State ;
                         _stateStoreService.UpdateModelForCurrentState(uiCommandTunnelMessage.State);
                         break ;

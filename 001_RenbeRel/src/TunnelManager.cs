@@ -7,7 +7,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using RenbeRel.Controllers;
+using static RenbeRel.Models.Extensions;
 
 namespace RenbeRel
 {
@@ -103,7 +103,7 @@ namespace RenbeRel
 
             if (savedConfiguration is not null)
             {
-                if (savedConfiguration.isValid(reportError: true))
+                if (savedConfiguration.isValid(true))
                 {
                     // The key pair is kept apart from the policy and has to be joined back on
                     // before the configuration can pass StartTunnel's key check.
@@ -116,9 +116,10 @@ namespace RenbeRel
                 }
             }
 
+            // An empty state until Start recovers the saved one, so events handled before it find one.
+            InitTunnelStateInfo();
             if (savedTunnelState is null || savedConfiguration is null)
             {
-                InitTunnelStateInfo();
                 return;
             }
 
@@ -206,6 +207,7 @@ namespace RenbeRel
                     var pausedEvent = new PubSub.PubSubEventArgs<Models.Tunnel>(_tunnelState, "PAUSED");
 
                     _logService.LogInfo($"Paused until {_tunnelState.Info.PauseDisableEndTime}");
+                    _lastUICommandTunnel = "Paused";
                     Publish<PubSub.PubSubEventArgs<Models.Tunnel>>(pausedEvent);
                 }
             }
@@ -223,6 +225,7 @@ namespace RenbeRel
             SetPreviousStateForTunnelState(previousTunnelState);
 
             _configurationState = previousConfigurationState;
+            _lastUICommandTunnel = "Disabled";
 
             if (tempUICommandTunnelType is not null && tempUICommandTunnelType.Equals("enable"))
             {
@@ -415,7 +418,8 @@ namespace RenbeRel
                     if (e.State is not null && e.State.ts is not null && e.State.ts.connection_profile.failure_mode is not null &&
                         e.State.ts.connection_profile.failure_mode.Equals("closed") && _tunnelState.Info.Status.Equals("Disconnected"))
                     {
-                        _configurationState = e.State;
+                        // A copy is changed, so the fake peer does not reach the other holders of the policy.
+                        _configurationState = e.State.Clone();
                         _logService.LogError($"Unauthenticated with fail close policy. Start tunnel to block internet access");
                         var carrierNat = TunnelService.GetInstance.FindFreeCarrierNatIp(numOfNat: 2, true);
                         // Fixed addresses are used when two free ones cannot be found, so the
@@ -429,9 +433,9 @@ namespace RenbeRel
                             carrierNat.Add("100.100.100.2");
                         }
 
-                        e.State._keyPair = TunnelService.GenerateKeyPair();
-                        e.State.client_ip = carrierNat[0];
-                        e.State.ts.wireguard = new List<Models.Wireguard>();
+                        _configurationState._keyPair = TunnelService.GenerateKeyPair();
+                        _configurationState.client_ip = carrierNat[0];
+                        _configurationState.ts.wireguard = new List<Models.Wireguard>();
 
                         Models.Wireguard wireguard = new Models.Wireguard();
                         Models.ProbeSettings probeSettings = new Models.ProbeSettings();
@@ -439,15 +443,15 @@ namespace RenbeRel
                         probeSettings.long_timeout = 1000000000;
                         probeSettings.short_timeout = 1000000000;
                         probeSettings.port = 9090;
-                        e.State.ts.probe_settings = probeSettings;
+                        _configurationState.ts.probe_settings = probeSettings;
 
                         wireguard.ip = carrierNat[1];
                         wireguard.port = 51820;
                         wireguard.public_ip = "127.0.0.1";
                         wireguard.public_key = "pi15IMSAPGt23yuyA3ONRsgGd95IYoy2/nJh5ZTnOW8=";
-                        e.State.ts.wireguard.Add(wireguard);
+                        _configurationState.ts.wireguard.Add(wireguard);
 
-                        if (!await StartTunnel(e.State, TunnelConfig.Changes.Interface, isDefaultTunnel: true))
+                        if (!await StartTunnel(_configurationState, TunnelConfig.Changes.Interface, isDefaultTunnel: true))
                         {
                             _logService.LogError("StartTunnel with policy config failed");
                         }
@@ -461,10 +465,15 @@ namespace RenbeRel
             // The operators group as (SessionError && ShouldFailOpen) || AccessForbidden. Access
             // forbidden always stops the tunnels, whatever the failure mode.
             if (e.Action.Equals("SessionError") && ShouldFailOpen(_configurationState) ||
-                e.Action.Equals("AccessForbidden"))
+                e.Action.Equals(Models.Configuration.ACTION_ACCESS_FORBIDDEN))
             {
                 // close tunnel when access forbidden or fail open with invalid session
                 await StopAllTunnels();
+                if (e.Action.Equals(Models.Configuration.ACTION_ACCESS_FORBIDDEN) && _configurationState is not null)
+                {
+                    // Kept so FailoverTunnel does not start the tunnel again before a new policy.
+                    _configurationState.Status = e.State.Status;
+                }
 
                 var tunnelEvent = new PubSub.PubSubEventArgs<Models.Tunnel>(_tunnelState, "STOPPED");
                 Publish<PubSub.PubSubEventArgs<Models.Tunnel>>(tunnelEvent);
@@ -1268,9 +1277,9 @@ namespace RenbeRel
 
             if (removeDefaultRoute)
             {
-                // PrimaryTunnel here is the index from the previous tunnel state, not one
-                // recomputed for this config. It must still be valid for the new peer list.
-                config.Peers[_tunnelState.Info.PrimaryTunnel].AllowedIPs.RemoveAll(allowedIp => allowedIp.StartsWith(ALLOWED_IP_DEFAULT_ROUTE));
+                // The default route is taken off whichever peer got it: after a failover that is
+                // not the previous primary.
+                config.Peers.ForEach(peer => peer.AllowedIPs.RemoveAll(allowedIp => allowedIp.StartsWith(ALLOWED_IP_DEFAULT_ROUTE)));
             }
 
             return (config, wgconfigs, selectedByDns);
@@ -1591,7 +1600,7 @@ namespace RenbeRel
 
             // The key pair is required separately because it is taken from state storage and is
             // not part of the validated policy data.
-            if (!configuration.isValid(reportError: true) || configuration._keyPair is null) // keys obtained from state storage to prevent file was modified/deleted
+            if (!configuration.isValid(true) || configuration._keyPair is null) // keys obtained from state storage to prevent file was modified/deleted
             {
                 _logService.LogError("Invalid configuration" + configuration.ToString());
                 return false;
@@ -1848,7 +1857,7 @@ namespace RenbeRel
                 _tunnelState.Info.PrimaryTunnel = GetPrimaryTunnel(config, _probeState);
                 _tunnelState.Info.Wireguard = wgconfigs;
                 _tunnelState.Info.SelectedByDns = selectedByDns;
-                _tunnelState.Info.ExemptedNetworks = CreateTunnelExemptedConfig(configuration);
+                _tunnelState.Info.ExemptedNetworks = removeExempted ? new() : CreateTunnelExemptedConfig(configuration);
 
                 config.Changed = TunnelConfig.Changes.TunnelChange | TunnelConfig.Changes.RouteChange;
                 TunnelService.TunnelError tunnelError = await _tunnelService.Update(config);
@@ -1949,8 +1958,10 @@ namespace RenbeRel
             Publish<PubSub.PubSubEventArgs<Models.Tunnel>>(tunnelEvent);
 
             // The default-tunnel flag is passed through, so a failover keeps a fail-closed default
-            // tunnel in that mode.
-            var status = await StartTunnel(_configurationState, changes: TunnelConfig.Changes.TunnelChange, isDefaultTunnel: _isDefaultTunnelRunning, startPauseTunnel: false);
+            // tunnel in that mode. A paused or disabled tunnel is started paused again, without the
+            // default route.
+            bool keepPaused = _lastUICommandTunnel.Equals("Paused") || _lastUICommandTunnel.Equals("Disabled");
+            var status = await StartTunnel(_configurationState, changes: TunnelConfig.Changes.TunnelChange, isDefaultTunnel: _isDefaultTunnelRunning, startPauseTunnel: keepPaused);
 
             if (!status)
             {
@@ -1960,8 +1971,7 @@ namespace RenbeRel
             {
                 // StartTunnel always leaves a normal status behind. A pause or disable chosen by
                 // the user is put back here so a failover does not end it early.
-                if (_lastUICommandTunnel.Equals("Paused") || 
-                    _lastUICommandTunnel.Equals("Disabled"))
+                if (keepPaused)
                 {
                     _tunnelState.Info.Status = _lastUICommandTunnel;
                 }
@@ -2553,7 +2563,7 @@ namespace RenbeRel
         {
             Models.Configuration configurationCopy = configuration.Clone();
 
-            configurationCopy._keyPair = new TunnelConfig.KeyPair(configuration._keyPair.PublicKey, configuration._keyPair.PrivateKey);
+            configurationCopy._keyPair = configuration._keyPair is null ? null : new TunnelConfig.KeyPair(configuration._keyPair.PublicKey, configuration._keyPair.PrivateKey);
 
             return configurationCopy;
         }

@@ -1,5 +1,4 @@
 using RenbeRel.Models;
-using PubSub;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -81,16 +80,21 @@ namespace RenbeRel
         }
 
         /// <summary>
-        /// Unsubscribes Tunnel, Configuration, Authentication and DeviceStatus, but not FlowData.
-        /// The IPC event handlers added in StartProcessing are not removed here.
+        /// Undoes StartProcessing's subscriptions and IPC handlers, so a restart does not double them.
         /// </summary>
         public override void StopProcessing()
         {
             base.StopProcessing();
+            IPC.GetInstance.UICommandTunnelMessageReceived -= HandleTunnelCommandMessage;
+            IPC.GetInstance.UICommandAppMessageReceived -= HandleAppCommandMessage;
+            IPC.GetInstance.UICommandLogoutMessageReceived -= HandleLogoutCommandMessage;
+            IPC.GetInstance.UICommandLoginMessageReceived -= HandleLoginCommandMessage;
+            IPC.GetInstance.UICommandDiagnosticsMessageReceived -= HandleUICommandDiagnosticsMessage;
             UnSubscribe(typeof(Tunnel));
             UnSubscribe(typeof(Configuration));
             UnSubscribe(typeof(Authentication));
             UnSubscribe(typeof(DeviceStatus));
+            UnSubscribe(typeof(FlowData));
         }
         #endregion
 
@@ -153,9 +157,10 @@ namespace RenbeRel
      
                     _logService.LogInfo($"Publish response sent for {pendingHandler.Id}");
 
-                    pendingHandler.Params.Type = "response_sent";
+                    // A new message, so the command StateStore keeps for recovery stays as it was.
+                    UICommandTunnelMessage responseSent = new UICommandTunnelMessage(new UICommandTunnel() { Type = "response_sent" }) { Id = pendingHandler.Id };
 
-                    PubSubEventArgs<UICommandTunnelMessage> uiCommandTunnelEvent = new PubSubEventArgs<UICommandTunnelMessage>(pendingHandler, "");
+                    PubSubEventArgs<UICommandTunnelMessage> uiCommandTunnelEvent = new PubSubEventArgs<UICommandTunnelMessage>(responseSent, "");
                     Publish(uiCommandTunnelEvent);
                 }
             }
@@ -477,7 +482,6 @@ namespace RenbeRel
                         _logService.LogInfo($"Error adding pending response for tunnel command {e.Message.Params.Type} (dup id {e.Message.Id})");
                     }
                     Publish(uiCommandTunnelEvent);
-                    IPC.GetInstance.SendResponse(commandResponse);
                     break;
 
                 // Unknown types get no reply and are not published.
@@ -507,7 +511,7 @@ namespace RenbeRel
             if (_configurationState != null && _configurationState.isValid())
             {
                 // for always on mode, pass the reason along with the logout event
-                if ((_configurationState.ts.connection_profile.connection_mode?.Equals("always_on")).Value)
+                if (_configurationState.ts.connection_profile.connection_mode?.Equals("always_on") == true)
                 {
                     additionalReason = "sign out on always on mode";
                     _logService.LogInfo("Connection mode is always on, do not logout session");

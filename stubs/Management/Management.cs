@@ -15,7 +15,7 @@ namespace System.Management
         public string QueryString { get; set; }
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
 
@@ -26,6 +26,7 @@ namespace System.Management
         }
 
         public object GetPropertyValue(string propertyName) => this[propertyName];
+        public void Dispose() { }
     }
 
     public class ManagementObject : ManagementBaseObject { }
@@ -39,14 +40,13 @@ namespace System.Management
         public void Dispose() { }
     }
 
-    public class ManagementClass : ManagementObject, IDisposable
+    public class ManagementClass : ManagementObject
     {
         public ManagementClass(string path) => Path = path;
         public string Path { get; }
 
         /// <summary>No WMI provider here: no instances.</summary>
         public ManagementObjectCollection GetInstances() => new ManagementObjectCollection();
-        public void Dispose() { }
     }
 
     public class EventArrivedEventArgs : EventArgs
@@ -56,17 +56,35 @@ namespace System.Management
 
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
 
+    public class StoppedEventArgs : EventArgs { }
+
+    public delegate void StoppedEventHandler(object sender, StoppedEventArgs e);
+
     public class ManagementEventWatcher : IDisposable
     {
         public ManagementEventWatcher(WqlEventQuery query) => Query = query;
+        public ManagementEventWatcher(string scope, string query) : this(new WqlEventQuery(query)) { }
         public WqlEventQuery Query { get; }
+        private bool _started;
 
 #pragma warning disable CS0067 // never raised here: no WMI events off Windows
         public event EventArrivedEventHandler EventArrived;
 #pragma warning restore CS0067
 
-        public void Start() { }
-        public void Stop() { }
+        /// <summary>Raised by Stop once a started watcher stops, as WMI does.</summary>
+        public event StoppedEventHandler Stopped;
+
+        public void Start() => _started = true;
+
+        public void Stop()
+        {
+            if (_started)
+            {
+                _started = false;
+                Stopped?.Invoke(this, new StoppedEventArgs());
+            }
+        }
+
         public void Dispose() { }
     }
 }

@@ -1,6 +1,5 @@
 namespace RenbeRel.Models
 {
-    using RenbeRel.Loop;
     using System.Collections.Generic;
 
     /// <summary>

@@ -14,8 +14,11 @@ namespace RenbeRel.Models
     public class FlowData
     {
         public const string RESTART = "RestartUI";
-        [JsonIgnore] public object globalLock { get; set; }
-        [JsonIgnore] public Dictionary<string, CommandResponse> commandResponses { get; set; }
+        /// <summary>
+        /// Not serialized, so a copy made through JSON (Clone, the stored state) gets new ones.
+        /// </summary>
+        [JsonIgnore] public object globalLock { get; set; } = new object();
+        [JsonIgnore] public Dictionary<string, CommandResponse> commandResponses { get; set; } = new Dictionary<string, CommandResponse>();
         public ConcurrentDictionary<string, ApplicationFlowInfo> applicationFlowInfo { get; set; }
             = new ConcurrentDictionary<string, ApplicationFlowInfo>();
 

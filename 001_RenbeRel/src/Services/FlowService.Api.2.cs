@@ -1,4 +1,3 @@
-using CredentialManagement;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -7,15 +6,12 @@ using Vanara.InteropServices;
 using RenbeRel.Services.Logging;
 using RenbeRel.Models;
 using System.Security.Cryptography;
-using Titanium.Web.Proxy.EventArguments;
-using Titanium.Web.Proxy.Helpers;
-using Titanium.Web.Proxy.Extensions;
 using System.Net.Cache;
-using Google.Protobuf.WellKnownTypes;
 using Vanara.Extensions;
 using System.IO.Pipes;
 using System.Security.Principal;
 using System.Security.AccessControl;
+using System.Runtime.InteropServices;
 using static Vanara.PInvoke.FwpUClnt;
 
 namespace RenbeRel.Services
@@ -45,9 +41,8 @@ namespace RenbeRel.Services
                 try
                 {
                     // The encapsulation filter's access control is changed before the transaction
-                    // begins. It is changed back with false after commit and in the catch block,
-                    // so every exit after this point that changes it must also reset it.
-                    UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4);
+                    // begins. It is changed back with false in the finally block, on every exit.
+                    UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, true);
                     var result = FwpmTransactionBegin0(engineHandle, 0);
                     if (result != Win32Error.ERROR_SUCCESS)
                     {
@@ -71,9 +66,9 @@ namespace RenbeRel.Services
                         {
                             name = $"MPA provider context {flowInfo.ApplicationId}"
                         },
-                        providerKey = (SafeCoTaskMemStruct<Guid>)PROVIDER_KEY,
+                        providerKey = InteropExtensions.MarshalToPtr(PROVIDER_KEY, Marshal.AllocCoTaskMem, out _),
                         type = FWPM_PROVIDER_CONTEXT_TYPE.FWPM_GENERAL_CONTEXT,
-                        dataBuffer = (SafeCoTaskMemStruct<FWP_BYTE_BLOB>)appFlowContextData,
+                        dataBuffer = InteropExtensions.MarshalToPtr(appFlowContextData, Marshal.AllocCoTaskMem, out _),
                     };
 
                     // Only add filter when there is resolved destination
@@ -97,7 +92,7 @@ namespace RenbeRel.Services
 
                     // The provider context is added before any filter, because every filter
                     // created below refers to it by guid.
-                    result = FwpmProviderContextAdd0(engineHandle, in providerContext, SecurityDescriptor, ref dataCopied);
+                    result = FwpmProviderContextAdd0(engineHandle, in providerContext, SecurityDescriptor, out dataCopied);
                     if (result != Win32Error.ERROR_SUCCESS)
                     {
                         _logService.LogError($"Add provider context to app  app {flowInfo.ApplicationName}, {flowInfo.ApplicationId} failed with error code: {result}");
@@ -173,10 +168,8 @@ namespace RenbeRel.Services
                         return Task.FromResult(false);
                     }
 
-                    // Access control on the new filters and on the encapsulation filter is changed
-                    // only after a successful commit, because the filter keys become real only
-                    // then.
-                    UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, false);
+                    // Access control on the new filters is changed only after a successful commit,
+                    // because the filter keys become real only then.
                     foreach (var filterKey in filterInfo.FilterKeys)
                     {
                         UpdateFilterAccessControl(filterKey, false);
@@ -193,11 +186,13 @@ namespace RenbeRel.Services
                 catch (Exception ex)
                 {
                     _logService.LogError($"Add application flow for app {flowInfo.ApplicationName}  error, exception: {ex}");
-                    // The abort runs even when the exception came before or after the transaction,
-                    // and the encapsulation filter's access control is reset in every case.
+                    // The abort runs even when the exception came before or after the transaction.
                     FwpmTransactionAbort0(engineHandle);
-                    UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, false);
                     return Task.FromResult(false);
+                }
+                finally
+                {
+                    UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, false);
                 }
             }
 
@@ -295,8 +290,8 @@ namespace RenbeRel.Services
         /// <returns>Task completed</returns>
         public Task<bool> AddSelectiveTrafficSteeringFlow(ApplicationFlowInfo flowInfo, List<string> exemptedNetwork)
         {
-            // dataCopied is passed by reference to FwpmProviderContextAdd0 and is not read
-            // afterwards.
+            // dataCopied receives the provider context id from FwpmProviderContextAdd0 and is not
+            // read afterwards.
             UInt64 dataCopied = 0;
 
             _logService.LogInfo($"Add TS flow {exemptedNetwork.Count} exempted");
@@ -338,9 +333,9 @@ namespace RenbeRel.Services
                         {
                             name = "TS provider context"
                         },
-                        providerKey = (SafeCoTaskMemStruct<Guid>)PROVIDER_KEY,
+                        providerKey = InteropExtensions.MarshalToPtr(PROVIDER_KEY, Marshal.AllocCoTaskMem, out _),
                         type = FWPM_PROVIDER_CONTEXT_TYPE.FWPM_GENERAL_CONTEXT,
-                        dataBuffer = (SafeCoTaskMemStruct<FWP_BYTE_BLOB>)appFlowContextData,
+                        dataBuffer = InteropExtensions.MarshalToPtr(appFlowContextData, Marshal.AllocCoTaskMem, out _),
                     };
 
                     // No empty check is made here. With zero destinations, the transaction commits
@@ -356,7 +351,7 @@ namespace RenbeRel.Services
                     _logService.LogInfo($"VPN address: {_vpnAddress}");
                     _logService.LogInfo($"Bind address: {_clientVpnAddress}");
 
-                    result = FwpmProviderContextAdd0(engineHandle, in providerContext, SecurityDescriptor, ref dataCopied);
+                    result = FwpmProviderContextAdd0(engineHandle, in providerContext, SecurityDescriptor, out dataCopied);
                     if (result != Win32Error.ERROR_SUCCESS)
                     {
                         _logService.LogError($"Add TS provider context failed with error code: {result}");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Vanara.Extensions;
 using Vanara.InteropServices;
@@ -48,9 +49,9 @@ namespace RenbeRel.Services
                     // A fresh key is made for every DNS flow, so two flows never share a provider
                     // context. RemoveDnsFlow later deletes the context by this key.
                     providerContext.providerContextKey = Guid.NewGuid();
-                    providerContext.providerKey = (SafeCoTaskMemStruct<Guid>)PROVIDER_KEY;
+                    providerContext.providerKey = InteropExtensions.MarshalToPtr(PROVIDER_KEY, Marshal.AllocCoTaskMem, out _);
                     providerContext.type = FWPM_PROVIDER_CONTEXT_TYPE.FWPM_GENERAL_CONTEXT;
-                    providerContext.dataBuffer = (SafeCoTaskMemStruct<FWP_BYTE_BLOB>)data;
+                    providerContext.dataBuffer = InteropExtensions.MarshalToPtr(data, Marshal.AllocCoTaskMem, out _);
                     providerContext.displayData.name = $"MPA DNS provider context {providerContext.providerContextKey}";
                     win32Error = FwpmProviderContextAdd0(engineHandle, ref providerContext, SecurityDescriptor, out id);
                     if (win32Error != Win32Error.ERROR_SUCCESS)
@@ -209,7 +210,7 @@ namespace RenbeRel.Services
                             FwpmTransactionAbort0(engineHandle);
                             foreach (var removedFilter in removedFilters.FilterKeys)
                             {
-                                UpdateFilterAccessControl(removedFilter, true);
+                                UpdateFilterAccessControl(removedFilter, false);
                             }
                             removedFilters.FilterKeys.Clear();
                             return Task.FromResult((false, removedFilters));
@@ -225,7 +226,7 @@ namespace RenbeRel.Services
                         FwpmTransactionAbort0(engineHandle).ThrowIfFailed();
                         foreach (var removedFilter in removedFilters.FilterKeys)
                         {
-                            UpdateFilterAccessControl(removedFilter, true);
+                            UpdateFilterAccessControl(removedFilter, false);
                         }
                         removedFilters.FilterKeys.Clear();
                         return Task.FromResult((false, removedFilters));
@@ -236,7 +237,11 @@ namespace RenbeRel.Services
                 {
                     _logService.LogError($"Remove application for app {flowInfo.ApplicationName} error, exception: {ex}");
                     FwpmTransactionAbort0(engineHandle);
-                    return Task.FromResult((true, removedFilters));
+                    return Task.FromResult((false, removedFilters));
+                }
+                finally
+                {
+                    UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, false);
                 }
             }
         }
@@ -249,12 +254,15 @@ namespace RenbeRel.Services
         public Task<bool> RemoveDnsFlow(ApplicationFlowInfo flowInfo)
         {
             lock (_dnsFlows)
+            lock (_transactionLock)
             {
                 _logService.LogInfo($"Start Remove DNS flow of app {flowInfo.ApplicationName}!!!");
+                UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, true);
                 var win32Error = FwpmTransactionBegin0(engineHandle, 0);
                 if (win32Error != Win32Error.ERROR_SUCCESS)
                 {
                     _logService.LogError($"Remove DNS flow of app {flowInfo.ApplicationName} failed with error code: {win32Error}");
+                    UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, false);
                     return Task.FromResult(false);
                 }
                 List<String> deletedKeys = new List<string>();
@@ -293,6 +301,13 @@ namespace RenbeRel.Services
                             {
                                 _logService.LogInfo($"Delete DNS provider context {dnsFlow.ProviderContextKey} of app {flowInfo.ApplicationName} success with code: {win32Error}");
                             }
+                            // The local DNS servers were added to the encapsulation filter under the
+                            // DNS id (ImplementationAddDnsFlow), so they go under that id too.
+                            win32Error = UpdatePacketEncapFilter(new ApplicationFlowInfo { ApplicationId = item }, false);
+                            if (win32Error != Win32Error.ERROR_SUCCESS)
+                            {
+                                _logService.LogError($"Remove DNS servers of dns flow {item} from packet encap filter failed with error code: {win32Error}");
+                            }
                         }
                         else if (dnsFlow.ApplicationIds.Count > 1)
                         {
@@ -304,6 +319,7 @@ namespace RenbeRel.Services
                     }
                 }
                 win32Error = FwpmTransactionCommit0(engineHandle);
+                UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, false);
                 if (win32Error != Win32Error.ERROR_SUCCESS)
                 {
                     _logService.LogError($"End Remove DNS flow of app {flowInfo.ApplicationName} failed with error code: {win32Error}");

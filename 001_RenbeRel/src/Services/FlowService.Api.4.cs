@@ -135,7 +135,7 @@ namespace RenbeRel.Services
         {
             // The temporary filter keeps encapsulation in place while the keyed filter is deleted
             // and re-added. It is non-persistent, so a restart does not leave it behind.
-            FWPM_FILTER0 encapTempFilter = CreatePacketEncapFilter(isPermanent: false);
+            FWPM_FILTER0 encapTempFilter = CreatePacketEncapFilter(setFilterKey: false);
             var error = (Win32Error)FwpmFilterAdd0(engineHandle, ref encapTempFilter, (IntPtr)SecurityDescriptor, out ulong tempFilterId);
 
             if (error != Win32Error.ERROR_SUCCESS)
@@ -181,7 +181,7 @@ namespace RenbeRel.Services
             // temporary filter, which is deleted next.
             if (_encapsConditionState.Count > 0)
             {
-                FWPM_FILTER0 encapFilter = CreatePacketEncapFilter(isPermanent: true);
+                FWPM_FILTER0 encapFilter = CreatePacketEncapFilter(setFilterKey: true);
                 error = (Win32Error)FwpmFilterAdd0(engineHandle, ref encapFilter, (IntPtr)SecurityDescriptor, out _);
 
                 if (error != Win32Error.ERROR_SUCCESS)
@@ -311,9 +311,6 @@ namespace RenbeRel.Services
             // fraction dropped by the cast.
             flowContext.initialSessionEnd = (ulong)(flowInfo.ApplicationSession.ExpireTime - DateTime.UnixEpoch).TotalSeconds;
             flowContext.bindAddress = UlongByteSwap(_clientVpnAddress);
-            // This count must match the endpoints that CreateEndPointList returns, because
-            // ConvertFlowContextToIntPtr indexes that list up to this value.
-            flowContext.numDestinations = (ushort)flowInfo.DestinationDetails.Count;
             flowContext.dnsConfig.domains = new FlowService.Domain[MAX_DNS_DOMAINS];
             flowContext.dnsConfig.servers = new uint[4];
             flowContext.IsApplicable = flowInfo.IsApplicable;
@@ -322,6 +319,10 @@ namespace RenbeRel.Services
             // the service's traffic apart.
             flowContext.mscProcessId = (uint)Environment.ProcessId;
             List<EndPoint> endpointList = CreateEndPointList(new List<DestinationDetails>(flowInfo.DestinationDetails));
+            // This count must match the endpoints that CreateEndPointList returns, which skips
+            // destinations it cannot parse, because ConvertFlowContextToIntPtr indexes that list
+            // up to this value.
+            flowContext.numDestinations = (ushort)endpointList.Count;
             return ConvertFlowContextToIntPtr(flowContext, endpointList, out totalSize);
         }
 

@@ -42,7 +42,7 @@ namespace RenbeRel.Services
                     value = new FWP_VALUE0.Union { uint64 = InteropExtensions.MarshalToPtr(UInt64.MaxValue, Marshal.AllocCoTaskMem, out _) }
                 },
                 flags = FWPM_FILTER_FLAG.FWPM_FILTER_FLAG_HAS_PROVIDER_CONTEXT,
-                providerKey = (SafeCoTaskMemStruct<Guid>)new Guid?(PROVIDER_KEY)
+                providerKey = InteropExtensions.MarshalToPtr(PROVIDER_KEY, Marshal.AllocCoTaskMem, out _)
             };
             // Paired with FWPM_FILTER_FLAG_HAS_PROVIDER_CONTEXT above. The callout gets this
             // provider context when the filter matches.
@@ -108,7 +108,7 @@ namespace RenbeRel.Services
                                 type = FWP_DATA_TYPE.RANGE_TYPE,
                                 value = new FWP_CONDITION_VALUE0.Union
                                 {
-                                    rangeValue = new SafeCoTaskMemStruct<FWP_RANGE0>(ipRange)
+                                    rangeValue = InteropExtensions.MarshalToPtr(ipRange, Marshal.AllocCoTaskMem, out _)
                                 }
                             };
 
@@ -221,7 +221,7 @@ namespace RenbeRel.Services
                                 type = FWP_DATA_TYPE.RANGE_TYPE,
                                 value = new FWP_CONDITION_VALUE0.Union
                                 {
-                                    rangeValue = new SafeCoTaskMemStruct<FWP_RANGE0>(portRange)
+                                    rangeValue = InteropExtensions.MarshalToPtr(portRange, Marshal.AllocCoTaskMem, out _)
                                 }
                             };
                         }
@@ -272,9 +272,20 @@ namespace RenbeRel.Services
             var final = new FWPM_FILTER_CONDITION0[count];
             Array.Copy(filterConditions,final,count);
 
-            t.filterConditions = SafeCoTaskMemHandle.CreateFromList(final);
+            t.filterConditions = InteropExtensions.MarshalToPtr(final, Marshal.AllocCoTaskMem, out _);
             t.numFilterConditions = (uint)count;
 
+            return t;
+        }
+
+        /// <summary>
+        /// Builds the traffic-steering filter for one destination at one of the TS layers: the
+        /// same conditions and provider context as an application filter.
+        /// </summary>
+        private static FWPM_FILTER0 CreateTsFlowFilter(ApplicationFlowInfo flowInfo, System.Guid layer, System.Guid callout, System.Guid providerContextId, Models.DestinationDetails destination)
+        {
+            var t = CreateAppFlowFilter(flowInfo, layer, callout, providerContextId, destination);
+            t.displayData.name = "TS Filter " + flowInfo.ApplicationName;
             return t;
         }
 
@@ -300,7 +311,7 @@ namespace RenbeRel.Services
             t.subLayerKey = Services.FlowService.SUBLAYER_KEY;
             t.weight.type = FWP_DATA_TYPE.UINT64;
             t.weight.value.uint64 = InteropExtensions.MarshalToPtr<ulong>(UInt64.MaxValue, Marshal.AllocCoTaskMem, out int _);
-            t.providerKey = (SafeCoTaskMemStruct<Guid>)new Guid?(PROVIDER_KEY);
+            t.providerKey = InteropExtensions.MarshalToPtr(PROVIDER_KEY, Marshal.AllocCoTaskMem, out _);
 
             // Sized to the number of state entries. Each entry adds at most one condition, and
             // duplicates and invalid ranges add none, so count never exceeds this length.
@@ -430,7 +441,7 @@ namespace RenbeRel.Services
             var final = new FWPM_FILTER_CONDITION0[count];
             Array.Copy(filterConditions, final, count);
 
-            t.filterConditions = SafeCoTaskMemHandle.CreateFromList(final);
+            t.filterConditions = InteropExtensions.MarshalToPtr(final, Marshal.AllocCoTaskMem, out _);
             t.numFilterConditions = (uint)count;
 
             return t;
@@ -462,7 +473,7 @@ namespace RenbeRel.Services
                     type = FWP_DATA_TYPE.UINT64,
                     value = new FWP_VALUE0.Union { uint64 = InteropExtensions.MarshalToPtr(UInt64.MaxValue, Marshal.AllocCoTaskMem, out int _) }
                 },
-                providerKey = (SafeCoTaskMemStruct<Guid>)new Guid?(PROVIDER_KEY)
+                providerKey = InteropExtensions.MarshalToPtr(PROVIDER_KEY, Marshal.AllocCoTaskMem, out _)
             };
 
             // Every address fills exactly one slot, so count always equals the array length and no
@@ -486,7 +497,7 @@ namespace RenbeRel.Services
                 count++;
             }
 
-            t.filterConditions = SafeCoTaskMemHandle.CreateFromList(filterConditions);
+            t.filterConditions = InteropExtensions.MarshalToPtr(filterConditions, Marshal.AllocCoTaskMem, out _);
             t.numFilterConditions = (uint)count;
 
             return t;
@@ -519,7 +530,7 @@ namespace RenbeRel.Services
             // With HAS_PROVIDER_CONTEXT set, the callout receives the provider context referenced
             // by providerContextKey.
             t.flags = FWPM_FILTER_FLAG.FWPM_FILTER_FLAG_HAS_PROVIDER_CONTEXT;
-            t.providerKey = (SafeCoTaskMemStruct<Guid>)new Guid?(PROVIDER_KEY);
+            t.providerKey = InteropExtensions.MarshalToPtr(PROVIDER_KEY, Marshal.AllocCoTaskMem, out _);
             t.context.providerContextKey = providerContextKey;
 
             // One slot for the port condition plus one per server. With an empty server list, only
@@ -564,7 +575,7 @@ namespace RenbeRel.Services
                 filterConditions[i].conditionValue = value;
             }
 
-            t.filterConditions = SafeCoTaskMemHandle.CreateFromList(filterConditions);
+            t.filterConditions = InteropExtensions.MarshalToPtr(filterConditions, Marshal.AllocCoTaskMem, out _);
             t.numFilterConditions=(uint)filterConditions.Length;
             _logService.LogInfo("Create DNS flow filter for " + applicationId + " done!!!");
             return t;

@@ -2,23 +2,11 @@ using System;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using System.Security.Principal;
-using CredentialManagement;
 using System.Net;
 using System.Collections.Generic;
 using RenbeRel.Models;
-using Google.Protobuf;
-using RenbeRel.Proto;
-using RenbeRel.Services.Workflow;
 using static Vanara.PInvoke.FwpUClnt;
-using RenbeRel.Services.Service;
-using RenbeRel.Services.Encryption;
-using RenbeRel.Services.EventLogging;
 using RenbeRel.Services.Logging;
-using RenbeRel.Services.Common;
-using RenbeRel.Services.ProcessChain;
-using RenbeRel.Services.FileLoggingChain;
-using RenbeRel.Services.DriverEventProcessingChain;
-using static RenbeRel.Services.Common.CommonDefines.ConstCommandList;
 using System.IO;
 using Microsoft.Win32;
 using System.ServiceProcess;
@@ -32,6 +20,10 @@ namespace RenbeRel.Services
 {
     public partial class FlowService
     {
+        private static FlowService _instance;
+        private static readonly object _instanceLock = new();
+        private readonly object _transactionLock = new();
+
         private readonly ILogService _logService = LogService.GetInstance;
         private readonly Dictionary<string, DnsFlow> _dnsFlows = new();
 
@@ -124,9 +116,16 @@ namespace RenbeRel.Services
         uint EventStatSize = (uint)Marshal.SizeOf(typeof(EventStat));
         uint BufferSize = (uint)Marshal.SizeOf(typeof(Buffer));
         IntPtr driverHandle = IntPtr.Zero;
+        IntPtr completionPortHandle = IntPtr.Zero;
         IntPtr completionPortThreadHandle = IntPtr.Zero;
         private readonly object ioctlLock = new();
         private bool exitcompletionPortThread = false;
+        private const string DEVICE_NAME = @"\\.\MPAFilter";
+        private const int ERROR_IO_PENDING = 997;
+
+        [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+        private delegate uint ThreadStartRoutine(IntPtr parameter);
+        private ThreadStartRoutine _completionPortThreadProc;
 
         private uint _eventSequence = 0;
         /// <summary>
@@ -298,6 +297,26 @@ namespace RenbeRel.Services
             }
         }
 
+        private static readonly Regex IpRangeRegex = new Regex(@"^\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}-\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}$");
+
+        /// <summary>
+        /// A destination to resolve: a DNS name, which an address range such as
+        /// "10.0.0.1-10.0.0.5" also looks like to Uri.
+        /// </summary>
+        public static bool IsHostName(string destination)
+        {
+            return Uri.CheckHostName(destination).Equals(UriHostNameType.Dns) && !IpRangeRegex.IsMatch(destination);
+        }
+
+        /// <summary>
+        /// Reverses the byte order of a 32-bit value: an address read from its network-order bytes
+        /// becomes the host-order number the driver and the filter engine compare.
+        /// </summary>
+        private static uint UlongByteSwap(uint value)
+        {
+            return System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(value);
+        }
+
         /// <summary>
         /// This mutates appData's destination list in place. Names that resolve keep their original
         /// entry, and one entry per resolved address is appended. Names that resolve to nothing are
@@ -310,15 +329,12 @@ namespace RenbeRel.Services
             {
                 List<DestinationDetails> listDestinationDetails = appData.application_access.network_access.destination_details;
 
-                string patternIpRange = @"^[1-9]\d{0,2}\.[1-9]\d{0,2}\.[1-9]\d{0,2}\.[1-9]\d{0,2}-[1-9]\d{0,2}\.[1-9]\d{0,2}\.[1-9]\d{0,2}\.[1-9]\d{0,2}$";
-                Regex regex = new Regex(patternIpRange);
-
                 List<DestinationDetails> tempListDestinationDetails = new List<DestinationDetails>();
 
                 List<int> indexsOfHostNameResolveFail = new List<int>();
                 foreach (var item in listDestinationDetails)
                 {
-                    if (Uri.CheckHostName(item.destination).Equals(UriHostNameType.Dns) && !regex.IsMatch(item.destination))
+                    if (IsHostName(item.destination))
                     {
                         var result = await NrptHelpers.ResolveDns(item.destination);
                         

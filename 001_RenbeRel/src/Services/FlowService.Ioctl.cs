@@ -6,6 +6,7 @@ using System.Text;
 using Vanara.PInvoke;
 using static Vanara.PInvoke.FwpUClnt;
 using System.ComponentModel;
+using RenbeRel.Models;
 
 namespace RenbeRel.Services
 {
@@ -42,6 +43,130 @@ namespace RenbeRel.Services
         {
             CloseHandle(hdl);
             _logService.LogInfo("Close device!");
+        }
+
+        /// <summary>
+        /// Closes the driver channel: the device, which completes its pended reads, then the
+        /// completion port and the thread handle. The handle is left at -1, so later messages are
+        /// dropped until the channel is opened again.
+        /// </summary>
+        private void CloseDevice()
+        {
+            lock (ioctlLock)
+            {
+                if (driverHandle == IntPtr.Zero || driverHandle == new IntPtr(-1))
+                {
+                    return;
+                }
+
+                CloseDevice(driverHandle);
+                driverHandle = new IntPtr(-1);
+                CloseHandle(completionPortHandle);
+                CloseHandle(completionPortThreadHandle);
+                completionPortHandle = IntPtr.Zero;
+                completionPortThreadHandle = IntPtr.Zero;
+            }
+        }
+
+        /// <summary>
+        /// Opens the flow driver, binds it to a new completion port served by its own thread, and
+        /// pends one log read and one statistics read.
+        /// </summary>
+        private void InitIoctl()
+        {
+            lock (ioctlLock)
+            {
+                exitcompletionPortThread = false;
+                driverHandle = OpenDevice(DEVICE_NAME);
+                if (driverHandle == new IntPtr(-1))
+                {
+                    return;
+                }
+
+                completionPortHandle = CreateIoCompletionPort(driverHandle, IntPtr.Zero, UIntPtr.Zero, 0);
+                if (completionPortHandle == IntPtr.Zero)
+                {
+                    _logService.LogError("Create completion port failed with error " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
+                    CloseDevice();
+                    return;
+                }
+
+                // The delegate is kept in a field, because the native thread calls it for as long
+                // as the channel is open.
+                _completionPortThreadProc = port => { CompletionPortHandler(port); return 0; };
+                completionPortThreadHandle = CreateThread(IntPtr.Zero, 0, Marshal.GetFunctionPointerForDelegate(_completionPortThreadProc), completionPortHandle, 0, out _);
+                QueueIoctlLogEvent();
+                QueueIoctlStatEvent();
+            }
+        }
+
+        /// <summary>Pends a read of the next driver log line.</summary>
+        private void QueueIoctlLogEvent()
+        {
+            QueueIoctlEvent<OvlEventWrapper>(IOCTL_MPA_LOG_EVENT, EventMsgSize);
+        }
+
+        /// <summary>Pends a read of the next driver statistics event.</summary>
+        private void QueueIoctlStatEvent()
+        {
+            QueueIoctlEvent<OvlStatWrapper>(IOCTL_MPA_STAT_EVENT, EventStatSize);
+        }
+
+        /// <summary>
+        /// Pends one event read. Its sequence number goes to the driver as input and comes back in
+        /// the reply, which removes the request from the pending table.
+        /// </summary>
+        private void QueueIoctlEvent<T>(uint ioctl, uint replySize) where T : struct
+        {
+            var sequence = Interlocked.Increment(ref _eventSequence) - 1;
+            _pendingEventIoctl[sequence] = ioctl;
+            if (!SendIoctl<T>(ioctl, BitConverter.GetBytes(sequence), replySize))
+            {
+                _pendingEventIoctl.TryRemove(sequence, out _);
+            }
+        }
+
+        /// <summary>
+        /// Sends the session end of an application to the driver. The driver completes the request
+        /// with the Buffer it applied.
+        /// </summary>
+        private void SetSessionExpireToFlow(ApplicationFlowInfo flowInfo)
+        {
+            var buffer = new Buffer
+            {
+                appId = new Guid(flowInfo.ApplicationId),
+                sessionTime = (ulong)(flowInfo.ApplicationSession.ExpireTime - DateTime.UnixEpoch).TotalSeconds
+            };
+            _logService.LogInfo($"Set session end {buffer.sessionTime} of app {flowInfo.ApplicationName} to the driver");
+            SendIoctl<OvlWrapper>(IOCTL_MPA_NOTIFICATION_SESSION_EXPIRE_TIME, StructToBytes(buffer), BufferSize);
+        }
+
+        /// <summary>
+        /// Sends one overlapped request. Its OVERLAPPED heads a zeroed block of type T, whose
+        /// ReturnedSequence receives the reply; the completion port handler frees the block, or
+        /// this method does when the request fails at once.
+        /// </summary>
+        private bool SendIoctl<T>(uint ioctl, byte[] input, uint replySize) where T : struct
+        {
+            int size = Marshal.SizeOf<T>();
+            var overlapped = Marshal.AllocHGlobal(size);
+            Marshal.Copy(new byte[size], 0, overlapped, size);
+            var reply = IntPtr.Add(overlapped, (int)Marshal.OffsetOf<T>(nameof(OvlWrapper.ReturnedSequence)));
+
+            if (DeviceIoControl(driverHandle, ioctl, input, input.Length, reply, (int)replySize, out _, overlapped))
+            {
+                return true;
+            }
+
+            var error = Marshal.GetLastWin32Error();
+            if (error == ERROR_IO_PENDING)
+            {
+                return true;
+            }
+
+            _logService.LogError($"IOCTL {ioctl:X} failed with error " + new Win32Exception(error).Message);
+            Marshal.FreeHGlobal(overlapped);
+            return false;
         }
 
         /// <summary>Builds an IOCTL control code.</summary>
@@ -346,7 +471,7 @@ namespace RenbeRel.Services
         public static Guid DNS_FLOW_ALE_CONNECT_REDIRECT_CALLOUT_V4 { get; } = new Guid(0xec5bb1b8, 0x06db, 0x4f6a, 0x86, 0x00, 0x53, 0x46, 0x66, 0x31, 0xcb, 0x50);
 
         /// <summary>Gets the DNS FLOW DATAGRAM DATA CALLOUT V4.</summary>
-        public static Guid DNS_FLOW_DATAGRAM_DATA_CALLOUT_V4 { get; } = new Guid(0x3fc02205, 0xadca, 0x43c8, 0xad, 0x7c, 0x24, 0x37, 0x8d, 0x1f, 0xbb, 0x35);
+        public static Guid DNS_FLOW_DATAGRAM_DATA_CALLOUT_V4 { get; } = new Guid(0x34f9457b, 0x9e5a, 0x4d83, 0x95, 0xb2, 0x68, 0xa4, 0x96, 0x0f, 0x65, 0xd7);
 
         /// <summary>Gets the DNS FLOW STREAM DATA CALLOUT V4.</summary>
         public static Guid DNS_FLOW_STREAM_DATA_CALLOUT_V4 { get; } = new Guid(0xe8491837, 0x0999, 0x499a, 0xba, 0x95, 0x40, 0x07, 0x9d, 0xd4, 0xfd, 0x96);
@@ -406,6 +531,101 @@ namespace RenbeRel.Services
             result = Vanara.PInvoke.FwpUClnt.FwpmSubLayerAdd0(engineHandle, in sublayer, SecurityDescriptor);
 
             return result;
+        }
+
+        /// <summary>Gets or creates the provider that owns the provider contexts and filters.</summary>
+        /// <returns>The <see cref="Win32Error"/>.</returns>
+        private Win32Error GetOrCreateProvider()
+        {
+            var result = FwpmProviderGetByKey0(engineHandle, PROVIDER_KEY, out var existingProvider);
+            if (result == Win32Error.ERROR_SUCCESS && existingProvider.Value.HasValue)
+            {
+                _logService.LogInfo($"Provider {PROVIDER_KEY} already exists");
+                return result;
+            }
+
+            _logService.LogInfo($"Can not get provider. Error {result}. Create new provider");
+            var provider = new FWPM_PROVIDER0
+            {
+                providerKey = PROVIDER_KEY,
+                displayData =
+                {
+                    name = PROVIDER_NAME,
+                    description = PROVIDER_DESCRIPTION
+                }
+            };
+
+            return FwpmProviderAdd0(engineHandle, in provider, SecurityDescriptor);
+        }
+
+        private Win32Error TsTunnelBypassCallout()
+        {
+            return GetOrAddCalloutGroup((TS_TUNNEL_BYPASS_CALLOUT_V4, FWPM_LAYER_ALE_AUTH_CONNECT_V4));
+        }
+
+        private Win32Error MpaFlowCallout()
+        {
+            return GetOrAddCalloutGroup((MPA_FLOW_ALE_AUTH_CONNECT_CALLOUT_V4, FWPM_LAYER_ALE_AUTH_CONNECT_V4),
+                (MPA_INBOUND_TRANSPORT_CALLOUT_V4, FWPM_LAYER_INBOUND_TRANSPORT_V4),
+                (MPA_INBOUND_TRANSPORT_CALLOUT_V4_DISCARD, FWPM_LAYER_INBOUND_TRANSPORT_V4_DISCARD));
+        }
+
+        private Win32Error TSFlowCallout()
+        {
+            return GetOrAddCalloutGroup((TS_FLOW_ALE_AUTH_CONNECT_CALLOUT_V4, FWPM_LAYER_ALE_AUTH_CONNECT_V4),
+                (TS_FLOW_ALE_FLOW_ESTABLISHED_CALLOUT_V4, FWPM_LAYER_ALE_FLOW_ESTABLISHED_V4));
+        }
+
+        private Win32Error MpaPacketEncapsCallout()
+        {
+            return GetOrAddCalloutGroup((MPA_TRANSPORT_ENCAPS_CALLOUT_V4, FWPM_LAYER_OUTBOUND_TRANSPORT_V4));
+        }
+
+        private Win32Error MpaPacketDeEncapsCallout()
+        {
+            return GetOrAddCalloutGroup((MPA_PACKET_DE_ENCAPS_CALLOUT_V4, FWPM_LAYER_INBOUND_IPPACKET_V4));
+        }
+
+        private Win32Error DnsFlowCallout()
+        {
+            return GetOrAddCalloutGroup((DNS_FLOW_ALE_CONNECT_REDIRECT_CALLOUT_V4, FWPM_LAYER_ALE_CONNECT_REDIRECT_V4),
+                (DNS_FLOW_ALE_FLOW_ESTABLISHED_CALLOUT_V4, FWPM_LAYER_ALE_FLOW_ESTABLISHED_V4),
+                (DNS_FLOW_DATAGRAM_DATA_CALLOUT_V4, FWPM_LAYER_DATAGRAM_DATA_V4));
+        }
+
+        /// <summary>
+        /// Adds each callout (key, layer) the engine does not hold yet, so that filters can name it;
+        /// the driver registers the classify functions under the same keys. Stops at the first
+        /// failure.
+        /// </summary>
+        private Win32Error GetOrAddCalloutGroup(params (Guid calloutKey, Guid layerKey)[] callouts)
+        {
+            foreach (var (calloutKey, layerKey) in callouts)
+            {
+                var result = FwpmCalloutGetByKey0(engineHandle, calloutKey, out var existingCallout);
+                if (result == Win32Error.ERROR_SUCCESS && existingCallout.Value.HasValue)
+                {
+                    continue;
+                }
+
+                var callout = new FWPM_CALLOUT0
+                {
+                    calloutKey = calloutKey,
+                    displayData =
+                    {
+                        name = $"{PROVIDER_NAME} callout {calloutKey}"
+                    },
+                    applicableLayer = layerKey
+                };
+                result = FwpmCalloutAdd0(engineHandle, in callout, SecurityDescriptor, out _);
+                if (result != Win32Error.ERROR_SUCCESS)
+                {
+                    _logService.LogError($"Add callout {calloutKey} failed with error code: {result}");
+                    return result;
+                }
+            }
+
+            return Win32Error.ERROR_SUCCESS;
         }
 
         /// <summary>Gets or add callouts.</summary>

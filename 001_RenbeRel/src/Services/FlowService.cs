@@ -8,9 +8,7 @@ using Vanara.PInvoke;
 using static Vanara.PInvoke.FwpUClnt;
 using System.Net;
 using RenbeRel.Models;
-using RenbeRel.Utils;
 using Microsoft.Win32.SafeHandles;
-using RenbeRel.Services.Cloud.Models;
 
 namespace RenbeRel.Services
 {
@@ -83,8 +81,8 @@ namespace RenbeRel.Services
                     }
                 }
 
-                // Parse the port range
-                if (destinationData.ports == null && destinationData.protocol.Equals(PROTOCOL_TYPE.ICMP.ToString()))
+                // Parse the port range. No ports means every port, as in CreateAppFlowFilter.
+                if (destinationData.ports == null)
                 {
                     endPoint.port = 0;
                     endPoint.portEnd = 0;

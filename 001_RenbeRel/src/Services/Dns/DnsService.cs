@@ -15,14 +15,10 @@ using System.Net.NetworkInformation;
 using System.Management;
 using RenbeRel.Services.RegistryUtils;
 using Microsoft.Win32;
-using RenbeRel.Protobuf;
 using System.Threading.Channels;
-using Google.Protobuf;
 using RenbeRel.Services.Tunnel;
 using RenbeRel.Services.Logging;
 using RenbeRel.Services.Flow;
-using RenbeRel.Utility;
-using static RenbeRel.Services.Utils.PInvokeMethods;
 
 namespace RenbeRel.Services.Dns
 {
@@ -375,7 +371,7 @@ namespace RenbeRel.Services.Dns
                 try
                 {
                     // We need to ensure we get an IPv4 address, as we don't have IPv6 endpoint monitoring support
-                    hostEntry = await Dns.GetHostEntryAsync(host, AddressFamily.InterNetwork);
+                    hostEntry = await System.Net.Dns.GetHostEntryAsync(host, AddressFamily.InterNetwork);
 
                     if (hostEntry == null || hostEntry.AddressList?.Length == 0)
                     {
@@ -725,7 +721,7 @@ namespace RenbeRel.Services.Dns
                                     _logService.LogInfo("Deleted app " + flowInfo.ApplicationName + " out of list app ids of nrpt rule " + nrptName);
                                     nrptApps.Remove(flowInfo.ApplicationId);
 
-                                    flowInfo.DnsInfoInUse.localDnsServers.Clear();
+                                    flowInfo.DnsInfoInUse?.localDnsServers.Clear();
                                 }
                             }
                         }

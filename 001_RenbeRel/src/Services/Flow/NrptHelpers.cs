@@ -5,8 +5,6 @@ using System.Management;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using Vanara.Extensions;
-using Vanara.PInvoke;
 
 namespace RenbeRel.Services.Flow
 {

@@ -1,5 +1,4 @@
 using System;
-using RenbeRel.Services.Proxy;
 using System.Diagnostics.Metrics;
 
 namespace RenbeRel.Services.Logging

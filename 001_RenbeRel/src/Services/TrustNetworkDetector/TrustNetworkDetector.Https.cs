@@ -39,7 +39,7 @@ public partial class TrustNetworkDetector : ITrustNetworkDetector
 
             return result;
         }
-        catch (HttpRequestException httpEx)
+        catch (Exception httpEx)
         {
             this._logService.LogError($"Exception {httpEx.ToString()}");
 
