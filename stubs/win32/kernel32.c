@@ -6,6 +6,7 @@
 #include <errno.h>
 #include <pthread.h>
 #include <signal.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/random.h>
@@ -520,25 +521,27 @@ EXPORT BOOL DeviceIoControl(HANDLE handle, DWORD code, const void *in, DWORD in_
     *request = (flow_request){ .code = code, .in = input, .in_len = input ? in_len : 0, .out = out, .out_len = out_len, .ovl = ovl };
     stub_lock();
     flow_device *device = (flow_device *)stub_find(handle, K_DEVICE);
-    request->device = device;
-    request->sync = !device || !device->overlapped || !ovl;
-    if (ovl)
+    if (!device)
     {
-        ovl->Internal = STATUS_PENDING;
-        ovl->InternalHigh = 0;
-        event_object *e = ovl->hEvent ? (event_object *)stub_find((HANDLE)((ULONG_PTR)ovl->hEvent & ~(ULONG_PTR)1), K_EVENT) : NULL;
-        if (e)
-            e->signaled = 0;
+        stub_unlock();
+        free(input);
+        free(request);
+        return stub_fail(ERROR_INVALID_HANDLE);
     }
-    DWORD result = device ? flowdrv_ioctl(request) : ERROR_INVALID_HANDLE;
+    request->device = device;
+    request->sync = !device->overlapped || !ovl;
+    event_object *e = ovl && ovl->hEvent ? (event_object *)stub_find((HANDLE)((ULONG_PTR)ovl->hEvent & ~(ULONG_PTR)1), K_EVENT) : NULL;
+    if (e)
+        e->signaled = 0;
+    DWORD result = flowdrv_ioctl(request);
+    if (ovl && result == ERROR_IO_PENDING)
+        ovl->Internal = STATUS_PENDING, ovl->InternalHigh = 0; /* the lock is held: no completion yet */
     DWORD bytes = request->bytes;
     int sync = request->sync;
     if (result == 0)
         stub_io_complete(request, bytes, 0); /* frees an asynchronous request */
     if (result != 0 && result != ERROR_IO_PENDING)
     {
-        if (ovl)
-            ovl->Internal = STATUS_SUCCESS;
         free(request->in);
         free(request);
         stub_unlock();
@@ -613,4 +616,61 @@ EXPORT BOOL CloseHandle(HANDLE handle)
 EXPORT DWORD WTSGetActiveConsoleSessionId(void)
 {
     return 0xFFFFFFFFu;
+}
+
+/* ---- system messages ---- */
+
+#define FORMAT_MESSAGE_FROM_SYSTEM 0x1000u
+#define ERROR_MR_MID_NOT_FOUND 317
+
+/* The texts of the codes this library gives; others have no message here. */
+static const struct { DWORD code; const char *text; } messages[] = {
+    { ERROR_SUCCESS, "The operation completed successfully." },
+    { ERROR_INVALID_FUNCTION, "Incorrect function." },
+    { ERROR_FILE_NOT_FOUND, "The system cannot find the file specified." },
+    { ERROR_INVALID_HANDLE, "The handle is invalid." },
+    { ERROR_NOT_ENOUGH_MEMORY, "Not enough memory resources are available to process this command." },
+    { ERROR_SHARING_VIOLATION, "The process cannot access the file because it is being used by another process." },
+    { 50, "The request is not supported." },
+    { ERROR_INVALID_PARAMETER, "The parameter is incorrect." },
+    { ERROR_INSUFFICIENT_BUFFER, "The data area passed to a system call is too small." },
+    { ERROR_ALREADY_EXISTS, "Cannot create a file when that file already exists." },
+    { ERROR_MORE_DATA, "More data is available." },
+    { WAIT_TIMEOUT, "The wait operation timed out." },
+    { ERROR_OPERATION_ABORTED, "The I/O operation has been aborted because of either a thread exit or an application request." },
+    { ERROR_IO_INCOMPLETE, "Overlapped I/O event is not in a signaled state." },
+    { ERROR_IO_PENDING, "Overlapped I/O operation is in progress." },
+    { ERROR_NO_TOKEN, "An attempt was made to reference a token that does not exist." },
+    { ERROR_SERVICE_DOES_NOT_EXIST, "The specified service does not exist as an installed service." },
+    { ERROR_NOT_FOUND, "Element not found." },
+    { ERROR_NONE_MAPPED, "No mapping between account names and security IDs was done." },
+    { ERROR_OBJECT_ALREADY_EXISTS, "The object already exists." },
+    { 0x80320001u, "The callout does not exist." },
+    { 0x80320003u, "The filter does not exist." },
+    { 0x80320005u, "The provider does not exist." },
+    { 0x80320006u, "The provider context does not exist." },
+    { 0x80320007u, "The sublayer does not exist." },
+    { 0x80320009u, "An object with that GUID or LUID already exists." },
+    { 0x8032000Au, "The object is referenced by other objects so cannot be deleted." },
+    { 0x8032000Du, "The call must be made from within an explicit transaction." },
+    { 0x8032000Eu, "The call is not allowed from within an explicit transaction." },
+};
+
+/* FORMAT_MESSAGE_FROM_SYSTEM into a caller's buffer of `size` characters (UTF-8 here); inserts
+   and other sources are not supported. */
+EXPORT DWORD FormatMessage(DWORD flags, const void *source, DWORD id, DWORD language, char *buffer, DWORD size, void *arguments)
+{
+    (void)source, (void)language, (void)arguments;
+    for (size_t i = 0; (flags & FORMAT_MESSAGE_FROM_SYSTEM) && i < sizeof messages / sizeof *messages; i++)
+        if (messages[i].code == id)
+        {
+            size_t length = strlen(messages[i].text) + 2;
+            if (!buffer || size <= length)
+                return stub_fail(ERROR_INSUFFICIENT_BUFFER), 0;
+            snprintf(buffer, size, "%s\r\n", messages[i].text);
+            stub_ok();
+            return (DWORD)length;
+        }
+    stub_set_last_error(ERROR_MR_MID_NOT_FOUND);
+    return 0;
 }
