@@ -105,8 +105,8 @@ namespace MelteRex.ViewModel
             //Parse back the changed configuration
             ObdeVio.Models.Configuration ConfigurationData = IPC.Deserialize<ObdeVio.Models.Configuration>(e.Json);
 
-            //No need to Reload as we not change anything in configuration
-            if (ConfigurationData.logosChanged == null || ConfigurationData.logosChanged.Count == 0)
+            //A logo update changes nothing this dialog depends on
+            if (ConfigurationData.logosChanged?.Count > 0)
             {
                 return;
             }

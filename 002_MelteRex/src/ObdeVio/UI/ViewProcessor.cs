@@ -102,6 +102,24 @@ namespace ObdeVio.UI
             // changes state.
             GetInstance_AuthenticationChange(null, null);
             IPC.GetInstance.ConfigurationChange += GetInstance_ConfigurationChange;
+            IPC.GetInstance.MessageChange += GetInstance_MessageChange;
+        }
+
+        /// <summary>
+        /// The service's error messages open an ExceptionWindow: a driver that failed to load, or
+        /// anything else that went wrong, with the service's details below.
+        /// </summary>
+        private void GetInstance_MessageChange(object sender, IPC.IPCEventArgs e)
+        {
+            var message = IPC.Deserialize<MelteRex.Models.UICommandMessage>(e.Json);
+            bool driverLoadFailed = message.Type == MelteRex.Models.UICommandMessage.driverLoadFailed;
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                Trace.TraceInformation($"ViewProcessor open the ExceptionWindow for {message.Type}.");
+                new ExceptionWindow(driverLoadFailed ? Languages.Resources.LoadDriverFailed_Title : Languages.Resources.SomethingWentWrong_Title,
+                    driverLoadFailed ? Languages.Resources.LoadDriverFailed_Message : Languages.Resources.SomethingWentWrong_Message,
+                    message.AdditionalInfo).Show();
+            });
         }
         /// <summary>
         /// This shows or closes the failed-posture dialog from the posture flag in a configuration

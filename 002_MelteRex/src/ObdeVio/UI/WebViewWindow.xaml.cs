@@ -54,14 +54,9 @@ namespace ObdeVio.UI
             InitializeComponent();
             InitializeWebView();
 
-            try
-            {
-                InitializeAsync();
-            }
-            catch (Exception ex)
-            {
-                Trace.TraceInformation($"InitialAsync Exception {ex}");
-            }
+            // The start runs on after the constructor returns, so its failure is logged when it ends.
+            InitializeAsync().ContinueWith(task => Trace.TraceInformation($"InitialAsync Exception {task.Exception}"),
+                TaskContinuationOptions.OnlyOnFaulted);
 
             StateChanged += MainWindowStateChangeRaised;
             AuthenticationSuccessHandler += WebViewWindow_ResponseAuthenticate;

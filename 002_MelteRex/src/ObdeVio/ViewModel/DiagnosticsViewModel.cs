@@ -85,7 +85,8 @@ namespace ObdeVio.ViewModel
 
         /// <summary>
         /// Read from the value the service keeps in HKLM; setting it asks the service to change it.
-        /// The service does not answer this command.
+        /// The service does not answer this command, and raises no change: the registry may not
+        /// hold the new value yet, and a re-read would turn the switch back.
         /// </summary>
         public bool LogDetail
         {
@@ -105,7 +106,6 @@ namespace ObdeVio.ViewModel
             set
             {
                 IPC.GetInstance.SendCommand(new UICommandDiagnostics(value ? UICommandDiagnostics.ENABLE_LOG_DETAIL : UICommandDiagnostics.DISABLE_LOG_DETAIL));
-                OnPropertyChange("LogDetail");
             }
         }
 

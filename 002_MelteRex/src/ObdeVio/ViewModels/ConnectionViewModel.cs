@@ -175,6 +175,12 @@ namespace ObdeVio.ViewModels
             || AuthenticationData.State == Authentication.AUTHENTICATION_STATE_REAUTHENTICATE;
 
         /// <summary>
+        /// True under a fail-closed policy, where the network stays blocked while signed out; it
+        /// follows ViewProcessor.FailureMode, which outlives a sign-out.
+        /// </summary>
+        public bool IsFailClosed => ViewProcessor.FailureMode == ConnectionProfile.FAILURE_MODE_CLOSE;
+
+        /// <summary>
         /// True after a sign-out caused by the session expiring, until the next sign-in.
         /// </summary>
         public bool IsExpired
@@ -261,6 +267,12 @@ namespace ObdeVio.ViewModels
             if (signedIn != true)
             {
                 Trace.TraceInformation($"ConnectionViewModel: sign-in not completed: {token}");
+                // A sign-in that failed (rather than one the user closed) leaves a fail-closed
+                // network blocked, which FailedClosedDialog tells with the failure's reason.
+                if (!string.IsNullOrEmpty(token) && IsFailClosed)
+                {
+                    ViewProcessor.OnFailedClosed(new List<string> { token });
+                }
                 return false;
             }
             IPC.GetInstance.SendCommand(new UICommandLoginMessage(new UICommandLogin(token)));
@@ -287,6 +299,8 @@ namespace ObdeVio.ViewModels
         private void HandleConfigurationChange(object sender, IPC.IPCEventArgs e)
         {
             ConfigurationData = IPC.Deserialize<Configuration>(e.Json);
+            ViewProcessor.FailureMode = ConnectionProfile?.failure_mode ?? ConnectionProfile.FAILURE_MODE_OPEN;
+            OnPropertyChange("IsFailClosed");
             RefreshCommands();
         }
 

@@ -13,7 +13,8 @@ namespace ObdeVio.ViewModels
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
-        /// Raised once the sign-in token has gone to the service.
+        /// Not raised: after a sign-in the dialog stays hidden until ViewProcessor closes it on the
+        /// service's AUTHENTICATED, so the application never has zero open windows.
         /// </summary>
         public event EventHandler RequestClose;
 
@@ -38,17 +39,16 @@ namespace ObdeVio.ViewModels
 
         /// <summary>
         /// The browser hides the dialog while it is open; when the sign-in does not complete, the
-        /// dialog comes back for another try.
+        /// dialog comes back for another try, unless a FailedClosedDialog took its place (showing
+        /// this dialog closes that one).
         /// </summary>
         private void Login()
         {
             IsEnableBtnLogin = false;
-            if (ViewProcessor.connectionViewModel.Authenticate())
+            if (!ViewProcessor.connectionViewModel.Authenticate() && ViewProcessor.failedClosedDialog?.IsVisible != true)
             {
-                RequestClose?.Invoke(this, EventArgs.Empty);
-                return;
+                ViewProcessor.DialogIsOpen.Show();
             }
-            ViewProcessor.DialogIsOpen.Show();
             IsEnableBtnLogin = true;
         }
     }

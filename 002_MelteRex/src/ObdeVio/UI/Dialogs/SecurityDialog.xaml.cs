@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Interop;
 
 using static ObdeVio.Common.Message;
 using static ObdeVio.Common.StatusEnum;
@@ -31,6 +32,9 @@ public partial class SecurityDialog : Window
         }
         else
         {
+            // A dialog made hidden (and never shown) has no window handle yet, and only a window
+            // with one can be an owner.
+            new WindowInteropHelper(ViewProcessor.DialogIsOpen).EnsureHandle();
             Owner = ViewProcessor.DialogIsOpen;
         }
         if (ViewProcessor.homePage != null)
