@@ -1,5 +1,5 @@
 using System.IO;
-using Microsoft.Win32;
+using MelteRex.Helpers;
 using RenbeRel.Models;
 using RenbeRel.Services.Logging;
 
@@ -87,50 +87,13 @@ namespace RenbeRel
         /// SID of the user selected at the logon screen, read from HKLM. Null when nobody is
         /// logged on or the key cannot be read.
         /// </summary>
-        public static string GetLoginUserSid()
-        {
-            try
-            {
-                string SubKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Authentication\\LogonUI";
-                string KeyName = "SelectedUserSID";
-
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(SubKey);
-                if (rk != null)
-                {
-                    return rk.GetValue(KeyName).ToString();
-                }
-                return null;
-            }
-            catch
-            {
-                return null;
-            }
-        }
+        public static string GetLoginUserSid() => RegistryHelper.GetLoginUserSid();
 
         /// <summary>
         /// The logged-on user's folder for the client in its local app data, resolved by SID
         /// through HKEY_USERS; "" when there is no user or the lookup fails.
         /// </summary>
-        public string GetLoginUserLocalAppDataPath()
-        {
-            string localAppDataPath = "";
-            try
-            {
-                string sid = GetLoginUserSid();
-                if (!string.IsNullOrEmpty(sid))
-                {
-                    string registryPathKey = @"HKEY_USERS\<SID>\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders".Replace("<SID>", sid);
-                    localAppDataPath = Path.Combine(Registry.GetValue(registryPathKey, "Local AppData", null) as string, "SytevikSecurityClient");
-                    _logService.LogInfo($"SID {sid} path {localAppDataPath}");
-                }
-            }
-            catch (Exception ex)
-            {
-                _logService.LogError($"Exception {ex.ToString()}");
-            }
-
-            return localAppDataPath;
-        }
+        public string GetLoginUserLocalAppDataPath() => RegistryHelper.GetLoginUserLocalAppDataPath();
 
         /// <summary>
         /// The state store's folder for the logged-on user, under the machine's program data.

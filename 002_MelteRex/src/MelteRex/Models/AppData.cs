@@ -20,6 +20,10 @@ public class AppData
     /// </summary>
     public bool IsApplicable { get; set; } = true;
     /// <summary>
+    /// The posture checks an app that is not applicable fails, as the catalog gives them.
+    /// </summary>
+    public List<ObdeVio.Models.Postures> postures { get; set; }
+    /// <summary>
     /// Connection state of this app's flow; null until a flow message names the app.
     /// </summary>
     public ApplicationFlowInfo appFlowInfo { get; set; }

@@ -315,6 +315,17 @@ namespace ObdeVio.Common
         public static class PostureCheckError
         {
             /// <summary>
+            /// One line per error of the given posture results, "header: message", localized as
+            /// below; empty when there are none.
+            /// </summary>
+            public static List<string> GetLocalizedStrings(List<Postures> postures)
+            {
+                return (postures ?? new List<Postures>()).SelectMany(posture => posture.errors ?? new List<PostureError>())
+                    .Select(error => $"{GetLocalizedStringHeader(error.error_type)}: {GetLocalizedStringMessage(error.error_type, error.message, error.data)}")
+                    .ToList();
+            }
+
+            /// <summary>
             /// All five OS-version comparison types share one header; unknown types return the type
             /// string itself.
             /// </summary>

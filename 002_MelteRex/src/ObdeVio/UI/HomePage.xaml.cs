@@ -13,6 +13,8 @@ namespace ObdeVio.UI
     {
         private readonly ApplicationSection _applicationSection = new ApplicationSection();
         private readonly DeviceHealthSection _deviceHealthSection = new DeviceHealthSection();
+        private readonly UserSection _userSection = new UserSection();
+        private readonly DiagnosticsSection _diagnosticsSection = new DiagnosticsSection();
         private bool _isClosing;
 
         public HomePage()
@@ -60,6 +62,16 @@ namespace ObdeVio.UI
         private void BtnDeviceHealthTab_Click(object sender, RoutedEventArgs e)
         {
             SectionFrame.Navigate(_deviceHealthSection);
+        }
+
+        private void BtnUserTab_Click(object sender, RoutedEventArgs e)
+        {
+            SectionFrame.Navigate(_userSection);
+        }
+
+        private void BtnDiagnosticsTab_Click(object sender, RoutedEventArgs e)
+        {
+            SectionFrame.Navigate(_diagnosticsSection);
         }
     }
 }

@@ -145,8 +145,14 @@ namespace ObdeVio.ViewModels
             {
                 _configurationData = value;
                 OnPropertyChange("ConfigurationData");
+                OnPropertyChange("PostureErrors");
             }
         }
+
+        /// <summary>
+        /// The failed posture checks of the configuration, one localized line each.
+        /// </summary>
+        public List<string> PostureErrors => Common.Message.PostureCheckError.GetLocalizedStrings(ConfigurationData?.posture_status?.postures);
 
         public DeviceStatus DeviceData
         {

@@ -3,6 +3,7 @@ using System.Windows.Input;
 using ObdeVio.UI;
 using ObdeVio.ViewModels;
 using MelteRex.Models;
+using ObdeVio.Common;
 
 namespace MelteRex.UI.Dialogs
 {
@@ -18,6 +19,7 @@ namespace MelteRex.UI.Dialogs
         {
             InitializeComponent();
             DataContext = dataContext;
+            postureListBox.ItemsSource = Message.PostureCheckError.GetLocalizedStrings(dataContext.postures);
         }
 
         private void CloseCommandHandler(object sender, ExecutedRoutedEventArgs e)
