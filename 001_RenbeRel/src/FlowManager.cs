@@ -21,7 +21,6 @@ namespace RenbeRel
         /// The synthetic app that ProvisioningManager adds for selective traffic steering.
         /// </summary>
         private const string STS_APP_ID = "B3F34B03-75D6-4ABB-8677-B15FE38DBB75";
-        private const string ALWAYS_ON = "always_on";
 
         private readonly ILogService _logService = LogService.GetInstance;
         private FlowService _flowService;
@@ -31,6 +30,10 @@ namespace RenbeRel
         private bool _mpaEnabled;
         private string _vpnAddress;
         private string _stsExemptedNetworks;
+        /// <summary>
+        /// The host names of each app that DnsService watches for this manager, keyed by app id.
+        /// </summary>
+        private readonly Dictionary<string, List<string>> _monitoredHosts = new Dictionary<string, List<string>>();
         private readonly object _cleanupLock = new object();
         private bool _cleanedUp;
 
@@ -67,8 +70,9 @@ namespace RenbeRel
         }
 
         /// <summary>
-        /// Exit cleanup, once: closes the driver channel, removes the NRPT rules of the flows and
-        /// the filtering objects, and closes the engine. Each step runs even if one before failed.
+        /// Exit cleanup, once: closes the driver channel, takes the flows out with their DNS flows
+        /// and NRPT rules, removes the sublayer and provider, and closes the engine. Each step runs
+        /// even if one before failed.
         /// </summary>
         public void Cleanup()
         {
@@ -92,14 +96,11 @@ namespace RenbeRel
             }
             try
             {
-                foreach (var flowInfo in _flowData.applicationFlowInfo.Values.ToList())
-                {
-                    DnsService.GetInstance.RemoveAllNrptRuleAdded(flowInfo, _flowData).Wait();
-                }
+                RemoveFlows(flowInfo => true).Wait();
             }
             catch (Exception e)
             {
-                _logService.LogError($"Remove NRPT rules exception {e}");
+                _logService.LogError($"Remove flows exception {e}");
             }
             try
             {
@@ -242,6 +243,16 @@ namespace RenbeRel
                 }
             }
         }
+
+        /// <summary>
+        /// A watched host resolves to other addresses (raised on DnsService's poll): the policy is
+        /// handled again on this manager's queue, which sets the flows of host names up anew.
+        /// </summary>
+        private void HandleHostChanged(object sender, DnsChangedEventArgs e)
+        {
+            _logService.LogInfo($"Addresses of {e.Updated.HostName} changed");
+            _notifyQueueWriter.TryWrite(new PubSubEventArgs<Configuration>(_configurationState, Configuration.ACTION_CONFIG_UPDATE));
+        }
         #endregion
 
         #region private methods
@@ -327,6 +338,7 @@ namespace RenbeRel
                 var appData = app.Clone();
                 appData.application_access.network_access.destination_details ??= new List<DestinationDetails>();
                 var dnsInfos = _configurationState.dns_info ?? new List<DnsInfo>();
+                await MonitorHosts(appData);
                 await _flowService.ResolveHostName(appData);
                 flowInfo.DestinationDetails = appData.application_access.network_access.destination_details;
                 await DnsService.GetInstance.AddNrptForDomain(appData, dnsInfos, flowInfo);
@@ -360,6 +372,7 @@ namespace RenbeRel
             var disconnected = flowInfo.Clone();
             try
             {
+                UnMonitorHosts(flowInfo.ApplicationId);
                 (var removed, var removedFilters) = await _flowService.RemoveApplicationFlow(disconnected);
                 if (removed)
                 {
@@ -397,22 +410,22 @@ namespace RenbeRel
 
         /// <summary>
         /// Brings the flows in line with the policy: flows of apps it no longer holds go, the
-        /// traffic-steering flow follows the steering app, always-on apps connect. With reapply the
-        /// flows that are up are set up again, for the VPN parameters their contexts carry.
+        /// traffic-steering flow follows the steering app, always-on apps connect. A flow that is
+        /// up, or failed, is set up again when its app's destinations differ from those it holds
+        /// (host names always do, so they are resolved again), or with reapply, for the VPN
+        /// parameters the contexts carry.
         /// </summary>
         private async Task<bool> SyncFlows(bool reapply)
         {
             var changed = await RemoveFlows(flowInfo => flowInfo.ApplicationId != STS_APP_ID && FindNetworkApp(flowInfo.ApplicationId) == null);
-            if (reapply)
+            foreach (var flowInfo in _flowData.applicationFlowInfo.Values.ToList())
             {
-                foreach (var flowInfo in _flowData.applicationFlowInfo.Values.ToList())
+                var app = FindNetworkApp(flowInfo.ApplicationId);
+                if (app != null && (flowInfo.FlowState == FlowState.connected || flowInfo.FlowState == FlowState.connecting || flowInfo.FlowState == FlowState.error) &&
+                    (reapply || flowInfo.Clone().IsDestinationChanged(new List<DestinationDetails>(app.application_access.network_access.destination_details ?? new List<DestinationDetails>()))))
                 {
-                    if (flowInfo.ApplicationId != STS_APP_ID &&
-                        (flowInfo.FlowState == FlowState.connected || flowInfo.FlowState == FlowState.connecting))
-                    {
-                        await ConnectApp(FindNetworkApp(flowInfo.ApplicationId), flowInfo.ApplicationSession);
-                        changed = true;
-                    }
+                    await ConnectApp(app, flowInfo.ApplicationSession);
+                    changed = true;
                 }
             }
             changed |= await SyncStsFlow(reapply);
@@ -478,7 +491,7 @@ namespace RenbeRel
             var changed = false;
             foreach (var app in _configurationState.applications?.ToList() ?? new List<AppData>())
             {
-                if (app.application_access?.network_access?.initialization_mode != ALWAYS_ON ||
+                if (app.application_access?.network_access?.initialization_mode != InitializationModeType.always_on.ToString() ||
                     _flowData.applicationFlowInfo.TryGetValue(app.id, out var flowInfo) &&
                     (flowInfo.FlowState == FlowState.connected || flowInfo.FlowState == FlowState.connecting || flowInfo.FlowState == FlowState.expired))
                 {
@@ -577,6 +590,37 @@ namespace RenbeRel
             _vpnAddress = vpnAddress;
             _flowService.SetVpnAddress(vpnAddress);
             return true;
+        }
+
+        /// <summary>
+        /// Has DnsService watch the host names of the app, so that its flow follows their
+        /// addresses, and one whose names do not resolve yet is set up once they do.
+        /// </summary>
+        private async Task MonitorHosts(AppData app)
+        {
+            var hosts = app.application_access.network_access.destination_details.Select(destination => destination.destination)
+                .Where(FlowService.IsHostName).Distinct().ToList();
+            UnMonitorHosts(app.id, hosts);
+            _monitoredHosts[app.id] = hosts;
+            foreach (var host in hosts)
+            {
+                await DnsService.GetInstance.MonitorDns(host, HandleHostChanged);
+            }
+        }
+
+        /// <summary>
+        /// Stops watching the host names of the app, except those kept and those another app uses.
+        /// </summary>
+        private void UnMonitorHosts(string appId, List<string> kept = null)
+        {
+            if (!_monitoredHosts.Remove(appId, out var hosts))
+            {
+                return;
+            }
+            foreach (var host in hosts.Except(kept ?? new List<string>()).Where(host => !_monitoredHosts.Values.Any(other => other.Contains(host))))
+            {
+                DnsService.GetInstance.UnMonitorDns(host, HandleHostChanged);
+            }
         }
 
         private AppData FindNetworkApp(string appId)

@@ -152,6 +152,9 @@ namespace RenbeRel
         /// </summary>
         private async Task RecoverTunnel(Models.Tunnel previousTunnelState, Models.Configuration previousConfigurationState)
         {
+            // After a restart the running configuration is still held; it is dropped so the saved
+            // one is applied in full, as on a cold start, and not compared with itself.
+            _configurationState = null;
             switch (previousTunnelState.Info.Status)
             {
                 case "Paused":
@@ -1724,6 +1727,8 @@ namespace RenbeRel
                 _tunnelState.Info.TunnelError.Message = tunnelError.Message;
                 _tunnelState.Info.TunnelError.Name = tunnelError.Code.ToString();
 
+                // A new event: the "Connecting" one may not have reached every subscriber yet.
+                tunnelEvent = new PubSub.PubSubEventArgs<Models.Tunnel>(_tunnelState, "");
                 if (tunnelError.Status)
                 {
                     // The next exempted host refresh is scheduled one polling_interval after a
@@ -1784,6 +1789,7 @@ namespace RenbeRel
             // trusted network
             _logService.LogInfo($"Connected to trusted network, proceed stop tunnel");
             _tunnelState.Info.InTrustedNetwork = true;
+            tunnelEvent = new PubSub.PubSubEventArgs<Models.Tunnel>(_tunnelState, "");
 
             // On a trusted network a running tunnel is stopped. If nothing was running,
             // "ACTION_START_SKIPPED" is published so listeners can tell a skip from a stop.

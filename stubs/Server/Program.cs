@@ -274,7 +274,37 @@ static JsonObject ConfigFor(Policy policy, Session session, out string etag)
     var config = policy.Config.DeepClone().AsObject();
     config["client_ip"] = session.ClientIp;
     config["session_expiry"] = session.SessionExpiry;
+    if (config["posture_check"] is JsonArray checks)
+    {
+        config["posture_status"] = PostureStatus(checks, session.Posture);
+    }
     etag = $"\"{Policy.Hash(System.Text.Encoding.UTF8.GetBytes(config.ToJsonString()))[..16]}\"";
     config["client_ip_expiry"] = session.LeaseExpiry;
     return config;
+}
+
+// The judgement of the session's last posture against the policy's posture_check: a check of a
+// device setting that is not enabled fails with the error type that the client shows. Types
+// without such a setting pass.
+static JsonObject PostureStatus(JsonArray checks, JsonNode posture)
+{
+    var postures = new JsonArray();
+    foreach (var type in checks.Select(c => (string)c?["type"]))
+    {
+        var (field, errorType) = type switch
+        {
+            "anti_virus" => ("anti_virus", "antivirus_disabled"),
+            "firewall" => ("firewall", "firewall_disabled"),
+            "full_disk_encryption" => ("full_disk_Encryption", "disk_not_encrypted"),
+            "detect_crowdstrike" => ("detect_crowdstrike", "crowdstrike_agent_not_detected"),
+            _ => (null, null),
+        };
+        var errors = new JsonArray();
+        if (field != null && (bool?)posture?[field]?["enabled"] != true)
+        {
+            errors.Add(new JsonObject { ["error_type"] = errorType, ["message"] = $"{type} is not enabled" });
+        }
+        postures.Add(new JsonObject { ["posture_type"] = type, ["errors"] = errors });
+    }
+    return new JsonObject { ["posture_check_failed"] = postures.Any(p => p["errors"].AsArray().Count > 0), ["postures"] = postures };
 }

@@ -128,9 +128,9 @@ namespace RenbeRel.Services.Logging
                                     or @Name='SytevikClientService'] and TimeCreated[timediff(@SystemTime) &lt;= 604800000]]]</Select>
                                 </Query>
                             </QueryList>";
-            EventLogSession logSession = new EventLogSession();
             try
             {
+                EventLogSession logSession = new EventLogSession();
                 // false means the export is not stopped on a bad query. Messages are rendered in
                 // the current culture so the .evtx can be read on another machine.
                 logSession.ExportLogAndMessages("Application", PathType.LogName, query, saveLogFile, false, CultureInfo.CurrentCulture);
@@ -151,9 +151,9 @@ namespace RenbeRel.Services.Logging
                                     <Select Path=""SytevikClientServiceLog"">*[System[TimeCreated[timediff(@SystemTime) &lt;= 604800000]]]</Select>
                                 </Query>
                               </QueryList>";
-            EventLogSession logSession = new EventLogSession();
             try
             {
+                EventLogSession logSession = new EventLogSession();
                 logSession.ExportLogAndMessages("SytevikClientServiceLog", PathType.LogName, query, saveLogFile, false, CultureInfo.CurrentCulture);
             }
             catch (Exception ex)
@@ -172,9 +172,9 @@ namespace RenbeRel.Services.Logging
                     <Select Path=""System"">*[System[Provider[@Name='Service Control Manager'] and TimeCreated[timediff(@SystemTime) &lt;= 604800000]]]</Select>
                 </Query>
             </QueryList>";
-            EventLogSession logSession = new EventLogSession();
             try
             {
+                EventLogSession logSession = new EventLogSession();
                 logSession.ExportLogAndMessages("System", PathType.LogName, query, saveLogFile, false, CultureInfo.CurrentCulture);
             }
             catch (Exception ex)
