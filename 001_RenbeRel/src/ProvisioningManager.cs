@@ -982,6 +982,8 @@ namespace RenbeRel
 
         private void GetConfigurationPolling()
         {
+            // A poll loop still running would be left without a way to stop it.
+            SafeCancelCancellationToken(_pollingCancelTokenSource);
             _pollingCancelTokenSource = new CancellationTokenSource();
             // The server interval is in seconds, with a floor of MIN_POLL_INTERVAL_MS. A non-zero
             // command-line interval replaces both, even when it is below that floor.

@@ -568,7 +568,8 @@ namespace RenbeRel
                 await ProcessDeviceChange(e.State);
             }
             // _deviceStatus is replaced only after processing, because the change handlers compare
-            // against the previous status. The trust handler sets it early on purpose.
+            // against the previous status. The handlers that may fail over set it early on purpose,
+            // as the failover's fail-open check reads the new flags.
             _deviceStatus = e.State;
         }
 
@@ -908,6 +909,7 @@ namespace RenbeRel
             // when network comes online, may get a tunnel update/status new public ip
             if (deviceStatus.NetworkStatus.NetworkAvailable && !_deviceStatus.NetworkStatus.NetworkAvailable)
             {
+                _deviceStatus = deviceStatus;
                 if (!await FailoverTunnel(_tunnelState.Info._tunnelName))
                 {
                     _logService.LogInfo($"Tunnel {_tunnelState.Info._tunnelName} failover failed from device change to network available");
@@ -985,6 +987,7 @@ namespace RenbeRel
 
         private async Task ProcessDeviceCaptivePortalChange(Models.DeviceStatus deviceStatus)
         {
+            _deviceStatus = deviceStatus;
             if (!deviceStatus.NetworkStatus.IsCaptivePortal)
             {
                 // continue with default tunnel if still running
@@ -1018,6 +1021,7 @@ namespace RenbeRel
 
         private async Task ProcessInternetAvailabilityChange(Models.DeviceStatus deviceStatus)
         {
+            _deviceStatus = deviceStatus;
             if (_tunnelState.Info.Status.Equals("Paused") || _tunnelState.Info.Status.Equals("Disabled") ||
                 _authenticationState.State.Equals("UNAUTHENTICATED") ||
                 (_authenticationState.State.Equals("REAUTHENTICATE") && _authenticationState.Timeout == 0))

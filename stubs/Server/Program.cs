@@ -1,6 +1,7 @@
 // Stand-in for the provisioning server and the VPN gateway (design §2, §4, §5): the HTTP routes
-// of the provisioning protocol on 127.0.0.1:8091, served from a policy file, and the UDP echo
-// that answers tunnel probes.
+// of the provisioning protocol on 127.0.0.1:8091, served from a policy file (the postures it
+// receives are judged against the policy's posture_check), and the UDP echo that answers tunnel
+// probes.
 // Start: dotnet run --project stubs/Server [-- <policy file>]   (default: policy.json beside it)
 using System.Text.Json.Nodes;
 using Server;

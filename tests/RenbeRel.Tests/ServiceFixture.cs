@@ -14,7 +14,8 @@ namespace RenbeRel.Tests
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
-        public const int Port = 18091;
+        /// <summary>A free port, so that test runs side by side don't share a server.</summary>
+        public static readonly int Port = FreePort();
         public const string LoginToken = "login-token-1";
 
         public static readonly string RepoRoot = FindRepoRoot();
@@ -80,6 +81,15 @@ namespace RenbeRel.Tests
                     Thread.Sleep(200);
                 }
             }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         private static string FindRepoRoot()

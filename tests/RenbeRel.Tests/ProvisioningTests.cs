@@ -1,0 +1,365 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+using RenbeRel.Models;
+
+namespace RenbeRel.Tests
+{
+    /// <summary>
+    /// Provisioning and authentication (gaps/provisioning.md §1) through AuthenticationManager,
+    /// ProvisioningManager and ClientEventManager as the service joins them, against the stand-in
+    /// server's policy, and the statuses the jobs rest on (401, 403, 404, 413, 422). Each test
+    /// starts signed in with login-token-1 on a live session and leaves the policy file as it found
+    /// it. Read through instead (they need the logged-on user's storage): J6, the resume of a
+    /// stored session, and J9's logo cache.
+    /// </summary>
+    [Collection("Service")]
+    public sealed class ProvisioningTests : IDisposable
+    {
+        private const string OtherToken = "login-token-2";
+        private const string StsAppId = "B3F34B03-75D6-4ABB-8677-B15FE38DBB75";
+        private static readonly HttpClient Http = new HttpClient();
+        private readonly ServiceFixture _service;
+        private readonly JsonObject _policy;
+
+        public ProvisioningTests(ServiceFixture service)
+        {
+            _service = service;
+            _policy = service.Policy.DeepClone().AsObject();
+            // A sign-in while the start's registration runs would cancel it (reported as a
+            // session error), so that one is awaited first.
+            _service.Events.WaitFor<RegisterResponse>(_ => true, 0, 60);
+            var auth = StateStore.GetInstance.AuthenticationData;
+            var session = StateStore.GetInstance.RegisterResponseData;
+            if (auth?.State != Authentication.AUTHENTICATION_STATE_AUTHENTICATED || auth.Token != ServiceFixture.LoginToken ||
+                session?.user_id != "user-1" || ServerStatus(session.session_token) is not (HttpStatusCode.OK or HttpStatusCode.NotModified))
+                SignInAgain();
+        }
+
+        public void Dispose()
+        {
+            if (_service.Policy.ToJsonString() != _policy.ToJsonString())
+                RestorePolicy();
+        }
+
+        #region helpers
+        private static JsonObject Profile(JsonObject policy) => policy["config"]["ts"]["connection_profile"].AsObject();
+
+        private void RestorePolicy() => _service.UpdatePolicy(AsFound);
+
+        private void AsFound(JsonObject policy)
+        {
+            policy.Clear();
+            foreach (var (key, value) in _policy)
+                policy[key] = value?.DeepClone();
+        }
+
+        /// <summary>The server's answer to a config poll with this session token.</summary>
+        private static HttpStatusCode ServerStatus(string sessionToken)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{ServiceFixture.Port}/v2/config");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
+            return Http.Send(request).StatusCode;
+        }
+
+        private static void Until(Func<bool> condition, int seconds)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException($"Condition not met within {seconds} s");
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Sign-in from the UI with a login token, up to the registration it starts.</summary>
+        private RegisterResponse SignIn(string token, int seconds = 40)
+        {
+            int mark = _service.Events.Mark();
+            _service.Events.Publish(new PubSubEventArgs<UICommandLoginMessage>(new UICommandLoginMessage(new UICommandLogin(token)), ""));
+            return _service.Events.WaitFor<RegisterResponse>(_ => true, mark, seconds).State;
+        }
+
+        /// <summary>
+        /// A fresh session for login-token-1. Only a token other than the last registered one
+        /// registers, so the way goes through login-token-2 (which registers nothing when it was
+        /// the last one).
+        /// </summary>
+        private RegisterResponse SignInAgain()
+        {
+            try
+            {
+                SignIn(OtherToken, 20);
+            }
+            catch (TimeoutException)
+            {
+            }
+            return SignIn(ServiceFixture.LoginToken);
+        }
+
+        /// <summary>Changes the policy and waits until the server has reloaded it.</summary>
+        private void ServerPolicy(Action<JsonObject> change)
+        {
+            _service.UpdatePolicy(change);
+            Thread.Sleep(2000); // the server reloads its policy file within a second
+        }
+
+        private void RestorePolicyAndSignInAgain()
+        {
+            ServerPolicy(AsFound);
+            SignInAgain();
+        }
+
+        private PubSubEventArgs<Configuration> WaitForConfigUpdate(Func<Configuration, bool> match, int since) =>
+            _service.Events.WaitFor<Configuration>(e => e.Action == Configuration.ACTION_CONFIG_UPDATE && match(e.State), since, 30);
+
+        private PubSubEventArgs<Authentication> WaitForAuthentication(Func<Authentication, bool> match, int since) =>
+            _service.Events.WaitFor<Authentication>(e => match(e.State), since, 30);
+
+        private void TunnelCommand(string type) =>
+            _service.Events.Publish(new PubSubEventArgs<UICommandTunnelMessage>(new UICommandTunnelMessage(new UICommandTunnel { Type = type }), ""));
+
+        private static string TunnelStatus => StateStore.GetInstance.TunnelData?.Info?.Status;
+
+        private static void UntilTunnelConnected() => Until(() => TunnelStatus == "Connected", 90);
+
+        /// <summary>Pauses the connected tunnel; again when a policy update was being applied.</summary>
+        private void Pause()
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                UntilTunnelConnected();
+                TunnelCommand("pause");
+                try
+                {
+                    Until(() => TunnelStatus == "Paused", 5);
+                    return;
+                }
+                catch (TimeoutException) when (attempt < 3)
+                {
+                }
+            }
+        }
+
+        /// <summary>Resumes the paused tunnel; the event it makes is sent with all still pending.</summary>
+        private void ResumeAndSendEvents()
+        {
+            int resumed = _service.Events.Mark();
+            TunnelCommand("pause_cancel");
+            _service.Events.WaitFor<EventLogs>(e => e.Action == EventLogs.CLIENT_EVENTS_UPDATE, resumed);
+            Until(() => PendingEvents(resumed).Count == 0, 20);
+            UntilTunnelConnected();
+        }
+
+        /// <summary>The client events not yet sent, from the list ClientEventManager shares.</summary>
+        private List<ClientEvent> PendingEvents(int since)
+        {
+            var events = _service.Events.Received<EventLogs>(since).LastOrDefault()?.State;
+            if (events == null)
+                return new List<ClientEvent>();
+            lock (events.GlobalLock)
+                return events.ClientEvents.ToList();
+        }
+        #endregion
+
+        // J1: a restarted AuthenticationManager keeps the session and re-arms its timer.
+        [Fact]
+        public void RestartedAuthenticationManagerExtendsTheCurrentSession()
+        {
+            int mark = _service.Events.Mark();
+            AuthenticationManager.GetInstance.StopProcessing();
+            _service.Events.WaitFor<TamperProof>(e => e.Action == nameof(AuthenticationManager), mark);
+
+            var auth = _service.Events.WaitFor<Authentication>(e => e.Action == Authentication.EXTEND_SESSION, mark);
+            Assert.Equal(Authentication.AUTHENTICATION_STATE_AUTHENTICATED, auth.State.State);
+        }
+
+        // J2, J3: sign-in with a new token registers it (bootstrap 404, register); the key pair that
+        // another user's session holds is refused with 422 and registration retries with a new one.
+        [Fact]
+        public void SignInRegistersTheNewTokenWithANewKeyAfter422()
+        {
+            var before = StateStore.GetInstance.RegisterResponseData;
+            int mark = _service.Events.Mark();
+
+            var other = SignIn(OtherToken);
+            Assert.Equal("user-2", other.user_id);
+            Assert.Equal(OtherToken, StateStore.GetInstance.AuthenticationData.Token);
+            Assert.Contains(_service.Events.Received<Configuration>(mark), e => e.Action == Configuration.ACTION_GET_CONFIG);
+            Assert.NotEqual(before.config._keyPair.PublicKey, other.config._keyPair.PublicKey);
+            Assert.NotNull(other.config.client_ip);
+
+            Assert.Equal("user-1", SignIn(ServiceFixture.LoginToken).user_id);
+        }
+
+        // J4: the poll brings a changed configuration (200), then answers 304 to its ETag.
+        [Fact]
+        public void PollDeliversAChangedConfigurationThenNotModified()
+        {
+            int mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => p["config"]["polling_interval"] = 29);
+            var update = WaitForConfigUpdate(c => c.polling_interval == 29, mark).State;
+            Assert.False(string.IsNullOrEmpty(update.IfNoneMatchEtag));
+
+            int after = _service.Events.Mark();
+            Thread.Sleep(11000); // longer than the -s 10 poll interval
+            Assert.All(_service.Events.Received<Configuration>(after).Where(e => e.Action == Configuration.ACTION_CONFIG_UPDATE),
+                e => Assert.Same(update, e.State));
+        }
+
+        // J5: the address is renewed before its lease runs out.
+        [Fact]
+        public void ClientAddressIsRenewedBeforeTheLeaseEnds()
+        {
+            ServerPolicy(p => p["ip_lease_seconds"] = 15);
+            var registered = SignInAgain().config;
+            int mark = _service.Events.Mark();
+
+            var renewed = WaitForConfigUpdate(c => c.client_ip_expiry > registered.client_ip_expiry.AddSeconds(5), mark).State;
+            Assert.Equal(registered.client_ip, renewed.client_ip);
+        }
+
+        // J7: a posture the device reports is uploaded; the server judges it against the policy's
+        // posture checks, and the configuration polled right after carries the judgement.
+        [Fact]
+        public void PostureIsUploadedAndJudgedAgainstThePolicy()
+        {
+            var device = _service.Events.Received<Posture>().Last().State;
+            int mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => p["config"]["posture_check"] = new JsonArray(new JsonObject { ["type"] = "firewall" }));
+            var failed = WaitForConfigUpdate(c => c.posture_status?.posture_check_failed == true, mark).State;
+            Assert.Equal("firewall_disabled", failed.posture_status.postures.Single().errors.Single().error_type);
+
+            mark = _service.Events.Mark();
+            var firewallOn = new Posture { posture_details = new Posture.PostureDetails { firewall = new Posture.Firewall { enabled = true } } };
+            _service.Events.Publish(new PubSubEventArgs<Posture>(firewallOn, ""));
+            WaitForConfigUpdate(c => c.posture_status?.posture_check_failed == false, mark);
+            _service.Events.Publish(new PubSubEventArgs<Posture>(device, ""));
+        }
+
+        // J8: apps of the catalog that the policy does not name are added as not applicable, with
+        // the hash of the logo the server holds.
+        [Fact]
+        public void CatalogAppsAreMergedIntoTheConfiguration()
+        {
+            var config = _service.Events.Received<Configuration>().Last(e => e.Action == Configuration.ACTION_CONFIG_UPDATE).State;
+            var wiki = config.applications.Single(a => a.id == "app-wiki");
+            Assert.False(wiki.IsApplicable);
+            var logo = File.ReadAllBytes(Path.Combine(ServiceFixture.RepoRoot, "stubs", "Server", "logos", "wiki.png"));
+            Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(logo)), wiki.logo_hash);
+        }
+
+        // J10: the traffic-steering app follows the policy's steering ports.
+        [Fact]
+        public void TrafficSteeringAppFollowsThePolicyPorts()
+        {
+            int mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => Profile(p)["selective_traffic_steering"] = new JsonArray());
+            WaitForConfigUpdate(c => c.ts.connection_profile.selective_traffic_steering.Count == 0 && c.applications.All(a => a.id != StsAppId), mark);
+
+            mark = _service.Events.Mark();
+            RestorePolicy();
+            var sts = WaitForConfigUpdate(c => c.applications.Any(a => a.id == StsAppId), mark).State.applications.Single(a => a.id == StsAppId);
+            Assert.Contains(new DestinationDetails { protocol = "TCP", ports = "443", destination = "0.0.0.0/0" }, sts.application_access.sts_access.destination_details);
+        }
+
+        // J11 and 413: pause and resume make client events; a server that takes none (413 down to
+        // a batch of 0) keeps them pending, one that takes one per request gets them one by one.
+        [Fact]
+        public void PauseAndResumeEventsAreSentInBatchesTheServerTakes()
+        {
+            ServerPolicy(p => p["max_events_per_request"] = 0);
+            int mark = _service.Events.Mark();
+            Pause();
+            Until(() => PendingEvents(mark).Any(e => e.type == ClientEventManager.PAUSED), 20);
+            Thread.Sleep(1000);
+            Assert.Contains(PendingEvents(mark), e => e.type == ClientEventManager.PAUSED);
+
+            ServerPolicy(p => p["max_events_per_request"] = 1);
+            ResumeAndSendEvents();
+        }
+
+        // 404: with the event route gone, the events are dropped and ClientEventManager is told to
+        // stop; once restarted, it records and sends again.
+        [Fact]
+        public void EventsStopWhenTheServerHasNoEventRoute()
+        {
+            ServerPolicy(p => p["events_enabled"] = false);
+            int mark = _service.Events.Mark();
+            Pause();
+            _service.Events.WaitFor<EventLogs>(e => e.Action == EventLogs.EVENT_API_NOT_AVAILABLE, mark);
+
+            ServerPolicy(p => p["events_enabled"] = true);
+            ClientEventManager.GetInstance.StopProcessing();
+            _service.Events.WaitFor<TamperProof>(e => e.Action == nameof(ClientEventManager), mark);
+            ResumeAndSendEvents();
+        }
+
+        // J12: sign-out ends the session on the server and signs the user out.
+        [Fact]
+        public void SignOutEndsTheServerSession()
+        {
+            var session = StateStore.GetInstance.RegisterResponseData.session_token;
+            int mark = _service.Events.Mark();
+            _service.Events.Publish(new PubSubEventArgs<UICommandLogoutMessage>(new UICommandLogoutMessage(new UICommandLogout()), ""));
+
+            WaitForAuthentication(a => a.State == Authentication.AUTHENTICATION_STATE_UNAUTHENTICATED && a.Token == "", mark);
+            Until(() => ServerStatus(session) == HttpStatusCode.Unauthorized, 10);
+            SignInAgain();
+        }
+
+        // J14 and 401: a poll the server refuses (the user left the policy) is a session error,
+        // which asks the user to sign in again.
+        [Fact]
+        public void RefusedSessionAsksForReauthentication()
+        {
+            int mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => p["users"] = new JsonArray(p["users"].AsArray().Where(u => (string)u["user_id"] != "user-1").Select(u => u.DeepClone()).ToArray()));
+
+            _service.Events.WaitFor<Configuration>(e => e.Action == Configuration.ACTION_SESSION_ERROR && e.State.Status == "InvalidToken", mark, 30);
+            WaitForAuthentication(a => a.State == Authentication.AUTHENTICATION_STATE_REAUTHENTICATE && a.Timeout == 0, mark);
+            RestorePolicyAndSignInAgain();
+        }
+
+        // 403: a user whose access is forbidden is told so, and the tunnel stops on it.
+        [Fact]
+        public void ForbiddenAccessStopsTheTunnel()
+        {
+            int mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => p["users"][0]["access_forbidden"] = true);
+
+            _service.Events.WaitFor<Configuration>(e => e.Action == Configuration.ACTION_ACCESS_FORBIDDEN && e.State.Status == "AccessForbidden", mark, 30);
+            _service.Events.WaitFor<Tunnel>(e => e.Action == "STOPPED", mark);
+            RestorePolicyAndSignInAgain();
+        }
+
+        // J15: application access on and off, and an app session that runs out asks to extend it.
+        [Fact]
+        public void ExpiringAppSessionAsksToExtendIt()
+        {
+            var flows = _service.Events.Received<FlowData>().LastOrDefault()?.State ?? new FlowData();
+            int mark = _service.Events.Mark();
+            _service.Events.Publish(new PubSubEventArgs<UICommandAppMessage>(new UICommandAppMessage(new UICommandApp(UICommandApp.MPA_ENABLE, null)) { Id = "access-on" }, ""));
+            WaitForAuthentication(a => a.mpa_state_info.mpa_enable && a.mpa_state_info.mpa_state == MpaInformation.MPA_AUTHENTICATED, mark);
+            _service.Events.WaitFor<FlowData>(_ => true, mark); // FlowManager's reply to the command
+
+            var expiring = new FlowData();
+            expiring.applicationFlowInfo["app-wiki"] = new ApplicationFlowInfo
+            {
+                ApplicationId = "app-wiki", ApplicationName = "Wiki", FlowState = FlowState.connected,
+                ApplicationSession = new ApplicationSession { StartTime = DateTime.UtcNow.AddSeconds(-10), ExpireTime = DateTime.UtcNow.AddSeconds(3) }
+            };
+            _service.Events.Publish(new PubSubEventArgs<FlowData>(expiring, ""));
+            var expired = _service.Events.WaitFor<Authentication>(e => e.Action == Authentication.MPA_EXTEND_SESSION_FOR_ALL_APPS, mark, 15).State;
+            Assert.Equal("app-wiki", expired.mpa_state_info.app_id);
+            Assert.Equal(MpaInformation.MPA_REAUTHENTICATE, expired.mpa_state_info.mpa_state);
+
+            mark = _service.Events.Mark();
+            _service.Events.Publish(new PubSubEventArgs<UICommandAppMessage>(new UICommandAppMessage(new UICommandApp(UICommandApp.MPA_DISABLE, null)) { Id = "access-off" }, ""));
+            WaitForAuthentication(a => !a.mpa_state_info.mpa_enable && a.mpa_state_info.mpa_state == MpaInformation.MPA_UNAUTHENTICATED, mark);
+            _service.Events.Publish(new PubSubEventArgs<FlowData>(flows, ""));
+        }
+    }
+}
