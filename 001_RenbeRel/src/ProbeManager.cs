@@ -371,7 +371,9 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
 
     private void StopAllProbes()
     {
-        foreach (var probeState in _probeStates.Values)
+        // StopProcessing runs on the caller's thread while the queue may still be changing the
+        // map and the probers, so copies are walked.
+        foreach (var probeState in _probeStates.Values.ToList())
         {
             StopProbing(probeState);
         }
@@ -386,7 +388,7 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
         probeState.cancelTokenSource.Cancel();
         
         //cancel routine might be waiting for reply. need to dispose the probe service to cancel the socket
-        foreach (var prober in probeState.Probes)
+        foreach (var prober in probeState.Probes.ToList())
         {
             try
             {

@@ -60,39 +60,36 @@ namespace RenbeRel.Tests
         [Fact]
         public void PauseChecksItsPasswordAndResumeIsAnsweredOnceTheTunnelRuns()
         {
-            var clientEvents = new List<string>();
-            var seen = new ClientEventLogsEventNotifier((_, e) => { lock (e.State.GlobalLock) lock (clientEvents) clientEvents.AddRange(e.State.ClientEvents.Select(c => c.type)); });
-            PubSub.GetInstance.Subscribe(typeof(EventLogs), seen);
-            try
+            int serverMark;
+            lock (_service.ServerOutput) serverMark = _service.ServerOutput.Count;
+            WaitFor(m => IsTunnel(m, "Connected"), 0, 60);
+            var wrong = Reply(Send("UICommandTunnel", new JsonObject { ["type"] = "pause", ["password"] = "wrong" }));
+            Assert.Equal(401, (int)wrong["error"]["code"]);
+            Assert.Equal("INVALID_PASSWORD", (string)wrong["error"]["message"]);
+
+            var paused = Reply(Send("UICommandTunnel", new JsonObject { ["type"] = "pause", ["password"] = "pause-secret" }));
+            Assert.Equal(0, (int)paused["error"]["code"]);
+            Assert.Equal((long)Command("configuration")["params"]["ts"]["connection_profile"]["pause_settings"]["pause_timeout"], (long)paused["result"]["pause_end_time"]);
+            WaitFor(m => IsTunnel(m, "Paused"));
+
+            // enable and pause_cancel are answered once, from the Tunnel event of the restarting tunnel.
+            int mark = Mark();
+            int eventMark = _service.Events.Mark();
+            var resumed = Reply(Send("UICommandTunnel", new JsonObject { ["type"] = "pause_cancel", ["password"] = "" }));
+            Assert.Equal(0, (int)resumed["error"]["code"]);
+            lock (_received) Assert.Contains(_received.Skip(mark).TakeWhile(m => m != resumed), m => (string)m["command"] == "Tunnel" && !IsTunnel(m, "Paused"));
+            WaitFor(m => IsTunnel(m, "Connected"), mark);
+            // The reply's bookkeeping leaves the saved command that recovery reads as it was.
+            _service.Events.WaitFor<UICommandTunnelMessage>(e => e.State.Params.Type == "response_sent" && e.State.Id == (string)resumed["id"], eventMark);
+            Assert.Equal("pause_cancel", StateStore.GetInstance.UICommandTunnelMessageData.Params.Type);
+
+            // ClientEventManager reports the pause and the resume, and the server takes them.
+            bool ServerTook(string type)
             {
-                WaitFor(m => IsTunnel(m, "Connected"), 0, 60);
-                var wrong = Reply(Send("UICommandTunnel", new JsonObject { ["type"] = "pause", ["password"] = "wrong" }));
-                Assert.Equal(401, (int)wrong["error"]["code"]);
-                Assert.Equal("INVALID_PASSWORD", (string)wrong["error"]["message"]);
-
-                var paused = Reply(Send("UICommandTunnel", new JsonObject { ["type"] = "pause", ["password"] = "pause-secret" }));
-                Assert.Equal(0, (int)paused["error"]["code"]);
-                Assert.Equal((long)Command("configuration")["params"]["ts"]["connection_profile"]["pause_settings"]["pause_timeout"], (long)paused["result"]["pause_end_time"]);
-                WaitFor(m => IsTunnel(m, "Paused"));
-
-                // enable and pause_cancel are answered once, from the Tunnel event of the restarting tunnel.
-                int mark = Mark();
-                int eventMark = _service.Events.Mark();
-                var resumed = Reply(Send("UICommandTunnel", new JsonObject { ["type"] = "pause_cancel", ["password"] = "" }));
-                Assert.Equal(0, (int)resumed["error"]["code"]);
-                lock (_received) Assert.Contains(_received.Skip(mark).TakeWhile(m => m != resumed), m => (string)m["command"] == "Tunnel" && !IsTunnel(m, "Paused"));
-                WaitFor(m => IsTunnel(m, "Connected"), mark);
-                // The reply's bookkeeping leaves the saved command that recovery reads as it was.
-                _service.Events.WaitFor<UICommandTunnelMessage>(e => e.State.Params.Type == "response_sent" && e.State.Id == (string)resumed["id"], eventMark);
-                Assert.Equal("pause_cancel", StateStore.GetInstance.UICommandTunnelMessageData.Params.Type);
-
-                // ClientEventManager reports the pause and the resume for the server.
-                WaitUntil(() => { lock (clientEvents) return clientEvents.Contains(ClientEventManager.PAUSED) && clientEvents.Contains(ClientEventManager.SECURITY_ENABLED); });
+                lock (_service.ServerOutput)
+                    return _service.ServerOutput.Skip(serverMark).Any(line => line.StartsWith("event of ") && line.Contains($"\"type\":\"{type}\""));
             }
-            finally
-            {
-                PubSub.GetInstance.Unsubscribe(nameof(EventLogs), seen);
-            }
+            WaitUntil(() => ServerTook(ClientEventManager.PAUSED) && ServerTook(ClientEventManager.SECURITY_ENABLED));
         }
 
         [Fact]

@@ -310,6 +310,21 @@ namespace RenbeRel.Tests
             SignInAgain();
         }
 
+        // J13: the policy's session length warns before the end and ends the session when it is up.
+        [Fact]
+        public void SessionLengthWarnsThenEndsTheSession()
+        {
+            double registered = StateStore.GetInstance.AuthenticationData.lastAuthetincationTime;
+            int mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => Profile(p)["reauthentication"]["timeout"] = (int)(DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds - (int)registered + 100);
+            WaitForAuthentication(a => a.State == Authentication.AUTHENTICATION_STATE_REAUTHENTICATE && a.Timeout is > 10 and <= 100, mark);
+
+            mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => Profile(p)["reauthentication"]["timeout"] = 1);
+            WaitForAuthentication(a => a.State == Authentication.AUTHENTICATION_STATE_REAUTHENTICATE && a.Timeout == 0, mark);
+            RestorePolicyAndSignInAgain();
+        }
+
         // J14 and 401: a poll the server refuses (the user left the policy) is a session error,
         // which asks the user to sign in again.
         [Fact]

@@ -23,6 +23,9 @@ namespace RenbeRel.Tests
         public JsonObject Policy { get; private set; }
         public EventRecorder Events => EventRecorder.GetInstance;
 
+        /// <summary>What the stand-in server printed, a line each: the requests and the events it took.</summary>
+        public List<string> ServerOutput { get; } = new List<string>();
+
         private readonly Process _server;
 
         public ServiceFixture()
@@ -35,11 +38,12 @@ namespace RenbeRel.Tests
             PolicyPath = Path.Combine(folder, "policy.json");
             Policy = JsonNode.Parse(File.ReadAllText(Path.Combine(serverFolder, "policy.json"))).AsObject();
             Policy["listen"] = $"http://127.0.0.1:{Port}";
+            Policy["config"]["ts"]["probe_settings"]["port"] = FreeUdpPort(); // a README-started server may hold 9090
             File.WriteAllText(PolicyPath, Policy.ToJsonString());
 
             var serverDll = Directory.GetFiles(Path.Combine(serverFolder, "bin"), "Server.dll", SearchOption.AllDirectories).First();
             _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{serverDll}\" \"{PolicyPath}\"") { RedirectStandardOutput = true });
-            _server.OutputDataReceived += (_, _) => { };
+            _server.OutputDataReceived += (_, e) => { if (e.Data != null) lock (ServerOutput) ServerOutput.Add(e.Data); };
             _server.BeginOutputReadLine();
             WaitForPort(Port);
 
@@ -59,11 +63,17 @@ namespace RenbeRel.Tests
 
         public void Dispose()
         {
-            TamperProofingManager.GetInstance.CleanUp();
-            TunnelManager.GetInstance.Cleanup();
-            FlowManager.GetInstance.Cleanup();
-            _server.Kill();
-            _server.WaitForExit();
+            try
+            {
+                TamperProofingManager.GetInstance.CleanUp();
+                TunnelManager.GetInstance.Cleanup();
+                FlowManager.GetInstance.Cleanup();
+            }
+            finally
+            {
+                _server.Kill();
+                _server.WaitForExit();
+            }
         }
 
         private static void WaitForPort(int port)
@@ -90,6 +100,12 @@ namespace RenbeRel.Tests
             int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        private static int FreeUdpPort()
+        {
+            using var socket = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            return ((System.Net.IPEndPoint)socket.Client.LocalEndPoint).Port;
         }
 
         private static string FindRepoRoot()

@@ -1,0 +1,396 @@
+using System.Text.Json.Nodes;
+using RenbeRel.Models;
+using RenbeRel.Services.Tunnel;
+
+namespace RenbeRel.Tests
+{
+    /// <summary>
+    /// The tunnel jobs through TunnelManager and ProbeManager as the service joins them: policies from
+    /// the stand-in server, UI commands and other events on the bus, the adapter and routes in the
+    /// win32 stand-in, probes answered by the stand-in server. Each test starts and ends with the
+    /// tunnel connected, enabled and not paused, and leaves the policy file as it found it.
+    /// </summary>
+    [Collection("Service")]
+    public sealed class TunnelTests : IDisposable
+    {
+        private readonly ServiceFixture _service;
+        private readonly JsonObject _policy;
+
+        public TunnelTests(ServiceFixture service)
+        {
+            _service = service;
+            _policy = service.Policy.DeepClone().AsObject();
+            UntilSettled();
+        }
+
+        public void Dispose()
+        {
+            if (Info.Status is "Paused" or "Disabled")
+                Command(Info.Status == "Paused" ? "pause_cancel" : "enable");
+            if (_service.Policy.ToJsonString() != _policy.ToJsonString())
+            {
+                int mark = _service.Events.Mark();
+                RestorePolicy();
+                _service.Events.WaitFor<Configuration>(e => e.Action == "ConfigUpdate", mark, 30);
+            }
+            Until(() => Info.Status == "Connected", 60);
+        }
+
+        private void RestorePolicy()
+        {
+            _service.UpdatePolicy(p => { p.Clear(); foreach (var (key, value) in _policy) p[key] = value?.DeepClone(); });
+            Thread.Sleep(1500); // the server reloads its policy file every second
+        }
+
+        private static Tunnel.TunnelInfo Info => StateStore.GetInstance.TunnelData?.Info;
+        private static JsonObject Profile(JsonObject policy) => policy["config"]["ts"]["connection_profile"].AsObject();
+
+        private static void Until(Func<bool> condition, int seconds = 40)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException($"Tunnel still {Info?.Status} after {seconds} s");
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Waits until the tunnel is connected and no change, such as a policy update
+        /// still being applied, is under way.</summary>
+        private void UntilSettled()
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (true)
+            {
+                int mark = _service.Events.Mark();
+                Thread.Sleep(1500);
+                if (Info?.Status == "Connected" && Actions(mark).Count == 0)
+                    return;
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException($"Tunnel still {Info?.Status} after 60 s");
+            }
+        }
+
+        private void Command(string type, string id = null) =>
+            _service.Events.Publish(new PubSubEventArgs<UICommandTunnelMessage>(new UICommandTunnelMessage(new UICommandTunnel { Type = type }) { Id = id }, ""));
+
+        private void Await(string action, int since, int seconds = 20) => _service.Events.WaitFor<Tunnel>(e => e.Action == action, since, seconds);
+
+        private List<string> Actions(int since) => _service.Events.Received<Tunnel>(since).Select(e => e.Action).Where(a => a != "STATS").ToList();
+
+        // J2: a new policy is applied: status steps, update of the running adapter, probes, Connected.
+        [Fact]
+        public void PolicyChangeIsAppliedThroughTheStatusStepsToConnected()
+        {
+            int mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => Profile(p)["routing"]["exempted_networks"] = new JsonArray("10.9.0.0/16", "localhost"));
+
+            Await("PROBE_CONNECTED", mark, 60);
+            Assert.Equal(new[] { "", "", "", "STARTED" }, Actions(mark).Take(4));
+            Assert.Contains("10.9.0.0/16", Info.ExemptedNetworks);
+            Assert.Contains("127.0.0.1/32", Info.ExemptedNetworks);
+        }
+
+        // J10: STATS every second while connected, with the adapter's growing counters.
+        [Fact]
+        public void ConnectedTunnelPublishesGrowingStatsEverySecond()
+        {
+            int mark = _service.Events.Mark();
+            Await("STATS", mark, 5);
+            (ulong sent, ulong received, int duration) = (Info.BytesSent, Info.BytesReceived, Info.Duration);
+
+            Thread.Sleep(3000);
+            Assert.InRange(_service.Events.Received<Tunnel>(mark).Count(e => e.Action == "STATS"), 3, 6);
+            Assert.True(Info.BytesSent > sent && Info.BytesReceived > received && Info.Duration > duration);
+        }
+
+        // J5, J11: pause takes the default route off, also across a failover; pause_cancel puts it back
+        // and keeps the reply for the UI until it is sent.
+        [Fact]
+        public void PauseAndResumeFromTheUI()
+        {
+            int mark = _service.Events.Mark();
+            Command("pause");
+            Await("PAUSED", mark);
+            Assert.Equal("Paused", Info.Status);
+            Assert.Equal((long)Profile(_service.Policy)["pause_settings"]["pause_timeout"], Info.RemainingPauseDisable);
+            Assert.DoesNotContain("0.0.0.0/0", TunnelService.GetConfigAsString());
+
+            Command("failover");
+            Await("STARTED", mark);
+            Until(() => Info.Status == "Paused", 5);
+            Assert.DoesNotContain("0.0.0.0/0", TunnelService.GetConfigAsString());
+
+            mark = _service.Events.Mark();
+            Command("pause_cancel", "resume-1");
+            Await("STARTED", mark);
+            Until(() => Info.Status == "Connected", 5);
+            Assert.Contains("0.0.0.0/0", TunnelService.GetConfigAsString());
+            Until(() => Info._commandResponses.ContainsKey("resume-1"), 5);
+
+            Command("response_sent", "resume-1");
+            Until(() => !Info._commandResponses.ContainsKey("resume-1"), 5);
+        }
+
+        // J5: a pause ends by itself (pause_cancel published by the manager) when its time is up, and
+        // at once when a new policy no longer allows it.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void PauseEndsByItself(bool timeUp)
+        {
+            if (timeUp)
+            {
+                _service.UpdatePolicy(p => Profile(p)["pause_settings"]["pause_timeout"] = 2);
+                Until(() => StateStore.GetInstance.ConfigurationData?.ts?.connection_profile.pause_settings.pause_timeout == 2);
+            }
+            int mark = _service.Events.Mark();
+            Command("pause");
+            Await("PAUSED", mark);
+            if (!timeUp)
+                _service.UpdatePolicy(p => Profile(p)["pause_settings"]["pause_allowed"] = false);
+
+            _service.Events.WaitFor<UICommandTunnelMessage>(e => e.State.Params.Type == "pause_cancel", mark, 30);
+            Until(() => Info.Status == "Connected", 10);
+        }
+
+        // J6: disable stops the adapter, pause is refused while disabled, enable brings it back.
+        [Fact]
+        public void DisableAndEnableFromTheUI()
+        {
+            int mark = _service.Events.Mark();
+            Command("disable");
+            Await("STOPPED", mark);
+            Assert.Equal("Disabled", Info.Status);
+            Assert.False(TunnelService.IsTunnelInterfaceUp(out _));
+
+            Command("pause");
+            Thread.Sleep(500);
+            Assert.DoesNotContain("PAUSED", Actions(mark));
+
+            mark = _service.Events.Mark();
+            Command("enable");
+            Await("STARTED", mark);
+            Until(() => Info.Status == "Connected", 5);
+            Assert.True(TunnelService.IsTunnelInterfaceUp(out _));
+        }
+
+        // J7: the first gateway stops answering its probes; the tunnel fails over to the second. Here
+        // vpn_server resolves to one address, which selects one gateway; gateways whose public_ip it
+        // does not resolve to are all selected by the code's fallback, on a tunnel state recovered anew.
+        // The probes get a port of their own, which no other stand-in server on this machine answers.
+        [Fact]
+        public void FailsOverToTheSecondGatewayWhenTheFirstStopsAnswering()
+        {
+            int port;
+            using (var free = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+                port = ((System.Net.IPEndPoint)free.Client.LocalEndPoint).Port;
+            int mark = _service.Events.Mark();
+            _service.UpdatePolicy(p =>
+            {
+                p["config"]["ts"]["probe_settings"]["port"] = port;
+                foreach (var wg in p["config"]["ts"]["wireguard"].AsArray())
+                    wg["public_ip"] = ((string)wg["ip"]).Replace("127.0.0.", "127.0.1.");
+            });
+            _service.Events.WaitFor<ProbeState>(e => e.Action == "ACTIVE" && e.State.Settings.port == port, mark, 30);
+            CrashTunnelManager();
+            Until(() => Info.Wireguard?.Count == 2 && Info.Status == "Connected");
+
+            mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => p["gateways_down"] = new JsonArray("127.0.0.2"));
+            _service.Events.WaitFor<ProbeState>(e => e.Action == "INACTIVE", mark, 30);
+            Await("FAILOVER", mark);
+            Await("PROBE_CONNECTED", mark, 30);
+            Assert.Equal("127.0.0.3", Info.Wireguard[Info.PrimaryTunnel].ip);
+        }
+
+        /// <summary>A command without parameters ends the manager's loop with an exception; it is
+        /// restarted and told so.</summary>
+        private void CrashTunnelManager()
+        {
+            int mark = _service.Events.Mark();
+            _service.Events.Publish(new PubSubEventArgs<UICommandTunnelMessage>(new UICommandTunnelMessage(), ""));
+            _service.Events.WaitFor<TamperProof>(e => e.Action == nameof(TunnelManager), mark);
+        }
+
+        // J4: sign-out and an access-forbidden answer stop the tunnel; a new session starts it again.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SessionLossStopsTheTunnel(bool forbidden)
+        {
+            int mark = _service.Events.Mark();
+            if (forbidden)
+                _service.UpdatePolicy(p => p["users"][0]["access_forbidden"] = true);
+            else
+                SignOut();
+            Await("STOPPED", mark, 30);
+            Assert.Equal("Disconnected", Info.Status);
+            Assert.False(TunnelService.IsTunnelInterfaceUp(out _));
+
+            RestorePolicy();
+            SignInAgain();
+        }
+
+        // J3, J4: signed out under a fail-closed policy, a blocking tunnel to a stand-in peer holds
+        // all traffic, without touching the policy it came with; signing out of it stops it.
+        [Fact]
+        public void FailClosedPolicyBlocksWhileSignedOut()
+        {
+            var policy = StateStore.GetInstance.ConfigurationData.Clone();
+            policy.ts.connection_profile.failure_mode = "closed";
+            string clientIp = policy.client_ip;
+            int mark = _service.Events.Mark();
+            SignOut();
+            Await("STOPPED", mark);
+
+            mark = _service.Events.Mark();
+            _service.Events.Publish(new PubSubEventArgs<Configuration>(policy, "InitPolicy"));
+            Await("STARTED", mark);
+            Assert.Equal("Connected", Info.Status);
+            Assert.Equal("127.0.0.1", Info.Wireguard.Single().public_ip);
+            Assert.Contains("0.0.0.0/0", TunnelService.GetConfigAsString());
+            Assert.Equal(2, policy.ts.wireguard.Count);
+            Assert.Equal(clientIp, policy.client_ip);
+
+            mark = _service.Events.Mark();
+            _service.Events.Publish(new PubSubEventArgs<UICommandLogoutMessage>(new UICommandLogoutMessage(new UICommandLogout()), "sign out default tunnel"));
+            Await("STOPPED", mark);
+            Assert.True(Info.UserSignedOut);
+            Assert.False(TunnelService.IsTunnelInterfaceUp(out _));
+
+            SignInAgain();
+            Assert.False(Info.UserSignedOut);
+        }
+
+        private void SignOut() =>
+            _service.Events.Publish(new PubSubEventArgs<UICommandLogoutMessage>(new UICommandLogoutMessage(new UICommandLogout()), ""));
+
+        /// <summary>A new session for the fixture's token: a token registers only when it is not the last
+        /// one registered, so the way goes through the other user.</summary>
+        private void SignInAgain()
+        {
+            foreach (var token in new[] { "login-token-2", ServiceFixture.LoginToken })
+            {
+                int mark = _service.Events.Mark();
+                _service.Events.Publish(new PubSubEventArgs<UICommandLoginMessage>(new UICommandLoginMessage(new UICommandLogin(token)), ""));
+                try
+                {
+                    _service.Events.WaitFor<RegisterResponse>(_ => true, mark, 20);
+                }
+                catch (TimeoutException) when (token != ServiceFixture.LoginToken)
+                {
+                }
+            }
+            Until(() => Info.Status == "Connected", 60);
+        }
+
+        // J1: a TunnelManager whose loop died is restarted and puts the tunnel back as it was.
+        [Theory]
+        [InlineData(null, "STARTED", "Connected")]
+        [InlineData("pause", "PAUSED", "Paused")]
+        [InlineData("disable", null, "Disabled")]
+        public void RestartedTunnelManagerRecoversTheTunnel(string command, string action, string status)
+        {
+            if (command != null)
+            {
+                Command(command);
+                Until(() => Info.Status == status);
+            }
+            int mark = _service.Events.Mark();
+            CrashTunnelManager();
+
+            if (action != null)
+                Await(action, mark);
+            Until(() => Info.Status == status, 30);
+        }
+
+        // J8: losing the internet under a fail-open policy stops the tunnel; its return starts it again.
+        [Fact]
+        public void InternetLossStopsAFailOpenTunnelAndItsReturnRestartsIt()
+        {
+            int mark = _service.Events.Mark();
+            Device(DeviceStatus.ActionChanged.InternetAvailableChange, internet: false);
+            Await("STOPPED", mark);
+            Assert.Equal("Disconnected", Info.Status);
+
+            Device(DeviceStatus.ActionChanged.InternetAvailableChange, internet: true);
+            Until(() => Info.Status == "Connected");
+        }
+
+        private void Device(DeviceStatus.ActionChanged change, bool internet) =>
+            _service.Events.Publish(new PubSubEventArgs<DeviceStatus>(new DeviceStatus
+            {
+                NetworkStatus = new DeviceStatus.NetworkInfo { NetworkAvailable = true, IsInternetAvailable = internet, ActionChanged = change }
+            }, ""));
+
+        // J9: in the MPA-only profile the tunnel runs only while an app is connected, carrying its
+        // destinations.
+        [Fact]
+        public void MpaOnlyTunnelFollowsTheConnectedApps()
+        {
+            int mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => Profile(p)["profile_mode"] = "mpa");
+            Await("STOPPED", mark, 30);
+            Assert.Equal("Disconnected", Info.Status);
+            Thread.Sleep(2000); // FlowManager has published its flows for the new policy
+
+            Flow(FlowState.connected);
+            Until(() => Info.Status == "Connected");
+            Assert.Contains("10.20.0.0/16", TunnelService.GetConfigAsString());
+
+            mark = _service.Events.Mark();
+            Flow(FlowState.disconnected);
+            Await("STOPPED", mark);
+        }
+
+        private void Flow(FlowState state)
+        {
+            var flows = new FlowData();
+            flows.applicationFlowInfo["app-wiki"] = new ApplicationFlowInfo
+            {
+                ApplicationId = "app-wiki", FlowState = state,
+                DestinationDetails = new List<DestinationDetails> { new DestinationDetails { destination = "10.20.0.0/16" } }
+            };
+            _service.Events.Publish(new PubSubEventArgs<FlowData>(flows, ""));
+        }
+
+        // J12: exit cleanup takes the routes around the tunnel away; a failover sets them again.
+        [Fact]
+        public void CleanupRemovesTheAddedRoutes()
+        {
+            Assert.NotEmpty(TunnelService.GetAddedRoutes());
+            TunnelManager.GetInstance.Cleanup();
+            Assert.Empty(TunnelService.GetAddedRoutes());
+
+            int mark = _service.Events.Mark();
+            Command("failover");
+            Await("STARTED", mark);
+            Assert.NotEmpty(TunnelService.GetAddedRoutes());
+        }
+
+        // J14: the policy's client address is held in the carrier NAT pool shared with the DNS flows.
+        [Fact]
+        public void ClientAddressIsReservedInTheCarrierNatPool()
+        {
+            Assert.False(TunnelService.GetInstance.TryAllocateCnatAddress(Info.Ip, "192.0.2.7"));
+        }
+
+        // J15: app destinations become allowed IPs: addresses, CIDR ranges and address ranges; others are
+        // left out.
+        [Fact]
+        public void ConnectedAppDestinationsBecomeRoutes()
+        {
+            var flows = new FlowData();
+            flows.applicationFlowInfo["a"] = new ApplicationFlowInfo
+            {
+                ApplicationId = "a", FlowState = FlowState.connected,
+                DestinationDetails = new[] { "10.1.2.3", "10.2.0.0/16", "10.3.0.1-10.3.0.2", "10.4.0.0/33", "wiki.corp.example", "10.5.0.1-x" }
+                    .Select(d => new DestinationDetails { destination = d }).ToList()
+            };
+
+            Assert.Equal(new[] { "10.1.2.3/32", "10.2.0.0/16", "10.3.0.1/32", "10.3.0.2/32" }, flows.GetAllConnectedIPs());
+        }
+    }
+}
