@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using RenbeRel.Models;
+using static RenbeRel.Tests.ServiceFixture;
 
 namespace RenbeRel.Tests
 {
@@ -17,7 +18,6 @@ namespace RenbeRel.Tests
     [Collection("Service")]
     public sealed class ProvisioningTests : IDisposable
     {
-        private const string OtherToken = "login-token-2";
         private const string StsAppId = "B3F34B03-75D6-4ABB-8677-B15FE38DBB75";
         private static readonly HttpClient Http = new HttpClient();
         private readonly ServiceFixture _service;
@@ -34,7 +34,7 @@ namespace RenbeRel.Tests
             var session = StateStore.GetInstance.RegisterResponseData;
             if (auth?.State != Authentication.AUTHENTICATION_STATE_AUTHENTICATED || auth.Token != ServiceFixture.LoginToken ||
                 session?.user_id != "user-1" || ServerStatus(session.session_token) is not (HttpStatusCode.OK or HttpStatusCode.NotModified))
-                SignInAgain();
+                _service.SignInAgain();
         }
 
         public void Dispose()
@@ -44,16 +44,8 @@ namespace RenbeRel.Tests
         }
 
         #region helpers
-        private static JsonObject Profile(JsonObject policy) => policy["config"]["ts"]["connection_profile"].AsObject();
 
-        private void RestorePolicy() => _service.UpdatePolicy(AsFound);
-
-        private void AsFound(JsonObject policy)
-        {
-            policy.Clear();
-            foreach (var (key, value) in _policy)
-                policy[key] = value?.DeepClone();
-        }
+        private void RestorePolicy() => _service.RestorePolicy(_policy);
 
         /// <summary>The server's answer to a config poll with this session token.</summary>
         private static HttpStatusCode ServerStatus(string sessionToken)
@@ -61,42 +53,6 @@ namespace RenbeRel.Tests
             using var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{ServiceFixture.Port}/v2/config");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
             return Http.Send(request).StatusCode;
-        }
-
-        private static void Until(Func<bool> condition, int seconds)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > deadline)
-                    throw new TimeoutException($"Condition not met within {seconds} s");
-                Thread.Sleep(100);
-            }
-        }
-
-        /// <summary>Sign-in from the UI with a login token, up to the registration it starts.</summary>
-        private RegisterResponse SignIn(string token, int seconds = 40)
-        {
-            int mark = _service.Events.Mark();
-            _service.Events.Publish(new PubSubEventArgs<UICommandLoginMessage>(new UICommandLoginMessage(new UICommandLogin(token)), ""));
-            return _service.Events.WaitFor<RegisterResponse>(_ => true, mark, seconds).State;
-        }
-
-        /// <summary>
-        /// A fresh session for login-token-1. Only a token other than the last registered one
-        /// registers, so the way goes through login-token-2 (which registers nothing when it was
-        /// the last one).
-        /// </summary>
-        private RegisterResponse SignInAgain()
-        {
-            try
-            {
-                SignIn(OtherToken, 20);
-            }
-            catch (TimeoutException)
-            {
-            }
-            return SignIn(ServiceFixture.LoginToken);
         }
 
         /// <summary>Changes the policy and waits until the server has reloaded it.</summary>
@@ -108,8 +64,9 @@ namespace RenbeRel.Tests
 
         private void RestorePolicyAndSignInAgain()
         {
-            ServerPolicy(AsFound);
-            SignInAgain();
+            RestorePolicy();
+            Thread.Sleep(2000); // the server reloads its policy file within a second
+            _service.SignInAgain();
         }
 
         private PubSubEventArgs<Configuration> WaitForConfigUpdate(Func<Configuration, bool> match, int since) =>
@@ -117,9 +74,6 @@ namespace RenbeRel.Tests
 
         private PubSubEventArgs<Authentication> WaitForAuthentication(Func<Authentication, bool> match, int since) =>
             _service.Events.WaitFor<Authentication>(e => match(e.State), since, 30);
-
-        private void TunnelCommand(string type) =>
-            _service.Events.Publish(new PubSubEventArgs<UICommandTunnelMessage>(new UICommandTunnelMessage(new UICommandTunnel { Type = type }), ""));
 
         private static string TunnelStatus => StateStore.GetInstance.TunnelData?.Info?.Status;
 
@@ -131,7 +85,7 @@ namespace RenbeRel.Tests
             for (int attempt = 1; ; attempt++)
             {
                 UntilTunnelConnected();
-                TunnelCommand("pause");
+                _service.TunnelCommand("pause");
                 try
                 {
                     Until(() => TunnelStatus == "Paused", 5);
@@ -147,7 +101,7 @@ namespace RenbeRel.Tests
         private void ResumeAndSendEvents()
         {
             int resumed = _service.Events.Mark();
-            TunnelCommand("pause_cancel");
+            _service.TunnelCommand("pause_cancel");
             _service.Events.WaitFor<EventLogs>(e => e.Action == EventLogs.CLIENT_EVENTS_UPDATE, resumed);
             Until(() => PendingEvents(resumed).Count == 0, 20);
             UntilTunnelConnected();
@@ -184,14 +138,14 @@ namespace RenbeRel.Tests
             var before = StateStore.GetInstance.RegisterResponseData;
             int mark = _service.Events.Mark();
 
-            var other = SignIn(OtherToken);
+            var other = _service.SignIn(ServiceFixture.OtherToken);
             Assert.Equal("user-2", other.user_id);
-            Assert.Equal(OtherToken, StateStore.GetInstance.AuthenticationData.Token);
+            Assert.Equal(ServiceFixture.OtherToken, StateStore.GetInstance.AuthenticationData.Token);
             Assert.Contains(_service.Events.Received<Configuration>(mark), e => e.Action == Configuration.ACTION_GET_CONFIG);
             Assert.NotEqual(before.config._keyPair.PublicKey, other.config._keyPair.PublicKey);
             Assert.NotNull(other.config.client_ip);
 
-            Assert.Equal("user-1", SignIn(ServiceFixture.LoginToken).user_id);
+            Assert.Equal("user-1", _service.SignIn(ServiceFixture.LoginToken).user_id);
         }
 
         // J4: the poll brings a changed configuration (200), then answers 304 to its ETag.
@@ -214,7 +168,7 @@ namespace RenbeRel.Tests
         public void ClientAddressIsRenewedBeforeTheLeaseEnds()
         {
             ServerPolicy(p => p["ip_lease_seconds"] = 15);
-            var registered = SignInAgain().config;
+            var registered = _service.SignInAgain().config;
             int mark = _service.Events.Mark();
 
             var renewed = WaitForConfigUpdate(c => c.client_ip_expiry > registered.client_ip_expiry.AddSeconds(5), mark).State;
@@ -307,7 +261,7 @@ namespace RenbeRel.Tests
 
             WaitForAuthentication(a => a.State == Authentication.AUTHENTICATION_STATE_UNAUTHENTICATED && a.Token == "", mark);
             Until(() => ServerStatus(session) == HttpStatusCode.Unauthorized, 10);
-            SignInAgain();
+            _service.SignInAgain();
         }
 
         // J13: the policy's session length warns before the end and ends the session when it is up.

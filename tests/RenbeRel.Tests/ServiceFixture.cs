@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using CommandLine;
+using RenbeRel.Models;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -17,6 +18,7 @@ namespace RenbeRel.Tests
         /// <summary>A free port, so that test runs side by side don't share a server.</summary>
         public static readonly int Port = FreePort();
         public const string LoginToken = "login-token-1";
+        public const string OtherToken = "login-token-2";
 
         public static readonly string RepoRoot = FindRepoRoot();
         public string PolicyPath { get; }
@@ -54,12 +56,62 @@ namespace RenbeRel.Tests
             TamperProofingManager.GetInstance.StartTheManagers();
         }
 
+        public static JsonObject Profile(JsonObject policy) => policy["config"]["ts"]["connection_profile"].AsObject();
+
+        public static void Until(Func<bool> condition, int seconds)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException($"Condition not met within {seconds} s");
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>A tunnel command as the UI sends it.</summary>
+        public void TunnelCommand(string type, string id = null) =>
+            Events.Publish(new PubSubEventArgs<UICommandTunnelMessage>(new UICommandTunnelMessage(new UICommandTunnel { Type = type }) { Id = id }, ""));
+
+        /// <summary>Sign-in from the UI with a login token, up to the registration it starts.</summary>
+        public RegisterResponse SignIn(string token, int seconds = 40)
+        {
+            int mark = Events.Mark();
+            Events.Publish(new PubSubEventArgs<UICommandLoginMessage>(new UICommandLoginMessage(new UICommandLogin(token)), ""));
+            return Events.WaitFor<RegisterResponse>(_ => true, mark, seconds).State;
+        }
+
+        /// <summary>
+        /// A fresh session for LoginToken. Only a token other than the last registered one
+        /// registers, so the way goes through OtherToken (which registers nothing when it was
+        /// the last one).
+        /// </summary>
+        public RegisterResponse SignInAgain()
+        {
+            try
+            {
+                SignIn(OtherToken, 20);
+            }
+            catch (TimeoutException)
+            {
+            }
+            return SignIn(LoginToken);
+        }
+
         /// <summary>Changes the policy the stand-in server serves; it reloads the file by itself.</summary>
         public void UpdatePolicy(Action<JsonObject> change)
         {
             change(Policy);
             File.WriteAllText(PolicyPath, Policy.ToJsonString());
         }
+
+        /// <summary>Puts back a policy taken before a test changed it.</summary>
+        public void RestorePolicy(JsonObject asFound) => UpdatePolicy(policy =>
+        {
+            policy.Clear();
+            foreach (var (key, value) in asFound)
+                policy[key] = value?.DeepClone();
+        });
 
         public void Dispose()
         {
@@ -102,7 +154,7 @@ namespace RenbeRel.Tests
             return port;
         }
 
-        private static int FreeUdpPort()
+        public static int FreeUdpPort()
         {
             using var socket = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
             return ((System.Net.IPEndPoint)socket.Client.LocalEndPoint).Port;

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using RenbeRel.Models;
 using RenbeRel.Services.Tunnel;
+using static RenbeRel.Tests.ServiceFixture;
 
 namespace RenbeRel.Tests
 {
@@ -26,7 +27,7 @@ namespace RenbeRel.Tests
         public void Dispose()
         {
             if (Info.Status is "Paused" or "Disabled")
-                Command(Info.Status == "Paused" ? "pause_cancel" : "enable");
+                _service.TunnelCommand(Info.Status == "Paused" ? "pause_cancel" : "enable");
             if (_service.Policy.ToJsonString() != _policy.ToJsonString())
             {
                 int mark = _service.Events.Mark();
@@ -38,24 +39,11 @@ namespace RenbeRel.Tests
 
         private void RestorePolicy()
         {
-            _service.UpdatePolicy(p => { p.Clear(); foreach (var (key, value) in _policy) p[key] = value?.DeepClone(); });
+            _service.RestorePolicy(_policy);
             Thread.Sleep(1500); // the server reloads its policy file every second
         }
 
         private static Tunnel.TunnelInfo Info => StateStore.GetInstance.TunnelData?.Info;
-        private static JsonObject Profile(JsonObject policy) => policy["config"]["ts"]["connection_profile"].AsObject();
-
-        private static void Until(Func<bool> condition, int seconds = 40)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > deadline)
-                    throw new TimeoutException($"Tunnel still {Info?.Status} after {seconds} s");
-                Thread.Sleep(100);
-            }
-        }
-
         /// <summary>Waits until the tunnel is connected and no change, such as a policy update
         /// still being applied, is under way.</summary>
         private void UntilSettled()
@@ -71,9 +59,6 @@ namespace RenbeRel.Tests
                     throw new TimeoutException($"Tunnel still {Info?.Status} after 60 s");
             }
         }
-
-        private void Command(string type, string id = null) =>
-            _service.Events.Publish(new PubSubEventArgs<UICommandTunnelMessage>(new UICommandTunnelMessage(new UICommandTunnel { Type = type }) { Id = id }, ""));
 
         private void Await(string action, int since, int seconds = 20) => _service.Events.WaitFor<Tunnel>(e => e.Action == action, since, seconds);
 
@@ -111,25 +96,25 @@ namespace RenbeRel.Tests
         public void PauseAndResumeFromTheUI()
         {
             int mark = _service.Events.Mark();
-            Command("pause");
+            _service.TunnelCommand("pause");
             Await("PAUSED", mark);
             Assert.Equal("Paused", Info.Status);
             Assert.Equal((long)Profile(_service.Policy)["pause_settings"]["pause_timeout"], Info.RemainingPauseDisable);
             Assert.DoesNotContain("0.0.0.0/0", TunnelService.GetConfigAsString());
 
-            Command("failover");
+            _service.TunnelCommand("failover");
             Await("STARTED", mark);
             Until(() => Info.Status == "Paused", 5);
             Assert.DoesNotContain("0.0.0.0/0", TunnelService.GetConfigAsString());
 
             mark = _service.Events.Mark();
-            Command("pause_cancel", "resume-1");
+            _service.TunnelCommand("pause_cancel", "resume-1");
             Await("STARTED", mark);
             Until(() => Info.Status == "Connected", 5);
             Assert.Contains("0.0.0.0/0", TunnelService.GetConfigAsString());
             Until(() => Info._commandResponses.ContainsKey("resume-1"), 5);
 
-            Command("response_sent", "resume-1");
+            _service.TunnelCommand("response_sent", "resume-1");
             Until(() => !Info._commandResponses.ContainsKey("resume-1"), 5);
         }
 
@@ -143,10 +128,10 @@ namespace RenbeRel.Tests
             if (timeUp)
             {
                 _service.UpdatePolicy(p => Profile(p)["pause_settings"]["pause_timeout"] = 2);
-                Until(() => StateStore.GetInstance.ConfigurationData?.ts?.connection_profile.pause_settings.pause_timeout == 2);
+                Until(() => StateStore.GetInstance.ConfigurationData?.ts?.connection_profile.pause_settings.pause_timeout == 2, 40);
             }
             int mark = _service.Events.Mark();
-            Command("pause");
+            _service.TunnelCommand("pause");
             Await("PAUSED", mark);
             if (!timeUp)
                 _service.UpdatePolicy(p => Profile(p)["pause_settings"]["pause_allowed"] = false);
@@ -160,17 +145,17 @@ namespace RenbeRel.Tests
         public void DisableAndEnableFromTheUI()
         {
             int mark = _service.Events.Mark();
-            Command("disable");
+            _service.TunnelCommand("disable");
             Await("STOPPED", mark);
             Assert.Equal("Disabled", Info.Status);
             Assert.False(TunnelService.IsTunnelInterfaceUp(out _));
 
-            Command("pause");
+            _service.TunnelCommand("pause");
             Thread.Sleep(500);
             Assert.DoesNotContain("PAUSED", Actions(mark));
 
             mark = _service.Events.Mark();
-            Command("enable");
+            _service.TunnelCommand("enable");
             Await("STARTED", mark);
             Until(() => Info.Status == "Connected", 5);
             Assert.True(TunnelService.IsTunnelInterfaceUp(out _));
@@ -183,9 +168,7 @@ namespace RenbeRel.Tests
         [Fact]
         public void FailsOverToTheSecondGatewayWhenTheFirstStopsAnswering()
         {
-            int port;
-            using (var free = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
-                port = ((System.Net.IPEndPoint)free.Client.LocalEndPoint).Port;
+            int port = FreeUdpPort();
             int mark = _service.Events.Mark();
             _service.UpdatePolicy(p =>
             {
@@ -195,7 +178,7 @@ namespace RenbeRel.Tests
             });
             _service.Events.WaitFor<ProbeState>(e => e.Action == "ACTIVE" && e.State.Settings.port == port, mark, 30);
             CrashTunnelManager();
-            Until(() => Info.Wireguard?.Count == 2 && Info.Status == "Connected");
+            Until(() => Info.Wireguard?.Count == 2 && Info.Status == "Connected", 40);
 
             mark = _service.Events.Mark();
             _service.UpdatePolicy(p => p["gateways_down"] = new JsonArray("127.0.0.2"));
@@ -267,22 +250,9 @@ namespace RenbeRel.Tests
         private void SignOut() =>
             _service.Events.Publish(new PubSubEventArgs<UICommandLogoutMessage>(new UICommandLogoutMessage(new UICommandLogout()), ""));
 
-        /// <summary>A new session for the fixture's token: a token registers only when it is not the last
-        /// one registered, so the way goes through the other user.</summary>
         private void SignInAgain()
         {
-            foreach (var token in new[] { "login-token-2", ServiceFixture.LoginToken })
-            {
-                int mark = _service.Events.Mark();
-                _service.Events.Publish(new PubSubEventArgs<UICommandLoginMessage>(new UICommandLoginMessage(new UICommandLogin(token)), ""));
-                try
-                {
-                    _service.Events.WaitFor<RegisterResponse>(_ => true, mark, 20);
-                }
-                catch (TimeoutException) when (token != ServiceFixture.LoginToken)
-                {
-                }
-            }
+            _service.SignInAgain();
             Until(() => Info.Status == "Connected", 60);
         }
 
@@ -295,8 +265,8 @@ namespace RenbeRel.Tests
         {
             if (command != null)
             {
-                Command(command);
-                Until(() => Info.Status == status);
+                _service.TunnelCommand(command);
+                Until(() => Info.Status == status, 40);
             }
             int mark = _service.Events.Mark();
             CrashTunnelManager();
@@ -316,7 +286,7 @@ namespace RenbeRel.Tests
             Assert.Equal("Disconnected", Info.Status);
 
             Device(DeviceStatus.ActionChanged.InternetAvailableChange, internet: true);
-            Until(() => Info.Status == "Connected");
+            Until(() => Info.Status == "Connected", 40);
         }
 
         private void Device(DeviceStatus.ActionChanged change, bool internet) =>
@@ -337,7 +307,7 @@ namespace RenbeRel.Tests
             Thread.Sleep(2000); // FlowManager has published its flows for the new policy
 
             Flow(FlowState.connected);
-            Until(() => Info.Status == "Connected");
+            Until(() => Info.Status == "Connected", 40);
             Assert.Contains("10.20.0.0/16", TunnelService.GetConfigAsString());
 
             mark = _service.Events.Mark();
@@ -365,7 +335,7 @@ namespace RenbeRel.Tests
             Assert.Empty(TunnelService.GetAddedRoutes());
 
             int mark = _service.Events.Mark();
-            Command("failover");
+            _service.TunnelCommand("failover");
             Await("STARTED", mark);
             Assert.NotEmpty(TunnelService.GetAddedRoutes());
         }
