@@ -99,7 +99,8 @@ namespace RenbeRel.Tests
             _service.TunnelCommand("pause");
             Await("PAUSED", mark);
             Assert.Equal("Paused", Info.Status);
-            Assert.Equal((long)Profile(_service.Policy)["pause_settings"]["pause_timeout"], Info.RemainingPauseDisable);
+            // The remaining time counts down each second from here, so the pause's own span is compared.
+            Assert.Equal((long)Profile(_service.Policy)["pause_settings"]["pause_timeout"], (long)(Info.PauseDisableEndTime - Info.PauseDisableStartTime).TotalSeconds);
             Assert.DoesNotContain("0.0.0.0/0", TunnelService.GetConfigAsString());
 
             _service.TunnelCommand("failover");
