@@ -70,11 +70,9 @@ namespace RenbeRel
             try
             {
                 // Cancel and Dispose run in that order; calling StopProcessing a second time can
-                // throw ObjectDisposedException, which is caught and logged. The source is taken
-                // once: the loop's end may restart the controller with a new source meanwhile.
-                var cancelTokenSource = _cancelTokenSource;
-                cancelTokenSource?.Cancel();
-                cancelTokenSource?.Dispose();
+                // throw ObjectDisposedException, which is caught and logged.
+                _cancelTokenSource?.Cancel();
+                _cancelTokenSource?.Dispose();
             }
             catch (ObjectDisposedException)
             {
