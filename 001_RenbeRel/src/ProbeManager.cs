@@ -55,6 +55,7 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
     
     public override void StopProcessing()
     {
+        base.StopProcessing();
         //stop all tunnel probing
         StopAllProbes();
         
@@ -62,9 +63,6 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
         UnSubscribe(typeof(Configuration));
         UnSubscribe(typeof(TamperProof));
         UnSubscribe(typeof(Authentication));
-        // The loop is cancelled last: its end (ControllerDead) may restart this manager at once,
-        // and the restart's subscriptions must not be taken away by the lines above.
-        base.StopProcessing();
     }
     
     protected override Task HandleTunnelEvent(PubSubEventArgs<Tunnel> e)
