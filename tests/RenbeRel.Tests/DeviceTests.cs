@@ -28,7 +28,7 @@ namespace RenbeRel.Tests
             _service.Events.WaitFor<TamperProof>(e => e.Action == "Start");
             int mark = _service.Events.Mark();
 
-            DeviceManager.GetInstance.StopProcessing();
+            ServiceFixture.Crash(DeviceManager.GetInstance.OnTamperEvent);
 
             var status = _service.Events.WaitFor<DeviceStatus>(_ => true, mark).State.NetworkStatus;
             Assert.Equal(NetworkService.GetInstance.IsNetworkAvailable(), status.NetworkAvailable);
@@ -157,7 +157,7 @@ namespace RenbeRel.Tests
         {
             _service.Events.WaitFor<TamperProof>(e => e.Action == "Start");
             int mark = _service.Events.Mark();
-            PostureManager.GetInstance.StopProcessing();
+            ServiceFixture.Crash(PostureManager.GetInstance.OnTamperEvent);
             var details = _service.Events.WaitFor<Posture>(_ => true, mark).State.posture_details;
             Assert.Equal("windows", details.os_details.os_type);
 

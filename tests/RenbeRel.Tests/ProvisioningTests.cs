@@ -123,7 +123,7 @@ namespace RenbeRel.Tests
         public void RestartedAuthenticationManagerExtendsTheCurrentSession()
         {
             int mark = _service.Events.Mark();
-            AuthenticationManager.GetInstance.StopProcessing();
+            Crash(AuthenticationManager.GetInstance.OnTamperEvent);
             _service.Events.WaitFor<TamperProof>(e => e.Action == nameof(AuthenticationManager), mark);
 
             var auth = _service.Events.WaitFor<Authentication>(e => e.Action == Authentication.EXTEND_SESSION, mark);
@@ -246,7 +246,7 @@ namespace RenbeRel.Tests
             _service.Events.WaitFor<EventLogs>(e => e.Action == EventLogs.EVENT_API_NOT_AVAILABLE, mark);
 
             ServerPolicy(p => p["events_enabled"] = true);
-            ClientEventManager.GetInstance.StopProcessing();
+            ClientEventManager.GetInstance.OnTunnelEvent(null, new PubSubEventArgs<Tunnel>(null, "unreadable")); // its handler reads the state: the loop ends as in Crash
             _service.Events.WaitFor<TamperProof>(e => e.Action == nameof(ClientEventManager), mark);
             ResumeAndSendEvents();
         }

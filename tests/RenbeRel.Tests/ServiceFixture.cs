@@ -69,6 +69,15 @@ namespace RenbeRel.Tests
             }
         }
 
+        /// <summary>
+        /// Ends a controller's loop as a fault in its handler does: a TamperProof event without an
+        /// action, put on that controller's queue alone. A StopProcessing call from a test would
+        /// race with the restart that the loop's end starts, and could take the restarted
+        /// controller's subscriptions or token source away.
+        /// </summary>
+        public static void Crash(Action<object, PubSubEventArgs<TamperProof>> onTamperEvent) =>
+            onTamperEvent(null, new PubSubEventArgs<TamperProof>(new TamperProof(), null));
+
         /// <summary>A tunnel command as the UI sends it.</summary>
         public void TunnelCommand(string type, string id = null) =>
             Events.Publish(new PubSubEventArgs<UICommandTunnelMessage>(new UICommandTunnelMessage(new UICommandTunnel { Type = type }) { Id = id }, ""));

@@ -26,7 +26,7 @@ namespace RenbeRel.Tests
             _service.Events.WaitFor<TamperProof>(e => e.Action == "Start");
             int mark = _service.Events.Mark();
 
-            ProbeManager.GetInstance.StopProcessing();
+            ServiceFixture.Crash(ProbeManager.GetInstance.OnTamperEvent);
 
             _service.Events.WaitFor<TamperProof>(e => e.Action == nameof(ProbeManager), mark);
         }
