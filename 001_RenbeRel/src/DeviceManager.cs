@@ -812,7 +812,7 @@ namespace RenbeRel
             }
             catch (Exception e)
             {
-                _logService.LogError($"DumpAllNetworkInterfaces exception {e}");
+                _logService.LogError($"TunnelService: SetIPv6State exception {e}");
             }
         }
 

@@ -313,7 +313,7 @@ namespace RenbeRel
 
         /// <summary>
         /// Sets up the flow of one application, in the given session or a new one: the app's names
-        /// are resolved, given NRPT rules and DNS flows, and the filters take the addresses. The
+        /// are given NRPT rules and DNS flows, then resolved, and the filters take the addresses. The
         /// work is done on a copy, which replaces the published flow when done; an earlier flow of
         /// the app is replaced in the engine after the new one is in.
         /// </summary>
@@ -338,11 +338,14 @@ namespace RenbeRel
                 var appData = app.Clone();
                 appData.application_access.network_access.destination_details ??= new List<DestinationDetails>();
                 var dnsInfos = _configurationState.dns_info ?? new List<DnsInfo>();
-                await MonitorHosts(appData);
-                await _flowService.ResolveHostName(appData);
+                // The NRPT rules and DNS flows take the app's names first, so that names only the
+                // policy's DNS servers know are resolved through them; resolving then extends
+                // the same list with the addresses.
                 flowInfo.DestinationDetails = appData.application_access.network_access.destination_details;
                 await DnsService.GetInstance.AddNrptForDomain(appData, dnsInfos, flowInfo);
                 await _flowService.AddDnsFlow(dnsInfos, flowInfo);
+                await MonitorHosts(appData);
+                await _flowService.ResolveHostName(appData);
 
                 // The DNS flow needed the names; the filters take the addresses they resolved to.
                 flowInfo.DestinationDetails.RemoveAll(destination => FlowService.IsHostName(destination.destination));
@@ -504,13 +507,12 @@ namespace RenbeRel
         }
 
         /// <summary>
-        /// Starts a new session for the app and sends its end to the driver; an expired flow is
-        /// connected again.
+        /// Starts a new session for a connected app and sends its end to the driver; an expired
+        /// flow stays expired until the user signs in again.
         /// </summary>
         private void ExtendSession(string appId)
         {
-            if (!_flowData.applicationFlowInfo.TryGetValue(appId, out var flowInfo) ||
-                (flowInfo.FlowState != FlowState.connected && flowInfo.FlowState != FlowState.expired))
+            if (!_flowData.applicationFlowInfo.TryGetValue(appId, out var flowInfo) || flowInfo.FlowState != FlowState.connected)
             {
                 return;
             }
@@ -518,7 +520,6 @@ namespace RenbeRel
             lock (_flowData.globalLock)
             {
                 flowInfo.ApplicationSession = NewSession(FindNetworkApp(appId)?.application_access.network_access.authentication_timeout);
-                flowInfo.FlowState = FlowState.connected;
             }
             _logService.LogInfo($"Session of app {flowInfo.ApplicationName} extended to {flowInfo.ApplicationSession.ExpireTime}");
             _flowService.PublishIoctlEvent(new FlowService.IoctlMessage { type = FlowService.IoctlMessageType.SessionExpiration, data = flowInfo });
@@ -630,7 +631,7 @@ namespace RenbeRel
 
         private List<string> ExemptedNetworks()
         {
-            return _configurationState.ts?.connection_profile?.routing?.exempted_networks ?? new List<string>();
+            return (_configurationState.ts?.connection_profile?.routing?.exempted_networks ?? new List<string>()).Select(TunnelManager.ExemptedNetworkToCidr).ToList();
         }
 
         /// <summary>

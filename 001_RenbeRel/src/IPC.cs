@@ -351,8 +351,9 @@ namespace RenbeRel
         private void PublishCurrentState()
         {
             StateStore stateStore = StateStore.GetInstance;
-            Replay(stateStore.ConfigurationData);
+            // In the order of a normal start: the UI reads the configuration against the authentication.
             Replay(stateStore.AuthenticationData);
+            Replay(stateStore.ConfigurationData);
             Replay(stateStore.TunnelData);
             Replay(stateStore.DeviceStatusData);
             Replay(stateStore.FlowStateData);

@@ -219,8 +219,8 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
                 // FAILED is raised again every fourth error after that.
                 if (persistentSocketErrorCount > PERSISTENT_SOCKET_ERROR_FAIL_TRIGGER)
                 {
-                    _logService.LogError($"Probe to {prober.Destination.ip} exceeded socket error count {persistentSocketErrorCount} ");
                     persistentSocketErrorCount = 0;
+                    _logService.LogError($"Probe to {prober.Destination.ip} exceeded socket error count {persistentSocketErrorCount} ");
 
                     HandleProbeResult(prober, null, tunnelName);
                 }

@@ -1145,7 +1145,9 @@ namespace RenbeRel
 
             TunnelConfig.Changes changes = TunnelConfig.Changes.None;
 
-            if (!configuration.client_ip.Equals(other.client_ip))
+            // A new registration (a new session after a sign-out) may keep the address but brings a new key pair.
+            if (!configuration.client_ip.Equals(other.client_ip) ||
+                configuration._keyPair != null && other._keyPair != null && !configuration._keyPair.PublicKey.SequenceEqual(other._keyPair.PublicKey))
             {
                 changes |= TunnelConfig.Changes.Interface;
             }
@@ -1456,6 +1458,19 @@ namespace RenbeRel
             }
         }
 
+        /// <summary>An exempted network with its dotted subnet mask as a CIDR prefix length.</summary>
+        public static string ExemptedNetworkToCidr(string network)
+        {
+            // convert dotted subnet masks to cidr prefix length
+            string[] hostMask = network.Split('/');
+            if (network.Contains('/') && hostMask[1].Length > 2)
+            {
+                int number = IPAddress.Parse(hostMask[1]).GetAddressBytes().Sum(b => Convert.ToString(b, toBase: 2).Count(c => c == '1'));
+                return $"{hostMask[0]}/{number}";
+            }
+            return network;
+        }
+
         /// <summary>
         /// Turns exempted_networks into CIDR routes and adds a /32 for every cached address of the
         /// exempted hosts. Entries that parse as a URL or DNS name are skipped here, because their
@@ -1471,17 +1486,7 @@ namespace RenbeRel
             {
                 if (GetHostFromUrlOrRoute(network) is null)
                 {
-                    // convert dotted subnet masks to cidr prefix length
-                    string[] hostMask = network.Split('/');
-                    if (network.Contains('/') && hostMask[1].Length > 2)
-                    {
-                        int number = IPAddress.Parse(hostMask[1]).GetAddressBytes().Sum(b => Convert.ToString(b, toBase: 2).Count(c => c == '1'));
-                        exempted.Add($"{hostMask[0]}/{number}");
-                    }
-                    else
-                    {
-                        exempted.Add(network);
-                    }
+                    exempted.Add(ExemptedNetworkToCidr(network));
                 }
             }
 

@@ -20,7 +20,8 @@ namespace RenbeRel.Tests
         public const string Wiki = "0b5e7a52-3f7e-4f0e-9a43-6a1d2c9e8f01", Mail = "1d6f3a90-2c4b-4e7d-8f15-9b0a7c6e5d02",
             Chat = "2e7a4b81-3d5c-4f6e-9a26-8c1b0d7f6e03", Wide = "3f8b5c72-4e6d-4a7f-8b37-7d2c1e0a9f04",
             Git = "7c1d9e20-5b6a-4e8f-8c3d-2f4a6b8e0d12", Docs = "8d2eaf31-6c7b-4f90-9d4e-3a5b7c9f1e13",
-            DnsId = "6f1c2a55-8d1e-4c3b-9a57-0c2b1e4d7a10";
+            Intra = "9e3fb042-7d8c-4a01-8e5f-4b6c8d0a2f14", DnsId = "6f1c2a55-8d1e-4c3b-9a57-0c2b1e4d7a10",
+            CorpDnsId = "5a0d3b66-9e2f-4d4c-8b68-1d3c2f5e8b11";
 
         private ServiceFixture _service;
         private JsonNode _applications, _dnsInfo;
@@ -35,7 +36,7 @@ namespace RenbeRel.Tests
             int mark = service.Events.Mark();
             service.UpdatePolicy(p =>
             {
-                p["config"]["dns_info"] = JsonNode.Parse($$"""[{"id":"{{DnsId}}","servers":["127.0.0.53"],"domains":["localhost"]}]""");
+                p["config"]["dns_info"] = JsonNode.Parse($$"""[{"id":"{{DnsId}}","servers":["127.0.0.53"],"domains":["localhost"]},{"id":"{{CorpDnsId}}","servers":["127.0.0.53"],"domains":["corp.example"]}]""");
                 // Mail connects whenever access goes on; its session never ends (timeout 0), so
                 // AuthenticationManager times only the apps a test connects.
                 p["config"]["applications"] = new JsonArray(
@@ -44,7 +45,8 @@ namespace RenbeRel.Tests
                     App(Chat, "on_demand", """{"destination":"10.40.0.9","protocol":"UDP","ports":"5060"}""", 3),
                     App(Wide, "on_demand", """{"destination":"10.50.0.1-10.50.0.200","protocol":"TCP","ports":"443"}"""),
                     App(Git, "on_demand", """{"destination":"localhost","protocol":"TCP","ports":"22"}"""),
-                    App(Docs, "on_demand", """{"destination":"localhost","protocol":"TCP","ports":"80"}"""));
+                    App(Docs, "on_demand", """{"destination":"localhost","protocol":"TCP","ports":"80"}"""),
+                    App(Intra, "on_demand", """{"destination":"git.corp.example","protocol":"TCP","ports":"443"}"""));
             });
             service.Events.WaitFor<Configuration>(e => e.State?.applications?.Any(a => a.id == Docs) == true, mark, 30);
         }
@@ -158,20 +160,25 @@ namespace RenbeRel.Tests
         }
 
         [Fact]
-        public void ExpiredSessionIsExtendedAndTheDriverToldItsEnd()
+        public void SessionIsExtendedWhileConnectedAndAnExpiredOneStaysExpired()
         {
             Access(true);
             int mark = _service.Events.Mark();
-            Assert.Equal(FlowState.connected, Command(UICommandApp.CONNECT, FlowPolicy.Chat).FlowState);
-            // Its 3 s session runs out: AuthenticationManager says so, the flow turns expired.
-            _service.Events.WaitFor<FlowData>(e => State(e.State, FlowPolicy.Chat) == FlowState.expired, mark, 30);
+            var connected = Command(UICommandApp.CONNECT, FlowPolicy.Chat);
+            Assert.Equal(FlowState.connected, connected.FlowState);
+            var firstEnd = connected.ApplicationSession.ExpireTime;
 
             long log = LogLength();
             var chat = Command(UICommandApp.MPA_APP_EXTEND_SESSION, FlowPolicy.Chat);
             Assert.Equal(FlowState.connected, chat.FlowState);
-            Assert.True(chat.ApplicationSession.ExpireTime > DateTime.UtcNow);
+            Assert.True(chat.ApplicationSession.ExpireTime > firstEnd);
             // The new end went to the driver, whose log line came back on the event channel.
             WaitForLog($"Driver Log: Session of app {FlowPolicy.Chat} ends at {(ulong)(chat.ApplicationSession.ExpireTime - DateTime.UnixEpoch).TotalSeconds}", log);
+
+            // Its 3 s session runs out: AuthenticationManager says so, the flow turns expired, and
+            // only a new sign-in renews it.
+            _service.Events.WaitFor<FlowData>(e => State(e.State, FlowPolicy.Chat) == FlowState.expired, mark, 30);
+            Assert.Equal(FlowState.expired, Command(UICommandApp.MPA_APP_EXTEND_SESSION, FlowPolicy.Chat).FlowState);
         }
 
         [Fact]
@@ -187,6 +194,12 @@ namespace RenbeRel.Tests
             int mark = _service.Events.Mark();
             try
             {
+                // An exempted network written with its mask reaches the flow in the form it reads.
+                long log = LogLength();
+                _service.UpdatePolicy(p => profile["routing"]["exempted_networks"] = new JsonArray("192.168.77.0/255.255.255.0"));
+                WaitForLog("Traffic steering flow connected", log);
+                _service.UpdatePolicy(p => profile["routing"]["exempted_networks"] = new JsonArray());
+
                 _service.UpdatePolicy(p => profile["selective_traffic_steering"] = new JsonArray());
                 _service.Events.WaitFor<FlowData>(e => State(e.State, StsApp) == null, mark, 30);
                 Assert.All(filters, key => Assert.Null(Filter(key)));
@@ -222,6 +235,14 @@ namespace RenbeRel.Tests
             Command(UICommandApp.DISCONNECT, FlowPolicy.Docs);
             Assert.DoesNotContain(localServer, Filter(FlowService.MPA_TRANSPORT_ENCAPS_FILTER_V4) ?? new List<uint>());
             WaitForLog("Stopping the poll timer", log);
+        }
+
+        [Fact]
+        public void NameOnlyThePolicyDnsServersKnowGetsItsDnsFlow()
+        {
+            Access(true);
+            var intra = Command(UICommandApp.CONNECT, FlowPolicy.Intra);
+            Assert.Contains(FlowPolicy.CorpDnsId, intra.ApplicationFilterInfo.DnsInfoIds);
         }
 
         [Fact]

@@ -55,6 +55,9 @@ namespace RenbeRel.Tests
             Assert.Equal("#", (string)profile["signout_settings"]["signout_password"]);
             Assert.Equal("#", (string)Command("authentication")["params"]["Token"]);
             Command("Tunnel");
+            // As in a normal start, the authentication comes before the configuration that the UI reads against it.
+            lock (_received)
+                Assert.True(_received.FindIndex(m => (string)m["command"] == "authentication") < _received.FindIndex(m => (string)m["command"] == "configuration"));
         }
 
         [Fact]

@@ -363,5 +363,50 @@ namespace RenbeRel.Tests
 
             Assert.Equal(new[] { "10.1.2.3/32", "10.2.0.0/16", "10.3.0.1/32", "10.3.0.2/32" }, flows.GetAllConnectedIPs());
         }
+
+        // A new session after a sign-out registers a new key pair on the address the sign-out freed
+        // (here the policy's only one), and its tunnel comes up.
+        [Fact]
+        public void NewSessionAfterSignOutBringsTheTunnelUp()
+        {
+            string clientIp = StateStore.GetInstance.ConfigurationData.client_ip;
+            _service.UpdatePolicy(p => p["client_ip_range"] = new JsonObject { ["first"] = clientIp, ["last"] = clientIp });
+            int mark = _service.Events.Mark(), serverMark;
+            lock (_service.ServerOutput) serverMark = _service.ServerOutput.Count;
+            SignOut();
+            Await("STOPPED", mark, 30);
+            // The user signs in again once the sign-out is done.
+            Until(() => { lock (_service.ServerOutput) return _service.ServerOutput.Skip(serverMark).Any(line => line.StartsWith("POST /v1/logout")); }, 20);
+            Thread.Sleep(1000);
+
+            var registered = _service.SignIn(OtherToken);
+            Assert.Equal(clientIp, registered.config.client_ip);
+            Until(() => Info.Status == "Connected", 60);
+            Assert.True(TunnelService.IsTunnelInterfaceUp(out _));
+
+            RestorePolicy();
+            _service.SignIn(LoginToken);
+        }
+
+        // A selective-traffic-steering tunnel keeps 0.0.0.0/0 in its peer's allowed IPs only (the
+        // flow filters steer its ports); a full tunnel routes it as two halves.
+        [Fact]
+        public void OnlyAFullTunnelTakesTheDefaultRoute()
+        {
+            Assert.Contains("0.0.0.0/0", TunnelService.GetConfigAsString());
+            Assert.DoesNotContain("0.0.0.0/1", TunnelRoutes());
+
+            int mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => Profile(p)["selective_traffic_steering"] = new JsonArray());
+            Await("STARTED", mark, 30);
+            Assert.Contains("0.0.0.0/1", TunnelRoutes());
+            Assert.Contains("128.0.0.0/1", TunnelRoutes());
+        }
+
+        private static List<string> TunnelRoutes()
+        {
+            var routes = (System.Collections.IDictionary)typeof(TunnelService).GetField("_tunnelRoutes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(TunnelService.GetInstance);
+            return routes.Keys.Cast<string>().ToList();
+        }
     }
 }

@@ -1,8 +1,3 @@
-using System.Collections.Generic;
-using System.Net;
-using System.Threading.Tasks;
-using RenbeRel.Models;
-
 namespace RenbeRel.Services.Dns
 {
     /// <summary>
@@ -15,16 +10,5 @@ namespace RenbeRel.Services.Dns
     /// </summary>
     public interface IDnsService
     {
-        Task<IPHostEntry> MonitorDns(string host, DnsChangedHandler handler);
-
-        void UnMonitorDns(string host, DnsChangedHandler handler);
-
-        Task<IPHostEntry> GetIpHostEntryForHost(string host, bool clearCache = true);
-
-        Task<bool> AddNrptForDomain(AppData appData, List<DnsInfo> dnsInfos, ApplicationFlowInfo flowInfo);
-
-        Task<bool> RemoveAllNrptRuleAdded(ApplicationFlowInfo flowInfo, FlowData flowData);
-
-        void InitNRPTRulesFromApplicationFlowInfos(FlowData flowData);
     }
 }

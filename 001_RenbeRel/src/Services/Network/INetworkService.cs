@@ -11,10 +11,5 @@ namespace RenbeRel.Services.Network
     /// </summary>
     public interface INetworkService
     {
-        bool IsAvailable { get; }
-
-        event NetworkStatusChangedHandler AvailabilityChanged;
-
-        bool IsNetworkAvailable();
     }
 }

@@ -314,7 +314,9 @@ namespace RenbeRel.Services.Tunnel
             }
             _config = config;
 
-            bool fullTunnel = config.Peers.Any(peer => peer.AllowedIPs.Contains(DEFAULT_ROUTE));
+            // A selective-traffic-steering tunnel keeps 0.0.0.0/0 in its peer's allowed IPs only:
+            // the flow filters steer its ports, so it takes no default route.
+            bool fullTunnel = !config.IsStsTunnel && config.Peers.Any(peer => peer.AllowedIPs.Contains(DEFAULT_ROUTE));
             if (fullTunnel)
             {
                 RemoveIPv6DefaultRoutes();
@@ -327,7 +329,7 @@ namespace RenbeRel.Services.Tunnel
             // The default route goes in as its two halves, which win over any default route of the
             // direct interface whatever the metrics.
             var tunnelRoutes = new Dictionary<string, MIB_IPFORWARD_ROW2>();
-            foreach (string allowedIp in config.Peers.SelectMany(peer => peer.AllowedIPs))
+            foreach (string allowedIp in config.Peers.SelectMany(peer => peer.AllowedIPs).Where(allowedIp => fullTunnel || allowedIp != DEFAULT_ROUTE))
             {
                 var routes = allowedIp == DEFAULT_ROUTE ? new[] { "0.0.0.0/1", "128.0.0.0/1" } : new[] { allowedIp };
                 foreach (string route in routes)
