@@ -1,8 +1,8 @@
 /* Stand-in for advapi32.dll (see win32.targets): the Credential Manager, the service control
-   manager, well-known SIDs and ACLs, and CreateProcessAsUser.
+   manager, well-known SIDs and ACLs.
    Credentials are kept in a file so that they outlive the process: $WIN32_STUB_CREDENTIALS, else
    $HOME/.win32stub/credentials (else /tmp/win32stub-<uid>/credentials). One line per credential,
-   its fields in hex; a session credential (CRED_PERSIST_SESSION) lasts until the machine restarts. */
+   its fields in hex; only local-machine persistence (CRED_PERSIST_LOCAL_MACHINE) is kept here. */
 #define _GNU_SOURCE
 #include "win32.h"
 #include <fcntl.h>
@@ -16,9 +16,7 @@
 /* ---- Credential Manager ---- */
 
 #define CRED_TYPE_MAXIMUM 7
-#define CRED_PERSIST_SESSION 1
-#define CRED_PERSIST_ENTERPRISE 3
-#define CRED_PRESERVE_CREDENTIAL_BLOB 1
+#define CRED_PERSIST_LOCAL_MACHINE 2
 #define CRED_MAX_CREDENTIAL_BLOB_SIZE (5 * 512)
 
 typedef struct { DWORD dwLowDateTime, dwHighDateTime; } FILETIME;
@@ -38,7 +36,6 @@ typedef struct {
 typedef struct {
     DWORD type, persist, flags, blob_size;
     ULONGLONG written;
-    char boot[40];
     WCHAR *target, *comment, *alias, *user;
     BYTE *blob;
 } stored_cred;
@@ -63,16 +60,6 @@ static void credential_path(char *path, size_t size)
         snprintf(dir, sizeof dir, "/tmp/win32stub-%u", (unsigned)getuid());
     mkdir(dir, 0700);
     snprintf(path, size, "%s/credentials", dir);
-}
-
-static void boot_id(char id[40])
-{
-    FILE *f = fopen("/proc/sys/kernel/random/boot_id", "r");
-    if (!f || !fgets(id, 40, f))
-        strcpy(id, "unknown");
-    id[strcspn(id, "\n")] = 0;
-    if (f)
-        fclose(f);
 }
 
 static void write_hex(FILE *f, const void *data, size_t size)
@@ -105,7 +92,7 @@ static void free_cred(stored_cred *c)
     free(c->target), free(c->comment), free(c->alias), free(c->user), free(c->blob);
 }
 
-static void load_store(FILE *f, cred_store *store, const char *boot)
+static void load_store(FILE *f, cred_store *store)
 {
     char *line = NULL;
     size_t capacity = 0, size;
@@ -114,10 +101,10 @@ static void load_store(FILE *f, cred_store *store, const char *boot)
         stored_cred c = { 0 };
         char *cursor = line;
         unsigned long long written;
-        if (sscanf(line, "%u %u %u %llx %39s", &c.type, &c.persist, &c.flags, &written, c.boot) != 5)
+        if (sscanf(line, "%u %u %u %llx", &c.type, &c.persist, &c.flags, &written) != 4)
             continue;
         c.written = written;
-        for (int skip = 0; skip < 5; skip++)
+        for (int skip = 0; skip < 4; skip++)
             strsep(&cursor, " ");
         c.target = read_hex(&cursor, &size);
         c.comment = read_hex(&cursor, &size);
@@ -126,7 +113,7 @@ static void load_store(FILE *f, cred_store *store, const char *boot)
         c.blob = read_hex(&cursor, &size);
         c.blob_size = (DWORD)size;
         stored_cred *items = c.target ? realloc(store->items, (store->count + 1) * sizeof c) : NULL;
-        if (!items || (c.persist == CRED_PERSIST_SESSION && strcmp(c.boot, boot) != 0))
+        if (!items)
         {
             free_cred(&c);
             continue;
@@ -145,7 +132,7 @@ static void save_store(FILE *f, const cred_store *store)
     for (size_t i = 0; i < store->count; i++)
     {
         const stored_cred *c = &store->items[i];
-        fprintf(f, "%u %u %u %llx %s ", c->type, c->persist, c->flags, (unsigned long long)c->written, c->boot);
+        fprintf(f, "%u %u %u %llx ", c->type, c->persist, c->flags, (unsigned long long)c->written);
         write_hex(f, c->target, stub_wlen(c->target) * 2);
         write_hex(f, c->comment, stub_wlen(c->comment) * 2);
         write_hex(f, c->alias, stub_wlen(c->alias) * 2);
@@ -158,9 +145,7 @@ static void save_store(FILE *f, const cred_store *store)
 
 /* One call on the store: what it is given and what it finds. */
 typedef struct {
-    char boot[40];
     const CREDENTIALW *given;
-    DWORD flags;
     const WCHAR *target;
     DWORD type;
     CREDENTIALW *found;
@@ -174,7 +159,6 @@ static DWORD with_store(cred_change change, cred_call *call)
 {
     char path[4200];
     credential_path(path, sizeof path);
-    boot_id(call->boot);
     int fd = open(path, O_RDWR | O_CREAT | O_CLOEXEC, 0600);
     FILE *f = fd < 0 ? NULL : fdopen(fd, "r+");
     if (!f)
@@ -182,7 +166,7 @@ static DWORD with_store(cred_change change, cred_call *call)
     flock(fd, LOCK_EX);
     cred_store store = { 0 };
     int changed = 0;
-    load_store(f, &store, call->boot);
+    load_store(f, &store);
     DWORD error = change(&store, call, &changed);
     if (changed)
         save_store(f, &store);
@@ -205,19 +189,11 @@ static DWORD write_cred(cred_store *store, cred_call *call, int *changed)
 {
     const CREDENTIALW *given = call->given;
     stored_cred *old = find_cred(store, given->TargetName, given->Type);
-    stored_cred c = { given->Type, given->Persist, given->Flags, given->CredentialBlobSize, stub_filetime_now(), "-",
+    stored_cred c = { given->Type, given->Persist, given->Flags, given->CredentialBlobSize, stub_filetime_now(),
                       stub_wdup(given->TargetName), stub_wdup(given->Comment), stub_wdup(given->TargetAlias),
                       stub_wdup(given->UserName), malloc(given->CredentialBlobSize + 1) };
-    if (given->Persist == CRED_PERSIST_SESSION)
-        memcpy(c.boot, call->boot, sizeof c.boot);
     if (c.blob && given->CredentialBlobSize)
         memcpy(c.blob, given->CredentialBlob, given->CredentialBlobSize);
-    if (old && (call->flags & CRED_PRESERVE_CREDENTIAL_BLOB))
-    {
-        free(c.blob);
-        c.blob = old->blob, c.blob_size = old->blob_size;
-        old->blob = NULL;
-    }
     stored_cred *items = old ? store->items : realloc(store->items, (store->count + 1) * sizeof c);
     if (!items || !c.target || !c.blob)
         return free_cred(&c), ERROR_NOT_ENOUGH_MEMORY;
@@ -229,13 +205,14 @@ static DWORD write_cred(cred_store *store, cred_call *call, int *changed)
     return 0;
 }
 
+/* No write flag (CRED_PRESERVE_CREDENTIAL_BLOB) applies here. */
 EXPORT BOOL CredWriteW(const CREDENTIALW *credential, DWORD flags)
 {
+    (void)flags;
     if (!credential || !stub_wlen(credential->TargetName) || credential->Type == 0 || credential->Type >= CRED_TYPE_MAXIMUM ||
-        credential->Persist < CRED_PERSIST_SESSION || credential->Persist > CRED_PERSIST_ENTERPRISE ||
-        credential->CredentialBlobSize > CRED_MAX_CREDENTIAL_BLOB_SIZE)
+        credential->Persist != CRED_PERSIST_LOCAL_MACHINE || credential->CredentialBlobSize > CRED_MAX_CREDENTIAL_BLOB_SIZE)
         return stub_fail(ERROR_INVALID_PARAMETER);
-    cred_call call = { .given = credential, .flags = flags };
+    cred_call call = { .given = credential };
     DWORD error = with_store(write_cred, &call);
     return error ? stub_fail(error) : stub_ok();
 }
@@ -330,13 +307,6 @@ EXPORT HANDLE OpenServiceW(HANDLE manager, const WCHAR *name, DWORD access)
     int known = stub_find(manager, K_SCM) != NULL;
     stub_unlock();
     return stub_fail(known ? ERROR_SERVICE_DOES_NOT_EXIST : ERROR_INVALID_HANDLE), NULL;
-}
-
-/* Only a handle from OpenServiceW names a service, and there is none here. */
-EXPORT BOOL ChangeServiceConfig2W(HANDLE service, DWORD info_level, void *info)
-{
-    (void)service, (void)info_level, (void)info;
-    return stub_fail(ERROR_INVALID_HANDLE);
 }
 
 EXPORT BOOL CloseServiceHandle(HANDLE handle)
@@ -452,17 +422,4 @@ EXPORT DWORD SetEntriesInAcl(DWORD count, const EXPLICIT_ACCESS *entries, ACL *o
     }
     *result = acl;
     return acl ? ERROR_SUCCESS : ERROR_NOT_ENOUGH_MEMORY;
-}
-
-/* ---- processes ---- */
-
-/* A token comes only from WTSQueryUserToken, and nobody is logged on here to have one. */
-EXPORT BOOL CreateProcessAsUser(HANDLE token, const WCHAR *application, WCHAR *command_line, void *process_attributes,
-                                void *thread_attributes, BOOL inherit_handles, DWORD creation_flags, void *environment,
-                                const WCHAR *current_directory, void *startup_info, void *process_information)
-{
-    (void)token, (void)application, (void)command_line, (void)process_attributes, (void)thread_attributes;
-    (void)inherit_handles, (void)creation_flags, (void)environment, (void)current_directory, (void)startup_info;
-    (void)process_information;
-    return stub_fail(ERROR_INVALID_HANDLE);
 }

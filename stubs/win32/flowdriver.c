@@ -1,9 +1,9 @@
 /* Stand-in for the flow driver that the service opens with CreateFile("\\.\MPAFilter") and talks to
-   with DeviceIoControl (see kernel32.c for the I/O manager in front of it). It keeps the session
-   end of each application it is told about, and answers the two kinds of pended reads (driver log
-   lines and flow statistics) when it has something to say: every request it handles gives a log
-   line, and a flow-statistic request gives one statistic per application it knows. Requests still
-   pending when the handle closes are cancelled. Layouts are the service's (FlowService.Types.cs). */
+   with DeviceIoControl (see kernel32.c for the I/O manager in front of it). It takes the session end
+   of each application it is told about, and answers the pended reads of driver log lines: every
+   request it handles gives a log line. No packet passes through it, so the pended reads of flow
+   statistics get no answer. Requests still pending when the handle closes are cancelled. Layouts
+   are the service's (FlowService.Types.cs). */
 #define _GNU_SOURCE
 #include "win32.h"
 #include <stdarg.h>
@@ -14,11 +14,8 @@
 
 #define IOCTL(function) (0x220000u | ((function) << 2)) /* FILE_DEVICE_UNKNOWN, buffered, any access */
 #define IOCTL_SESSION_EXPIRE_TIME IOCTL(0x800)
-#define IOCTL_FLOW_STATISTIC IOCTL(0x801)
 #define IOCTL_LOG_EVENT IOCTL(0x802)
 #define IOCTL_STAT_EVENT IOCTL(0x803)
-#define IOCTL_APP_START IOCTL(0x804)
-#define IOCTL_APP_EXIT IOCTL(0x805)
 #define MAX_EVENT_MSG_LENGTH 2048
 #define MAX_OPEN 8
 #define MAX_QUEUED 64
@@ -31,11 +28,9 @@ typedef struct { uint64_t dropped, discarded, error, sent, received, last_send_t
 typedef struct { uint32_t sequence; GUID app; flow_tuple tuple; packet_count count; } event_stat;
 _Static_assert(sizeof(session_buffer) == 24 && sizeof(event_msg) == 2056 && sizeof(event_stat) == 88, "driver layouts");
 
-typedef struct session { struct session *next; session_buffer value; } session;
-typedef struct answer { struct answer *next; DWORD code; DWORD size; union { event_msg msg; event_stat stat; } data; } answer;
+typedef struct answer { struct answer *next; DWORD code; DWORD size; event_msg data; } answer;
 
 static flow_device *open_devices[MAX_OPEN];
-static session *sessions;
 static answer *queued;
 static uint32_t next_sequence = 1;
 
@@ -89,20 +84,12 @@ static void log_line(const char *format, ...)
         return;
     va_list args;
     va_start(args, format);
-    int length = vsnprintf(a->data.msg.text, MAX_EVENT_MSG_LENGTH, format, args);
+    int length = vsnprintf(a->data.text, MAX_EVENT_MSG_LENGTH, format, args);
     va_end(args);
     a->code = IOCTL_LOG_EVENT;
     a->size = sizeof(event_msg);
-    a->data.msg.length = length < MAX_EVENT_MSG_LENGTH ? (uint32_t)length : MAX_EVENT_MSG_LENGTH - 1;
+    a->data.length = length < MAX_EVENT_MSG_LENGTH ? (uint32_t)length : MAX_EVENT_MSG_LENGTH - 1;
     answer_read(a);
-}
-
-static session *find_session(const GUID *app)
-{
-    for (session *s = sessions; s; s = s->next)
-        if (memcmp(&s->value.app, app, sizeof *app) == 0)
-            return s;
-    return NULL;
 }
 
 static DWORD set_session_end(flow_request *request)
@@ -110,15 +97,6 @@ static DWORD set_session_end(flow_request *request)
     if (request->in_len < sizeof(session_buffer))
         return ERROR_INVALID_PARAMETER;
     const session_buffer *given = (const session_buffer *)request->in;
-    session *s = find_session(&given->app);
-    if (!s)
-    {
-        if (!(s = calloc(1, sizeof *s)))
-            return ERROR_NOT_ENOUGH_MEMORY;
-        s->next = sessions;
-        sessions = s;
-    }
-    s->value = *given;
     char app[37];
     guid_text(&given->app, app);
     log_line("Session of app %s ends at %llu", app, (unsigned long long)given->session_time);
@@ -127,29 +105,6 @@ static DWORD set_session_end(flow_request *request)
         memcpy(request->out, given, sizeof *given);
         request->bytes = sizeof *given;
     }
-    return 0;
-}
-
-/* One statistic per application the driver knows (or for the one named by the request). No
-   packet passes through this stand-in, so the counters are the ones it has: none. */
-static DWORD flow_statistic(flow_request *request)
-{
-    const GUID *only = request->in_len >= sizeof(GUID) ? (const GUID *)request->in : NULL;
-    int count = 0;
-    for (session *s = sessions; s; s = s->next)
-    {
-        if (only && memcmp(only, &s->value.app, sizeof *only) != 0)
-            continue;
-        answer *a = calloc(1, sizeof *a);
-        if (!a)
-            return ERROR_NOT_ENOUGH_MEMORY;
-        a->code = IOCTL_STAT_EVENT;
-        a->size = sizeof(event_stat);
-        a->data.stat.app = s->value.app;
-        answer_read(a);
-        count++;
-    }
-    log_line("Flow statistics requested: %d application(s)", count);
     return 0;
 }
 
@@ -181,16 +136,10 @@ DWORD flowdrv_ioctl(flow_request *request)
     {
     case IOCTL_SESSION_EXPIRE_TIME:
         return set_session_end(request);
-    case IOCTL_FLOW_STATISTIC:
-        return flow_statistic(request);
     case IOCTL_LOG_EVENT:
         return read_events(request, sizeof(event_msg));
     case IOCTL_STAT_EVENT:
         return read_events(request, sizeof(event_stat));
-    case IOCTL_APP_START:
-    case IOCTL_APP_EXIT:
-        log_line("Application %s (%u bytes)", request->code == IOCTL_APP_START ? "start" : "exit", request->in_len);
-        return 0;
     default:
         return ERROR_INVALID_FUNCTION;
     }

@@ -26,10 +26,7 @@
 #define FWP_ACTION_FLAG_CALLOUT 0x4000u
 #define FWPM_GENERAL_CONTEXT 8u
 
-enum { FWP_EMPTY, FWP_UINT8, FWP_UINT16, FWP_UINT32, FWP_UINT64, FWP_INT8, FWP_INT16, FWP_INT32, FWP_INT64, FWP_FLOAT,
-       FWP_DOUBLE, FWP_BYTE_ARRAY16_TYPE, FWP_BYTE_BLOB_TYPE, FWP_SID, FWP_SECURITY_DESCRIPTOR_TYPE,
-       FWP_TOKEN_INFORMATION_TYPE, FWP_TOKEN_ACCESS_INFORMATION_TYPE, FWP_UNICODE_STRING_TYPE, FWP_BYTE_ARRAY6_TYPE,
-       FWP_V4_ADDR_MASK = 0x100, FWP_V6_ADDR_MASK, FWP_RANGE_TYPE };
+enum { FWP_UINT64 = 4, FWP_V4_ADDR_MASK = 0x100, FWP_RANGE_TYPE = 0x102 };
 
 typedef struct { WCHAR *name, *description; } FWPM_DISPLAY_DATA0;
 typedef struct { uint32_t size; uint8_t *data; } FWP_BYTE_BLOB;
@@ -107,34 +104,19 @@ static void copy_blob(void *root, FWP_BYTE_BLOB *blob)
     blob->data = arena_add(root, blob->data, blob->size);
 }
 
-/* The value with what its union points to copied along. */
+/* The value with what its union points to copied along, for the types the service gives: UINT8
+   to UINT64, V4_ADDR_MASK and RANGE. */
 static void copy_value(void *root, FWP_VALUE0 *value)
 {
-    static const uint8_t fixed[] = { [FWP_UINT64] = 8, [FWP_INT64] = 8, [FWP_DOUBLE] = 8, [FWP_BYTE_ARRAY16_TYPE] = 16, [FWP_BYTE_ARRAY6_TYPE] = 6 };
     void *p = value->value.pointer;
-    uint32_t type = value->type;
-    if (type < sizeof fixed && fixed[type])
-        value->value.pointer = arena_add(root, p, fixed[type]);
-    else if (type == FWP_V4_ADDR_MASK || type == FWP_V6_ADDR_MASK)
-        value->value.pointer = arena_add(root, p, type == FWP_V4_ADDR_MASK ? 8 : 17);
-    else if (type == FWP_BYTE_BLOB_TYPE || type == FWP_SECURITY_DESCRIPTOR_TYPE || type == FWP_TOKEN_ACCESS_INFORMATION_TYPE)
-    {
-        FWP_BYTE_BLOB *blob = value->value.pointer = arena_add(root, p, sizeof(FWP_BYTE_BLOB));
-        if (blob)
-            copy_blob(root, blob);
-    }
-    else if (type == FWP_SID)
-        value->value.pointer = p ? arena_add(root, p, 8 + 4 * ((uint8_t *)p)[1]) : NULL;
-    else if (type == FWP_UNICODE_STRING_TYPE)
-        value->value.pointer = copy_text(root, p);
-    else if (type == FWP_RANGE_TYPE)
+    if (value->type == FWP_UINT64 || value->type == FWP_V4_ADDR_MASK)
+        value->value.pointer = arena_add(root, p, 8);
+    else if (value->type == FWP_RANGE_TYPE)
     {
         FWP_RANGE0 *range = value->value.pointer = arena_add(root, p, sizeof(FWP_RANGE0));
         if (range)
             copy_value(root, &range->low), copy_value(root, &range->high);
     }
-    else if (type == FWP_TOKEN_INFORMATION_TYPE)
-        value->value.pointer = NULL; /* not kept */
 }
 
 enum { O_PROVIDER, O_SUBLAYER, O_CALLOUT, O_CONTEXT, O_FILTER };
@@ -170,7 +152,6 @@ static void *copy_object(int type, const void *source)
     {
         FWPM_FILTER0 *filter = root;
         copy_value(root, &filter->weight);
-        copy_value(root, &filter->effectiveWeight);
         filter->filterCondition = arena_add(root, filter->filterCondition, filter->numFilterConditions * sizeof(FWPM_FILTER_CONDITION0));
         for (uint32_t i = 0; filter->filterCondition && i < filter->numFilterConditions; i++)
             copy_value(root, &filter->filterCondition[i].conditionValue);
@@ -301,15 +282,7 @@ static DWORD add(HANDLE handle, int type, const void *given, uint64_t *id)
     if (is_zero(data))
         UuidCreate(data);
     if (type == O_FILTER)
-    {
-        FWPM_FILTER0 *f = data;
-        f->filterId = next_filter_id++;
-        const FWP_VALUE0 *w = &f->weight;
-        uint64_t effective = w->type == FWP_UINT64 && w->value.pointer ? *(uint64_t *)w->value.pointer
-                           : w->type == FWP_UINT8 ? (uint64_t)w->value.uint8 << 60 : 0;
-        f->effectiveWeight.type = FWP_UINT64;
-        f->effectiveWeight.value.pointer = arena_add(data, &effective, sizeof effective);
-    }
+        ((FWPM_FILTER0 *)data)->filterId = next_filter_id++;
     if (type == O_CONTEXT)
         ((FWPM_PROVIDER_CONTEXT0 *)data)->providerContextId = next_context_id++;
     if (type == O_CALLOUT)

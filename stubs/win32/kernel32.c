@@ -1,6 +1,7 @@
 /* Stand-in for kernel32.dll (see win32.targets): console, ticks and the thread error code; the
    kernel objects (events, threads, I/O completion ports) and the I/O manager in front of the flow
-   driver (CreateFile, DeviceIoControl, GetOverlappedResult); the library's handle table. */
+   driver (CreateFile, overlapped DeviceIoControl completed through a port); the library's handle
+   table. */
 #define _GNU_SOURCE
 #include "win32.h"
 #include <errno.h>
@@ -275,7 +276,6 @@ typedef struct {
     stub_object obj;
     thread_start_t start;
     void *parameter;
-    int finished;
 } thread_object;
 
 static void *thread_main(void *argument)
@@ -283,8 +283,6 @@ static void *thread_main(void *argument)
     thread_object *thread = argument;
     thread->start(thread->parameter);
     stub_lock();
-    thread->finished = 1;
-    stub_broadcast();
     stub_put(&thread->obj);
     stub_unlock();
     return NULL;
@@ -324,11 +322,8 @@ EXPORT HANDLE CreateThread(void *attributes, DWORD stack_size, thread_start_t st
 #define WAIT_OBJECT_0 0u
 #define WAIT_FAILED 0xFFFFFFFFu
 
-static int is_signaled(stub_object *object)
+static int is_signaled(event_object *event)
 {
-    if (object->kind == K_THREAD)
-        return ((thread_object *)object)->finished;
-    event_object *event = (event_object *)object;
     if (event->signaled && !event->manual)
     {
         event->signaled = 0;
@@ -340,31 +335,31 @@ static int is_signaled(stub_object *object)
 EXPORT DWORD WaitForSingleObject(HANDLE handle, DWORD milliseconds)
 {
     stub_lock();
-    stub_object *object = stub_find(handle, 0);
-    if (!object || (object->kind != K_EVENT && object->kind != K_THREAD))
+    event_object *event = (event_object *)stub_find(handle, K_EVENT);
+    if (!event)
     {
         stub_unlock();
         stub_fail(ERROR_INVALID_HANDLE);
         return WAIT_FAILED;
     }
     ULONGLONG deadline = stub_deadline(milliseconds);
-    object->refs++;
+    event->obj.refs++;
     DWORD result;
     for (;;)
     {
-        if (is_signaled(object))
+        if (is_signaled(event))
         {
             result = WAIT_OBJECT_0;
             break;
         }
-        if (object->closed || stub_now_ms() >= deadline)
+        if (event->obj.closed || stub_now_ms() >= deadline)
         {
-            result = object->closed ? WAIT_FAILED : WAIT_TIMEOUT;
+            result = event->obj.closed ? WAIT_FAILED : WAIT_TIMEOUT;
             break;
         }
         stub_wait(deadline);
     }
-    stub_put(object);
+    stub_put(&event->obj);
     stub_unlock();
     if (result == WAIT_FAILED)
         stub_set_last_error(ERROR_INVALID_HANDLE);
@@ -463,9 +458,8 @@ static void close_port(struct stub_port *port)
 
 /* ---- the I/O manager in front of the flow driver ---- */
 
-#define FILE_FLAG_OVERLAPPED 0x40000000u
-
-/* Only device names (\\.\name) open, and the one device here is the flow driver's. */
+/* Only device names (\\.\name) open, and the one device here is the flow driver's, opened for
+   overlapped I/O (FILE_FLAG_OVERLAPPED) as the service does. */
 EXPORT HANDLE CreateFile(const char *name, DWORD access, DWORD share, void *attributes, DWORD disposition, DWORD flags, HANDLE template_file)
 {
     (void)access, (void)attributes, (void)disposition, (void)template_file;
@@ -477,7 +471,6 @@ EXPORT HANDLE CreateFile(const char *name, DWORD access, DWORD share, void *attr
     stub_unlock();
     if (!device)
         return stub_fail(error), INVALID_HANDLE_VALUE;
-    device->overlapped = (flags & FILE_FLAG_OVERLAPPED) != 0;
     HANDLE handle = stub_register(&device->obj, K_DEVICE);
     stub_ok();
     return handle;
@@ -485,30 +478,13 @@ EXPORT HANDLE CreateFile(const char *name, DWORD access, DWORD share, void *attr
 
 void stub_io_complete(flow_request *request, DWORD bytes, DWORD error)
 {
-    request->bytes = bytes;
-    request->error = error;
-    if (request->ovl)
-    {
-        request->ovl->InternalHigh = bytes;
-        request->ovl->Internal = error ? STATUS_CANCELLED : STATUS_SUCCESS;
-    }
-    if (request->sync)
-    {
-        request->done = 1;
-        stub_broadcast();
-        return;
-    }
-    HANDLE event = (HANDLE)((ULONG_PTR)request->ovl->hEvent & ~(ULONG_PTR)1);
-    if (request->device->port && !((ULONG_PTR)request->ovl->hEvent & 1))
+    if (request->device->port)
         stub_post_completion(request->device->port, request->device->key, request->ovl, bytes, error);
-    event_object *e = event ? (event_object *)stub_find(event, K_EVENT) : NULL;
-    if (e)
-        e->signaled = 1;
-    stub_broadcast();
     free(request->in);
     free(request);
 }
 
+/* Every request carries its OVERLAPPED and completes through the device's port. */
 EXPORT BOOL DeviceIoControl(HANDLE handle, DWORD code, const void *in, DWORD in_len, void *out, DWORD out_len, DWORD *returned, OVERLAPPED *ovl)
 {
     /* The input is copied: a pended request outlives the caller's buffer. */
@@ -521,67 +497,27 @@ EXPORT BOOL DeviceIoControl(HANDLE handle, DWORD code, const void *in, DWORD in_
     *request = (flow_request){ .code = code, .in = input, .in_len = input ? in_len : 0, .out = out, .out_len = out_len, .ovl = ovl };
     stub_lock();
     flow_device *device = (flow_device *)stub_find(handle, K_DEVICE);
-    if (!device)
+    if (!device || !ovl)
     {
         stub_unlock();
         free(input);
         free(request);
-        return stub_fail(ERROR_INVALID_HANDLE);
+        return stub_fail(device ? ERROR_INVALID_PARAMETER : ERROR_INVALID_HANDLE);
     }
     request->device = device;
-    request->sync = !device->overlapped || !ovl;
-    event_object *e = ovl && ovl->hEvent ? (event_object *)stub_find((HANDLE)((ULONG_PTR)ovl->hEvent & ~(ULONG_PTR)1), K_EVENT) : NULL;
-    if (e)
-        e->signaled = 0;
     DWORD result = flowdrv_ioctl(request);
-    if (ovl && result == ERROR_IO_PENDING)
-        ovl->Internal = STATUS_PENDING, ovl->InternalHigh = 0; /* the lock is held: no completion yet */
     DWORD bytes = request->bytes;
-    int sync = request->sync;
     if (result == 0)
-        stub_io_complete(request, bytes, 0); /* frees an asynchronous request */
+        stub_io_complete(request, bytes, 0); /* frees the request */
     if (result != 0 && result != ERROR_IO_PENDING)
     {
         free(request->in);
         free(request);
-        stub_unlock();
-        return stub_fail(result);
     }
-    if (!sync)
-    {
-        stub_unlock();
-        if (returned)
-            *returned = result ? 0 : bytes;
-        return result ? stub_fail(ERROR_IO_PENDING) : stub_ok();
-    }
-    while (!request->done)
-        stub_wait(UINT64_MAX);
-    bytes = request->bytes;
-    DWORD error = request->error;
-    free(request->in);
-    free(request);
     stub_unlock();
     if (returned)
-        *returned = bytes;
-    return error ? stub_fail(error) : stub_ok();
-}
-
-EXPORT BOOL GetOverlappedResult(HANDLE handle, OVERLAPPED *ovl, DWORD *bytes, BOOL wait)
-{
-    stub_lock();
-    if (!stub_find(handle, K_DEVICE))
-    {
-        stub_unlock();
-        return stub_fail(ERROR_INVALID_HANDLE);
-    }
-    while (ovl->Internal == STATUS_PENDING && wait)
-        stub_wait(UINT64_MAX);
-    ULONG_PTR status = ovl->Internal;
-    *bytes = (DWORD)ovl->InternalHigh;
-    stub_unlock();
-    if (status == STATUS_PENDING)
-        return stub_fail(ERROR_IO_INCOMPLETE);
-    return status == STATUS_SUCCESS ? stub_ok() : stub_fail(ERROR_OPERATION_ABORTED);
+        *returned = result ? 0 : bytes;
+    return result ? stub_fail(result) : stub_ok();
 }
 
 /* Closes any kernel object. A device's pending requests are cancelled (completed with
@@ -638,7 +574,6 @@ static const struct { DWORD code; const char *text; } messages[] = {
     { ERROR_MORE_DATA, "More data is available." },
     { WAIT_TIMEOUT, "The wait operation timed out." },
     { ERROR_OPERATION_ABORTED, "The I/O operation has been aborted because of either a thread exit or an application request." },
-    { ERROR_IO_INCOMPLETE, "Overlapped I/O event is not in a signaled state." },
     { ERROR_IO_PENDING, "Overlapped I/O operation is in progress." },
     { ERROR_NO_TOKEN, "An attempt was made to reference a token that does not exist." },
     { ERROR_SERVICE_DOES_NOT_EXIST, "The specified service does not exist as an installed service." },

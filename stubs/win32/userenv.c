@@ -1,13 +1,7 @@
-/* Stand-in for userenv.dll (see win32.targets): environment blocks and group policy. There is no
-   group policy here to apply, so a refresh only does what a refresh tells its listeners: it
-   signals the events registered for that policy (machine or user) with RegisterGPNotification. */
-#define _GNU_SOURCE
+/* Stand-in for userenv.dll (see win32.targets): group policy. There is no group policy here to
+   apply, so a refresh only does what a refresh tells its listeners: it signals the events
+   registered for that policy (machine or user) with RegisterGPNotification. */
 #include "win32.h"
-#include <iconv.h>
-#include <stdlib.h>
-#include <string.h>
-
-extern char **environ;
 
 #define MAX_NOTIFICATIONS 16
 
@@ -35,35 +29,4 @@ EXPORT BOOL RefreshPolicyEx(BOOL machine, DWORD options)
             notifications[machine != 0][i] = NULL;
     pthread_mutex_unlock(&notifications_lock);
     return stub_ok();
-}
-
-/* The block is "name=value\0...\0\0" in UTF-16: this process's environment when inherit is set,
-   else empty (no user profile adds variables here). */
-EXPORT BOOL CreateEnvironmentBlock(WCHAR **environment, HANDLE token, BOOL inherit)
-{
-    (void)token;
-    size_t capacity = 2 * sizeof(WCHAR);
-    for (char **e = inherit ? environ : NULL; e && *e; e++)
-        capacity += (strlen(*e) + 1) * sizeof(WCHAR) * 2;
-    char *block = malloc(capacity), *out = block;
-    size_t left = capacity - 2 * sizeof(WCHAR);
-    iconv_t to_utf16 = iconv_open("UTF-16LE", "UTF-8");
-    if (!block || to_utf16 == (iconv_t)-1)
-        return free(block), stub_fail(ERROR_NOT_ENOUGH_MEMORY);
-    for (char **e = inherit ? environ : NULL; e && *e; e++)
-    {
-        char *in = *e;
-        size_t in_left = strlen(*e) + 1;
-        iconv(to_utf16, &in, &in_left, &out, &left);
-    }
-    iconv_close(to_utf16);
-    memset(out, 0, 2 * sizeof(WCHAR));
-    *environment = (WCHAR *)block;
-    return stub_ok();
-}
-
-EXPORT BOOL DestroyEnvironmentBlock(void *environment)
-{
-    free(environment);
-    return TRUE;
 }

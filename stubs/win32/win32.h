@@ -34,7 +34,6 @@ typedef void *HANDLE;
 #define WAIT_TIMEOUT 258
 #define ERROR_ABANDONED_WAIT_0 735
 #define ERROR_OPERATION_ABORTED 995
-#define ERROR_IO_INCOMPLETE 996
 #define ERROR_IO_PENDING 997
 #define ERROR_NO_TOKEN 1008
 #define ERROR_SERVICE_DOES_NOT_EXIST 1060
@@ -79,15 +78,12 @@ int stub_wequal_nocase(const WCHAR *a, const WCHAR *b);
 void stub_random(void *buffer, size_t length);
 ULONGLONG stub_filetime_now(void); /* 100 ns units since 1601 */
 
-/* kernel32.c: completion of an I/O request, seen by the port, the event and GetOverlappedResult. */
+/* kernel32.c: completion of an I/O request, seen by the device's port. */
 typedef struct {
     ULONG_PTR Internal, InternalHigh;
     DWORD Offset, OffsetHigh;
     HANDLE hEvent;
 } OVERLAPPED;
-#define STATUS_SUCCESS 0u
-#define STATUS_PENDING 0x103u
-#define STATUS_CANCELLED 0xC0000120u
 struct stub_port;
 void stub_post_completion(struct stub_port *port, ULONG_PTR key, OVERLAPPED *ovl, DWORD bytes, DWORD error);
 BOOL stub_event_set(HANDLE event);
@@ -95,7 +91,6 @@ BOOL stub_event_set(HANDLE event);
 /* flowdriver.c: the flow driver behind CreateFile("\\.\...") / DeviceIoControl. */
 typedef struct flow_device {
     stub_object obj;
-    int overlapped;
     int exclusive;
     struct stub_port *port;
     ULONG_PTR key;
@@ -111,15 +106,14 @@ typedef struct flow_request {
     void *out;
     DWORD out_len;
     OVERLAPPED *ovl;
-    int sync, done;
-    DWORD bytes, error;
+    DWORD bytes;
 } flow_request;
 flow_device *flowdrv_open(const char *name, DWORD share, DWORD flags, DWORD *error);
 /* Runs the request (lock held): returns 0 with *bytes when done, ERROR_IO_PENDING when it waits,
    or an error code. */
 DWORD flowdrv_ioctl(flow_request *request);
 void flowdrv_close(flow_device *device);   /* lock held: cancels what is pending */
-/* kernel32.c, lock held: the request is done; tells its waiter, or its port and event. */
+/* kernel32.c, lock held: the request is done; tells the device's port. */
 void stub_io_complete(flow_request *request, DWORD bytes, DWORD error);
 
 /* wireguard.c / iphlpapi.c: interfaces of the stand-in adapters and the routes through them. */

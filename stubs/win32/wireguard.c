@@ -2,9 +2,7 @@
    wireguard.h). Adapters live in this process: each keeps its configuration (private key, listen
    port, peers with their endpoints, keys and allowed IPs) and its state, and goes away when the
    handle that created it closes, with its routes and addresses (iphlpapi.c).
-   No packet leaves through a stand-in adapter, so its peers' counters are those of the link the
-   driver keeps by itself while the adapter is up: a handshake when the peer comes up and every
-   two minutes (148 bytes out, 92 in) and a keepalive each way every second (32 bytes). */
+   No packet passes through a stand-in adapter, so its peers' counters and last handshake stay 0. */
 #define _GNU_SOURCE
 #include "win32.h"
 #include <stdlib.h>
@@ -13,10 +11,6 @@
 #define KEY_LENGTH 32
 #define IF_TYPE_PROP_VIRTUAL 53ull
 #define FIRST_INDEX 1000
-#define REKEY_SECONDS 120
-#define HANDSHAKE_OUT 148
-#define HANDSHAKE_IN 92
-#define KEEPALIVE 32
 
 #define INTERFACE_HAS_PRIVATE_KEY (1u << 1)
 #define INTERFACE_HAS_LISTEN_PORT (1u << 2)
@@ -57,9 +51,8 @@ _Static_assert(sizeof(SOCKADDR_INET) == 28 && sizeof(WIREGUARD_INTERFACE) == 80 
                sizeof(WIREGUARD_ALLOWED_IP) == 24 && offsetof(WIREGUARD_PEER, Endpoint) == 76, "wireguard.h layouts");
 
 typedef struct {
-    WIREGUARD_PEER config; /* Flags say which of its fields are set; the counters are the settled ones */
+    WIREGUARD_PEER config; /* Flags say which of its fields are set */
     WIREGUARD_ALLOWED_IP *allowed;
-    ULONGLONG up_since_ms, up_since_filetime; /* 0 while the peer does not run */
 } peer;
 
 typedef struct adapter {
@@ -83,38 +76,6 @@ typedef struct {
 
 static adapter *adapters;
 static uint32_t adapters_made;
-
-/* ---- counters ---- */
-
-static int runs(const adapter *a, const peer *p) { return a->up && (p->config.Flags & PEER_HAS_ENDPOINT); }
-
-/* The peer's counters as they stand now. */
-static WIREGUARD_PEER counted(const peer *p)
-{
-    WIREGUARD_PEER now = p->config;
-    if (!p->up_since_ms)
-        return now;
-    ULONGLONG seconds = (stub_now_ms() - p->up_since_ms) / 1000, handshakes = 1 + seconds / REKEY_SECONDS;
-    now.TxBytes += handshakes * HANDSHAKE_OUT + seconds * KEEPALIVE;
-    now.RxBytes += handshakes * HANDSHAKE_IN + seconds * KEEPALIVE;
-    now.LastHandshake = p->up_since_filetime + (handshakes - 1) * REKEY_SECONDS * 10000000ull;
-    return now;
-}
-
-/* Starts or stops the peer's link as the adapter and its endpoint now say. */
-static void settle(const adapter *a, peer *p)
-{
-    if (p->up_since_ms && !runs(a, p))
-    {
-        p->config = counted(p);
-        p->up_since_ms = 0;
-    }
-    else if (!p->up_since_ms && runs(a, p))
-    {
-        p->up_since_ms = stub_now_ms();
-        p->up_since_filetime = stub_filetime_now();
-    }
-}
 
 /* ---- adapters ---- */
 
@@ -235,8 +196,6 @@ EXPORT BOOL WireGuardSetAdapterState(HANDLE handle, int state)
     if (!a)
         return FALSE;
     a->up = state != 0;
-    for (DWORD i = 0; i < a->peer_count; i++)
-        settle(a, &a->peers[i]);
     stub_unlock();
     return stub_ok();
 }
@@ -299,7 +258,6 @@ static DWORD apply_peer(adapter *a, const WIREGUARD_PEER *given, const WIREGUARD
     memcpy(list + kept, allowed, given->AllowedIPsCount * sizeof *list);
     p->allowed = list;
     p->config.AllowedIPsCount = kept + given->AllowedIPsCount;
-    settle(a, p);
     return 0;
 }
 
@@ -342,8 +300,7 @@ EXPORT BOOL WireGuardSetConfiguration(HANDLE handle, const BYTE *config, DWORD b
     return error ? stub_fail(error) : stub_ok();
 }
 
-/* Fills the blob as SetConfiguration takes it, with each peer's counters and last handshake;
-   ERROR_MORE_DATA and the size needed when it does not fit. */
+/* Fills the blob as SetConfiguration takes it; ERROR_MORE_DATA and the size needed when it does not fit. */
 EXPORT BOOL WireGuardGetConfiguration(HANDLE handle, BYTE *config, DWORD *bytes)
 {
     adapter *a = locked(handle);
@@ -366,10 +323,10 @@ EXPORT BOOL WireGuardGetConfiguration(HANDLE handle, BYTE *config, DWORD *bytes)
     BYTE *next = config + sizeof *iface;
     for (DWORD i = 0; i < a->peer_count; i++)
     {
-        WIREGUARD_PEER now = counted(&a->peers[i]);
-        memcpy(next, &now, sizeof now);
-        memcpy(next + sizeof now, a->peers[i].allowed, now.AllowedIPsCount * sizeof(WIREGUARD_ALLOWED_IP));
-        next += sizeof now + now.AllowedIPsCount * sizeof(WIREGUARD_ALLOWED_IP);
+        const peer *p = &a->peers[i];
+        memcpy(next, &p->config, sizeof p->config);
+        memcpy(next + sizeof p->config, p->allowed, p->config.AllowedIPsCount * sizeof(WIREGUARD_ALLOWED_IP));
+        next += sizeof p->config + p->config.AllowedIPsCount * sizeof(WIREGUARD_ALLOWED_IP);
     }
     *bytes = (DWORD)needed;
     stub_unlock();
