@@ -9,9 +9,7 @@ namespace CredentialManagement
 {
     public enum PersistanceType : uint
     {
-        Session = 1,
-        LocalComputer = 2,
-        Enterprise = 3
+        LocalComputer = 2
     }
 
     public class Credential : IDisposable
@@ -49,7 +47,7 @@ namespace CredentialManagement
 
         public string Target { get; set; }
         public string Password { get; set; }
-        public PersistanceType PersistanceType { get; set; } = PersistanceType.Session;
+        public PersistanceType PersistanceType { get; set; }
 
         public bool Save()
         {
@@ -88,7 +86,6 @@ namespace CredentialManagement
             {
                 CREDENTIAL credential = Marshal.PtrToStructure<CREDENTIAL>(pointer);
                 Password = credential.CredentialBlobSize == 0 ? "" : Marshal.PtrToStringUni(credential.CredentialBlob, (int)credential.CredentialBlobSize / 2);
-                PersistanceType = (PersistanceType)credential.Persist;
                 return true;
             }
             finally

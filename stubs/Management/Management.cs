@@ -17,15 +17,9 @@ namespace System.Management
 
     public class ManagementBaseObject : IDisposable
     {
-        private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
+        /// <summary>No object here has properties.</summary>
+        public object this[string propertyName] => throw new ManagementException("Not found");
 
-        public object this[string propertyName]
-        {
-            get => _properties.TryGetValue(propertyName, out var value) ? value : throw new ManagementException("Not found");
-            set => _properties[propertyName] = value;
-        }
-
-        public object GetPropertyValue(string propertyName) => this[propertyName];
         public void Dispose() { }
     }
 
@@ -49,10 +43,7 @@ namespace System.Management
         public ManagementObjectCollection GetInstances() => new ManagementObjectCollection();
     }
 
-    public class EventArrivedEventArgs : EventArgs
-    {
-        public ManagementBaseObject NewEvent { get; init; }
-    }
+    public class EventArrivedEventArgs : EventArgs { }
 
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
 

@@ -1,4 +1,4 @@
-// Stand-in for the provisioning server (design §2, §4, §5): its policy file, reloaded when it
+// Stand-in for the provisioning server: its policy file, reloaded when it
 // changes, with the plain passwords hashed as the client compares them.
 using System.Security.Cryptography;
 using System.Text;

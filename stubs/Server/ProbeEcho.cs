@@ -1,4 +1,4 @@
-// Stand-in for the VPN gateways' probe answer (design §5): a UDP echo on each of the policy's
+// Stand-in for the VPN gateways' probe answer: a UDP echo on each of the policy's
 // ts.wireguard[].ip at ts.probe_settings.port. Addresses listed in the policy's gateways_down
 // stay silent.
 using System.Net;

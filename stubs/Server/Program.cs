@@ -1,4 +1,4 @@
-// Stand-in for the provisioning server and the VPN gateway (design §2, §4, §5): the HTTP routes
+// Stand-in for the provisioning server and the VPN gateway: the HTTP routes
 // of the provisioning protocol on 127.0.0.1:8091, served from a policy file (the postures it
 // receives are judged against the policy's posture_check), and the UDP echo that answers tunnel
 // probes.
@@ -147,7 +147,6 @@ app.MapPost("/v1/events", async (HttpRequest request) =>
     }
     foreach (var clientEvent in events)
     {
-        session.Events.Add(clientEvent.DeepClone());
         Console.WriteLine($"event of {session.UserId}: {clientEvent.ToJsonString()}");
     }
     return Results.Ok();

@@ -1,4 +1,4 @@
-// Stand-in for the provisioning server (design §2, §4): the client sessions, their session
+// Stand-in for the provisioning server: the client sessions, their session
 // tokens and the client IP leases taken from the policy's client_ip_range.
 using System.Net;
 using System.Security.Cryptography;
@@ -15,7 +15,6 @@ sealed class Session
     public string ClientIp { get; set; }
     public DateTime LeaseExpiry { get; set; }
     public JsonNode Posture { get; set; }
-    public List<JsonNode> Events { get; } = [];
 }
 
 sealed class SessionTable

@@ -64,8 +64,6 @@ namespace System.ServiceProcess
         public bool CanStop { get; set; } = true;
         public bool CanShutdown { get; set; }
         public bool CanHandleSessionChangeEvent { get; set; }
-        public bool CanPauseAndContinue { get; set; }
-        public bool AutoLog { get; set; }
 
         protected virtual void OnStart(string[] args) { }
         protected virtual void OnStop() { }

@@ -21,7 +21,7 @@ namespace RenbeRel.Tests
 
         public void Dispose() => _site.Dispose();
 
-        /// <summary>J1: a (re)started DeviceManager publishes its state, then only changes.</summary>
+        /// <summary>Network status: a (re)started DeviceManager publishes its state, then only changes.</summary>
         [Fact]
         public void DeviceStatusIsPublishedAtStartThenOnlyOnChange()
         {
@@ -39,9 +39,10 @@ namespace RenbeRel.Tests
         }
 
         /// <summary>
-        /// J1/J3/J4 as the program joins them: the policy's trusted-network settings reach
-        /// DeviceManager through a configuration update, and a network change re-checks the trusted
-        /// URL. (J5, the resume, cannot be raised here: SystemEvents' types throw off Windows.)
+        /// Network status, trusted network and network change as the program joins them: the policy's
+        /// trusted-network settings reach DeviceManager through a configuration update, and a network
+        /// change re-checks the trusted URL. (The resume from sleep cannot be raised here:
+        /// SystemEvents' types throw off Windows.)
         /// </summary>
         [Fact]
         public void TrustedNetworkFollowsItsUrlOnSettingsAndNetworkChange()
@@ -84,8 +85,8 @@ namespace RenbeRel.Tests
             }
         }
 
-        /// <summary>J3: each detection mode trusts only a network whose target answers as set; -n and
-        /// a cancelled check (an http timeout included) give false without throwing.</summary>
+        /// <summary>Trusted network: each detection mode trusts only a network whose target answers
+        /// as set; -n and a cancelled check (an http timeout included) give false without throwing.</summary>
         [Theory]
         [InlineData("http", "{site}trust", "corp-net", "{site}trust", "other-net")]
         [InlineData("https", "{site}trust", "corp-net", "{site}missing", "corp-net")]
@@ -110,7 +111,7 @@ namespace RenbeRel.Tests
             Assert.False(await trustService.IsConnectedToTrustNetwork(trusted, CancellationToken.None));
         }
 
-        /// <summary>J2: what one probe's answer says about a captive portal.</summary>
+        /// <summary>Captive portal: what one probe's answer says about a captive portal.</summary>
         [Theory]
         [InlineData(200, "Success", "Success", false)]
         [InlineData(200, "Please sign in", "Success", true)]
@@ -124,8 +125,9 @@ namespace RenbeRel.Tests
             Assert.Equal(portal, await Probe(TimeSpan.FromSeconds(5), ("probe", expected)));
         }
 
-        /// <summary>J2: over all probes an open answer wins, then a portal; a probe slower than the
-        /// timeout is undecided, a refused one or a redirect from the authentication server is open.</summary>
+        /// <summary>Captive portal: over all probes an open answer wins, then a portal; a probe slower
+        /// than the timeout is undecided, a refused one or a redirect from the authentication server is
+        /// open.</summary>
         [Fact]
         public async Task CaptivePortalProbesOpenWinsAndSlowIsUndecided()
         {
@@ -150,8 +152,8 @@ namespace RenbeRel.Tests
             }
         }
 
-        /// <summary>J6: a restarted PostureManager publishes the collected posture; a change of the ZTA
-        /// file republishes it only while the configuration lists that check.</summary>
+        /// <summary>Posture: a restarted PostureManager publishes the collected posture; a change of the
+        /// ZTA file republishes it only while the configuration lists that check.</summary>
         [Fact]
         public void PostureIsCollectedAtStartAndRepublishedOnAConfiguredChange()
         {

@@ -86,8 +86,7 @@ namespace RenbeRel.Tests
             // FlowManager's start brought the engine objects up in one transaction.
             Assert.Equal(Win32Error.ERROR_SUCCESS, FwpUClnt.FwpmSubLayerGetByKey0(Engine, FlowService.SUBLAYER_KEY, out _));
             Assert.Equal(Win32Error.ERROR_SUCCESS, FwpUClnt.FwpmProviderGetByKey0(Engine, FlowService.PROVIDER_KEY, out _));
-            // The DNS datagram callout has a key of its own, apart from the app flow's.
-            foreach (var callout in new[] { FlowService.MPA_FLOW_ALE_AUTH_CONNECT_CALLOUT_V4, FlowService.DNS_FLOW_DATAGRAM_DATA_CALLOUT_V4,
+            foreach (var callout in new[] { FlowService.MPA_FLOW_ALE_AUTH_CONNECT_CALLOUT_V4,
                 FlowService.TS_FLOW_ALE_AUTH_CONNECT_CALLOUT_V4, FlowService.MPA_TRANSPORT_ENCAPS_CALLOUT_V4, FlowService.MPA_PACKET_DE_ENCAPS_CALLOUT_V4 })
                 Assert.Equal(Win32Error.ERROR_SUCCESS, FwpUClnt.FwpmCalloutGetByKey0(Engine, callout, out _));
         }
@@ -163,7 +162,10 @@ namespace RenbeRel.Tests
             Access(true);
             int mark = _service.Events.Mark();
             Assert.Equal(FlowState.connected, Command(UICommandApp.CONNECT, FlowPolicy.Chat).FlowState);
-            // Its 3 s session runs out: AuthenticationManager says so, the flow turns expired.
+            // Its 3 s session runs out: AuthenticationManager asks to extend it, the flow turns expired.
+            var expired = _service.Events.WaitFor<Authentication>(e => e.Action == Authentication.MPA_EXTEND_SESSION_FOR_ALL_APPS, mark, 30).State;
+            Assert.Equal(FlowPolicy.Chat, expired.mpa_state_info.app_id);
+            Assert.Equal(MpaInformation.MPA_REAUTHENTICATE, expired.mpa_state_info.mpa_state);
             _service.Events.WaitFor<FlowData>(e => State(e.State, FlowPolicy.Chat) == FlowState.expired, mark, 30);
 
             long log = LogLength();

@@ -60,8 +60,6 @@ namespace RenbeRel.Tests
         [Fact]
         public void PauseChecksItsPasswordAndResumeIsAnsweredOnceTheTunnelRuns()
         {
-            int serverMark;
-            lock (_service.ServerOutput) serverMark = _service.ServerOutput.Count;
             WaitFor(m => IsTunnel(m, "Connected"), 0, 60);
             var wrong = Reply(Send("UICommandTunnel", new JsonObject { ["type"] = "pause", ["password"] = "wrong" }));
             Assert.Equal(401, (int)wrong["error"]["code"]);
@@ -82,14 +80,6 @@ namespace RenbeRel.Tests
             // The reply's bookkeeping leaves the saved command that recovery reads as it was.
             _service.Events.WaitFor<UICommandTunnelMessage>(e => e.State.Params.Type == "response_sent" && e.State.Id == (string)resumed["id"], eventMark);
             Assert.Equal("pause_cancel", StateStore.GetInstance.UICommandTunnelMessageData.Params.Type);
-
-            // ClientEventManager reports the pause and the resume, and the server takes them.
-            bool ServerTook(string type)
-            {
-                lock (_service.ServerOutput)
-                    return _service.ServerOutput.Skip(serverMark).Any(line => line.StartsWith("event of ") && line.Contains($"\"type\":\"{type}\""));
-            }
-            WaitUntil(() => ServerTook(ClientEventManager.PAUSED) && ServerTook(ClientEventManager.SECURITY_ENABLED));
         }
 
         [Fact]

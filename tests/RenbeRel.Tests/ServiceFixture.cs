@@ -25,9 +25,6 @@ namespace RenbeRel.Tests
         public JsonObject Policy { get; private set; }
         public EventRecorder Events => EventRecorder.GetInstance;
 
-        /// <summary>What the stand-in server printed, a line each: the requests and the events it took.</summary>
-        public List<string> ServerOutput { get; } = new List<string>();
-
         private readonly Process _server;
 
         public ServiceFixture()
@@ -45,7 +42,7 @@ namespace RenbeRel.Tests
 
             var serverDll = Directory.GetFiles(Path.Combine(serverFolder, "bin"), "Server.dll", SearchOption.AllDirectories).First();
             _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{serverDll}\" \"{PolicyPath}\"") { RedirectStandardOutput = true });
-            _server.OutputDataReceived += (_, e) => { if (e.Data != null) lock (ServerOutput) ServerOutput.Add(e.Data); };
+            _server.OutputDataReceived += (_, _) => { };
             _server.BeginOutputReadLine();
             WaitForPort(Port);
 

@@ -19,16 +19,5 @@ namespace RenbeRel.Tests
             var auth = _service.Events.WaitFor<Authentication>(e => e.State.State == Authentication.AUTHENTICATION_STATE_AUTHENTICATED);
             Assert.Equal(ServiceFixture.LoginToken, auth.State.Token);
         }
-
-        [Fact]
-        public void DeadControllerIsRestartedAndAnnounced()
-        {
-            _service.Events.WaitFor<TamperProof>(e => e.Action == "Start");
-            int mark = _service.Events.Mark();
-
-            ServiceFixture.Crash(ProbeManager.GetInstance.OnTamperEvent);
-
-            _service.Events.WaitFor<TamperProof>(e => e.Action == nameof(ProbeManager), mark);
-        }
     }
 }

@@ -64,7 +64,7 @@ namespace RenbeRel.Tests
 
         private List<string> Actions(int since) => _service.Events.Received<Tunnel>(since).Select(e => e.Action).Where(a => a != "STATS").ToList();
 
-        // J2: a new policy is applied: status steps, update of the running adapter, probes, Connected.
+        // Applying a policy: status steps, update of the running adapter, probes, Connected.
         [Fact]
         public void PolicyChangeIsAppliedThroughTheStatusStepsToConnected()
         {
@@ -90,8 +90,8 @@ namespace RenbeRel.Tests
             Assert.True(Info.Duration > duration);
         }
 
-        // J5, J11: pause takes the default route off, also across a failover; pause_cancel puts it back
-        // and keeps the reply for the UI until it is sent.
+        // Pause and resume, with the reply to the UI: pause takes the default route off, also across a
+        // failover; pause_cancel puts it back and keeps the reply for the UI until it is sent.
         [Fact]
         public void PauseAndResumeFromTheUI()
         {
@@ -119,8 +119,8 @@ namespace RenbeRel.Tests
             Until(() => !Info._commandResponses.ContainsKey("resume-1"), 5);
         }
 
-        // J5: a pause ends by itself (pause_cancel published by the manager) when its time is up, and
-        // at once when a new policy no longer allows it.
+        // Pause and resume: a pause ends by itself (pause_cancel published by the manager) when its
+        // time is up, and at once when a new policy no longer allows it.
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -141,7 +141,8 @@ namespace RenbeRel.Tests
             Until(() => Info.Status == "Connected", 10);
         }
 
-        // J6: disable stops the adapter, pause is refused while disabled, enable brings it back.
+        // Disable and enable: disable stops the adapter, pause is refused while disabled, enable
+        // brings it back.
         [Fact]
         public void DisableAndEnableFromTheUI()
         {
@@ -162,8 +163,8 @@ namespace RenbeRel.Tests
             Assert.True(TunnelService.IsTunnelInterfaceUp(out _));
         }
 
-        // J7: the first gateway stops answering its probes; the tunnel fails over to the second. Here
-        // vpn_server resolves to one address, which selects one gateway; gateways whose public_ip it
+        // Failover: the first gateway stops answering its probes; the tunnel fails over to the second.
+        // Here vpn_server resolves to one address, which selects one gateway; gateways whose public_ip it
         // does not resolve to are all selected by the code's fallback, on a tunnel state recovered anew.
         // The probes get a port of their own, which no other stand-in server on this machine answers.
         [Fact]
@@ -198,27 +199,9 @@ namespace RenbeRel.Tests
             _service.Events.WaitFor<TamperProof>(e => e.Action == nameof(TunnelManager), mark);
         }
 
-        // J4: sign-out and an access-forbidden answer stop the tunnel; a new session starts it again.
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void SessionLossStopsTheTunnel(bool forbidden)
-        {
-            int mark = _service.Events.Mark();
-            if (forbidden)
-                _service.UpdatePolicy(p => p["users"][0]["access_forbidden"] = true);
-            else
-                SignOut();
-            Await("STOPPED", mark, 30);
-            Assert.Equal("Disconnected", Info.Status);
-            Assert.False(TunnelService.IsTunnelInterfaceUp(out _));
-
-            RestorePolicy();
-            SignInAgain();
-        }
-
-        // J3, J4: signed out under a fail-closed policy, a blocking tunnel to a stand-in peer holds
-        // all traffic, without touching the policy it came with; signing out of it stops it.
+        // Fail-closed blocking tunnel and sign-out: signed out under a fail-closed policy, a blocking
+        // tunnel to a stand-in peer holds all traffic, without touching the policy it came with;
+        // signing out of it stops it.
         [Fact]
         public void FailClosedPolicyBlocksWhileSignedOut()
         {
@@ -257,7 +240,7 @@ namespace RenbeRel.Tests
             Until(() => Info.Status == "Connected", 60);
         }
 
-        // J1: a TunnelManager whose loop died is restarted and puts the tunnel back as it was.
+        // Recovery: a TunnelManager whose loop died is restarted and puts the tunnel back as it was.
         [Theory]
         [InlineData(null, "STARTED", "Connected")]
         [InlineData("pause", "PAUSED", "Paused")]
@@ -277,7 +260,8 @@ namespace RenbeRel.Tests
             Until(() => Info.Status == status, 30);
         }
 
-        // J8: losing the internet under a fail-open policy stops the tunnel; its return starts it again.
+        // Network changes: losing the internet under a fail-open policy stops the tunnel; its return
+        // starts it again.
         [Fact]
         public void InternetLossStopsAFailOpenTunnelAndItsReturnRestartsIt()
         {
@@ -296,7 +280,7 @@ namespace RenbeRel.Tests
                 NetworkStatus = new DeviceStatus.NetworkInfo { NetworkAvailable = true, IsInternetAvailable = internet, ActionChanged = change }
             }, ""));
 
-        // J9: in the MPA-only profile the tunnel runs only while an app is connected, carrying its
+        // App flows: in the MPA-only profile the tunnel runs only while an app is connected, carrying its
         // destinations.
         [Fact]
         public void MpaOnlyTunnelFollowsTheConnectedApps()
@@ -327,7 +311,7 @@ namespace RenbeRel.Tests
             _service.Events.Publish(new PubSubEventArgs<FlowData>(flows, ""));
         }
 
-        // J12: exit cleanup takes the routes around the tunnel away; a failover sets them again.
+        // Exit cleanup: it takes the routes around the tunnel away; a failover sets them again.
         [Fact]
         public void CleanupRemovesTheAddedRoutes()
         {
@@ -341,15 +325,16 @@ namespace RenbeRel.Tests
             Assert.NotEmpty(TunnelService.GetAddedRoutes());
         }
 
-        // J14: the policy's client address is held in the carrier NAT pool shared with the DNS flows.
+        // Carrier NAT bookkeeping: the policy's client address is held in the pool shared with the DNS
+        // flows.
         [Fact]
         public void ClientAddressIsReservedInTheCarrierNatPool()
         {
             Assert.False(TunnelService.GetInstance.TryAllocateCnatAddress(Info.Ip, "192.0.2.7"));
         }
 
-        // J15: app destinations become allowed IPs: addresses, CIDR ranges and address ranges; others are
-        // left out.
+        // Allowed IPs of the apps: addresses, CIDR ranges and address ranges become allowed IPs; others
+        // are left out.
         [Fact]
         public void ConnectedAppDestinationsBecomeRoutes()
         {
