@@ -25,6 +25,9 @@ namespace RenbeRel.Tests
         public JsonObject Policy { get; private set; }
         public EventRecorder Events => EventRecorder.GetInstance;
 
+        /// <summary>What the stand-in server printed, a line each: the requests it answered.</summary>
+        public List<string> ServerOutput { get; } = new List<string>();
+
         private readonly Process _server;
 
         public ServiceFixture()
@@ -42,7 +45,7 @@ namespace RenbeRel.Tests
 
             var serverDll = Directory.GetFiles(Path.Combine(serverFolder, "bin"), "Server.dll", SearchOption.AllDirectories).First();
             _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{serverDll}\" \"{PolicyPath}\"") { RedirectStandardOutput = true });
-            _server.OutputDataReceived += (_, _) => { };
+            _server.OutputDataReceived += (_, e) => { if (e.Data != null) lock (ServerOutput) ServerOutput.Add(e.Data); };
             _server.BeginOutputReadLine();
             WaitForPort(Port);
 
