@@ -96,11 +96,11 @@ namespace RenbeRel
         public string GetLoginUserLocalAppDataPath() => RegistryHelper.GetLoginUserLocalAppDataPath();
 
         /// <summary>
-        /// The state store's folder for the logged-on user, under the machine's program data.
+        /// The state store's folder for the logged-on user, under that user's folder for the client.
         /// </summary>
         public string GetProgramDataForLoginUser()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Sytevik Security", GetLoginUserSid());
+            return Path.Combine(GetLoginUserLocalAppDataPath(), "StateStore");
         }
         #endregion
 

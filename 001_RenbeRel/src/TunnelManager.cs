@@ -357,8 +357,9 @@ namespace RenbeRel
 
         /// <summary>
         /// Session loss (unauthenticated, or reauthentication with a zero timeout) stops every
-        /// tunnel. Becoming authenticated ends the fail-closed default tunnel if it was started
-        /// while unauthenticated, and clears the signed-out flag.
+        /// tunnel but the fail-closed one that runs while unauthenticated. Becoming authenticated
+        /// ends that default tunnel if it was started while unauthenticated, and clears the
+        /// signed-out flag.
         /// </summary>
         protected override async Task HandleAuthenticationEvent(PubSub.PubSubEventArgs<Models.Authentication> e)
         {
@@ -371,7 +372,7 @@ namespace RenbeRel
             }
 
             if ((e.State.State.Equals("REAUTHENTICATE") && e.State.Timeout == 0) ||
-                e.State.State.Equals("UNAUTHENTICATED"))
+                (e.State.State.Equals("UNAUTHENTICATED") && !_isDefaultTunnelRunning))
             {
                 _logService.LogInfo($"Stop tunnel leans on session timeout");
 

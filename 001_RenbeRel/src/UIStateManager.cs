@@ -330,9 +330,8 @@ namespace RenbeRel
             if (uiCommandDiagnosticsEvent.State.Params.Type == "EnableLogDetail" || uiCommandDiagnosticsEvent.State.Params.Type == "DisableLogDetail")
             {
                 // The key is opened for write, or created if it is missing, under HKLM. That needs
-                // the service's elevated rights, and failures are not caught here. Without a
-                // registry (LocalMachine null) nothing is written.
-                regKey = Registry.LocalMachine?.OpenSubKey(TamperProofingManager.SytevikClientRegistryInfo.REGISTRY_PATH, RegistryKeyPermissionCheck.ReadWriteSubTree) ?? Registry.LocalMachine?.CreateSubKey(TamperProofingManager.SytevikClientRegistryInfo.REGISTRY_PATH, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                // the service's elevated rights, and failures are not caught here.
+                regKey = Registry.LocalMachine.OpenSubKey(TamperProofingManager.SytevikClientRegistryInfo.REGISTRY_PATH, RegistryKeyPermissionCheck.ReadWriteSubTree) ?? Registry.LocalMachine.CreateSubKey(TamperProofingManager.SytevikClientRegistryInfo.REGISTRY_PATH, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 regKey?.SetValue("IsGetLogDetails", value, RegistryValueKind.DWord);
             }
             if (uiCommandDiagnosticsEvent.State.Params.Type == "download")
@@ -341,7 +340,7 @@ namespace RenbeRel
                 // local app data, so a new bundle does not mix with an earlier one.
                 string logPath = Path.Combine(TamperProofingManager.GetInstance.GetLoginUserLocalAppDataPath(), $"msc-{Path.GetRandomFileName()}");
                 string? dumpPath = null;
-                regKey = Registry.LocalMachine?.OpenSubKey(@"SOFTWARE\Microsoft\Windows\Windows Error Reporting\LocalDumps\RenbeRel.exe");
+                regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\Windows Error Reporting\LocalDumps\RenbeRel.exe");
                 if (regKey != null)
                 {
                     dumpPath = regKey.GetValue("DumpFolder")?.ToString();

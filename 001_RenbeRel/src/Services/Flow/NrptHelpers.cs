@@ -575,7 +575,7 @@ namespace RenbeRel.Services.Flow
         public static bool DetectWriteAsGP()
         {
             // Only the presence of the key counts; its contents are not checked.
-            var key = Microsoft.Win32.Registry.LocalMachine?.OpenSubKey(nrptBaseGP);
+            var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(nrptBaseGP);
 
             // Registry doesn't exist, nothing to do
             if (key == null)

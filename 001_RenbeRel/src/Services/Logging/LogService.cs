@@ -85,12 +85,12 @@ namespace RenbeRel.Services.Logging
                     string path = ControllerBase<TamperProofingManager>.GetInstance.GetLoginUserLocalAppDataPath();
                     if (!string.IsNullOrEmpty(path))
                     {
-                        UserLogFilePath = path + "\\Logs";
+                        UserLogFilePath = Path.Combine(path, "Logs");
                         if (!Directory.Exists(UserLogFilePath))
                             Directory.CreateDirectory(UserLogFilePath);
                         LoggerFactory loggerFactory = new LoggerFactory();
 
-                        fileLoggerProvider = new FileLoggerProvider(UserLogFilePath + "\\SytevikSecurityClient.log", new FileLoggerOptions
+                        fileLoggerProvider = new FileLoggerProvider(Path.Combine(UserLogFilePath, "SytevikSecurityClient.log"), new FileLoggerOptions
                         {
                             Append = true,
                             FileSizeLimitBytes = 4000000,
