@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using RenbeRel.Models;
 using RenbeRel.Services.IPC;
+using RenbeRel.Services.RegistryUtils;
 
 namespace RenbeRel.Tests
 {
@@ -95,7 +96,8 @@ namespace RenbeRel.Tests
         [Fact]
         public void DownloadBuildsALogBundleFolder()
         {
-            // The log-detail switch has no registry here; it must not end the service.
+            // The log-detail switch writes the value that the UI's DiagnosticsViewModel reads back.
+            using var registry = ServiceFixture.OwnRegistry();
             Send("Diagnostics", new JsonObject { ["type"] = "DisableLogDetail" });
 
             var reply = Reply(Send("Diagnostics", new JsonObject { ["type"] = "download" }));
@@ -104,6 +106,7 @@ namespace RenbeRel.Tests
             {
                 Assert.Equal(0, (int)reply["error"]["code"]);
                 Assert.True(File.Exists(Path.Combine(folder, "SytevikSecurityClientLogs.zip")));
+                Assert.Equal("0", new RegistryService().LoadFromRegistry(TamperProofingManager.SytevikClientRegistryInfo.REGISTRY_PATH, "IsGetLogDetails"));
             }
             finally
             {

@@ -33,6 +33,8 @@ namespace RenbeRel.Tests
         public ServiceFixture()
         {
             var folder = Directory.CreateTempSubdirectory("renberel-tests-").FullName;
+            // An empty registry of the run's own: no logged-on user, as before the registry stand-in.
+            Environment.SetEnvironmentVariable("WIN32_STUB_REGISTRY", Path.Combine(folder, "registry"));
             var serverFolder = Path.Combine(RepoRoot, "stubs", "Server");
             Directory.CreateDirectory(Path.Combine(folder, "logos"));
             foreach (var logo in Directory.GetFiles(Path.Combine(serverFolder, "logos")))
@@ -105,6 +107,21 @@ namespace RenbeRel.Tests
             {
             }
             return SignIn(LoginToken);
+        }
+
+        /// <summary>
+        /// Gives the service a registry file of the caller's own, empty at first, until disposed.
+        /// </summary>
+        public static IDisposable OwnRegistry()
+        {
+            string before = Environment.GetEnvironmentVariable("WIN32_STUB_REGISTRY");
+            Environment.SetEnvironmentVariable("WIN32_STUB_REGISTRY", Path.Combine(Directory.CreateTempSubdirectory("renberel-registry-").FullName, "registry"));
+            return new Undo(() => Environment.SetEnvironmentVariable("WIN32_STUB_REGISTRY", before));
+        }
+
+        private sealed class Undo(Action undo) : IDisposable
+        {
+            public void Dispose() => undo();
         }
 
         /// <summary>Changes the policy the stand-in server serves; it reloads the file by itself.</summary>

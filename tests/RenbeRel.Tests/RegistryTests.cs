@@ -1,0 +1,210 @@
+using System.Diagnostics;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using RenbeRel.Models;
+using RenbeRel.Services.Flow;
+using static RenbeRel.Tests.ServiceFixture;
+
+namespace RenbeRel.Tests
+{
+    /// <summary>
+    /// The jobs that rest on a logged-on user, each in a service of its own as the README starts
+    /// it, against the tests' server, with a registry file that names the user and its Local
+    /// AppData folder (and its credentials file) in a folder of the test.
+    /// </summary>
+    [Collection("Service")]
+    public sealed class RegistryTests
+    {
+        private readonly ServiceFixture _service;
+
+        public RegistryTests(ServiceFixture service) => _service = service;
+
+        private sealed class UserService : IDisposable
+        {
+            private const string Sid = "S-1-5-21-1001";
+            public readonly string Folder = Directory.CreateTempSubdirectory("renberel-user-").FullName;
+            private Process _process;
+
+            public UserService(string moreKeys = "") => File.WriteAllText(Path.Combine(Folder, "registry"), $"""
+                [HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\LogonUI]
+                "SelectedUserSID"="{Sid}"
+
+                [HKEY_USERS\{Sid}\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders]
+                "Local AppData"="{Folder}"
+                {moreKeys}
+                """);
+
+            /// <summary>The client's folder in the user's Local AppData.</summary>
+            public string UserFolder => Path.Combine(Folder, "SytevikSecurityClient");
+
+            public string Log
+            {
+                get
+                {
+                    string path = Path.Combine(UserFolder, "Logs", "SytevikSecurityClient.log");
+                    if (!File.Exists(path))
+                        return "";
+                    using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                    return reader.ReadToEnd();
+                }
+            }
+
+            public void Start(string arguments)
+            {
+                var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "RenbeRel"), $"-c -n -p http://127.0.0.1:{Port} {arguments}")
+                    { WorkingDirectory = Folder, RedirectStandardOutput = true };
+                start.Environment["WIN32_STUB_REGISTRY"] = Path.Combine(Folder, "registry");
+                start.Environment["WIN32_STUB_CREDENTIALS"] = Path.Combine(Folder, "credentials");
+                _process = Process.Start(start);
+                _process.OutputDataReceived += (_, _) => { };
+                _process.BeginOutputReadLine();
+            }
+
+            /// <summary>Waits for the text in the user's log, after its first since characters.</summary>
+            public void WaitForLog(string text, int since = 0) =>
+                Until(() => Log.IndexOf(text, Math.Min(since, Log.Length), StringComparison.Ordinal) >= 0, 60);
+
+            public void Stop()
+            {
+                if (_process is { HasExited: false })
+                    _process.Kill();
+                _process?.WaitForExit();
+            }
+
+            public void Dispose()
+            {
+                Stop();
+                Directory.Delete(Folder, true);
+            }
+        }
+
+        // J1: the state store is kept in the user's folder, with "#" for the secrets that the
+        // secure storage holds; a restart restores it and resumes the session it held.
+        [Fact]
+        public void RestartResumesTheStoredSession()
+        {
+            using var user = new UserService();
+            user.Start($"-k {LoginToken}");
+            user.WaitForLog("tunnel state=Connected");
+            user.Stop();
+            string store = File.ReadAllText(Path.Combine(user.UserFolder, "StateStore", "events.jsonl"));
+            Assert.Contains("\"session_token\":\"#\"", store);
+            Assert.Contains("\"pause_password\":\"#\"", store);
+
+            int since = user.Log.Length;
+            user.Start("");
+            user.WaitForLog("Recover Session success = True", since);
+            Assert.DoesNotContain("Start Register", user.Log[since..]);
+        }
+
+        // J2: signed out, the policy file given with -f is loaded at the start, and its
+        // fail-closed tunnel outlasts the unauthenticated state that the start publishes.
+        [Fact]
+        public void PolicyFileBlocksWhileSignedOut()
+        {
+            using var user = new UserService();
+            var config = _service.Policy["config"].DeepClone();
+            config["ts"]["connection_profile"]["failure_mode"] = "closed";
+            string policy = Path.Combine(user.Folder, "policy.json");
+            File.WriteAllText(policy, config.ToJsonString());
+
+            user.Start($"-f {policy}");
+            user.WaitForLog("Policy file loads successfully");
+            user.WaitForLog("action=STARTED, state=Connected");
+            Thread.Sleep(3000);
+            Assert.DoesNotContain("Action=STOPPED", user.Log);
+        }
+
+        // J3, J4, J8: under a logged-on user the service logs in its folder's Logs, caches the
+        // apps' logos in its Logo folder (which the UI's ConvertToLogoIcon reads), and reports
+        // the firewall from the registry value.
+        [Fact]
+        public void LoggedOnUserGetsItsLogLogosAndFirewallPosture()
+        {
+            using var user = new UserService("""
+                [HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\PublicProfile]
+                "EnableFirewall"=dword:00000001
+                """);
+            user.Start($"-k {LoginToken}");
+
+            user.WaitForLog("Save logo icon successfully");
+            Until(() => Directory.GetFiles(Path.Combine(user.UserFolder, "Logo"), "*.png").Length == _service.Policy["apps"].AsArray().Count, 10);
+            user.WaitForLog("firewall is enabled");
+        }
+
+        // J7: a lease that ran out between polls is answered 422; the session is recovered with
+        // the key pair from the secure storage, without a new registration.
+        [Fact]
+        public void ExpiredLeaseIsRecoveredWithTheStoredKeyPair()
+        {
+            var asFound = _service.Policy.DeepClone().AsObject();
+            using var user = new UserService();
+            try
+            {
+                _service.UpdatePolicy(p => p["ip_lease_seconds"] = 3);
+                Thread.Sleep(2000); // the server reloads its policy file within a second
+                user.Start($"-k {LoginToken} -s 5");
+                user.WaitForLog("Poll Configuration failed with 422");
+                int since = user.Log.IndexOf("Poll Configuration failed with 422");
+                user.WaitForLog("Recover Session success = True", since);
+
+                string log = user.Log;
+                string registered = Regex.Match(log, @"StartPolling:Public key= (\S+)").Groups[1].Value;
+                Assert.Equal(registered, Regex.Match(log[since..], @"Set key pair for configurationState (\S+)").Groups[1].Value);
+                Assert.DoesNotContain("Start Register", log[since..]);
+            }
+            finally
+            {
+                _service.RestorePolicy(asFound);
+            }
+        }
+    }
+
+    /// <summary>NRPT rules of the apps' DNS domains, in a registry file of the test's own.</summary>
+    [Collection("Service")]
+    public sealed class NrptTests : IClassFixture<FlowPolicy>
+    {
+        private readonly ServiceFixture _service;
+
+        public NrptTests(ServiceFixture service, FlowPolicy policy)
+        {
+            _service = service;
+            _service.Events.WaitFor<TamperProof>(e => e.Action == "Start");
+            policy.Apply(service);
+        }
+
+        // J6: connecting an app whose name lies in a dns_info domain writes an NRPT rule for
+        // that domain under the NRPT key; disconnecting it removes the rule.
+        [Fact]
+        public void AppDomainHasAnNrptRuleWhileItsFlowLasts()
+        {
+            using var registry = OwnRegistry();
+            int mark = _service.Events.Mark();
+            AppCommand(UICommandApp.MPA_ENABLE, null);
+            _service.Events.WaitFor<Authentication>(e => e.State.mpa_state_info.mpa_enable, mark);
+            try
+            {
+                var git = AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
+                var rule = Assert.Single(NrptHelpers.GetNrptRuleByNamespace(new List<string> { "localhost" }, false));
+                Assert.Contains(rule, git.ApplicationFilterInfo.NrptNames);
+
+                AppCommand(UICommandApp.DISCONNECT, FlowPolicy.Git);
+                Assert.Empty(NrptHelpers.GetNrptRuleByNamespace(new List<string> { "localhost" }, false));
+            }
+            finally
+            {
+                AppCommand(UICommandApp.MPA_DISABLE, null);
+            }
+        }
+
+        /// <summary>An app command as the UI sends it, and the app's flow in the FlowData that answers it.</summary>
+        private ApplicationFlowInfo AppCommand(string type, string appId)
+        {
+            var message = new UICommandAppMessage(new UICommandApp(type, appId)) { Id = Guid.NewGuid().ToString() };
+            int mark = _service.Events.Mark();
+            _service.Events.Publish(new PubSubEventArgs<UICommandAppMessage>(message, ""));
+            var flows = _service.Events.WaitFor<FlowData>(e => { lock (e.State.globalLock) return e.State.commandResponses.ContainsKey(message.Id); }, mark, 30).State;
+            return appId == null ? null : flows.applicationFlowInfo.GetValueOrDefault(appId);
+        }
+    }
+}
