@@ -23,31 +23,28 @@ namespace RenbeRel.Services.PostureCheck
                     {
                         if (_deviceInstance == null)
                         {
-                            // Filled in a local and cached only when complete, so a failed read is tried
-                            // again by the next caller.
-                            Device deviceInstance = new Device();
+                            _deviceInstance = new Device();
                             // If several OS instances are returned, the last one's fields win; a
                             // null property becomes an empty string.
                             foreach (ManagementObject os in new ManagementClass("Win32_OperatingSystem").GetInstances().OfType<ManagementObject>())
                             {
-                                deviceInstance.os = os["Caption"]?.ToString() ?? string.Empty;
-                                deviceInstance.os_version = os["Version"]?.ToString() ?? string.Empty;
-                                deviceInstance.build_version = os["BuildNumber"]?.ToString() ?? string.Empty;
-                                deviceInstance.client_id = os["SerialNumber"]?.ToString() ?? string.Empty;
+                                _deviceInstance.os = os["Caption"]?.ToString() ?? string.Empty;
+                                _deviceInstance.os_version = os["Version"]?.ToString() ?? string.Empty;
+                                _deviceInstance.build_version = os["BuildNumber"]?.ToString() ?? string.Empty;
+                                _deviceInstance.client_id = os["SerialNumber"]?.ToString() ?? string.Empty;
                                 os.Dispose();
                             }
                             // Steps run once under the lock; the cached Device is never refreshed,
                             // so later changes such as a new signed-in user are not reflected.
-                            deviceInstance.os_type = "windows";
-                            deviceInstance.os_user_id = GetCurrentOsUserId();
-                            deviceInstance.device = GetCurrentChassisType().ToString();
-                            var key = Registry.LocalMachine?.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+                            _deviceInstance.os_type = "windows";
+                            _deviceInstance.os_user_id = GetCurrentOsUserId();
+                            _deviceInstance.device = GetCurrentChassisType().ToString();
+                            var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
 
                             // An absent key or UBR value yields an empty string rather than null.
-                            deviceInstance.UBR = key != null ? key.GetValue("UBR")?.ToString() ?? string.Empty : string.Empty;
+                            _deviceInstance.UBR = key != null ? key.GetValue("UBR")?.ToString() ?? string.Empty : string.Empty;
                             var version = Assembly.GetExecutingAssembly().GetName().Version;
-                            deviceInstance.client_version= version.ToString();
-                            _deviceInstance = deviceInstance;
+                            _deviceInstance.client_version= version.ToString();
                         }
                     }
                 }
