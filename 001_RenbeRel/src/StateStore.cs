@@ -85,7 +85,7 @@ namespace RenbeRel
                      // Initialize StateStore Service
                      SetStateStorePath(ControllerBase<TamperProofingManager>.GetInstance.GetProgramDataForLoginUser()) ;
                      // The store is opened with a checkpoint range of 100 and at most 1000 events,
-                     // under the login user's program-data folder.
+                     // under the login user's folder.
                      _stateStoreService = new StateStoreService(STATE_STORE_PATH, CHECKPOINT_RANGE, MAX_EVENTS_QUANTITY);
                      LoadPolicyFile();
 
