@@ -55,9 +55,7 @@ namespace Microsoft.Win32
             string path = Child(name);
             return Store.Use(true, keys =>
             {
-                for (int end = path.IndexOf('\\', Name.Length + 1); end > 0; end = path.IndexOf('\\', end + 1))
-                    keys.TryAdd(path[..end], new Values(StringComparer.OrdinalIgnoreCase));
-                keys.TryAdd(path, new Values(StringComparer.OrdinalIgnoreCase));
+                Store.Add(keys, path);
                 return new RegistryKey(path, writable);
             });
         }
@@ -168,7 +166,7 @@ namespace Microsoft.Win32
             for (string line; (line = reader.ReadLine()?.Trim()) != null;)
             {
                 if (line.StartsWith('[') && line.EndsWith(']'))
-                    keys[line[1..^1]] = values = new Values(StringComparer.OrdinalIgnoreCase);
+                    values = Add(keys, line[1..^1]);
                 else if (values != null && (line.StartsWith('"') || line.StartsWith('@')))
                 {
                     int at = 0, start = 0;
@@ -180,6 +178,15 @@ namespace Microsoft.Win32
                 }
             }
             return keys;
+        }
+
+        /// <summary>The key at path, added with any missing parent below its hive as an import does.</summary>
+        public static Values Add(Keys keys, string path)
+        {
+            for (int end = path.IndexOf('\\', path.IndexOf('\\') + 1); end > 0; end = path.IndexOf('\\', end + 1))
+                keys.TryAdd(path[..end], new Values(StringComparer.OrdinalIgnoreCase));
+            keys.TryAdd(path, new Values(StringComparer.OrdinalIgnoreCase));
+            return keys[path];
         }
 
         /// <summary>The quoted string starting at or after at, with \\ and \" unescaped; at moves past it.</summary>
