@@ -631,7 +631,9 @@ namespace RenbeRel
 
         private List<string> ExemptedNetworks()
         {
-            return (_configurationState.ts?.connection_profile?.routing?.exempted_networks ?? new List<string>()).Select(TunnelManager.ExemptedNetworkToCidr).ToList();
+            // Only address entries take the CIDR form; FlowService skips the names and URLs.
+            return (_configurationState.ts?.connection_profile?.routing?.exempted_networks ?? new List<string>())
+                .Select(network => System.Net.IPAddress.TryParse(network.Split('/')[0], out _) ? TunnelManager.ExemptedNetworkToCidr(network) : network).ToList();
         }
 
         /// <summary>
