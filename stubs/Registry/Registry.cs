@@ -100,8 +100,11 @@ namespace Microsoft.Win32
 
         public void Dispose() { }
 
-        /// <summary>The full path of a subkey; empty segments are dropped as the real key does.</summary>
-        private string Child(string name) => string.Join('\\', new[] { Name }.Concat(name.Split('\\', StringSplitOptions.RemoveEmptyEntries)));
+        /// <summary>
+        /// The full path of a subkey; empty segments are dropped as the real key does. '/' separates
+        /// segments too: Path.Combine joins a key path with '\' on Windows, but with '/' here.
+        /// </summary>
+        private string Child(string name) => string.Join('\\', new[] { Name }.Concat(name.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries)));
 
         private void CheckWritable()
         {

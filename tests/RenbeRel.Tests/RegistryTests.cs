@@ -197,6 +197,30 @@ namespace RenbeRel.Tests
             }
         }
 
+        // An NRPT rule of the app's domain that is already there (left by an earlier flow) is
+        // reused: the app takes the rule and its DNS flow gets the rule's servers.
+        [Fact]
+        public void ExistingNrptRuleOfTheAppDomainIsReused()
+        {
+            using var registry = OwnRegistry();
+            string rule = Guid.NewGuid().ToString(), ruleServer = "100.127.255.254";
+            NrptHelpers.WriteNRPTRule(rule, new List<string> { ruleServer }, new List<string> { "localhost" }, false);
+            int mark = _service.Events.Mark();
+            AppCommand(UICommandApp.MPA_ENABLE, null);
+            _service.Events.WaitFor<Authentication>(e => e.State.mpa_state_info.mpa_enable, mark);
+            try
+            {
+                var git = AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
+                Assert.Contains(rule, git.ApplicationFilterInfo.NrptNames);
+                Assert.Contains(FlowPolicy.DnsId, git.ApplicationFilterInfo.DnsInfoIds);
+                Assert.Equal(new[] { ruleServer }, git.DnsInfoInUse.localDnsServers);
+            }
+            finally
+            {
+                AppCommand(UICommandApp.MPA_DISABLE, null);
+            }
+        }
+
         /// <summary>An app command as the UI sends it, and the app's flow in the FlowData that answers it.</summary>
         private ApplicationFlowInfo AppCommand(string type, string appId)
         {
