@@ -179,10 +179,7 @@ namespace RenbeRel.Tests
         public void AppDomainHasAnNrptRuleWhileItsFlowLasts()
         {
             using var registry = OwnRegistry();
-            int mark = _service.Events.Mark();
-            AppCommand(UICommandApp.MPA_ENABLE, null);
-            _service.Events.WaitFor<Authentication>(e => e.State.mpa_state_info.mpa_enable, mark);
-            try
+            WithAppAccess(() =>
             {
                 var git = AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
                 var rule = Assert.Single(NrptHelpers.GetNrptRuleByNamespace(new List<string> { "localhost" }, false));
@@ -190,11 +187,7 @@ namespace RenbeRel.Tests
 
                 AppCommand(UICommandApp.DISCONNECT, FlowPolicy.Git);
                 Assert.Empty(NrptHelpers.GetNrptRuleByNamespace(new List<string> { "localhost" }, false));
-            }
-            finally
-            {
-                AppCommand(UICommandApp.MPA_DISABLE, null);
-            }
+            });
         }
 
         // An NRPT rule of the app's domain that is already there (left by an earlier flow) is
@@ -205,15 +198,24 @@ namespace RenbeRel.Tests
             using var registry = OwnRegistry();
             string rule = Guid.NewGuid().ToString(), ruleServer = "100.127.255.254";
             NrptHelpers.WriteNRPTRule(rule, new List<string> { ruleServer }, new List<string> { "localhost" }, false);
-            int mark = _service.Events.Mark();
-            AppCommand(UICommandApp.MPA_ENABLE, null);
-            _service.Events.WaitFor<Authentication>(e => e.State.mpa_state_info.mpa_enable, mark);
-            try
+            WithAppAccess(() =>
             {
                 var git = AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
                 Assert.Contains(rule, git.ApplicationFilterInfo.NrptNames);
                 Assert.Contains(FlowPolicy.DnsId, git.ApplicationFilterInfo.DnsInfoIds);
                 Assert.Equal(new[] { ruleServer }, git.DnsInfoInUse.localDnsServers);
+            });
+        }
+
+        /// <summary>Runs the test's steps with application access on, as the UI turns it on, and turns it off after.</summary>
+        private void WithAppAccess(Action steps)
+        {
+            int mark = _service.Events.Mark();
+            AppCommand(UICommandApp.MPA_ENABLE, null);
+            _service.Events.WaitFor<Authentication>(e => e.State.mpa_state_info.mpa_enable, mark);
+            try
+            {
+                steps();
             }
             finally
             {
