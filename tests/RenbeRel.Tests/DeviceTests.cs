@@ -133,18 +133,19 @@ namespace RenbeRel.Tests
         {
             _site.Answer("/open", 200, "Success");
             _site.Answer("/portal", 302, "");
-            _site.Answer("/slow", 200, "Success", 3000);
-            var second = TimeSpan.FromSeconds(1);
+            _site.Answer("/slow", 200, "Success", 15000);
+            // Far apart, so a loaded machine still answers the quick probes within the timeout.
+            var timeout = TimeSpan.FromSeconds(5);
 
-            Assert.False(await Probe(second, ("portal", "Success"), ("open", "Success")));
-            Assert.True(await Probe(second, ("portal", "Success"), ("slow", "Success")));
-            Assert.Null(await Probe(second, ("slow", "Success")));
-            Assert.False(await Probe(second, ("http://127.0.0.1:9/", "Success")));
+            Assert.False(await Probe(timeout, ("portal", "Success"), ("open", "Success")));
+            Assert.True(await Probe(timeout, ("portal", "Success"), ("slow", "Success")));
+            Assert.Null(await Probe(timeout, ("slow", "Success")));
+            Assert.False(await Probe(timeout, ("http://127.0.0.1:9/", "Success")));
 
             Service.Options.AuthenticationServer = _site.Url + "portal";
             try
             {
-                Assert.False(await Probe(second, ("portal", "Sytevik Security")));
+                Assert.False(await Probe(timeout, ("portal", "Sytevik Security")));
             }
             finally
             {
