@@ -41,8 +41,11 @@ namespace Microsoft.Win32
 
         public RegistryKey OpenSubKey(string name, RegistryKeyPermissionCheck check) => OpenSubKey(name, check == RegistryKeyPermissionCheck.ReadWriteSubTree);
 
-        public RegistryKey OpenSubKey(string name, bool writable) =>
-            Store.Use(false, keys => keys.ContainsKey(Child(name)) ? new RegistryKey(Child(name), writable) : null);
+        public RegistryKey OpenSubKey(string name, bool writable)
+        {
+            string path = Child(name);
+            return Store.Use(false, keys => keys.ContainsKey(path) ? new RegistryKey(path, writable) : null);
+        }
 
         public RegistryKey CreateSubKey(string name) => CreateSubKey(name, true);
 
