@@ -98,7 +98,7 @@ namespace RenbeRel.Tests
         {
             Access(true);
             int mark = _service.Events.Mark();
-            var wiki = Command(UICommandApp.CONNECT, FlowPolicy.Wiki);
+            var wiki = _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Wiki);
             Assert.Equal(FlowState.connected, wiki.FlowState);
 
             // Three destinations (the range, with its 0 octet and no ports, among them) on two layers.
@@ -119,7 +119,7 @@ namespace RenbeRel.Tests
             _service.Events.WaitFor<Tunnel>(e => e.Action == "UPDATE_TUNNEL_CONFIG" && TunnelService.GetConfigAsString().Contains("10.0.2.4/32"), mark);
 
             mark = _service.Events.Mark();
-            wiki = Command(UICommandApp.DISCONNECT, FlowPolicy.Wiki);
+            wiki = _service.AppCommand(UICommandApp.DISCONNECT, FlowPolicy.Wiki);
             Assert.Equal(FlowState.disconnected, wiki.FlowState);
             Assert.All(filters, key => Assert.Null(Filter(key)));
             Assert.Null(Context(contextKey));
@@ -131,12 +131,12 @@ namespace RenbeRel.Tests
         public void CommandsWithoutAFlowToSetUpAreStillAnswered()
         {
             // Application access is off: the connect is answered and sets nothing up.
-            var wiki = Command(UICommandApp.CONNECT, FlowPolicy.Wiki);
+            var wiki = _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Wiki);
             Assert.Null(wiki);
 
             // A range wider than the driver takes: the engine's transaction is undone, nothing stays.
             Access(true);
-            var wide = Command(UICommandApp.LAUNCH, FlowPolicy.Wide);
+            var wide = _service.AppCommand(UICommandApp.LAUNCH, FlowPolicy.Wide);
             Assert.Equal(FlowState.error, wide.FlowState);
             Assert.Empty(wide.ApplicationFilterInfo.FilterKeys);
             Assert.DoesNotContain(Address("10.50.0.1"), Filter(FlowService.MPA_TRANSPORT_ENCAPS_FILTER_V4) ?? new List<uint>());
@@ -163,12 +163,12 @@ namespace RenbeRel.Tests
         {
             Access(true);
             int mark = _service.Events.Mark();
-            var connected = Command(UICommandApp.CONNECT, FlowPolicy.Chat);
+            var connected = _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Chat);
             Assert.Equal(FlowState.connected, connected.FlowState);
             var firstEnd = connected.ApplicationSession.ExpireTime;
 
             long log = LogLength();
-            var chat = Command(UICommandApp.MPA_APP_EXTEND_SESSION, FlowPolicy.Chat);
+            var chat = _service.AppCommand(UICommandApp.MPA_APP_EXTEND_SESSION, FlowPolicy.Chat);
             Assert.Equal(FlowState.connected, chat.FlowState);
             Assert.True(chat.ApplicationSession.ExpireTime > firstEnd);
             // The new end went to the driver, whose log line came back on the event channel.
@@ -180,7 +180,7 @@ namespace RenbeRel.Tests
             Assert.Equal(FlowPolicy.Chat, expired.mpa_state_info.app_id);
             Assert.Equal(MpaInformation.MPA_REAUTHENTICATE, expired.mpa_state_info.mpa_state);
             _service.Events.WaitFor<FlowData>(e => State(e.State, FlowPolicy.Chat) == FlowState.expired, mark, 30);
-            Assert.Equal(FlowState.expired, Command(UICommandApp.MPA_APP_EXTEND_SESSION, FlowPolicy.Chat).FlowState);
+            Assert.Equal(FlowState.expired, _service.AppCommand(UICommandApp.MPA_APP_EXTEND_SESSION, FlowPolicy.Chat).FlowState);
         }
 
         [Fact]
@@ -219,7 +219,7 @@ namespace RenbeRel.Tests
         {
             Access(true);
             long log = LogLength();
-            var git = Command(UICommandApp.CONNECT, FlowPolicy.Git);
+            var git = _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
             Assert.Contains(FlowPolicy.DnsId, git.ApplicationFilterInfo.DnsInfoIds);
             // The name resolved into the filters; DNS to the CGNAT local server goes to the driver.
             Assert.Contains(Address("127.0.0.1"), Filter(git.ApplicationFilterInfo.FilterKeys[0]));
@@ -227,14 +227,14 @@ namespace RenbeRel.Tests
             Assert.Contains(localServer, Filter(FlowService.MPA_TRANSPORT_ENCAPS_FILTER_V4));
             WaitForLog("Starting the poll timer", log);
 
-            var docs = Command(UICommandApp.CONNECT, FlowPolicy.Docs);
+            var docs = _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Docs);
             Assert.Equal(FlowState.connected, docs.FlowState);
             Assert.Contains(FlowPolicy.DnsId, docs.ApplicationFilterInfo.DnsInfoIds);
 
-            Command(UICommandApp.DISCONNECT, FlowPolicy.Git);
+            _service.AppCommand(UICommandApp.DISCONNECT, FlowPolicy.Git);
             Assert.Contains(localServer, Filter(FlowService.MPA_TRANSPORT_ENCAPS_FILTER_V4));
             log = LogLength();
-            Command(UICommandApp.DISCONNECT, FlowPolicy.Docs);
+            _service.AppCommand(UICommandApp.DISCONNECT, FlowPolicy.Docs);
             Assert.DoesNotContain(localServer, Filter(FlowService.MPA_TRANSPORT_ENCAPS_FILTER_V4) ?? new List<uint>());
             WaitForLog("Stopping the poll timer", log);
         }
@@ -243,7 +243,7 @@ namespace RenbeRel.Tests
         public void NameOnlyThePolicyDnsServersKnowGetsItsDnsFlow()
         {
             Access(true);
-            var intra = Command(UICommandApp.CONNECT, FlowPolicy.Intra);
+            var intra = _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Intra);
             Assert.Contains(FlowPolicy.CorpDnsId, intra.ApplicationFilterInfo.DnsInfoIds);
         }
 
@@ -278,24 +278,11 @@ namespace RenbeRel.Tests
         }
 
         #region helpers
-        /// <summary>
-        /// Sends an app command as UIStateManager passes the UI's on, and returns the app's flow
-        /// from the FlowData that answers it (null when it has none).
-        /// </summary>
-        private ApplicationFlowInfo Command(string type, string appId)
-        {
-            var message = new UICommandAppMessage(new UICommandApp(type, appId)) { Id = Guid.NewGuid().ToString() };
-            int mark = _service.Events.Mark();
-            EventRecorder.GetInstance.Publish(new PubSubEventArgs<UICommandAppMessage>(message, ""));
-            var answer = _service.Events.WaitFor<FlowData>(e => { lock (e.State.globalLock) return e.State.commandResponses.ContainsKey(message.Id); }, mark, 30);
-            return appId == null ? null : answer.State.applicationFlowInfo.GetValueOrDefault(appId);
-        }
-
         /// <summary>Application access on or off, as the UI's command does, and the flows it changes.</summary>
         private void Access(bool on)
         {
             int mark = _service.Events.Mark();
-            Command(on ? UICommandApp.MPA_ENABLE : UICommandApp.MPA_DISABLE, null);
+            _service.AppCommand(on ? UICommandApp.MPA_ENABLE : UICommandApp.MPA_DISABLE, null);
             _service.Events.WaitFor<Authentication>(e => e.State.mpa_state_info.mpa_enable == on, mark);
             if (!on)
                 _service.Events.WaitFor<FlowData>(e => e.State.applicationFlowInfo.Keys.All(id => id == StsApp));

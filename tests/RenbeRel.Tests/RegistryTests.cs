@@ -78,8 +78,9 @@ namespace RenbeRel.Tests
             }
         }
 
-        // J1: the state store is kept in the user's folder, with "#" for the secrets that the
-        // secure storage holds; a restart restores it and resumes the session it held.
+        // State store and session resume: the state store is kept in the user's folder, with "#"
+        // for the secrets that the secure storage holds; a restart restores it and resumes the
+        // session it held.
         [Fact]
         public void RestartResumesTheStoredSession()
         {
@@ -97,8 +98,8 @@ namespace RenbeRel.Tests
             Assert.DoesNotContain("Start Register", user.Log[since..]);
         }
 
-        // J2: signed out, the policy file given with -f is loaded at the start, and its
-        // fail-closed tunnel outlasts the unauthenticated state that the start publishes.
+        // Policy file while signed out: the policy file given with -f is loaded at the start, and
+        // its fail-closed tunnel outlasts the unauthenticated state that the start publishes.
         [Fact]
         public void PolicyFileBlocksWhileSignedOut()
         {
@@ -115,9 +116,9 @@ namespace RenbeRel.Tests
             Assert.DoesNotContain("Action=STOPPED", user.Log);
         }
 
-        // J3, J4, J8: under a logged-on user the service logs in its folder's Logs, caches the
-        // apps' logos in its Logo folder (which the UI's ConvertToLogoIcon reads), and reports
-        // the firewall from the registry value.
+        // User log, logos and firewall posture: under a logged-on user the service logs in its
+        // folder's Logs, caches the apps' logos in its Logo folder (which the UI's
+        // ConvertToLogoIcon reads), and reports the firewall from the registry value.
         [Fact]
         public void LoggedOnUserGetsItsLogLogosAndFirewallPosture()
         {
@@ -132,8 +133,8 @@ namespace RenbeRel.Tests
             user.WaitForLog("firewall is enabled");
         }
 
-        // J7: a lease that ran out between polls is answered 422; the session is recovered with
-        // the key pair from the secure storage, without a new registration.
+        // Lease recovery: a lease that ran out between polls is answered 422; the session is
+        // recovered with the key pair from the secure storage, without a new registration.
         [Fact]
         public void ExpiredLeaseIsRecoveredWithTheStoredKeyPair()
         {
@@ -173,19 +174,19 @@ namespace RenbeRel.Tests
             policy.Apply(service);
         }
 
-        // J6: connecting an app whose name lies in a dns_info domain writes an NRPT rule for
-        // that domain under the NRPT key; disconnecting it removes the rule.
+        // NRPT rules: connecting an app whose name lies in a dns_info domain writes an NRPT rule
+        // for that domain under the NRPT key; disconnecting it removes the rule.
         [Fact]
         public void AppDomainHasAnNrptRuleWhileItsFlowLasts()
         {
             using var registry = OwnRegistry();
             WithAppAccess(() =>
             {
-                var git = AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
+                var git = _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
                 var rule = Assert.Single(NrptHelpers.GetNrptRuleByNamespace(new List<string> { "localhost" }, false));
                 Assert.Contains(rule, git.ApplicationFilterInfo.NrptNames);
 
-                AppCommand(UICommandApp.DISCONNECT, FlowPolicy.Git);
+                _service.AppCommand(UICommandApp.DISCONNECT, FlowPolicy.Git);
                 Assert.Empty(NrptHelpers.GetNrptRuleByNamespace(new List<string> { "localhost" }, false));
             });
         }
@@ -200,7 +201,7 @@ namespace RenbeRel.Tests
             NrptHelpers.WriteNRPTRule(rule, new List<string> { ruleServer }, new List<string> { "localhost" }, false);
             WithAppAccess(() =>
             {
-                var git = AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
+                var git = _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
                 Assert.Contains(rule, git.ApplicationFilterInfo.NrptNames);
                 Assert.Contains(FlowPolicy.DnsId, git.ApplicationFilterInfo.DnsInfoIds);
                 Assert.Equal(new[] { ruleServer }, git.DnsInfoInUse.localDnsServers);
@@ -211,7 +212,7 @@ namespace RenbeRel.Tests
         private void WithAppAccess(Action steps)
         {
             int mark = _service.Events.Mark();
-            AppCommand(UICommandApp.MPA_ENABLE, null);
+            _service.AppCommand(UICommandApp.MPA_ENABLE, null);
             _service.Events.WaitFor<Authentication>(e => e.State.mpa_state_info.mpa_enable, mark);
             try
             {
@@ -219,18 +220,8 @@ namespace RenbeRel.Tests
             }
             finally
             {
-                AppCommand(UICommandApp.MPA_DISABLE, null);
+                _service.AppCommand(UICommandApp.MPA_DISABLE, null);
             }
-        }
-
-        /// <summary>An app command as the UI sends it, and the app's flow in the FlowData that answers it.</summary>
-        private ApplicationFlowInfo AppCommand(string type, string appId)
-        {
-            var message = new UICommandAppMessage(new UICommandApp(type, appId)) { Id = Guid.NewGuid().ToString() };
-            int mark = _service.Events.Mark();
-            _service.Events.Publish(new PubSubEventArgs<UICommandAppMessage>(message, ""));
-            var flows = _service.Events.WaitFor<FlowData>(e => { lock (e.State.globalLock) return e.State.commandResponses.ContainsKey(message.Id); }, mark, 30).State;
-            return appId == null ? null : flows.applicationFlowInfo.GetValueOrDefault(appId);
         }
     }
 }

@@ -84,6 +84,19 @@ namespace RenbeRel.Tests
         public void TunnelCommand(string type, string id = null) =>
             Events.Publish(new PubSubEventArgs<UICommandTunnelMessage>(new UICommandTunnelMessage(new UICommandTunnel { Type = type }) { Id = id }, ""));
 
+        /// <summary>
+        /// An app command as UIStateManager passes the UI's on, and the app's flow in the FlowData
+        /// that answers it (null when it has none).
+        /// </summary>
+        public ApplicationFlowInfo AppCommand(string type, string appId)
+        {
+            var message = new UICommandAppMessage(new UICommandApp(type, appId)) { Id = Guid.NewGuid().ToString() };
+            int mark = Events.Mark();
+            Events.Publish(new PubSubEventArgs<UICommandAppMessage>(message, ""));
+            var answer = Events.WaitFor<FlowData>(e => { lock (e.State.globalLock) return e.State.commandResponses.ContainsKey(message.Id); }, mark, 30);
+            return appId == null ? null : answer.State.applicationFlowInfo.GetValueOrDefault(appId);
+        }
+
         /// <summary>Sign-in from the UI with a login token, up to the registration it starts.</summary>
         public RegisterResponse SignIn(string token, int seconds = 40)
         {
