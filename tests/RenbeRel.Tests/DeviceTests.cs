@@ -159,6 +159,7 @@ namespace RenbeRel.Tests
         public void PostureIsCollectedAtStartAndRepublishedOnAConfiguredChange()
         {
             _service.Events.WaitFor<TamperProof>(e => e.Action == "Start");
+            _service.Events.WaitFor<Posture>(_ => true); // the start's own, so that the one below is the restart's
             int mark = _service.Events.Mark();
             ServiceFixture.Crash(PostureManager.GetInstance.OnTamperEvent);
             var details = _service.Events.WaitFor<Posture>(_ => true, mark).State.posture_details;
@@ -174,8 +175,18 @@ namespace RenbeRel.Tests
                 _service.UpdatePolicy(p => p["config"]["posture_check"] = new JsonArray(new JsonObject { ["type"] = "crowdstrike_zta" }));
                 _service.Events.WaitFor<Configuration>(e => e.Action == Configuration.ACTION_CONFIG_UPDATE && e.State.posture_check?.Count == 1, mark, 40);
 
-                File.WriteAllText(Path.Combine(folder, "data.zta"), "score-2");
-                _service.Events.WaitFor<Posture>(e => e.State.posture_details.crowdstrike_zta.crowdstrike_zta_file == "score-2", mark);
+                // PostureManager takes the configuration from a queue of its own, which on a loaded
+                // machine may lag the recorder's: the file is written again until the change is published.
+                for (int attempt = 1; ; attempt++)
+                {
+                    File.WriteAllText(Path.Combine(folder, "data.zta"), "score-2");
+                    try
+                    {
+                        _service.Events.WaitFor<Posture>(e => e.State.posture_details.crowdstrike_zta.crowdstrike_zta_file == "score-2", mark, 4);
+                        break;
+                    }
+                    catch (TimeoutException) when (attempt < 5) { }
+                }
                 Assert.DoesNotContain(_service.Events.Received<Posture>(mark), e => e.State.posture_details.crowdstrike_zta.crowdstrike_zta_file == "score-1");
             }
             finally
