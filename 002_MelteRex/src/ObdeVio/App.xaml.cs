@@ -25,6 +25,7 @@ namespace ObdeVio
         /// </summary>
         private const int ERROR_PATH_BUSY = 148;
         private const int ERROR_ACCESS_DENIED = 5;
+        private const int ERROR_BAD_ARGUMENTS = 160;
 
         private const string RENBEREL_PROCESS_NAME = "RenbeRel";
         public static ViewProcessor ViewProcessor { get; set; }
@@ -64,6 +65,13 @@ namespace ObdeVio
             // parsing.
             Parser parser = new Parser(configuration => configuration.IgnoreUnknownArguments = true);
             CommandLineOptions options = parser.ParseArguments<CommandLineOptions>(e?.Args).Value;
+            // A value that does not parse (or --help) leaves no options, so the UI exits.
+            if (options == null)
+            {
+                Trace.TraceInformation("Command line arguments could not be parsed, Exit");
+                Shutdown(ERROR_BAD_ARGUMENTS);
+                return;
+            }
             var mainModule = currentProcess.MainModule;
             string processFullPath = mainModule.FileName;
             // Standalone runs skip the parent check entirely.
@@ -152,9 +160,18 @@ namespace ObdeVio
         {
             // The counter instance is found by process name. The single-instance check runs first,
             // so only one process has this name and the instance is this one.
-            PerformanceCounter pc = new PerformanceCounter("Process", "Creating Process Id", uiProcess.ProcessName);
+            using PerformanceCounter pc = new PerformanceCounter("Process", "Creating Process Id", uiProcess.ProcessName);
             System.Diagnostics.Trace.TraceInformation($"Creating process PID {pc.RawValue}");
-            Process parentProc = Process.GetProcessById((int)pc.RawValue);
+            Process parentProc;
+            try
+            {
+                parentProc = Process.GetProcessById((int)pc.RawValue);
+            }
+            catch (ArgumentException)
+            {
+                // The creating process has already exited, so it is not the running service.
+                return false;
+            }
             System.Diagnostics.Trace.TraceInformation($"Creating process name {parentProc.ProcessName}");
             // The comparison is case-sensitive and uses the name without the .exe extension.
             return parentName.Equals(parentProc.ProcessName);

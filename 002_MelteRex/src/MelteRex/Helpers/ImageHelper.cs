@@ -6,6 +6,9 @@ namespace MelteRex.Helpers;
 
 public static class ImageHelper
 {
+    [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+    static extern bool DeleteObject(IntPtr hObject);
+
     /// <summary>
     /// The logo is 140 by 140 pixels with 80 pixel text, centred, inside a rounded rectangle.
     /// </summary>
@@ -23,14 +26,14 @@ public static class ImageHelper
             // Fill the bitmap with the background color.
             System.Drawing.Color backgroundColor = System.Drawing.Color.FromArgb(242, 242, 247);
             System.Drawing.Color textColor = System.Drawing.Color.FromArgb(111, 79, 200);            
-            System.Drawing.SolidBrush backgroundBrush = new System.Drawing.SolidBrush(backgroundColor);
-            System.Drawing.SolidBrush textBrush = new System.Drawing.SolidBrush(textColor);
+            using System.Drawing.SolidBrush backgroundBrush = new System.Drawing.SolidBrush(backgroundColor);
+            using System.Drawing.SolidBrush textBrush = new System.Drawing.SolidBrush(textColor);
 
             // Create the font settings.
-            System.Drawing.Font font = new System.Drawing.Font("Segoe UI", 80, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Pixel);
+            using System.Drawing.Font font = new System.Drawing.Font("Segoe UI", 80, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Pixel);
             
             // Create a rounded rectangle path.
-            System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
+            using System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
             // A radius of 7 gives a 14 by 14 arc at each corner.
             int cornerRadius = 7;
             System.Drawing.RectangleF bounds = new System.Drawing.RectangleF(0, 0, width, height);
@@ -69,12 +72,15 @@ public static class ImageHelper
     public static ImageSource CreateLogoImageSource(string text)
     {
         System.Drawing.Bitmap bitmap = CreateLogoBitMap(text);
+        // The GDI bitmap handle is copied into the BitmapSource, so it is deleted right after.
+        IntPtr hBitmap = bitmap.GetHbitmap();
         // Convert the Bitmap to BitmapSource
         BitmapSource imgSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-            bitmap.GetHbitmap(),
+            hBitmap,
             IntPtr.Zero,
             System.Windows.Int32Rect.Empty,
             BitmapSizeOptions.FromEmptyOptions());
+        DeleteObject(hBitmap);
 
         // Freezing makes the image read-only and usable from other threads.
         imgSource.Freeze();

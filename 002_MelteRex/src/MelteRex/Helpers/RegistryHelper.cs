@@ -18,7 +18,7 @@ public static class RegistryHelper
             string SubKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Authentication\\LogonUI";
             string KeyName = "SelectedUserSID";
 
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(SubKey);
+            using RegistryKey rk = Registry.LocalMachine.OpenSubKey(SubKey);
             if (rk != null)
             {
                 return rk.GetValue(KeyName).ToString();

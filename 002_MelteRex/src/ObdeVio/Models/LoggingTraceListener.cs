@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using ObdeVio.Common;
 using ObdeVio.Models;
 
@@ -60,6 +61,14 @@ public class LoggingTraceListener : TraceListener
         }
 
         IPC.GetInstance.SendCommand(new Logging(message, type));
+    }
+
+    /// <summary>
+    /// Trace calls with arguments arrive here; the formatted message takes the same path as above.
+    /// </summary>
+    public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args)
+    {
+        TraceEvent(eventCache, source, eventType, id, args == null ? format : string.Format(CultureInfo.InvariantCulture, format, args));
     }
 
     /// <summary>

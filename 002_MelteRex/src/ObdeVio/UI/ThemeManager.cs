@@ -23,8 +23,6 @@ namespace ObdeVio.UI
         {
             try
             {
-                skinDictionaryUri = IsLightTheme(ThemeKeyName) ? ThemeLightDictUri : ThemeDarkDictUri;
-                UpdateTheme(skinDictionaryUri);
                 string sid = WindowsIdentity.GetCurrent().User.Value;
                 if (sid != null)
                 {
@@ -32,6 +30,8 @@ namespace ObdeVio.UI
                     // this prefix the key path would not match that user's Personalize key.
                     ThemeRegistryPath = sid + @"\" + ThemeRegistryPath;
                 }
+                skinDictionaryUri = IsLightTheme(ThemeKeyName) ? ThemeLightDictUri : ThemeDarkDictUri;
+                UpdateTheme(skinDictionaryUri);
                 // WQL string literals treat a backslash as an escape character, so each separator
                 // in the key path is doubled. The watch is on the HKEY_USERS hive, which is why
                 // the path carries the SID prefix.
@@ -72,7 +72,7 @@ namespace ObdeVio.UI
         {
             try
             {
-                RegistryKey baseKey = Registry.Users.OpenSubKey(ThemeRegistryPath);
+                using RegistryKey baseKey = Registry.Users.OpenSubKey(ThemeRegistryPath);
                 if(baseKey != null)
                 {
                     // Only the value 1 selects light. A missing value makes ToString throw, which

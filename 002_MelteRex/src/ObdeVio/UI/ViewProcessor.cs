@@ -506,6 +506,15 @@ namespace ObdeVio.UI
         {
             while (true)
             {
+                // The worker waits rather than spins, so OnStop's Interrupt reaches it here.
+                try
+                {
+                    Thread.Sleep(Timeout.Infinite);
+                }
+                catch (ThreadInterruptedException)
+                {
+                    return;
+                }
             }
         }
 

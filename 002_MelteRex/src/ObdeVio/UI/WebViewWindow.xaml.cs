@@ -332,7 +332,7 @@ namespace ObdeVio.UI
                 else
                 {
                     if (_request.RequestUri.StartsWith("http")
-                        && _request.ErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled
+                        && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled
                         )
                     {
                         WebView.Visibility = Visibility.Visible;
@@ -390,8 +390,8 @@ namespace ObdeVio.UI
 
             if (IsAuthenticationServerUri(e.RequestUri))
             {
-                Trace.TraceInformation(string.Format("Allow certificate from url: {0}", e.RequestUri));
-                e.Action = CoreWebView2ServerCertificateErrorAction.AlwaysAllow;
+                Trace.TraceInformation(string.Format("Reject certificate from url: {0}", e.RequestUri));
+                e.Action = CoreWebView2ServerCertificateErrorAction.Default;
                 return;
             }
             else

@@ -43,6 +43,7 @@ namespace MelteRex.UI.Dialogs
         private void Window_Closed(object sender, EventArgs e)
         {
             ObdeVio.UI.ViewProcessor.DialogIsOpen.Activated -= DialogIsOpen_Activated;
+            ObdeVio.UI.ViewProcessor.DialogIsOpenChange -= ViewProcessor_DialogIsOpenChange;
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e)

@@ -77,16 +77,19 @@ namespace MelteRex.UI.Dialogs
         {
             ObdeVio.UI.ViewProcessor.DialogIsOpen.Activated -= DialogIsOpen_Activated;
             WebViewWindow.AuthenticationSuccessHandler -= BrowserWindow_ResponseAuthenticate;
+            ObdeVio.UI.ViewProcessor.DialogIsOpenChange -= ViewProcessor_DialogIsOpenChange;
         }
 
         /// <summary>
         /// Closing is always cancelled and the window only hidden, so Close never really closes it
-        /// and Window_Closed does not run from these Close calls.
+        /// and Window_Closed does not run from these Close calls. A hidden dialog is never shown
+        /// again (ViewProcessor makes a new one), so its static handlers are detached here.
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
             Visibility = Visibility.Hidden;
             e.Cancel = true;
+            Window_Closed(this, EventArgs.Empty);
         }
 
         /// <summary>

@@ -106,6 +106,8 @@ namespace MelteRex.UI.Section
 
                 menu.MenuData = (AppData)b.DataContext;
 
+                // Removing before adding keeps one subscription across the opens of the shared popup.
+                menu.ClosePopupRequested -= this.MenuPopup_ClosePopupRequested;
                 menu.ClosePopupRequested += this.MenuPopup_ClosePopupRequested;
 
                 popup.PlacementTarget = b;

@@ -13,10 +13,10 @@ namespace MelteRex.ValueConverter.DeviceHealthSection
     {
         public object Convert(object value, Type targetType, Object parameter, CultureInfo culture)
         {
-            // An unset binding source returns the boolean false rather than a Visibility value.
+            // An unset binding source collapses the list too.
             if (value == DependencyProperty.UnsetValue)
             {
-                return false;
+                return System.Windows.Visibility.Collapsed;
             }
 
             if (value == null || !(bool)value)

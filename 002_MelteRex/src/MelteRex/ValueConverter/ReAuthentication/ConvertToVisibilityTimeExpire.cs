@@ -21,7 +21,7 @@ namespace MelteRex.ValueConverter.ReAuthentication
                 {
                     Authentication authen = (Authentication)value;
                     int timeout = authen.Timeout;
-                    int timeoutMPA = authen.mpa_state_info.mpa_timeout;
+                    int timeoutMPA = authen.mpa_state_info?.mpa_timeout ?? 0;
                     // For non-authenticated states the MPA countdown is never consulted.
                     if (authen.State != "AUTHENTICATED")
                     {

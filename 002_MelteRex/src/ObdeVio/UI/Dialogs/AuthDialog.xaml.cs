@@ -73,8 +73,8 @@ public partial class AuthDialog : Window
             Eye.Visibility = Visibility.Hidden;
         }
 
-        // Setting Password raises PasswordChanged, which then sees equal values and returns at its
-        // guard.
+        // Setting Password raises PasswordChanged, which then sees equal values, skips copying
+        // back and updates the sign-in button and the password cue.
         passwordBox.Password = hiddenPassword.Text;
     }
     /// <summary>
@@ -87,13 +87,12 @@ public partial class AuthDialog : Window
     {
         int passwordLength = passwordBox.Password.Length;
 
-        if (passwordBox.Password == hiddenPassword.Text)
-        {
-            return;
-        }
         // Copy before the checks below. hiddenPassword.Text.Length then equals passwordLength, so
         // the Eye condition reduces to passwordLength > 0.
-        hiddenPassword.Text = passwordBox.Password;
+        if (passwordBox.Password != hiddenPassword.Text)
+        {
+            hiddenPassword.Text = passwordBox.Password;
+        }
 
         if (passwordLength > 0 && textBoxEmail.Text.Length > 0)
         {

@@ -96,6 +96,8 @@ public partial class ConnectionDialog : Window
         {
             Popup popup = FindResource("MenuListApplication") as Popup;
             MenuListApplication menulist = popup.Child as MenuListApplication;
+            // Removing before adding keeps one subscription however often the list is expanded.
+            menulist.ClosePopupRequested -= Menulist_ClosePopupRequested;
             menulist.ClosePopupRequested += Menulist_ClosePopupRequested;
             menulist.DataContext = new MenuListApplicationViewModel();
             popup.PlacementTarget = button;

@@ -64,6 +64,8 @@ public partial class LoginDialog : Window
             if (ViewProcessor.browser.IsVisible)
             {
                 _viewModel.IsEnableBtnLogin = false;
+                // Removing before adding keeps one subscription across repeated activations.
+                ViewProcessor.browser.Closed -= Browser_Closed;
                 ViewProcessor.browser.Closed += Browser_Closed;
             }
         }
