@@ -27,7 +27,7 @@ namespace MelteRex.ValueConverter.ReAuthentication
             {
                 checkState = true;
             }
-            if (authen.mpa_state_info.mpa_state.Equals("MPA REAUTHENTICATE"))
+            if (authen.mpa_state_info?.mpa_state == "MPA REAUTHENTICATE")
             {
                 checkStateMpa = true;
             }

@@ -20,8 +20,8 @@ namespace MelteRex.ValueConverter.ReAuthentication
                 {
                     Authentication authen = (Authentication)value;
                     int timeout = authen.Timeout;
-                    int timeoutMPA = authen.mpa_state_info.mpa_timeout;
-                    bool mpaEnable = authen.mpa_state_info.mpa_enable;
+                    int timeoutMPA = authen.mpa_state_info?.mpa_timeout ?? 0;
+                    bool mpaEnable = authen.mpa_state_info?.mpa_enable ?? false;
                     if (authen.State == "REAUTHENTICATE" && timeout == 0)
                         return Visibility.Visible;
                     if (authen.mpa_state_info.mpa_state.Equals("MPA REAUTHENTICATE") && timeoutMPA == 0 && mpaEnable)
