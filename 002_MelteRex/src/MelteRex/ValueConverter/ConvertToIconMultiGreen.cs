@@ -15,7 +15,7 @@ namespace MelteRex.ValueConverter
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
             if (values.Any(x => x == DependencyProperty.UnsetValue))
-                return false;
+                return Visibility.Collapsed;
 
             //values[2] ==> IsCaptivePortal
             if (values[2] != null && (bool)values[2])

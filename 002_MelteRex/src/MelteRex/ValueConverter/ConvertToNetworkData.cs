@@ -12,9 +12,9 @@ namespace MelteRex.ValueConverter
     {
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
-            // Returns false rather than a Visibility while any binding is still unset.
+            // Collapsed while any binding is still unset.
             if (values.Any(x => x == DependencyProperty.UnsetValue))
-                return false;
+                return Visibility.Collapsed;
 
             //values[2] ==> IsCaptivePortal
             if (values[2] != null && (bool)values[2])
