@@ -62,6 +62,8 @@ namespace MelteRex.UI.Dialogs
                     }
                 }
                 menu.MenuData = data;
+                // Removing before adding keeps one subscription across the opens of the shared popup.
+                menu.ClosePopupRequested -= MenuPopup_ClosePopupRequested;
                 menu.ClosePopupRequested += MenuPopup_ClosePopupRequested;
                 // PlacementTarget is set before opening, so the popup opens next to the clicked
                 // button.
