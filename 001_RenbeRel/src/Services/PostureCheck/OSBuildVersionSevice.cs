@@ -11,7 +11,7 @@ namespace RenbeRel.Services.PostureCheck
     public static class OSBuildVersionSevice
     {
         private static readonly object _deviceInstanceLock = new object();
-        private static Device _deviceInstance = null;
+        private static volatile Device _deviceInstance = null;
 
         public static Device GetDeviceInfo
         {
@@ -23,28 +23,31 @@ namespace RenbeRel.Services.PostureCheck
                     {
                         if (_deviceInstance == null)
                         {
-                            _deviceInstance = new Device();
+                            var device = new Device();
                             // If several OS instances are returned, the last one's fields win; a
                             // null property becomes an empty string.
                             foreach (ManagementObject os in new ManagementClass("Win32_OperatingSystem").GetInstances().OfType<ManagementObject>())
                             {
-                                _deviceInstance.os = os["Caption"]?.ToString() ?? string.Empty;
-                                _deviceInstance.os_version = os["Version"]?.ToString() ?? string.Empty;
-                                _deviceInstance.build_version = os["BuildNumber"]?.ToString() ?? string.Empty;
-                                _deviceInstance.client_id = os["SerialNumber"]?.ToString() ?? string.Empty;
+                                device.os = os["Caption"]?.ToString() ?? string.Empty;
+                                device.os_version = os["Version"]?.ToString() ?? string.Empty;
+                                device.build_version = os["BuildNumber"]?.ToString() ?? string.Empty;
+                                device.client_id = os["SerialNumber"]?.ToString() ?? string.Empty;
                                 os.Dispose();
                             }
                             // Steps run once under the lock; the cached Device is never refreshed,
                             // so later changes such as a new signed-in user are not reflected.
-                            _deviceInstance.os_type = "windows";
-                            _deviceInstance.os_user_id = GetCurrentOsUserId();
-                            _deviceInstance.device = GetCurrentChassisType().ToString();
+                            device.os_type = "windows";
+                            device.os_user_id = GetCurrentOsUserId();
+                            device.device = GetCurrentChassisType().ToString();
                             var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
 
                             // An absent key or UBR value yields an empty string rather than null.
-                            _deviceInstance.UBR = key != null ? key.GetValue("UBR")?.ToString() ?? string.Empty : string.Empty;
+                            device.UBR = key != null ? key.GetValue("UBR")?.ToString() ?? string.Empty : string.Empty;
                             var version = Assembly.GetExecutingAssembly().GetName().Version;
-                            _deviceInstance.client_version= version.ToString();
+                            device.client_version= version.ToString();
+                            // Published only once filled, so a reader that skips the lock never
+                            // sees a Device still being built.
+                            _deviceInstance = device;
                         }
                     }
                 }
@@ -111,11 +114,23 @@ namespace RenbeRel.Services.PostureCheck
             StorageChassis = 22,   // 22
             RackMountChassis = 23, //     23
             SealedCasePC = 24,     // 24
+            MultiSystemChassis = 25,   // 25
+            CompactPCI = 26,   // 26
+            AdvancedTCA = 27,  // 27
+            Blade = 28,    // 28
+            BladeEnclosure = 29,   // 29
+            Tablet = 30,   // 30
+            Convertible = 31,  // 31
+            Detachable = 32,   // 32
+            IoTGateway = 33,   // 33
+            EmbeddedPC = 34,   // 34
+            MiniPC = 35,   // 35
+            StickPC = 36,  // 36
         }
 
         private static ChassisTypes GetCurrentChassisType()
         {
-            // The first value in the range 1 to 24 across all enclosures is returned; out-of-range
+            // The first value in the range 1 to 36 across all enclosures is returned; out-of-range
             // or zero values are skipped.
             foreach (ManagementObject enclosure in new ManagementClass("Win32_SystemEnclosure").GetInstances().OfType<ManagementObject>())
             {
@@ -124,7 +139,7 @@ namespace RenbeRel.Services.PostureCheck
                 {
                     // Keeps the cast within the enum's defined members, so ToString gives a name
                     // rather than a bare number.
-                    if (value > 0 && value < 25)
+                    if (value > 0 && value < 37)
                     {
                         return (ChassisTypes)value;
                     }
