@@ -144,7 +144,7 @@ namespace RenbeRel.Services.PostureCheck
         {
             try
             {
-                var registryKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\\CurrentControlSet\\Services\\SharedAccess\\Parameters\\FirewallPolicy\\PublicProfile");
+                using var registryKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\\CurrentControlSet\\Services\\SharedAccess\\Parameters\\FirewallPolicy\\PublicProfile");
                 if (registryKey != null)
                 {
                     // A missing value converts to 0, so any value other than 1, including absence,
