@@ -102,9 +102,9 @@ namespace RenbeRel.Services.Network
 
         private void DoNetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs e)
         {
-            // This path passes the system's own flag to handlers and leaves the cached isAvailable
-            // unchanged, so IsAvailable can differ from the last value reported here.
-            handler?.Invoke(sender, new NetworkStatusChangedEventArgs(e.IsAvailable));
+            // This path takes the system's own flag, caches it and passes it to handlers.
+            isAvailable = e.IsAvailable;
+            handler?.Invoke(sender, new NetworkStatusChangedEventArgs(isAvailable));
         }
     }
 }
