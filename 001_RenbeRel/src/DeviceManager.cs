@@ -211,7 +211,11 @@ namespace RenbeRel
             Publish(deviceStateEventArgs);
 
             _cancellationTokenSource = new CancellationTokenSource();
-            Task.Run(() => CheckChanges(_cancellationTokenSource.Token));
+            // The token is taken here rather than in the task, so an event that cancels and
+            // replaces the source before the task runs can neither hand this check its own token
+            // nor a disposed source.
+            CancellationToken cancellationToken = _cancellationTokenSource.Token;
+            Task.Run(() => CheckChanges(cancellationToken));
         }
 
         /// <summary>
@@ -242,7 +246,8 @@ namespace RenbeRel
                     }
 
                     _cancellationTokenSource = new CancellationTokenSource();
-                    Task.Run(() => CheckChanges(_cancellationTokenSource.Token));
+                    CancellationToken cancellationToken = _cancellationTokenSource.Token;
+                    Task.Run(() => CheckChanges(cancellationToken));
                 }
             }
             return Task.CompletedTask;
@@ -315,7 +320,8 @@ namespace RenbeRel
                 }
 
                 _cancellationTokenSource = new CancellationTokenSource();
-                Task.Run(() => CheckChanges(_cancellationTokenSource.Token));
+                CancellationToken cancellationToken = _cancellationTokenSource.Token;
+                Task.Run(() => CheckChanges(cancellationToken));
             }
         }
 
@@ -366,7 +372,8 @@ namespace RenbeRel
             }
 
             _cancellationTokenSource = new CancellationTokenSource();
-            Task.Run(() => CheckChanges(_cancellationTokenSource.Token));
+            CancellationToken cancellationToken = _cancellationTokenSource.Token;
+            Task.Run(() => CheckChanges(cancellationToken));
         }
 
         /// <summary>
