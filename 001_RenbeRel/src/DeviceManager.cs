@@ -415,8 +415,9 @@ namespace RenbeRel
         private void ProxyClientChanged(object sender, EventArgs e)
         {
             _logService.LogInfo($"Proxy client changed, update captive portal service");
-            _captivePortalService = new CaptivePortalService(HttpService.GetInstance.HttpClient, HttpService.GetInstance.HttpProxySpcialClient);
-            Task.Run(() => CheckChanges(_cancellationTokenSource.Token));
+            _captivePortalService = new CaptivePortalService(HttpService.GetInstance.HttpClientForCaptivePortal, HttpService.GetInstance.HttpProxySpcialClient);
+            // Before any check has made a token source, this check runs without one.
+            Task.Run(() => CheckChanges(_cancellationTokenSource?.Token ?? CancellationToken.None));
         }
 
         /// <summary>
