@@ -353,7 +353,10 @@ namespace RenbeRel
                             _logService.LogInfo("Restart reauth cps timer");
                             _authenticationState.State = State.AUTHENTICATED;
                             _authenticationState.Timeout = 0;
-                            Task.Run(() => ReauthCpsTimer(Convert.ToInt32(reauthTimerInterval), _reauthTimerCancelTokenSource.Token));
+                            // The token is taken here rather than in the task, which could find the
+                            // source already cancelled, disposed or replaced by another event.
+                            CancellationToken cancellationToken = _reauthTimerCancelTokenSource.Token;
+                            Task.Run(() => ReauthCpsTimer(Convert.ToInt32(reauthTimerInterval), cancellationToken));
                         }
                     }
                 }
@@ -535,7 +538,8 @@ namespace RenbeRel
                 _logService.LogInfo($"Mpa session will reauth after {reAuthAfter}, app name {appFlowInfo.ApplicationName}, app id {appFlowInfo.ApplicationId}");
                 this.SafeCancelCancellationToken(_reauthMpaTimerCancelTokenSource);
                 _reauthMpaTimerCancelTokenSource = new CancellationTokenSource();
-                Task.Run(() => ReauthMpaTimer((int)reAuthAfter, appFlowInfo, numberExpiredApp, _reauthMpaTimerCancelTokenSource.Token));
+                CancellationToken cancellationToken = _reauthMpaTimerCancelTokenSource.Token;
+                Task.Run(() => ReauthMpaTimer((int)reAuthAfter, appFlowInfo, numberExpiredApp, cancellationToken));
             }
             else
             {
@@ -666,7 +670,8 @@ namespace RenbeRel
                             PubSub.PubSubEventArgs<Models.Authentication> publish = new PubSub.PubSubEventArgs<Models.Authentication>(_authenticationState, "Extend current session");
                             Publish(publish);
                         }
-                        _ = Task.Run(() => ReauthCpsTimer(Convert.ToInt32(reauthTimerInterval), _reauthTimerCancelTokenSource.Token));
+                        CancellationToken cancellationToken = _reauthTimerCancelTokenSource.Token;
+                        _ = Task.Run(() => ReauthCpsTimer(Convert.ToInt32(reauthTimerInterval), cancellationToken));
                     }
                 }
             }
