@@ -427,7 +427,7 @@ namespace RenbeRel
         {
             // The list is rebuilt in order. The NLA registry probe (host/path with expected
             // content) comes first when configured, then fixed public probes, then the
-            // authentication server.
+            // authentication server when one is named.
             _listActiveWebProbe = new List<Tuple<string, string>>();
 
             string authServer = Service.Options.AuthenticationServer;
@@ -453,7 +453,12 @@ namespace RenbeRel
             // The expected content is empty for this probe, since its endpoint returns no body.
             _listActiveWebProbe.Add(new Tuple<string, string>("http://www.gstatic.com/generate_204", string.Empty));
 
-            _listActiveWebProbe.Add(new Tuple<string, string>(authServer, "Sytevik Security"));
+            // Without -a there is no authentication server to probe: a probe of no address fails
+            // at once and, read as open internet, would outweigh a portal that the others find.
+            if (!string.IsNullOrEmpty(authServer))
+            {
+                _listActiveWebProbe.Add(new Tuple<string, string>(authServer, "Sytevik Security"));
+            }
         }
 
         /// <summary>
