@@ -251,13 +251,15 @@ namespace RenbeRel
             Firewall.GetInstance.FirewallEnableChanged += HandleFirewallEnableChanged;
             FullDiskEncryption.GetInstance.DiskEncryptionStatusChanged += HandleDiskEncryptionStatusChanged;
 
-            _crowdStrike = new CheckAppInstalled("CrowdStrike");
+            // The checker and the watcher below have no Dispose and keep running once made, so a
+            // restart reuses them; StopProcessing has taken their handlers off.
+            _crowdStrike ??= new CheckAppInstalled("CrowdStrike");
             _crowdStrike.AppInstallChanged += HandleCrowdStrike_AppInstallChanged;
 
             // The folder lives under the machine-wide application data folder. The listener reacts
             // to any *.zta file, but the handlers always read data.zta.
             _crowdStrikeZtaFilePath = Path.Combine(Environment.GetFolderPath(SpecialFolder.CommonApplicationData), CROWDSTRIKE_ZTA_FILEPATH);
-            _crowdStrikeZta = new FileSystemListener(_crowdStrikeZtaFilePath, $"*.zta");
+            _crowdStrikeZta ??= new FileSystemListener(_crowdStrikeZtaFilePath, $"*.zta");
             _crowdStrikeZta.FileSystemChanged += HandleCrowdStrikeZta_FileSystemChanged;
         }
 
