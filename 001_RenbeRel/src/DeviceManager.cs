@@ -211,7 +211,11 @@ namespace RenbeRel
             Publish(deviceStateEventArgs);
 
             _cancellationTokenSource = new CancellationTokenSource();
-            Task.Run(() => CheckChanges(_cancellationTokenSource.Token));
+            // The token is taken here rather than in the task, so an event that cancels and
+            // replaces the source before the task runs can neither hand this check its own token
+            // nor a disposed source.
+            CancellationToken cancellationToken = _cancellationTokenSource.Token;
+            Task.Run(() => CheckChanges(cancellationToken));
         }
 
         /// <summary>
@@ -242,7 +246,8 @@ namespace RenbeRel
                     }
 
                     _cancellationTokenSource = new CancellationTokenSource();
-                    Task.Run(() => CheckChanges(_cancellationTokenSource.Token));
+                    CancellationToken cancellationToken = _cancellationTokenSource.Token;
+                    Task.Run(() => CheckChanges(cancellationToken));
                 }
             }
             return Task.CompletedTask;
@@ -315,7 +320,8 @@ namespace RenbeRel
                 }
 
                 _cancellationTokenSource = new CancellationTokenSource();
-                Task.Run(() => CheckChanges(_cancellationTokenSource.Token));
+                CancellationToken cancellationToken = _cancellationTokenSource.Token;
+                Task.Run(() => CheckChanges(cancellationToken));
             }
         }
 
@@ -366,7 +372,8 @@ namespace RenbeRel
             }
 
             _cancellationTokenSource = new CancellationTokenSource();
-            Task.Run(() => CheckChanges(_cancellationTokenSource.Token));
+            CancellationToken cancellationToken = _cancellationTokenSource.Token;
+            Task.Run(() => CheckChanges(cancellationToken));
         }
 
         /// <summary>
@@ -408,8 +415,9 @@ namespace RenbeRel
         private void ProxyClientChanged(object sender, EventArgs e)
         {
             _logService.LogInfo($"Proxy client changed, update captive portal service");
-            _captivePortalService = new CaptivePortalService(HttpService.GetInstance.HttpClient, HttpService.GetInstance.HttpProxySpcialClient);
-            Task.Run(() => CheckChanges(_cancellationTokenSource.Token));
+            _captivePortalService = new CaptivePortalService(HttpService.GetInstance.HttpClientForCaptivePortal, HttpService.GetInstance.HttpProxySpcialClient);
+            // Before any check has made a token source, this check runs without one.
+            Task.Run(() => CheckChanges(_cancellationTokenSource?.Token ?? CancellationToken.None));
         }
 
         /// <summary>
@@ -419,7 +427,7 @@ namespace RenbeRel
         {
             // The list is rebuilt in order. The NLA registry probe (host/path with expected
             // content) comes first when configured, then fixed public probes, then the
-            // authentication server.
+            // authentication server when one is named.
             _listActiveWebProbe = new List<Tuple<string, string>>();
 
             string authServer = Service.Options.AuthenticationServer;
@@ -445,7 +453,12 @@ namespace RenbeRel
             // The expected content is empty for this probe, since its endpoint returns no body.
             _listActiveWebProbe.Add(new Tuple<string, string>("http://www.gstatic.com/generate_204", string.Empty));
 
-            _listActiveWebProbe.Add(new Tuple<string, string>(authServer, "Sytevik Security"));
+            // Without -a there is no authentication server to probe: a probe of no address fails
+            // at once and, read as open internet, would outweigh a portal that the others find.
+            if (!string.IsNullOrEmpty(authServer))
+            {
+                _listActiveWebProbe.Add(new Tuple<string, string>(authServer, "Sytevik Security"));
+            }
         }
 
         /// <summary>
