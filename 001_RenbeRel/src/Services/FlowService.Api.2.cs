@@ -448,18 +448,15 @@ namespace RenbeRel.Services
             {
                 foreach (var dnsInfo in dnsInfos)
                 {
-                    if (_dnsFlows.TryGetValue(dnsInfo.id, out DnsFlow filter))
+                    // One DNS info without a flow, or whose flow does not list this application,
+                    // is enough to need the DNS flow. For example, with two infos and two flows
+                    // where only the first lists the app, the result is true.
+                    if (!_dnsFlows.TryGetValue(dnsInfo.id, out DnsFlow filter) || !filter.ApplicationIds.Contains(flowInfo.ApplicationId))
                     {
-                        // This returns false as soon as one DNS flow already lists this
-                        // application, even if other DNS infos in the list do not. For example,
-                        // with two infos and two flows where only the first lists the app, the
-                        // result is false.
-                        if (filter.ApplicationIds.Contains(flowInfo.ApplicationId))
-                        {
-                            return false;
-                        }
+                        return true;
                     }
                 }
+                return false;
             }
             return true;
         }

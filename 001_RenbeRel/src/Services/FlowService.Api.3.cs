@@ -30,8 +30,7 @@ namespace RenbeRel.Services
                 {
                     _logService.LogInfo($"Start implementation add Dns flow for app {flowInfo.ApplicationName}!!!");
                     // Access to the shared encapsulation filter is opened before the transaction
-                    // begins and closed again only after commit. The error paths before commit
-                    // return without closing it.
+                    // begins and closed again in the finally block, on every exit.
                     UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, true);
                     var win32Error = FwpmTransactionBegin0(engineHandle, 0);
                     if (win32Error != Win32Error.ERROR_SUCCESS)
@@ -118,12 +117,10 @@ namespace RenbeRel.Services
                     {
                         _logService.LogError($"End add DNS flow failed for app {flowInfo.ApplicationName} with error code: {win32Error}");
                         FwpmTransactionAbort0(engineHandle);
-                        UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, false);
                         filterKeys.Clear();
                         return false;
                     }
 
-                    UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, false);
                     // Bookkeeping changes only after a successful commit, so a failed attempt
                     // leaves flowInfo and dnsFlow unchanged.
                     flowInfo.ApplicationFilterInfo.DnsInfoIds.Add(dnsInfo.id);
@@ -138,6 +135,10 @@ namespace RenbeRel.Services
                     FwpmTransactionAbort0(engineHandle);
                     _logService.LogError(ex.ToString());
                     return false;
+                }
+                finally
+                {
+                    UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, false);
                 }
             }
         }
@@ -160,7 +161,8 @@ namespace RenbeRel.Services
                 try
                 {
                     // Access is opened for the encapsulation filter and for every filter of the
-                    // app before the transaction begins, so the deletes below are allowed.
+                    // app before the transaction begins, so the deletes below are allowed. The
+                    // finally block closes it again on every filter that is still in the engine.
                     UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, true);
                     foreach (var filter in flowInfo.ApplicationFilterInfo.FilterKeys)
                     {
@@ -237,10 +239,18 @@ namespace RenbeRel.Services
                 {
                     _logService.LogError($"Remove application for app {flowInfo.ApplicationName} error, exception: {ex}");
                     FwpmTransactionAbort0(engineHandle);
+                    removedFilters.FilterKeys.Clear();
                     return Task.FromResult((false, removedFilters));
                 }
                 finally
                 {
+                    foreach (var filter in flowInfo.ApplicationFilterInfo.FilterKeys)
+                    {
+                        if (!removedFilters.FilterKeys.Contains(filter))
+                        {
+                            UpdateFilterAccessControl(filter, false);
+                        }
+                    }
                     UpdateFilterAccessControl(MPA_TRANSPORT_ENCAPS_FILTER_V4, false);
                 }
             }

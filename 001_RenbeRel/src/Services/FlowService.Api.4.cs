@@ -160,7 +160,9 @@ namespace RenbeRel.Services
                 return Win32Error.ERROR_SUCCESS;
             }
 
-            // Update state after delete filter.
+            // Update state after delete filter. The state before is kept, so that a failure below,
+            // which the caller's transaction abort undoes in the engine, is undone here too.
+            var previousConditionState = new List<(string, DestinationDetails)>(_encapsConditionState);
             if (addApplication)
             {
                 var send_edns_condition = new List<DestinationDetails>(flowInfo.DestinationDetails);
@@ -188,7 +190,8 @@ namespace RenbeRel.Services
                 {
                     _logService.LogError($"Add packet encap filter fail {error} for app {flowInfo.ApplicationName}.");
                     // Returning here leaves the temporary filter in place, since tempFilterId is
-                    // not deleted.
+                    // not deleted; the caller's abort takes it out with the rest.
+                    _encapsConditionState = previousConditionState;
                     return error;
                 }
             }
@@ -199,6 +202,7 @@ namespace RenbeRel.Services
             if (error != Win32Error.ERROR_SUCCESS)
             {
                 _logService.LogError($"Delete temp encap filter fail {error} for app {flowInfo.ApplicationName}");
+                _encapsConditionState = previousConditionState;
                 return error;
             }
 
@@ -349,8 +353,8 @@ namespace RenbeRel.Services
 
             // At most MAX_DNS_DOMAINS entries fit in domains. Each domain is copied as ASCII into
             // a fixed 100-byte field, so a longer name throws from Array.Copy. Unused bytes stay
-            // zero.
-            for (int i = 0; i < dnsDomains.Count; ++i)
+            // zero, and so does every entry when there is no domain list.
+            for (int i = 0; i < (dnsDomains?.Count ?? 0); ++i)
             {
                 var domain = new byte[100];
                 var byteDomain = System.Text.Encoding.ASCII.GetBytes(dnsDomains[i]);
@@ -362,8 +366,9 @@ namespace RenbeRel.Services
                 };
             }
             // servers and proxyServers each hold 4 entries. localDnsServers is indexed in step
-            // with dnsServers, so it needs at least as many entries as dnsServers.
-            for (int i = 0; i < dnsServers.Count; ++i)
+            // with dnsServers, so it needs at least as many entries as dnsServers. No server list
+            // leaves both zeroed.
+            for (int i = 0; i < (dnsServers?.Count ?? 0); ++i)
             {
                 // GetAddressBytes gives network order; BitConverter reads it in host order, and
                 // UlongByteSwap then reorders it to match how the driver reads addresses.

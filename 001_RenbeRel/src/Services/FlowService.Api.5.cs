@@ -155,6 +155,10 @@ namespace RenbeRel.Services
                             }
                         };
                     }
+                    else
+                    {
+                        throw new ArgumentException($"The subnet of {flowInfo.ApplicationName} is invalid {destination.destination}");
+                    }
                 }
                 else
                 {
@@ -361,7 +365,7 @@ namespace RenbeRel.Services
                                         type = FWP_DATA_TYPE.RANGE_TYPE,
                                         value = new FWP_CONDITION_VALUE0.Union
                                         {
-                                            rangeValue = InteropExtensions.MarshalToPtr(ipRange, Marshal.AllocCoTaskMem, out var _)
+                                            rangeValue = valuePtr
                                         }
                                     };
 

@@ -252,7 +252,7 @@ namespace RenbeRel.Services
                     {
                         foreach (var domain in dnsInfo.domains)
                         {
-                            if (host.EndsWith(domain) && dnsInfo.servers.Count > 0)
+                            if (host.EndsWith(domain) && dnsInfo.servers?.Count > 0)
                             {
                                 return (domain, dnsInfo);
                             }

@@ -172,12 +172,32 @@ namespace RenbeRel.Services
                 EndPoint endPoint = new EndPoint();
                 endPoint.flags = destinationData.flags;
 
-                // Parse the IP address
+                // Parse the IP address, an address range or a prefix block, as in
+                // CreateEndPointList; a destination in none of these forms is logged and skipped.
                 if (IPAddress.TryParse(destinationData.destination, out var ipadr))
                 {
                     endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipadr.GetAddressBytes()));
                     endPoint.addressEnd = 0;
                     endPoint.subnet = (ushort)0x20;
+                }
+                else if (destinationData.destination.Contains("-") && IPAddress.TryParse(destinationData.destination.Split("-")[0], out var ipstart) &&
+                    IPAddress.TryParse(destinationData.destination.Split("-")[1], out var ipendr))
+                {
+                    endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipstart.GetAddressBytes()));
+                    endPoint.addressEnd = UlongByteSwap(BitConverter.ToUInt32(ipendr.GetAddressBytes()));
+                    endPoint.subnet = (ushort)0x20;
+                }
+                else if (destinationData.destination.Contains("/") && IPAddress.TryParse(destinationData.destination.Split("/")[0], out var ipadread) &&
+                    ushort.TryParse(destinationData.destination.Split("/")[1], out var subParsing))
+                {
+                    endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipadread.GetAddressBytes()));
+                    endPoint.addressEnd = 0;
+                    endPoint.subnet = subParsing;
+                }
+                else
+                {
+                    _logService.LogError($"failed to convert destination = {destinationData.destination},{destinationData.protocol},{destinationData.ports}");
+                    continue;
                 }
 
                 // Parse the port range
@@ -204,9 +224,8 @@ namespace RenbeRel.Services
                 data.Add(endPoint);
             }
 
-            // Each exempted network must be in "address/prefix" form, because n0[1] goes to
-            // short.Parse, which throws instead of skipping. Entries whose address doesn't parse
-            // are skipped.
+            // Each exempted network is in "address/prefix" form, or a plain address, which is
+            // taken as a single host (/32). Entries whose address doesn't parse are skipped.
             foreach (var n in exemptedNetworks)
             {
                 var n0 = n.Split("/");
@@ -220,7 +239,7 @@ namespace RenbeRel.Services
                             UlongByteSwap(BitConverter.ToUInt32(ipadread.GetAddressBytes()
                                 )),
                         addressEnd = 0,
-                        subnet = (ushort)short.Parse(n0[1]),
+                        subnet = (ushort)(n0.Length > 1 ? short.Parse(n0[1]) : 0x20),
                         port = (ushort)0,
                         portEnd = (ushort)0,
                         protocol = PROTOCOL_TYPE.IPv4,
