@@ -94,6 +94,15 @@ namespace RenbeRel.Tests
         }
 
         [Fact]
+        public void DnsDatagramCalloutIsAddedAtItsOwnLayer()
+        {
+            // Its key is its own, so the auth-connect callout added first does not stand in for it.
+            Assert.Equal(Win32Error.ERROR_SUCCESS, FwpUClnt.FwpmCalloutGetByKey0(Engine, FlowService.DNS_FLOW_DATAGRAM_DATA_CALLOUT_V4, out var callout));
+            using (callout)
+                Assert.Equal(FwpUClnt.FWPM_LAYER_DATAGRAM_DATA_V4, callout.Value.Value.applicableLayer);
+        }
+
+        [Fact]
         public void ConnectSetsUpTheAppFlowAndDisconnectTakesItOut()
         {
             Access(true);
@@ -200,6 +209,10 @@ namespace RenbeRel.Tests
                 long log = LogLength();
                 _service.UpdatePolicy(p => profile["routing"]["exempted_networks"] = new JsonArray("192.168.77.0/255.255.255.0"));
                 WaitForLog("Traffic steering flow connected", log);
+                // So does a plain address, a single host.
+                log = LogLength();
+                _service.UpdatePolicy(p => profile["routing"]["exempted_networks"] = new JsonArray("192.168.77.5"));
+                WaitForLog("Traffic steering flow connected", log);
                 _service.UpdatePolicy(p => profile["routing"]["exempted_networks"] = new JsonArray());
 
                 _service.UpdatePolicy(p => profile["selective_traffic_steering"] = new JsonArray());
@@ -209,7 +222,7 @@ namespace RenbeRel.Tests
             finally
             {
                 mark = _service.Events.Mark();
-                _service.UpdatePolicy(p => profile["selective_traffic_steering"] = steering);
+                _service.UpdatePolicy(p => (profile["selective_traffic_steering"], profile["routing"]["exempted_networks"]) = (steering, new JsonArray()));
                 _service.Events.WaitFor<FlowData>(e => State(e.State, StsApp) == FlowState.connected, mark, 30);
             }
         }
@@ -245,6 +258,39 @@ namespace RenbeRel.Tests
             Access(true);
             var intra = _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Intra);
             Assert.Contains(FlowPolicy.CorpDnsId, intra.ApplicationFilterInfo.DnsInfoIds);
+        }
+
+        [Fact]
+        public void AppJoinsTheDnsFlowOfANameItGainsWhileEveryDnsInfoHasAFlow()
+        {
+            Access(true);
+            _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Intra);
+            var git = _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
+            Assert.DoesNotContain(FlowPolicy.CorpDnsId, git.ApplicationFilterInfo.DnsInfoIds);
+
+            // Both DNS infos have a flow now, and Git is in one: its new corp name takes it into the other.
+            var app = _service.Policy["config"]["applications"].AsArray().First(a => (string)a["id"] == FlowPolicy.Git);
+            var destinations = app["application_access"]["network_access"]["destination_details"].AsArray();
+            int mark = _service.Events.Mark();
+            try
+            {
+                _service.UpdatePolicy(p => destinations.Add(JsonNode.Parse("""{"destination":"git.corp.example","protocol":"TCP","ports":"443"}""")));
+                _service.Events.WaitFor<FlowData>(e => e.State.applicationFlowInfo.GetValueOrDefault(FlowPolicy.Git)?.ApplicationFilterInfo.DnsInfoIds.Contains(FlowPolicy.CorpDnsId) == true, mark, 30);
+            }
+            finally
+            {
+                mark = _service.Events.Mark();
+                _service.UpdatePolicy(p => destinations.RemoveAt(1));
+                _service.Events.WaitFor<Configuration>(e => e.State?.applications?.FirstOrDefault(a => a.id == FlowPolicy.Git)?.application_access.network_access.destination_details.Count == 1, mark, 30);
+            }
+        }
+
+        [Fact]
+        public void DnsInfoWithoutServersIsPassedOver()
+        {
+            var dnsInfos = new List<DnsInfo> { new DnsInfo { id = "no-servers", domains = new List<string> { "corp.example" } },
+                new DnsInfo { id = FlowPolicy.CorpDnsId, domains = new List<string> { "corp.example" }, servers = new List<string> { "127.0.0.53" } } };
+            Assert.Equal(FlowPolicy.CorpDnsId, FlowService.FindDnsInfoForHost("git.corp.example", dnsInfos).Item2?.id);
         }
 
         [Fact]
