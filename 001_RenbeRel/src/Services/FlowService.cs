@@ -163,8 +163,8 @@ namespace RenbeRel.Services
         /// <param name="destinationDetails">The destination details.</param>
         private List<EndPoint> CreateEndPointListForTsContext(List<DestinationDetails> destinationDetails, List<string> exemptedNetworks)
         {
-            // Only single-port destinations are accepted here. A range or a missing port is logged
-            // and the entry skipped.
+            // Only single-port destinations are accepted here. A port range or a missing port is
+            // logged and the entry skipped.
             List<EndPoint> data = new List<EndPoint>();
 
             foreach (var destinationData in destinationDetails)
