@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using RenbeRel.Models;
+using RenbeRel.Services.Dns;
 using RenbeRel.Services.Flow;
 using static RenbeRel.Tests.ServiceFixture;
 
@@ -206,6 +207,90 @@ namespace RenbeRel.Tests
                 Assert.Contains(FlowPolicy.DnsId, git.ApplicationFilterInfo.DnsInfoIds);
                 Assert.Equal(new[] { ruleServer }, git.DnsInfoInUse.localDnsServers);
             });
+        }
+
+        // Of two rules of the app's domain, the first that can be reused is kept, though a later
+        // one names a server that is in use for the gateway (the registry lists rules by name).
+        [Fact]
+        public void FirstReusableNrptRuleOfTheAppDomainIsKept()
+        {
+            using var registry = OwnRegistry();
+            string rule = $"A-{Guid.NewGuid()}", ruleServer = "100.127.255.254";
+            string gateway = _service.Policy["config"]["ts"]["wireguard"][0]["ip"].GetValue<string>();
+            NrptHelpers.WriteNRPTRule(rule, new List<string> { ruleServer }, new List<string> { "localhost" }, false);
+            NrptHelpers.WriteNRPTRule($"B-{Guid.NewGuid()}", new List<string> { gateway }, new List<string> { "localhost" }, false);
+            WithAppAccess(() =>
+            {
+                var git = _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
+                Assert.Equal(new[] { ruleServer }, git.DnsInfoInUse.localDnsServers);
+                Assert.Equal(2, NrptHelpers.GetNrptRuleByNamespace(new List<string> { "localhost" }, false).Count);
+            });
+        }
+
+        // A rule of the app's domain with more servers than the DNS info has is not reused: the
+        // app gets a rule of its own for the domain.
+        [Fact]
+        public void NrptRuleWithMoreServersThanTheDnsInfoIsNotReused()
+        {
+            using var registry = OwnRegistry();
+            string rule = Guid.NewGuid().ToString();
+            NrptHelpers.WriteNRPTRule(rule, new List<string> { "100.127.255.252", "100.127.255.253" }, new List<string> { "localhost" }, false);
+            WithAppAccess(() =>
+            {
+                var git = _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
+                var own = Assert.Single(NrptHelpers.GetNrptRuleByNamespace(new List<string> { "localhost" }, false), r => r != rule);
+                Assert.Contains(own, git.ApplicationFilterInfo.NrptNames);
+            });
+        }
+
+        // Two apps that reuse the one rule of both their names start the policy watch once.
+        [Fact]
+        public void AppsReusingTheOnlyNrptRuleStartThePolicyWatchOnce()
+        {
+            using var registry = OwnRegistry();
+            NrptHelpers.WriteNRPTRule(Guid.NewGuid().ToString(), new List<string> { "100.127.255.254" }, new List<string> { ".localhost", "localhost" }, false);
+            WithAppAccess(() =>
+            {
+                long log = new FileInfo(BootLogPath).Length;
+                _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Git);
+                _service.AppCommand(UICommandApp.CONNECT, FlowPolicy.Docs);
+                Assert.Single(Regex.Matches(BootLog(log), "Register NLA behavior in reg change"));
+            });
+        }
+
+        // Stored flows of two apps that share a rule restore it with one start of the policy watch.
+        [Fact]
+        public void RestoredRuleOfTwoAppsStartsThePolicyWatchOnce()
+        {
+            using var registry = OwnRegistry();
+            var flowData = new FlowData();
+            foreach (string app in new[] { FlowPolicy.Git, FlowPolicy.Docs })
+            {
+                flowData.applicationFlowInfo[app] = new ApplicationFlowInfo { ApplicationId = app };
+                flowData.applicationFlowInfo[app].ApplicationFilterInfo.NrptNames.Add("restored-rule");
+            }
+            long log = new FileInfo(BootLogPath).Length;
+            DnsService.GetInstance.InitNRPTRulesFromApplicationFlowInfos(flowData);
+            try
+            {
+                Until(() => BootLog(log).Contains("Registered for computer policy change notifications"), 10);
+                Assert.Single(Regex.Matches(BootLog(log), "Register Gp reg exist"));
+            }
+            finally
+            {
+                foreach (var flow in flowData.applicationFlowInfo.Values)
+                    DnsService.GetInstance.RemoveAllNrptRuleAdded(flow, flowData);
+            }
+        }
+
+        private static string BootLogPath => Directory.GetFiles(Environment.CurrentDirectory, "SytevikSecurityClient-boot*.log").OrderBy(File.GetLastWriteTimeUtc).Last();
+
+        /// <summary>The in-process service's boot log, from the given length on.</summary>
+        private static string BootLog(long from)
+        {
+            using var stream = new FileStream(BootLogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            stream.Seek(Math.Min(from, stream.Length), SeekOrigin.Begin);
+            return new StreamReader(stream).ReadToEnd();
         }
 
         /// <summary>Runs the test's steps with application access on, as the UI turns it on, and turns it off after.</summary>

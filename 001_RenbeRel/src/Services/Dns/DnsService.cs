@@ -134,8 +134,8 @@ namespace RenbeRel.Services.Dns
         private bool _isUnRegis = true;
         /// <summary>
         /// Serializes access to the NRPT registry keys, the _nrptRules map and the NLA value.
-        /// Removal, the policy copy in each watcher handler and the NLA write all take this lock,
-        /// so they never interleave.
+        /// Adding a rule to the map, removal, the policy copy in each watcher handler and the NLA
+        /// write all take this lock, so they never interleave.
         /// </summary>
         private readonly object _registryLock = new object();
 
@@ -528,10 +528,10 @@ namespace RenbeRel.Services.Dns
                                             string localServer = localServers[i];
                                             _logService.LogInfo($"For namespace {nameSpace} try allocate {localServer} of nrpt rules {string.Join(",", allLocalRules)}");
                                             // Servers are paired by position with dnsInfo.servers.
-                                            // One failed allocation discards every address
-                                            // allocated so far, so a rule is reused completely or
-                                            // not at all.
-                                            if (TunnelService.GetInstance.TryAllocateCnatAddress(localServer, dnsInfo.servers[i]))
+                                            // A server with no counterpart there, or one failed
+                                            // allocation, discards every address allocated so far,
+                                            // so a rule is reused completely or not at all.
+                                            if (i < dnsInfo.servers?.Count && TunnelService.GetInstance.TryAllocateCnatAddress(localServer, dnsInfo.servers[i]))
                                             {
                                                 localDnsServers.Add(localServer);
                                                 _logService.LogInfo("For namespace " + nameSpace + " reuse cnat address " + localServer);
@@ -569,11 +569,11 @@ namespace RenbeRel.Services.Dns
                                                     Task.WaitAll(copyNrptRuleTasks.ToArray());
                                                     RefreshPolicy();
                                                 }
-                                                // This continue applies to the loop over local
-                                                // rules. When one rule matches, the remaining rules
-                                                // are still examined and may overwrite
-                                                // dnsInfo.localDnsServers.
-                                                continue;
+                                                // This break leaves the loop over local rules.
+                                                // The first rule that matches is used, and the
+                                                // remaining rules are not examined, so they cannot
+                                                // overwrite dnsInfo.localDnsServers.
+                                                break;
                                             }
 
                                 }
@@ -625,16 +625,20 @@ namespace RenbeRel.Services.Dns
 
         /// <summary>
         /// Records that the app uses the rule and adds the rule to the app's NRPT names, without
-        /// duplicates. When the map reaches exactly one rule, the policy notification loop, the
-        /// registry watchers and the NLA setting are started. This count check is what keeps them
-        /// from being started more than once while rules exist.
+        /// duplicates. When this call adds the first rule to an empty map, the policy notification
+        /// loop, the registry watchers and the NLA setting are started. Starting them only then is
+        /// what keeps them from being started more than once while rules exist.
         /// </summary>
         private void AddNrptRuleToFlow(ApplicationFlowInfo flowInfo, string rule)
         {
+            bool isFirstRule = _nrptRules.Count == 0;
             if (!_nrptRules.ContainsKey(rule))
             {
                 _logService.LogInfo("Adding appid " +  flowInfo.ApplicationId + " to new nrpt list for rule " + rule);
-                _nrptRules.Add(rule, new List<string>() { flowInfo.ApplicationId });
+                lock (_registryLock)
+                {
+                    _nrptRules.Add(rule, new List<string>() { flowInfo.ApplicationId });
+                }
             }
             else
             {
@@ -649,7 +653,7 @@ namespace RenbeRel.Services.Dns
                 _logService.LogInfo("Add rule " + rule + " to NRPT names of " + flowInfo.ApplicationId);
                 flowInfo.ApplicationFilterInfo.NrptNames.Add(rule);
             }
-            if (_nrptRules.Count == 1)
+            if (isFirstRule)
             {
                 // RegisterGPDnsClientChange blocks in a wait loop until unregistered, so it is run
                 // on a worker thread and not awaited.
@@ -1072,13 +1076,13 @@ namespace RenbeRel.Services.Dns
 
                         }
                     }
+                }
 
                     if (_nrptRules.Count > 0)
                     {
                         Task _ = Task.Run(() => RegisterGPDnsClientChange(POLL_TIMER_INTERVAL_SECONDS * 1000));
                         RegisterGpRegChange();
                     }
-                }
             }
 
 

@@ -180,9 +180,9 @@ namespace RenbeRel.Services.Flow
                 foreach (Match dMatch in Regex.Matches(output, patternDic, RegexOptions.Singleline))
                 {
                     string capturedName = dMatch.Groups[1].Value;
-                    // For "{.a.com, .b.com}" the split gives ".a.com" and " .b.com". The second
-                    // entry keeps its leading space, so it only matches an untrimmed input.
-                    var nameSpacesInRegistry = new List<string>(dMatch.Groups[2].Value.Replace("{", "").Replace("}", "").Split(","));
+                    // For "{.a.com, .b.com}" the split gives ".a.com" and ".b.com": the entries
+                    // are trimmed, as the input is.
+                    var nameSpacesInRegistry = new List<string>(dMatch.Groups[2].Value.Replace("{", "").Replace("}", "").Split(",", StringSplitOptions.TrimEntries));
 
                     foreach (var space in nameSpaces)
                     {
@@ -386,11 +386,11 @@ namespace RenbeRel.Services.Flow
                 return Task.FromResult(false);
             }
 
-            // ReadNRPTValues returns an empty dictionary on error, not null, so a missing value
-            // surfaces as a KeyNotFoundException below.
+            // ReadNRPTValues returns an empty dictionary on error, not null, so an empty one is a
+            // failed read too.
             var rule = ReadNRPTValues(key);
             key.Close();
-            if (rule == null)
+            if (rule == null || rule.Count == 0)
             {
                 destination.Close();
                 return Task.FromResult(false);
@@ -546,9 +546,9 @@ namespace RenbeRel.Services.Flow
                 {
                     var subkey = key.OpenSubKey(ruleId);
                     var data = ReadNRPTValues(subkey);
-                    // A rule without a multi-string Name gives null here, and the throw ends the
-                    // scan for all remaining rules.
-                    var tempNameSpaces = data[nrptRuleDomsName] as string[];
+                    // A rule without a multi-string Name, or whose values cannot be read, matches
+                    // no namespace, and the scan goes on with the remaining rules.
+                    var tempNameSpaces = data.GetValueOrDefault(nrptRuleDomsName) as string[] ?? Array.Empty<string>();
                     foreach (var ns in tempNameSpaces)
                     {
                         if (nameSpace.Contains(ns.Trim()) && !result.Contains(ruleId))
