@@ -1078,11 +1078,11 @@ namespace RenbeRel.Services.Dns
                     }
                 }
 
-                    if (_nrptRules.Count > 0)
-                    {
-                        Task _ = Task.Run(() => RegisterGPDnsClientChange(POLL_TIMER_INTERVAL_SECONDS * 1000));
-                        RegisterGpRegChange();
-                    }
+                if (_nrptRules.Count > 0)
+                {
+                    Task _ = Task.Run(() => RegisterGPDnsClientChange(POLL_TIMER_INTERVAL_SECONDS * 1000));
+                    RegisterGpRegChange();
+                }
             }
 
 
