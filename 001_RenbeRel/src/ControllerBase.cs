@@ -56,9 +56,11 @@ namespace RenbeRel
             _notifyQueueWriter = q.Writer;
             _notifyQueueReader = q.Reader;
             _cancelTokenSource = new CancellationTokenSource();
+            var token = _cancelTokenSource.Token;
             // The reader loop runs on the thread pool; StartProcessing returns before any message
-            // is handled.
-            Task.Run(() => HandleEvent(_notifyQueueReader, _cancelTokenSource.Token));
+            // is handled. It takes this start's reader and token, not the fields, which a later
+            // start or stop may have changed by the time it runs.
+            Task.Run(() => HandleEvent(q.Reader, token));
         }
 
         /// <summary>

@@ -194,6 +194,7 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
                 }
                 var active = await prober.probeService.Probe(settings.long_timeout*1000,settings.short_timeout*1000,token);
                 token.ThrowIfCancellationRequested();
+                persistentSocketErrorCount = 0;
                 HandleProbeResult(prober,active,tunnelName);
 
                 // The wait is what is left of the long timeout after the probe, so each round
@@ -216,11 +217,11 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
 
                 // After more than PERSISTENT_SOCKET_ERROR_FAIL_TRIGGER socket errors in a row (the
                 // fourth one), the prober is reported as FAILED. The count then starts over, so
-                // FAILED is raised again every fourth error after that.
+                // FAILED is raised again every fourth error in a row after that.
                 if (persistentSocketErrorCount > PERSISTENT_SOCKET_ERROR_FAIL_TRIGGER)
                 {
-                    persistentSocketErrorCount = 0;
                     _logService.LogError($"Probe to {prober.Destination.ip} exceeded socket error count {persistentSocketErrorCount} ");
+                    persistentSocketErrorCount = 0;
 
                     HandleProbeResult(prober, null, tunnelName);
                 }
@@ -306,54 +307,62 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
 
     private void StopProbingInactiveTunnels(Tunnel.TunnelInfo tunnelInfo)
     {
-        // The keys are copied first, because removing from the dictionary while enumerating it
-        // would throw.
-        var probeItems = new List<string>(_probeStates.Keys); 
-        foreach (var item in probeItems )
+        lock (_probeStates)
         {
-            if (!ShouldProbe(item,tunnelInfo))
+            // The keys are copied first, because removing from the dictionary while enumerating it
+            // would throw.
+            var probeItems = new List<string>(_probeStates.Keys); 
+            foreach (var item in probeItems )
             {
-                StopProbing(_probeStates[item]);
-                _probeStates.Remove(item);
+                if (!ShouldProbe(item,tunnelInfo))
+                {
+                    StopProbing(_probeStates[item]);
+                    _probeStates.Remove(item);
+                }
             }
         }
     }
 
     private void StartProbingActiveTunnels(Tunnel.TunnelInfo tunnelInfo)
     {
-        foreach (var item in tunnelInfo._activeTunnels.Keys )
+        // The map is shared with the probe tasks, which publish through PublishProbe, so it is
+        // changed only under its lock.
+        lock (_probeStates)
         {
-            // New tunnels get fresh probers. Tunnels that are already known are stopped and
-            // started again, so every qualifying tunnel event replaces the running probers.
-            if (!_probeStates.ContainsKey(item))
+            foreach (var item in tunnelInfo._activeTunnels.Keys )
             {
-                var probeState =StartProbing(tunnelInfo);
-                // If TryAdd fails, the probers just started would keep running with no owner, so
-                // they are stopped.
-                if (probeState != null && !_probeStates.TryAdd(item, probeState))
+                // New tunnels get fresh probers. Tunnels that are already known are stopped and
+                // started again, so every qualifying tunnel event replaces the running probers.
+                if (!_probeStates.ContainsKey(item))
                 {
-                    _logService.LogInfo("Failed to add probe to map");
-                    StopProbing(probeState);
+                    var probeState =StartProbing(tunnelInfo);
+                    // If TryAdd fails, the probers just started would keep running with no owner, so
+                    // they are stopped.
+                    if (probeState != null && !_probeStates.TryAdd(item, probeState))
+                    {
+                        _logService.LogInfo("Failed to add probe to map");
+                        StopProbing(probeState);
+                    }
+                }else
+                {
+                    RestartProbing(item,tunnelInfo);
                 }
-            }else
-            {
-                RestartProbing(item,tunnelInfo);
             }
-        }
 
-        foreach (var item in tunnelInfo._pausedTunnels.Keys )
-        {
-            if (!_probeStates.ContainsKey(item))
+            foreach (var item in tunnelInfo._pausedTunnels.Keys )
             {
-                var probeState =StartProbing(tunnelInfo);
-                if (probeState != null && !_probeStates.TryAdd(item, probeState))
+                if (!_probeStates.ContainsKey(item))
                 {
-                    _logService.LogInfo("Failed to add probe to map");
-                    StopProbing(probeState);
+                    var probeState =StartProbing(tunnelInfo);
+                    if (probeState != null && !_probeStates.TryAdd(item, probeState))
+                    {
+                        _logService.LogInfo("Failed to add probe to map");
+                        StopProbing(probeState);
+                    }
+                }else 
+                {
+                    RestartProbing(item,tunnelInfo);
                 }
-            }else 
-            {
-                RestartProbing(item,tunnelInfo);
             }
         }
     }
@@ -372,13 +381,16 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
     private void StopAllProbes()
     {
         // StopProcessing runs on the caller's thread while the queue may still be changing the
-        // map and the probers, so copies are walked.
-        foreach (var probeState in _probeStates.Values.ToList())
+        // map and the probers, so the map is changed under its lock and copies are walked.
+        lock (_probeStates)
         {
-            StopProbing(probeState);
+            foreach (var probeState in _probeStates.Values.ToList())
+            {
+                StopProbing(probeState);
+            }
+
+            _probeStates.Clear();
         }
-        
-        _probeStates.Clear();
     }
     
     private void StopProbing( ProbeState probeState)
@@ -454,10 +466,11 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
 
     private void PublishProbe(string tunnelName, string state)
     {
-        //publish with lock as the probe event data is a copy of each base probe state
-        if (_probeStates.ContainsKey(tunnelName) && _probeStates[tunnelName].Probes.Count > 0)
+        //publish with lock as the probe event data is a copy of each base probe state, and the
+        //queue's thread changes the map and its probe lists under the same lock
+        lock (_probeStates)
         {
-            lock (_probeStates[tunnelName])
+            if (_probeStates.ContainsKey(tunnelName) && _probeStates[tunnelName].Probes.Count > 0)
             {
                 var e  = new PubSubEventArgs<ProbeState>(_probeStates[tunnelName].Clone(), action: state);
                 Publish(e);

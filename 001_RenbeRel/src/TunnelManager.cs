@@ -640,10 +640,12 @@ namespace RenbeRel
                             }
                         }
 
-                        // The status is set to Connected only when the start succeeded. A failed
-                        // start leaves "Failed" in place and a failover queued.
+                        // The status is set to Connected only when the start succeeded and the
+                        // tunnel runs. A failed start leaves "Failed" in place and a failover
+                        // queued; a start skipped on purpose (MPA-only without an app, a trusted
+                        // network) leaves "Disconnected".
                         _tunnelState.Info.RemainingPauseDisable = 0;
-                        if (started)
+                        if (started && _tunnelState.Info._activeTunnels.ContainsKey(_tunnelState.Info._tunnelName))
                         {
                             _tunnelState.Info.Status = "Connected";
                         }
@@ -2396,10 +2398,9 @@ namespace RenbeRel
 
         private bool CanStartPrivateAccessTunnel(bool trusted)
         {
-            // profile_mode is dereferenced without a null check, so a policy without a mode throws
-            // here.
-            if (_configurationState.ts.connection_profile.profile_mode.
-                Equals(Models.ProfileModeType.ts.ToString()))
+            // A policy without a mode is not a ts-only one.
+            if (_configurationState.ts.connection_profile.profile_mode is not null &&
+                _configurationState.ts.connection_profile.profile_mode.Equals(Models.ProfileModeType.ts.ToString()))
             {
                 _logService.LogInfo($"Profile mode is ts, should not start mpa tunnel");
                 return false;
@@ -2426,8 +2427,8 @@ namespace RenbeRel
 
         private bool CanStartTSTunnel(bool trusted)
         {
-            if(_configurationState.ts.connection_profile.profile_mode.
-                Equals(Models.ProfileModeType.mpa.ToString()))
+            if(_configurationState.ts.connection_profile.profile_mode is not null &&
+                _configurationState.ts.connection_profile.profile_mode.Equals(Models.ProfileModeType.mpa.ToString()))
             {
                 _logService.LogInfo($"Profile mode is mpa, should not start ts tunnel");
                 return false;

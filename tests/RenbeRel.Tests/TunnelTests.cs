@@ -141,6 +141,26 @@ namespace RenbeRel.Tests
             Until(() => Info.Status == "Connected", 10);
         }
 
+        // A pause that an MPA-only policy ends resumes into no tunnel, as that profile has no app
+        // connected: the tunnel stays disconnected. The tunnel is a full one, so that no steering
+        // flow goes away with the new policy (the flows' change would disconnect it as well).
+        [Fact]
+        public void PauseEndedByAnMpaOnlyPolicyLeavesTheTunnelDisconnected()
+        {
+            _service.UpdatePolicy(p => Profile(p)["selective_traffic_steering"] = new JsonArray());
+            Until(() => StateStore.GetInstance.ConfigurationData?.ts?.connection_profile.selective_traffic_steering.Count == 0, 40);
+            UntilSettled();
+            int mark = _service.Events.Mark();
+            _service.TunnelCommand("pause");
+            Await("PAUSED", mark);
+            _service.UpdatePolicy(p => Profile(p)["profile_mode"] = "mpa");
+
+            _service.Events.WaitFor<UICommandTunnelMessage>(e => e.State.Params.Type == "pause_cancel", mark, 30);
+            Await("STOPPED", mark);
+            Thread.Sleep(2000);
+            Assert.Equal("Disconnected", Info.Status);
+        }
+
         // Disable and enable: disable stops the adapter, pause is refused while disabled, enable
         // brings it back.
         [Fact]
@@ -279,6 +299,16 @@ namespace RenbeRel.Tests
             {
                 NetworkStatus = new DeviceStatus.NetworkInfo { NetworkAvailable = true, IsInternetAvailable = internet, ActionChanged = change }
             }, ""));
+
+        // A policy without a profile mode starts the tunnel as a traffic-steering one.
+        [Fact]
+        public void PolicyWithoutAProfileModeStartsTheTunnel()
+        {
+            int mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => Profile(p)["profile_mode"] = null);
+            Await("STARTED", mark, 30);
+            Until(() => Info.Status == "Connected", 30);
+        }
 
         // App flows: in the MPA-only profile the tunnel runs only while an app is connected, carrying its
         // destinations.
