@@ -300,7 +300,7 @@ namespace RenbeRel.Tests
                 NetworkStatus = new DeviceStatus.NetworkInfo { NetworkAvailable = true, IsInternetAvailable = internet, ActionChanged = change }
             }, ""));
 
-        // A policy without a profile mode starts the tunnel as a traffic-steering one.
+        // A policy may leave the profile mode out: the tunnel still starts.
         [Fact]
         public void PolicyWithoutAProfileModeStartsTheTunnel()
         {
