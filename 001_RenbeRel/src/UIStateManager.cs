@@ -69,13 +69,9 @@ namespace RenbeRel
             Subscribe(typeof(DeviceStatus));
             Subscribe(typeof(FlowData));
 
-            // Only a restart reloads the cached state. On a first start the fields stay null until
-            // the first Configuration or Authentication event arrives, and the logout and tunnel
-            // handlers dereference them.
-            if(restart)
-            {
-                Initialize();
-            }
+            // Every start loads the cached state, so the logout and tunnel handlers have it
+            // before the first Configuration or Authentication event arrives.
+            Initialize();
             PublishControllerReady();
         }
 
@@ -221,10 +217,10 @@ namespace RenbeRel
             if (!e.Action.Equals("RestartUI"))
             {
                 // The keys are copied first because entries are removed from commandResponses
-                // during the loop. The copy is taken before the lock is taken.
-                List<string> keysList = new List<string>(myflowData.commandResponses.Keys);
+                // during the loop. The copy is taken under the lock.
                 lock (myflowData.globalLock)
                 {
+                    List<string> keysList = new List<string>(myflowData.commandResponses.Keys);
                     foreach (string key in keysList)
                     {
                         if (_pendingAppResponses.ContainsKey(key))
@@ -280,7 +276,7 @@ namespace RenbeRel
             if (commandResponse.Error.Code == 0)
             {
                 // tell the extension to get ready to sign out
-                if (_authenticationState.State.Equals("UNAUTHENTICATED"))
+                if (_authenticationState.State == "UNAUTHENTICATED")
                 {
                     uiCommandLogoutEvent.Action = "sign out default tunnel";
                 }
@@ -410,10 +406,10 @@ namespace RenbeRel
             {
                 case "pause":
                     // Pause uses its own response type so it can carry the end time. A missing
-                    // profile throws here, unlike the null-tolerant signout check.
+                    // profile or pause setting counts as pause not allowed.
                     PauseResponse pauseResponse = new PauseResponse() { Error = new Error(), Result = new PauseResult(), Id = e.Message.Id };
 
-                    if (_configurationState.ts.connection_profile.pause_settings.pause_allowed)
+                    if (_configurationState.ts?.connection_profile?.pause_settings?.pause_allowed ?? false)
                     {
                         // Check to see if enforce password
                         if (_configurationState.ts.connection_profile.pause_settings.pause_enforce_password)
@@ -443,7 +439,7 @@ namespace RenbeRel
                     IPC.GetInstance.SendResponse(pauseResponse);
                     break;
                 case "disable":
-                    if (_configurationState.ts.connection_profile.disable_settings.disable_allowed)
+                    if (_configurationState.ts?.connection_profile?.disable_settings?.disable_allowed ?? false)
                     {
                         // Check to see if enforce password
                         if (_configurationState.ts.connection_profile.disable_settings.disable_enforce_password)
