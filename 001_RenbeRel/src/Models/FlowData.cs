@@ -84,7 +84,7 @@ namespace RenbeRel.Models
                     }
                     // The flow's DNS servers are routed as well so name resolution goes through
                     // the same path.
-                    if(flow.DnsInfoInUse != null)
+                    if(flow.DnsInfoInUse?.servers != null)
                     {
                         foreach (var ip_ in flow.DnsInfoInUse.servers)
                         {
