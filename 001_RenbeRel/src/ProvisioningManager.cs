@@ -95,6 +95,10 @@ namespace RenbeRel
             IsApplicable = true,
             access_mode = AccessModeType.sts.ToString(),
         };
+        /// <summary>
+        /// Watches the registry STS ports from StartProcessing until StopProcessing.
+        /// </summary>
+        private ManagementEventWatcher _stsWatcher;
         #endregion
 
         private ProvisioningManager()
@@ -208,10 +212,13 @@ namespace RenbeRel
             UnSubscribe(typeof(UICommandLoginMessage));
             UnSubscribe(typeof(TamperProof));
             UnSubscribe(typeof(Posture));
+            UnSubscribe(typeof(EventLogs));
             UnSubscribe(typeof(UICommandAppMessage));
             UnSubscribe(typeof(FlowData));
             UnSubscribe(typeof(DeviceStatus));
             UnSubscribe(typeof(ProbeState));
+            _stsWatcher?.Stop();
+            _stsWatcher?.Dispose();
         }
 
         protected override Task HandleUICommandLoginEvent(PubSubEventArgs<UICommandLoginMessage> e)
@@ -1832,7 +1839,7 @@ namespace RenbeRel
             // the tunnel is neither paused nor disabled.
             var stsEnabled = profileMode != ProfileModeType.mpa.ToString() &&
                              !(string.IsNullOrEmpty(stsPorts) &&
-                               _configurationState?.ts?.connection_profile?.selective_traffic_steering?.Count == 0) &&
+                               (_configurationState?.ts?.connection_profile?.selective_traffic_steering?.Count ?? 0) == 0) &&
                              !(_deviceStatus.NetworkStatus.IsTrustedNetwork &&
                                _configurationState.ts.connection_profile.trusted_network_settings.disable_capability.traffic_steering) &&
                              _authenticationState.State != "UNAUTHENTICATED" &&
@@ -1901,9 +1908,8 @@ namespace RenbeRel
                 }
             }
 
-            // This throws if selective_traffic_steering is null. The ?. chain does not guard
-            // foreach.
-            foreach (var app in _configurationState?.ts?.connection_profile?.selective_traffic_steering)
+            // A policy without a steering list adds no entries here.
+            foreach (var app in _configurationState?.ts?.connection_profile?.selective_traffic_steering ?? new List<DestinationDetails>())
             {
                 destinationList?.Add(new DestinationDetails
                 {
@@ -1937,11 +1943,10 @@ namespace RenbeRel
                 // WMI raises this event each time the STS Ports value changes under HKLM. The
                 // query must escape each backslash twice, once for C# and once for WQL.
                 var stsRegistryQuery = new WqlEventQuery("SELECT * FROM RegistryValueChangeEvent WHERE Hive = 'HKEY_LOCAL_MACHINE'AND KeyPath = 'SOFTWARE\\\\Sytevik Security\\\\Sytevik Security Client\\\\Settings\\\\STS' AND ValueName='Ports'");
-                var watcher = new ManagementEventWatcher(stsRegistryQuery);
-                watcher.EventArrived += new EventArrivedEventHandler(Watcher_EventStsChanged);
-                // The watcher is not stored. It lives only as long as the event subscription keeps
-                // it referenced.
-                watcher.Start();
+                _stsWatcher = new ManagementEventWatcher(stsRegistryQuery);
+                _stsWatcher.EventArrived += new EventArrivedEventHandler(Watcher_EventStsChanged);
+                // The watcher is kept so StopProcessing can stop it; a restart starts a new one.
+                _stsWatcher.Start();
             }
             catch (Exception ex)
             {
