@@ -113,8 +113,8 @@ namespace RenbeRel.Services.Logging
         public bool ExecuteGetDnsClientGPPolicy()
         {
             // Fails with a nonzero exit code, and so returns false, when the policy key does not
-            // exist.
-            string command = string.Format("{0}\\reg export \"HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows NT\\DNSClient\" dnsclient.reg",Environment.SystemDirectory);
+            // exist. /y overwrites a dnsclient.reg left by an earlier run instead of asking.
+            string command = string.Format("{0}\\reg export \"HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows NT\\DNSClient\" dnsclient.reg /y",Environment.SystemDirectory);
             return RunCommand(command);
         }
 
@@ -360,6 +360,12 @@ namespace RenbeRel.Services.Logging
             string fileName = Path.GetFileName(fromPath);
             string toPath = Path.Combine(WorkingDirectory, fileName);
             _logService.LogInfo(string.Format("from {0} to {1}",fromPath,fileName));
+            // A file already in WorkingDirectory is its own copy; creating the destination would
+            // empty it before it is read.
+            if (Path.GetFullPath(toPath).Equals(Path.GetFullPath(fromPath), StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
             // FileShare.ReadWrite lets files that loggers still have open be read.
             using (var input = new FileStream(fromPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (BufferedStream bufferedInput = new BufferedStream(input))
