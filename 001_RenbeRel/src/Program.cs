@@ -116,7 +116,7 @@ namespace RenbeRel
             var isRunning = false;
             try
             {
-                var service = new ServiceController(RENBEREL_PROCESS_NAME);
+                using var service = new ServiceController(RENBEREL_PROCESS_NAME);
                 if (service.Status != ServiceControllerStatus.Stopped)
                 {
                     isRunning = true;

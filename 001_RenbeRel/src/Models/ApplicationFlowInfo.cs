@@ -53,10 +53,12 @@ namespace RenbeRel.Models
                 return true;
             }
 
-            // Sorting both by destination lines up matching entries; with duplicate destinations,
-            // ties may still pair differently.
-            DestinationDetails.Sort((x, y) => x.destination.CompareTo(y.destination));
-            newDestinationDetails.Sort((x, y) => x.destination.CompareTo(y.destination));
+            // Sorting both by destination, then protocol and ports, lines up matching entries,
+            // also where a destination is listed more than once.
+            Comparison<DestinationDetails> order = (x, y) => x.destination != y.destination ? x.destination.CompareTo(y.destination)
+                : x.protocol != y.protocol ? string.Compare(x.protocol, y.protocol) : string.Compare(x.ports, y.ports);
+            DestinationDetails.Sort(order);
+            newDestinationDetails.Sort(order);
 
             for(int i=0; i<DestinationDetails.Count; i++)
             {
