@@ -72,6 +72,8 @@ namespace RenbeRel
         {
             try 
             {
+                // The policy file rests on no user, so it is loaded before the user check.
+                LoadPolicyFile();
                 // Without a logged-in user SID there is no per-user storage yet. The secure storage
                 // and the store service are then created at logon.
                 if (string.IsNullOrEmpty(TamperProofingManager.GetLoginUserSid())) 
@@ -87,7 +89,6 @@ namespace RenbeRel
                      // The store is opened with a checkpoint range of 100 and at most 1000 events,
                      // under the login user's folder.
                      _stateStoreService = new StateStoreService(STATE_STORE_PATH, CHECKPOINT_RANGE, MAX_EVENTS_QUANTITY);
-                     LoadPolicyFile();
 
                      // Verify if a state store already exist on the file system
                      if (_stateStoreService.GetLatestIndex() == -1) 
