@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using RenbeRel.Models;
 using RenbeRel.Services.IPC;
+using RenbeRel.Services.Logging;
 using RenbeRel.Services.RegistryUtils;
 
 namespace RenbeRel.Tests
@@ -104,6 +105,41 @@ namespace RenbeRel.Tests
             finally
             {
                 Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void CopyingLogsIntoTheirOwnFolderKeepsThem()
+        {
+            string folder = Directory.CreateTempSubdirectory("renberel-logs-").FullName;
+            try
+            {
+                File.WriteAllText(Path.Combine(folder, "boot.log"), "boot");
+                Assert.True(new ExecuteCommands(folder).ExecuteCopy(folder));
+                Assert.Equal("boot", File.ReadAllText(Path.Combine(folder, "boot.log")));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void PauseIsAnsweredBeforeTheFirstConfigurationEvent()
+        {
+            // A UIStateManager at its first start, that no event has reached yet.
+            var ui = (UIStateManager)Activator.CreateInstance(typeof(UIStateManager), true);
+            ui.StartProcessing();
+            try
+            {
+                var message = new UICommandTunnelMessage(new UICommandTunnel { Type = "pause", Password = "wrong" }) { Id = Guid.NewGuid().ToString() };
+                ui.HandleTunnelCommandMessage(null, new IPC.IPCMessageEventArgs<UICommandTunnelMessage> { Message = message });
+
+                Assert.Equal(401, (int)Reply(message.Id)["error"]["code"]);
+            }
+            finally
+            {
+                ui.StopProcessing();
             }
         }
 

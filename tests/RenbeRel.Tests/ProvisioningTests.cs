@@ -214,6 +214,37 @@ namespace RenbeRel.Tests
             Assert.Contains(new DestinationDetails { protocol = "TCP", ports = "443", destination = "0.0.0.0/0" }, sts.application_access.sts_access.destination_details);
         }
 
+        // Traffic steering: the registry's STS ports steer also under a policy without a steering list.
+        [Fact]
+        public void RegistryStsPortsSteerWithoutAPolicySteeringList()
+        {
+            using var registry = OwnRegistry();
+            File.WriteAllText(Environment.GetEnvironmentVariable("WIN32_STUB_REGISTRY"), """
+                [HKEY_LOCAL_MACHINE\SOFTWARE\Sytevik Security\Sytevik Security Client\Settings\STS]
+                "Ports"="8443"
+                """);
+            int mark = _service.Events.Mark();
+            _service.UpdatePolicy(p => Profile(p)["selective_traffic_steering"] = null);
+
+            var sts = WaitForConfigUpdate(c => c.ts.connection_profile.selective_traffic_steering == null, mark).State.applications.Single(a => a.id == StsAppId);
+            Assert.Contains(new DestinationDetails { protocol = "TCP", ports = "8443", destination = "0.0.0.0/0" }, sts.application_access.sts_access.destination_details);
+            RestorePolicyAndSignInAgain(); // TunnelManager restarts on a configuration without a steering list
+        }
+
+        // Routes of the apps: a connected app whose DNS info names no servers still gives its routes.
+        [Fact]
+        public void ConnectedAppWithDnsInfoWithoutServersGivesItsRoutes()
+        {
+            var flows = new FlowData();
+            flows.applicationFlowInfo["a"] = new ApplicationFlowInfo
+            {
+                ApplicationId = "a", FlowState = FlowState.connected, DnsInfoInUse = new DnsInfo { id = "dns-1" },
+                DestinationDetails = new List<DestinationDetails> { new DestinationDetails { destination = "10.1.2.3" } }
+            };
+
+            Assert.Equal(new[] { "10.1.2.3/32" }, flows.GetAllConnectedIPs());
+        }
+
         // Client events and 413: pause and resume make client events; a server that takes none (413
         // down to a batch of 0) keeps them pending, one that takes one per request gets them one by one.
         [Fact]
