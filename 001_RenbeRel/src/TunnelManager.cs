@@ -1179,10 +1179,10 @@ namespace RenbeRel
 
             // Only a switch between having and not having selective steering entries counts as a
             // route change. Edits within a non-empty list do not.
-            if (configuration.ts.connection_profile.selective_traffic_steering.Count > 0 &&
-                other.ts.connection_profile.selective_traffic_steering.Count <= 0 ||
-                configuration.ts.connection_profile.selective_traffic_steering.Count <= 0 &&
-                other.ts.connection_profile.selective_traffic_steering.Count > 0)
+            if (configuration.ts.connection_profile.selective_traffic_steering?.Count > 0 &&
+                (other.ts.connection_profile.selective_traffic_steering?.Count ?? 0) <= 0 ||
+                (configuration.ts.connection_profile.selective_traffic_steering?.Count ?? 0) <= 0 &&
+                other.ts.connection_profile.selective_traffic_steering?.Count > 0)
             {
                 changes |= TunnelConfig.Changes.RouteChange;
             }
