@@ -228,7 +228,6 @@ namespace RenbeRel.Tests
 
             var sts = WaitForConfigUpdate(c => c.ts.connection_profile.selective_traffic_steering == null, mark).State.applications.Single(a => a.id == StsAppId);
             Assert.Contains(new DestinationDetails { protocol = "TCP", ports = "8443", destination = "0.0.0.0/0" }, sts.application_access.sts_access.destination_details);
-            RestorePolicyAndSignInAgain(); // TunnelManager restarts on a configuration without a steering list
         }
 
         // Routes of the apps: a connected app whose DNS info names no servers still gives its routes.
