@@ -589,7 +589,7 @@ namespace RenbeRel
                             {
                                 _tunnelState.Info.Status = "Paused";
                                 _tunnelState.Info.PauseDisableStartTime = DateTime.Now;
-                                _tunnelState.Info.PauseDisableEndTime = DateTime.Now.AddSeconds((double)_configurationState.ts.connection_profile.pause_settings.pause_timeout);
+                                _tunnelState.Info.PauseDisableEndTime = DateTime.Now.AddSeconds(_configurationState.ts.connection_profile.pause_settings.pause_timeout);
                                 _tunnelState.Info.RemainingPauseDisable = _configurationState.ts.connection_profile.pause_settings.pause_timeout;
                                 await PauseTunnel(_tunnelState.Info._tunnelName);
                                 var pausedEvent = new PubSub.PubSubEventArgs<Models.Tunnel>(_tunnelState, "PAUSED");
@@ -686,7 +686,7 @@ namespace RenbeRel
                                 }
                                 _tunnelState.Info.Status = "Disabled";
                                 _tunnelState.Info.PauseDisableStartTime = DateTime.Now;
-                                _tunnelState.Info.PauseDisableEndTime = DateTime.Now.AddSeconds((double)_configurationState.ts.connection_profile.disable_settings.disable_timeout);
+                                _tunnelState.Info.PauseDisableEndTime = DateTime.Now.AddSeconds(_configurationState.ts.connection_profile.disable_settings.disable_timeout);
                                 _tunnelState.Info.RemainingPauseDisable = _configurationState.ts.connection_profile.disable_settings.disable_timeout;
                                 _logService.LogInfo($"Disabled until {_tunnelState.Info.PauseDisableEndTime}");
                                 var tunnelEvent = new PubSub.PubSubEventArgs<Models.Tunnel>(_tunnelState, newStatus);
