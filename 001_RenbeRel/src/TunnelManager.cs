@@ -1776,7 +1776,7 @@ namespace RenbeRel
 
                     // queue a failover
                     _logService.LogInfo("queue failover");
-                    Models.UICommandTunnelMessage uiMessage = new Models.UICommandTunnelMessage(new Models.UICommandTunnel() { Type = "failover" }); ;
+                    Models.UICommandTunnelMessage uiMessage = new Models.UICommandTunnelMessage(new Models.UICommandTunnel() { Type = "failover" });
                     var message = new PubSub.PubSubEventArgs<Models.UICommandTunnelMessage>(uiMessage, "");
                     Publish<PubSub.PubSubEventArgs<Models.UICommandTunnelMessage>>(message);
                 }
