@@ -183,7 +183,7 @@ namespace RenbeRel
         private async Task RecoverPausedTunnel(Models.Tunnel previousTunnelState, Models.Configuration previousConfigurationState)
         {
             Models.UICommandTunnelMessage lastTunnelCommand = StateStore.GetInstance.UICommandTunnelMessageData;
-            string tempUICommandTunnelType = lastTunnelCommand?.Params.Type;
+            string lastTunnelCommandType = lastTunnelCommand?.Params.Type;
 
             // The tunnel is started normally first, so it can then be paused in place. A paused
             // tunnel is a running adapter without a default route.
@@ -197,7 +197,7 @@ namespace RenbeRel
 
                 // A saved pause_cancel means the user had already resumed, so the tunnel stays
                 // connected.
-                if (tempUICommandTunnelType is null || !tempUICommandTunnelType.Equals("pause_cancel"))
+                if (lastTunnelCommandType is null || !lastTunnelCommandType.Equals("pause_cancel"))
                 {
                     _tunnelState.Info.Status = "Paused";
                     _tunnelState.Info.PauseDisableStartTime = DateTime.Now;
@@ -223,14 +223,14 @@ namespace RenbeRel
         /// </summary>
         private async Task RecoverDisabledTunnel(Models.Tunnel previousTunnelState, Models.Configuration previousConfigurationState)
         {
-            string tempUICommandTunnelType = (StateStore.GetInstance.UICommandTunnelMessageData)?.Params.Type;
+            string lastTunnelCommandType = (StateStore.GetInstance.UICommandTunnelMessageData)?.Params.Type;
 
             SetPreviousStateForTunnelState(previousTunnelState);
 
             _configurationState = previousConfigurationState;
             _lastUICommandTunnel = "Disabled";
 
-            if (tempUICommandTunnelType is not null && tempUICommandTunnelType.Equals("enable"))
+            if (lastTunnelCommandType is not null && lastTunnelCommandType.Equals("enable"))
             {
                 Models.UICommandTunnel uiCommandTunnelParams = new Models.UICommandTunnel();
                 uiCommandTunnelParams.Type = "enable";
@@ -244,12 +244,12 @@ namespace RenbeRel
         private async Task RecoverUITunnelCommand()
         {
             var uiCommandTunnelMessage = StateStore.GetInstance.UICommandTunnelMessageData;
-            var tempUICommandTunnelType = uiCommandTunnelMessage?.Params.Type;
+            var lastTunnelCommandType = uiCommandTunnelMessage?.Params.Type;
 
-            if (tempUICommandTunnelType is not null)
+            if (lastTunnelCommandType is not null)
             {
-                if (tempUICommandTunnelType.Equals("pause") ||
-                    tempUICommandTunnelType.Equals("disable"))
+                if (lastTunnelCommandType.Equals("pause") ||
+                    lastTunnelCommandType.Equals("disable"))
                 {
                     await HandleUICommandTunnelEvent(new PubSub.PubSubEventArgs<Models.UICommandTunnelMessage>(uiCommandTunnelMessage, ""));
                 }
