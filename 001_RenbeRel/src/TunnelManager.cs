@@ -1468,8 +1468,8 @@ namespace RenbeRel
             string[] hostMask = network.Split('/');
             if (network.Contains('/') && hostMask[1].Length > 2)
             {
-                int number = IPAddress.Parse(hostMask[1]).GetAddressBytes().Sum(b => Convert.ToString(b, toBase: 2).Count(c => c == '1'));
-                return $"{hostMask[0]}/{number}";
+                int prefixLength = IPAddress.Parse(hostMask[1]).GetAddressBytes().Sum(b => Convert.ToString(b, toBase: 2).Count(c => c == '1'));
+                return $"{hostMask[0]}/{prefixLength}";
             }
             return network;
         }
