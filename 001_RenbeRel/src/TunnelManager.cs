@@ -2250,11 +2250,11 @@ namespace RenbeRel
                     }
                     break;
                 }
-                catch (Exception socketException)
+                catch (Exception e)
                 {
-                    if (socketException is SocketException)
+                    if (e is SocketException)
                     {
-                        var exceptionMessage = socketException.Message;
+                        var exceptionMessage = e.Message;
                         // These two messages mean the name truly does not resolve, so retrying
                         // would only add delay. The match relies on the English message text.
                         if (exceptionMessage.ToLower().Contains("no such host is known") || exceptionMessage.ToLower().Contains("the requested name is valid, but no data of the requested type was found"))
@@ -2271,13 +2271,13 @@ namespace RenbeRel
                         }
                         else
                         {
-                            _logService.LogError($"Exceeded DNS socket error max retries. Exception {socketException.ToString()}");
+                            _logService.LogError($"Exceeded DNS socket error max retries. Exception {e.ToString()}");
                             break;
                         }
                     }
                     else
                     {
-                        _logService.LogError($"Exception {socketException.ToString()}");
+                        _logService.LogError($"Exception {e.ToString()}");
                         break;
                     }
                 }
