@@ -211,7 +211,7 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
             }
             catch (SocketException se)
             {
-                _logService.LogError($"Probe to {prober.Destination.ip} Socket Exception {se.Message.ToString()}, restart the prober after short timeout");
+                _logService.LogError($"Probe to {prober.Destination.ip} Socket Exception {se.Message}, restart the prober after short timeout");
                 persistentSocketErrorCount++;
                 restartNeeded = true;
 
@@ -228,7 +228,7 @@ public sealed class ProbeManager : ControllerBase<ProbeManager>
             }
             catch (OperationCanceledException oe)
             {
-                _logService.LogInfo($"Probe to {prober.Destination.ip} Cancelled {oe.Message.ToString()}");
+                _logService.LogInfo($"Probe to {prober.Destination.ip} Cancelled {oe.Message}");
                 break;
             }
             catch (System.IO.FileNotFoundException ex)
