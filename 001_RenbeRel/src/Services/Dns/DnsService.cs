@@ -239,11 +239,11 @@ namespace RenbeRel.Services.Dns
        
 
                 // Flush all expired entries
-                foreach (var add in toRemove)
+                foreach (var expiredAddress in toRemove)
                 {
-                    _logService.LogInfo($"Remove expired IP record {add}[{hostEntry.HostName}] from host {host} cache");
+                    _logService.LogInfo($"Remove expired IP record {expiredAddress}[{hostEntry.HostName}] from host {host} cache");
 
-                    addressCache.TryRemove(add, out _);
+                    addressCache.TryRemove(expiredAddress, out _);
                 }
             }
             return result;
@@ -1127,9 +1127,9 @@ namespace RenbeRel.Services.Dns
             {
                 if (rk != null)
                 {
-                    Object obj = rk.GetValue("AlwaysExpectDomainController");
+                    Object currentValue = rk.GetValue("AlwaysExpectDomainController");
 
-                    if (obj == null || !obj.ToString().Equals("1"))
+                    if (currentValue == null || !currentValue.ToString().Equals("1"))
                     {
                         rk.SetValue("AlwaysExpectDomainController", 1, RegistryValueKind.DWord);
 
