@@ -350,13 +350,13 @@ namespace RenbeRel.Services.Flow
                 nrproRoot = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(nrptBaseGP);
             }
 
-            var root = nrproRoot.GetSubKeyNames();
+            var policyRuleIds = nrproRoot.GetSubKeyNames();
             nrproRoot.Close();
 
             var copyTasks = new List<Task>();
             foreach (var id in ruleIds)
             {
-                if (!root.Contains(id))
+                if (!policyRuleIds.Contains(id))
                 {
                     copyTasks.Add(CopyNRPTRule(id));
                 }
@@ -620,9 +620,9 @@ namespace RenbeRel.Services.Flow
                 return Task.FromResult(false);
             }
 
-            if (!_executeCommands.RunPowerShellCommand($"Stop-Process {dnsProcessId} -Force", out var result1))
+            if (!_executeCommands.RunPowerShellCommand($"Stop-Process {dnsProcessId} -Force", out var stopResult))
             {
-                _logService.LogError($"RefreshNRPTRules fail!! Message: {result1}");
+                _logService.LogError($"RefreshNRPTRules fail!! Message: {stopResult}");
                 return Task.FromResult(false);
             }
             return Task.FromResult(true);
