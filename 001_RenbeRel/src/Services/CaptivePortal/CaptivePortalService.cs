@@ -159,8 +159,8 @@ namespace RenbeRel.Services.CaptivePortal
 
             // One probe proving open internet outweighs others that look intercepted, since a
             // single site may redirect on its own.
-            var indefIsPortalRestult = listOfIsCaptivePortalTask.Select(t => t.Result).FirstOrDefault(r => r.HasValue && r.Value == false);
-            if (indefIsPortalRestult != null) return indefIsPortalRestult;
+            var noPortalResult = listOfIsCaptivePortalTask.Select(t => t.Result).FirstOrDefault(r => r.HasValue && r.Value == false);
+            if (noPortalResult != null) return noPortalResult;
             return listOfIsCaptivePortalTask.Select(t => t.Result).FirstOrDefault(r => r.HasValue && r.Value == true);
         }
 
