@@ -691,14 +691,14 @@ namespace RenbeRel
         /// <param name="interval">
         /// The polling interval in milliseconds.
         /// </param>
-        /// <param name="token">
+        /// <param name="tokenSource">
         /// The cancellation token source.
         /// </param>
         ///
         /// <returns>
         /// A Task.
         /// </returns>
-        private async Task InternetConnectivityPollTimer(int interval, CancellationTokenSource token)
+        private async Task InternetConnectivityPollTimer(int interval, CancellationTokenSource tokenSource)
         {
 
             _logService.LogInfo("Internet connectivity poll timer running");
@@ -708,14 +708,14 @@ namespace RenbeRel
                 {
                     // A cancelled delay throws OperationCanceledException, which is caught below
                     // and ends the loop.
-                    await Task.Delay(interval, token.Token);
-                    if (token.IsCancellationRequested)
+                    await Task.Delay(interval, tokenSource.Token);
+                    if (tokenSource.IsCancellationRequested)
                     {
                         _logService.LogInfo("Internet connectivity poll timer Canceled");
                         break;
                     }
 
-                    if(!await CheckInternetConnectivityWithLock(token.Token))
+                    if(!await CheckInternetConnectivityWithLock(tokenSource.Token))
                     {
                         break;
                     }
