@@ -723,7 +723,7 @@ namespace RenbeRel
                 }
                 catch (OperationCanceledException ex)
                 {
-                    _logService.LogInfo($"Poll timer cancelled. {ex.Message.ToString()}");
+                    _logService.LogInfo($"Poll timer cancelled. {ex.Message}");
                     break;
                 }
                 catch (Exception e)
