@@ -26,7 +26,7 @@ public class TrustNetworkService
 
         Detection detection = trustedNetworkSettings.detection;
 
-        bool result = trustedNetworkSettings.mode switch
+        return trustedNetworkSettings.mode switch
         {
             "http" => await this.trustNetworkDetector.CheckByHTTP(detection.http.url, detection.http.validation_string, token),
             "https" => await this.trustNetworkDetector.CheckByHTTPS(detection.https.url, detection.https.validation_string, detection.https.verify_validation_string, token),
@@ -34,7 +34,5 @@ public class TrustNetworkService
             "ping" => await this.trustNetworkDetector.CheckByPing(detection.ping.hostname, token),
             _ => false,
         };
-
-        return result;
     }
 }
