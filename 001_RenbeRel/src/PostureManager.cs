@@ -164,7 +164,7 @@ namespace RenbeRel
         {
             _logService.LogInfo("Handle CrowdStrike Zta Score Changed Event");
 
-            string encodeZtaFile = GetFileAsBase64Encoded(Path.Combine(_crowdStrikeZtaFilePath, "data.zta"));
+            string encodeZtaFile = ReadFileText(Path.Combine(_crowdStrikeZtaFilePath, "data.zta"));
 
             _postureState.posture_details.crowdstrike_zta.crowdstrike_zta_file = encodeZtaFile;
 
@@ -275,7 +275,7 @@ namespace RenbeRel
             _postureState.posture_details.full_disk_Encryption.enabled = FullDiskEncryption.GetInstance.IsEncrypted;
             _postureState.posture_details.detect_crowdstrike.enabled = _crowdStrike.IsInstalled;
 
-            string encodeZtaFile = GetFileAsBase64Encoded(Path.Combine(_crowdStrikeZtaFilePath, "data.zta"));
+            string encodeZtaFile = ReadFileText(Path.Combine(_crowdStrikeZtaFilePath, "data.zta"));
             _postureState.posture_details.crowdstrike_zta.crowdstrike_zta_file = encodeZtaFile;
 
             PublishPostureEvent();
@@ -340,7 +340,7 @@ namespace RenbeRel
         /// read throws, and errors are logged rather than raised. FileShare.ReadWrite allows the
         /// read while another process holds the file open for writing.
         /// </summary>
-        private string? GetFileAsBase64Encoded(string path)
+        private string? ReadFileText(string path)
         {
             try
             {
