@@ -164,9 +164,7 @@ namespace RenbeRel
         {
             _logService.LogInfo("Handle CrowdStrike Zta Score Changed Event");
 
-            string encodeZtaFile = ReadFileText(Path.Combine(_crowdStrikeZtaFilePath, "data.zta"));
-
-            _postureState.posture_details.crowdstrike_zta.crowdstrike_zta_file = encodeZtaFile;
+            _postureState.posture_details.crowdstrike_zta.crowdstrike_zta_file = ReadFileText(Path.Combine(_crowdStrikeZtaFilePath, "data.zta"));
 
             if (NeedToPublishChanged(Models.PosturesType.CheckCrowdstrikeZTA))
             {
@@ -275,8 +273,7 @@ namespace RenbeRel
             _postureState.posture_details.full_disk_Encryption.enabled = FullDiskEncryption.GetInstance.IsEncrypted;
             _postureState.posture_details.detect_crowdstrike.enabled = _crowdStrike.IsInstalled;
 
-            string encodeZtaFile = ReadFileText(Path.Combine(_crowdStrikeZtaFilePath, "data.zta"));
-            _postureState.posture_details.crowdstrike_zta.crowdstrike_zta_file = encodeZtaFile;
+            _postureState.posture_details.crowdstrike_zta.crowdstrike_zta_file = ReadFileText(Path.Combine(_crowdStrikeZtaFilePath, "data.zta"));
 
             PublishPostureEvent();
         }
