@@ -134,8 +134,8 @@ namespace RenbeRel.Services.PostureCheck
             // or zero values are skipped.
             foreach (ManagementObject enclosure in new ManagementClass("Win32_SystemEnclosure").GetInstances().OfType<ManagementObject>())
             {
-                var type = (ushort[])enclosure["ChassisTypes"];
-                foreach (int value in type)
+                var chassisTypes = (ushort[])enclosure["ChassisTypes"];
+                foreach (int value in chassisTypes)
                 {
                     // Keeps the cast within the enum's defined members, so ToString gives a name
                     // rather than a bare number.
