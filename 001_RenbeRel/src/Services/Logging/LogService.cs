@@ -127,9 +127,9 @@ namespace RenbeRel.Services.Logging
                     return 1;
                 }
 
-                var last_modified_1 = new FileInfo(UserLogFilePath + "\\PacketCaptureForProbing1.pcap");
-                var last_modified_2 = new FileInfo(UserLogFilePath + "\\PacketCaptureForProbing2.pcap");
-                if (last_modified_1.LastWriteTimeUtc > last_modified_2.LastWriteTimeUtc)
+                var capture1 = new FileInfo(UserLogFilePath + "\\PacketCaptureForProbing1.pcap");
+                var capture2 = new FileInfo(UserLogFilePath + "\\PacketCaptureForProbing2.pcap");
+                if (capture1.LastWriteTimeUtc > capture2.LastWriteTimeUtc)
                 {
                     return 2;
                 }
