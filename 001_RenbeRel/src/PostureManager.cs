@@ -164,7 +164,7 @@ namespace RenbeRel
         {
             _logService.LogInfo("Handle CrowdStrike Zta Score Changed Event");
 
-            _postureState.posture_details.crowdstrike_zta.crowdstrike_zta_file = ReadFileText(Path.Combine(_crowdStrikeZtaFilePath, "data.zta"));
+            _postureState.posture_details.crowdstrike_zta.crowdstrike_zta_file = GetFileAsBase64Encoded(Path.Combine(_crowdStrikeZtaFilePath, "data.zta"));
 
             if (NeedToPublishChanged(Models.PosturesType.CheckCrowdstrikeZTA))
             {
@@ -273,7 +273,7 @@ namespace RenbeRel
             _postureState.posture_details.full_disk_Encryption.enabled = FullDiskEncryption.GetInstance.IsEncrypted;
             _postureState.posture_details.detect_crowdstrike.enabled = _crowdStrike.IsInstalled;
 
-            _postureState.posture_details.crowdstrike_zta.crowdstrike_zta_file = ReadFileText(Path.Combine(_crowdStrikeZtaFilePath, "data.zta"));
+            _postureState.posture_details.crowdstrike_zta.crowdstrike_zta_file = GetFileAsBase64Encoded(Path.Combine(_crowdStrikeZtaFilePath, "data.zta"));
 
             PublishPostureEvent();
         }
@@ -337,7 +337,7 @@ namespace RenbeRel
         /// read throws, and errors are logged rather than raised. FileShare.ReadWrite allows the
         /// read while another process holds the file open for writing.
         /// </summary>
-        private string? ReadFileText(string path)
+        private string? GetFileAsBase64Encoded(string path)
         {
             try
             {
