@@ -148,7 +148,7 @@ namespace RenbeRel.Services
             error = FwpmFilterDeleteByKey0(engineHandle, MPA_TRANSPORT_ENCAPS_FILTER_V4);
             // FILTER_NOT_FOUND on removal with no conditions left means there is nothing to
             // rebuild. Only the temporary filter is dropped, and success is returned.
-            if (error.ToHRESULT()== (int)HRESULT.FWP_E_FILTER_NOT_FOUND && addApplication == false && _encapsConditionState.Count == 0)
+            if (error.ToHRESULT()== HRESULT.FWP_E_FILTER_NOT_FOUND && addApplication == false && _encapsConditionState.Count == 0)
             {
                 // We only delete the packet encaps filter with condition in 2 cases:
                 // 1. Add application: Must clear the default filter (no condition & PERMIT)
@@ -241,7 +241,7 @@ namespace RenbeRel.Services
                 }
                 error = FwpmFilterDeleteByKey0(engineHandle, MPA_PACKET_DEENCAPS_FILTER_V4);
                 // A missing filter is not an error here; the add below creates it fresh.
-                if (error.ToHRESULT() == (int)HRESULT.FWP_E_FILTER_NOT_FOUND)
+                if (error.ToHRESULT() == HRESULT.FWP_E_FILTER_NOT_FOUND)
                 {
                     _logService.LogInfo("Can not delete Packet Encap Filter. Create new one.");
                 }

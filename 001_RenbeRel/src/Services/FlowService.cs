@@ -33,7 +33,7 @@ namespace RenbeRel.Services
                 {
                     endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipadr.GetAddressBytes()));
                     endPoint.addressEnd = 0;
-                    endPoint.subnet = (ushort)0x20;
+                    endPoint.subnet = 0x20;
                 }
                 else
                 {
@@ -47,7 +47,7 @@ namespace RenbeRel.Services
                         {
                             endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipstart.GetAddressBytes()));
                             endPoint.addressEnd = UlongByteSwap(BitConverter.ToUInt32(ipendr.GetAddressBytes()));
-                            endPoint.subnet = (ushort)0x20;
+                            endPoint.subnet = 0x20;
                         }
                         else
                         {
@@ -150,7 +150,7 @@ namespace RenbeRel.Services
                     endPoint.port = 53;
                     endPoint.portEnd = 0;
                     endPoint.protocol = PROTOCOL_TYPE.UDP;
-                    endPoint.subnet = (ushort)0x20;
+                    endPoint.subnet = 0x20;
 
                     data.Add(endPoint);
                 }
@@ -178,14 +178,14 @@ namespace RenbeRel.Services
                 {
                     endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipadr.GetAddressBytes()));
                     endPoint.addressEnd = 0;
-                    endPoint.subnet = (ushort)0x20;
+                    endPoint.subnet = 0x20;
                 }
                 else if (destinationData.destination.Contains("-") && IPAddress.TryParse(destinationData.destination.Split("-")[0], out var ipstart) &&
                     IPAddress.TryParse(destinationData.destination.Split("-")[1], out var ipendr))
                 {
                     endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipstart.GetAddressBytes()));
                     endPoint.addressEnd = UlongByteSwap(BitConverter.ToUInt32(ipendr.GetAddressBytes()));
-                    endPoint.subnet = (ushort)0x20;
+                    endPoint.subnet = 0x20;
                 }
                 else if (destinationData.destination.Contains("/") && IPAddress.TryParse(destinationData.destination.Split("/")[0], out var ipadread) &&
                     ushort.TryParse(destinationData.destination.Split("/")[1], out var subParsing))
@@ -240,8 +240,8 @@ namespace RenbeRel.Services
                                 )),
                         addressEnd = 0,
                         subnet = (ushort)(n0.Length > 1 ? short.Parse(n0[1]) : 0x20),
-                        port = (ushort)0,
-                        portEnd = (ushort)0,
+                        port = 0,
+                        portEnd = 0,
                         protocol = PROTOCOL_TYPE.IPv4,
                         flags = 16
                     };
