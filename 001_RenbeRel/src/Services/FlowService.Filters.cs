@@ -359,8 +359,7 @@ namespace RenbeRel.Services
 
                                 filterConditions[count].fieldKey = FWPM_CONDITION_IP_REMOTE_ADDRESS;
                                 filterConditions[count].matchType = FWP_MATCH_TYPE.FWP_MATCH_RANGE;
-                                ref var t2 = ref filterConditions[count];
-                                t2.conditionValue = new FWP_CONDITION_VALUE0
+                                filterConditions[count].conditionValue = new FWP_CONDITION_VALUE0
                                     {
                                         type = FWP_DATA_TYPE.RANGE_TYPE,
                                         value = new FWP_CONDITION_VALUE0.Union
@@ -403,8 +402,7 @@ namespace RenbeRel.Services
                             IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(fwpV4AddrAndMask));
                             Marshal.StructureToPtr(fwpV4AddrAndMask, ptr, false);
 
-                            ref var t2 = ref filterConditions[count];
-                            t2.conditionValue = new FWP_CONDITION_VALUE0
+                            filterConditions[count].conditionValue = new FWP_CONDITION_VALUE0
                             {
                                 type = FWP_DATA_TYPE.V4_ADDR_MASK,
                                 value = new FWP_CONDITION_VALUE0.Union
@@ -426,8 +424,7 @@ namespace RenbeRel.Services
 
                         filterConditions[count].fieldKey = FWPM_CONDITION_IP_REMOTE_ADDRESS;
                         filterConditions[count].matchType = FWP_MATCH_TYPE.FWP_MATCH_EQUAL;
-                        ref var t2 = ref filterConditions[count];
-                        t2.conditionValue = new FWP_CONDITION_VALUE0
+                        filterConditions[count].conditionValue = new FWP_CONDITION_VALUE0
                         {
                             type = FWP_DATA_TYPE.UINT32,
                             value = new FWP_CONDITION_VALUE0.Union
@@ -488,8 +485,7 @@ namespace RenbeRel.Services
             {
                 filterConditions[count].fieldKey = FWPM_CONDITION_IP_REMOTE_ADDRESS;
                 filterConditions[count].matchType = FWP_MATCH_TYPE.FWP_MATCH_EQUAL;
-                ref var t3 = ref filterConditions[count];
-                t3.conditionValue = new FWP_CONDITION_VALUE0
+                filterConditions[count].conditionValue = new FWP_CONDITION_VALUE0
                 {
                     type = FWP_DATA_TYPE.UINT32,
                     value = new FWP_CONDITION_VALUE0.Union
@@ -567,7 +563,7 @@ namespace RenbeRel.Services
                 // Parse throws on a malformed server address, so one bad entry stops the whole DNS
                 // filter from being built.
                 var ip = IPAddress.Parse(servers[i-1]);
-                var value = new FWP_CONDITION_VALUE0
+                filterConditions[i].conditionValue = new FWP_CONDITION_VALUE0
                 {
                     type = FWP_DATA_TYPE.UINT32,
                     value = new FWP_CONDITION_VALUE0.Union
@@ -575,8 +571,6 @@ namespace RenbeRel.Services
                         uint32 = UlongByteSwap(BitConverter.ToUInt32(ip.GetAddressBytes(), 0))
                     }
                 };
-
-                filterConditions[i].conditionValue = value;
             }
 
             t.filterConditions = InteropExtensions.MarshalToPtr(filterConditions, Marshal.AllocCoTaskMem, out _);

@@ -178,25 +178,23 @@ namespace RenbeRel.Services
                     {
                         // Only keys whose delete succeeded are collected. After an abort this list
                         // is cleared, so the caller removes nothing from its state.
-                        var deleteFilterKey = filterKey;
-                        win32Error = FwpmFilterDeleteByKey0(engineHandle, deleteFilterKey);
+                        win32Error = FwpmFilterDeleteByKey0(engineHandle, filterKey);
                         if (win32Error != Win32Error.ERROR_SUCCESS)
                         {
-                            _logService.LogError($"Delete Filter {deleteFilterKey} for app {flowInfo.ApplicationName} failed with error code: {win32Error}");
+                            _logService.LogError($"Delete Filter {filterKey} for app {flowInfo.ApplicationName} failed with error code: {win32Error}");
                         }
                         else
                         {
-                            _logService.LogError($"Delete Filter {deleteFilterKey} for app {flowInfo.ApplicationName} successful");
-                            removedFilters.FilterKeys.Add(deleteFilterKey);
+                            _logService.LogError($"Delete Filter {filterKey} for app {flowInfo.ApplicationName} successful");
+                            removedFilters.FilterKeys.Add(filterKey);
                         }
                     }
 
                     // A failed context delete is logged but does not stop the transaction.
                     foreach (var providerContextId in flowInfo.ApplicationFilterInfo.ProviderContextIds)
                     {
-                        var deleteProviderId = providerContextId;
-                        _logService.LogInfo($"Delete Provider Context with guid {deleteProviderId} for app {flowInfo.ApplicationName}");
-                        win32Error = FwpmProviderContextDeleteByKey0(engineHandle, deleteProviderId);
+                        _logService.LogInfo($"Delete Provider Context with guid {providerContextId} for app {flowInfo.ApplicationName}");
+                        win32Error = FwpmProviderContextDeleteByKey0(engineHandle, providerContextId);
                         if (win32Error != Win32Error.ERROR_SUCCESS)
                         {
                             _logService.LogError($"Delete Provider Context {flowInfo.ApplicationId} for app {flowInfo.ApplicationName} failed with error code: {win32Error}");
@@ -301,8 +299,7 @@ namespace RenbeRel.Services
                                     }
                                 }
                             }
-                            var deleteId = dnsFlow.ProviderContextKey;
-                            win32Error = FwpmProviderContextDeleteByKey0(engineHandle, deleteId);
+                            win32Error = FwpmProviderContextDeleteByKey0(engineHandle, dnsFlow.ProviderContextKey);
                             if (win32Error != Win32Error.ERROR_SUCCESS)
                             {
                                 _logService.LogError($"Delete DNS provider context {dnsFlow.ProviderContextKey} of app {flowInfo.ApplicationName} failed with error code: {win32Error}");

@@ -258,8 +258,7 @@ namespace RenbeRel.Services
         {
             if (IPAddress.TryParse(ControllerBase<DeviceManager>.GetInstance.LocalInterfaceAddress, out var ipadr))
             {
-                var adr = BitConverter.ToUInt32(ipadr.GetAddressBytes());
-                return adr;
+                return BitConverter.ToUInt32(ipadr.GetAddressBytes());
             }
 
             return 0;
