@@ -316,7 +316,7 @@ namespace RenbeRel.Services
             flowContext.initialSessionEnd = (ulong)(flowInfo.ApplicationSession.ExpireTime - DateTime.UnixEpoch).TotalSeconds;
             flowContext.bindAddress = UlongByteSwap(_clientVpnAddress);
             flowContext.dnsConfig.domains = new FlowService.Domain[MAX_DNS_DOMAINS];
-            flowContext.dnsConfig.servers = new uint[4];
+            flowContext.dnsConfig.servers = new uint[MAX_DNS_SERVER];
             flowContext.IsApplicable = flowInfo.IsApplicable;
             flowContext.type = FLOW_CONTEXT_TYPE.MPA_FLOW;
             // The service's own process id travels with each flow context so the driver can tell
@@ -337,8 +337,8 @@ namespace RenbeRel.Services
         {
             _logService.LogInfo($"Start create DNS flow context for app {flowInfo.ApplicationName}!!!");
             var domains = new Domain[MAX_DNS_DOMAINS];
-            var servers = new uint[4];
-            var proxyServers = new uint[4];
+            var servers = new uint[MAX_DNS_SERVER];
+            var proxyServers = new uint[MAX_DNS_SERVER];
 
             var dnsDomains = dnsInfo.domains;
             var dnsServers = dnsInfo.servers;
@@ -356,7 +356,7 @@ namespace RenbeRel.Services
             // zero, and so does every entry when there is no domain list.
             for (int i = 0; i < (dnsDomains?.Count ?? 0); ++i)
             {
-                var domain = new byte[100];
+                var domain = new byte[MAX_DNS_DOMAIN_LENGTH];
                 var byteDomain = System.Text.Encoding.ASCII.GetBytes(dnsDomains[i]);
                 Array.Copy(byteDomain, domain, byteDomain.Length);
 
@@ -419,7 +419,7 @@ namespace RenbeRel.Services
             flowContext.initialSessionEnd = (ulong)(flowInfo.ApplicationSession.ExpireTime - DateTime.UnixEpoch).TotalSeconds;
             flowContext.bindAddress = UlongByteSwap(_clientVpnAddress);
             flowContext.dnsConfig.domains = new FlowService.Domain[MAX_DNS_DOMAINS];
-            flowContext.dnsConfig.servers = new uint[4];
+            flowContext.dnsConfig.servers = new uint[MAX_DNS_SERVER];
             flowContext.IsApplicable = flowInfo.IsApplicable;
             flowContext.type = FLOW_CONTEXT_TYPE.TS_FLOW;
             flowContext.mscProcessId = (uint)Environment.ProcessId;

@@ -50,7 +50,7 @@ namespace RenbeRel.Services
 
             // Fixed at 3 because each condition block below adds at most one entry. A fourth kind
             // of condition needs a larger array.
-            FWPM_FILTER_CONDITION0[] filterConditions = new FWPM_FILTER_CONDITION0[3];
+            FWPM_FILTER_CONDITION0[] filterConditions = new FWPM_FILTER_CONDITION0[NUM_KIND_FILTER_CONDITIONS];
             var count = 0;
             // Address, port and protocol conditions are added only for these four protocol names.
             // Any other value produces a filter with no conditions.

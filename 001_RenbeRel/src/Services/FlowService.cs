@@ -273,7 +273,7 @@ namespace RenbeRel.Services
             // A zero MTU is returned unchanged. Otherwise 1500 becomes 1444 − WIREGUARD_OVERHEAD.
             if (mtu > 0)
             {
-                mtu -= WIREGUARD_OVERHEAD + 56;
+                mtu -= WIREGUARD_OVERHEAD + SYTEVIK_ENCAPSULATION_OVERHEAD;
             }
 
             return mtu;
