@@ -51,10 +51,10 @@ namespace RenbeRel.Services
                     }
 
                     // Create provider context
-                    nint applicationIdString = CreateAppFlowContext(flowInfo, out var byteCount);
+                    nint flowContextBuffer = CreateAppFlowContext(flowInfo, out var byteCount);
                     FWP_BYTE_BLOB appFlowContextData = new FWP_BYTE_BLOB
                     {
-                        data = applicationIdString,
+                        data = flowContextBuffer,
                         size = (uint)byteCount
                     };
 
@@ -235,11 +235,11 @@ namespace RenbeRel.Services
                             if (_dnsFlows.ContainsKey(dnsInfo.id) == false)
                             {
                                 DnsFlow dnsFlow = new DnsFlow();
-                                bool b = ImplementationAddDnsFlow(flowInfo, dnsInfo, dnsFlow);
+                                bool added = ImplementationAddDnsFlow(flowInfo, dnsInfo, dnsFlow);
                                 // The flow enters _dnsFlows only when ImplementationAddDnsFlow
                                 // succeeds. A failure is logged, and the loop continues with the
                                 // next destination.
-                                if (b)
+                                if (added)
                                 {
                                     dnsFlow.ApplicationIds.Add(flowInfo.ApplicationId);
                                     _dnsFlows.Add(dnsInfo.id, dnsFlow);
@@ -318,10 +318,10 @@ namespace RenbeRel.Services
                     }
 
                     // Create provider context
-                    nint applicationIdString = CreateTsFlowContext(flowInfo, exemptedNetwork, out var byteCount);
+                    nint flowContextBuffer = CreateTsFlowContext(flowInfo, exemptedNetwork, out var byteCount);
                     FWP_BYTE_BLOB appFlowContextData = new FWP_BYTE_BLOB
                     {
-                        data = applicationIdString,
+                        data = flowContextBuffer,
                         size = (uint)byteCount
                     };
 

@@ -23,7 +23,7 @@ namespace RenbeRel.Services
         /// </summary>
         private static FWPM_FILTER0 CreateAppFlowFilter(ApplicationFlowInfo flowInfo, System.Guid layer, System.Guid callout, System.Guid providerContextId, Models.DestinationDetails destination)
         {
-            var t = new FWPM_FILTER0
+            var filter = new FWPM_FILTER0
             {
                 layerKey = layer,
                 displayData = new FWPM_DISPLAY_DATA0
@@ -46,7 +46,7 @@ namespace RenbeRel.Services
             };
             // Paired with FWPM_FILTER_FLAG_HAS_PROVIDER_CONTEXT above. The callout gets this
             // provider context when the filter matches.
-            t.context.providerContextKey = providerContextId;
+            filter.context.providerContextKey = providerContextId;
 
             // Fixed at 3 because each condition block below adds at most one entry. A fourth kind
             // of condition needs a larger array.
@@ -164,7 +164,7 @@ namespace RenbeRel.Services
                 {
                     // Unlike the range and subnet branches, this uses Parse rather than TryParse,
                     // so malformed text throws FormatException out of this method.
-                    var isValidIp = IPAddress.Parse(destination.destination);
+                    var ipAddress = IPAddress.Parse(destination.destination);
 
                     filterConditions[count].fieldKey = FWPM_CONDITION_IP_REMOTE_ADDRESS;
                     filterConditions[count].matchType = FWP_MATCH_TYPE.FWP_MATCH_EQUAL;
@@ -174,7 +174,7 @@ namespace RenbeRel.Services
                         type = FWP_DATA_TYPE.UINT32,
                         value = new FWP_CONDITION_VALUE0.Union
                         {
-                            uint32 = UlongByteSwap(BitConverter.ToUInt32(isValidIp.GetAddressBytes(), 0))
+                            uint32 = UlongByteSwap(BitConverter.ToUInt32(ipAddress.GetAddressBytes(), 0))
                         }
                     };
                 }
@@ -276,10 +276,10 @@ namespace RenbeRel.Services
             var final = new FWPM_FILTER_CONDITION0[count];
             Array.Copy(filterConditions,final,count);
 
-            t.filterConditions = InteropExtensions.MarshalToPtr(final, Marshal.AllocCoTaskMem, out _);
-            t.numFilterConditions = (uint)count;
+            filter.filterConditions = InteropExtensions.MarshalToPtr(final, Marshal.AllocCoTaskMem, out _);
+            filter.numFilterConditions = (uint)count;
 
-            return t;
+            return filter;
         }
 
         /// <summary>
@@ -288,9 +288,9 @@ namespace RenbeRel.Services
         /// </summary>
         private static FWPM_FILTER0 CreateTsFlowFilter(ApplicationFlowInfo flowInfo, System.Guid layer, System.Guid callout, System.Guid providerContextId, Models.DestinationDetails destination)
         {
-            var t = CreateAppFlowFilter(flowInfo, layer, callout, providerContextId, destination);
-            t.displayData.name = "TS Filter " + flowInfo.ApplicationName;
-            return t;
+            var filter = CreateAppFlowFilter(flowInfo, layer, callout, providerContextId, destination);
+            filter.displayData.name = "TS Filter " + flowInfo.ApplicationName;
+            return filter;
         }
 
         /// <summary>
@@ -300,22 +300,22 @@ namespace RenbeRel.Services
         /// </summary>
         private FWPM_FILTER0 CreatePacketEncapFilter(bool setFilterKey = true)
         {
-            var t = new FWPM_FILTER0();
+            var filter = new FWPM_FILTER0();
             // When false, filterKey is left at its default instead of the fixed
             // MPA_TRANSPORT_ENCAPS_FILTER_V4 key.
             if (setFilterKey)
             {
-                t.filterKey = MPA_TRANSPORT_ENCAPS_FILTER_V4;
+                filter.filterKey = MPA_TRANSPORT_ENCAPS_FILTER_V4;
             };
-            t.layerKey = FWPM_LAYER_OUTBOUND_TRANSPORT_V4;
-            t.displayData.name = "MPA Filter Driver Encapsulation Filter";
-            t.displayData.description = "Filter for application destination addresses";
-            t.action.type = FWP_ACTION_TYPE.CALLOUT_UNKNOWN;
-            t.action.calloutKey = MPA_TRANSPORT_ENCAPS_CALLOUT_V4;
-            t.subLayerKey = Services.FlowService.SUBLAYER_KEY;
-            t.weight.type = FWP_DATA_TYPE.UINT64;
-            t.weight.value.uint64 = InteropExtensions.MarshalToPtr<ulong>(UInt64.MaxValue, Marshal.AllocCoTaskMem, out int _);
-            t.providerKey = InteropExtensions.MarshalToPtr(PROVIDER_KEY, Marshal.AllocCoTaskMem, out _);
+            filter.layerKey = FWPM_LAYER_OUTBOUND_TRANSPORT_V4;
+            filter.displayData.name = "MPA Filter Driver Encapsulation Filter";
+            filter.displayData.description = "Filter for application destination addresses";
+            filter.action.type = FWP_ACTION_TYPE.CALLOUT_UNKNOWN;
+            filter.action.calloutKey = MPA_TRANSPORT_ENCAPS_CALLOUT_V4;
+            filter.subLayerKey = Services.FlowService.SUBLAYER_KEY;
+            filter.weight.type = FWP_DATA_TYPE.UINT64;
+            filter.weight.value.uint64 = InteropExtensions.MarshalToPtr<ulong>(UInt64.MaxValue, Marshal.AllocCoTaskMem, out int _);
+            filter.providerKey = InteropExtensions.MarshalToPtr(PROVIDER_KEY, Marshal.AllocCoTaskMem, out _);
 
             // Sized to the number of state entries. Each entry adds at most one condition, and
             // duplicates and invalid ranges add none, so count never exceeds this length.
@@ -420,7 +420,7 @@ namespace RenbeRel.Services
                     {
                         // A malformed single address throws here and aborts the whole shared
                         // filter, not just this entry.
-                        var isValidIp = IPAddress.Parse(destination.destination);
+                        var ipAddress = IPAddress.Parse(destination.destination);
 
                         filterConditions[count].fieldKey = FWPM_CONDITION_IP_REMOTE_ADDRESS;
                         filterConditions[count].matchType = FWP_MATCH_TYPE.FWP_MATCH_EQUAL;
@@ -429,7 +429,7 @@ namespace RenbeRel.Services
                             type = FWP_DATA_TYPE.UINT32,
                             value = new FWP_CONDITION_VALUE0.Union
                             {
-                                uint32 = UlongByteSwap(BitConverter.ToUInt32(isValidIp.GetAddressBytes(), 0))
+                                uint32 = UlongByteSwap(BitConverter.ToUInt32(ipAddress.GetAddressBytes(), 0))
                             }
                         };
 
@@ -442,10 +442,10 @@ namespace RenbeRel.Services
             var final = new FWPM_FILTER_CONDITION0[count];
             Array.Copy(filterConditions, final, count);
 
-            t.filterConditions = InteropExtensions.MarshalToPtr(final, Marshal.AllocCoTaskMem, out _);
-            t.numFilterConditions = (uint)count;
+            filter.filterConditions = InteropExtensions.MarshalToPtr(final, Marshal.AllocCoTaskMem, out _);
+            filter.numFilterConditions = (uint)count;
 
-            return t;
+            return filter;
         }
 
         /// <summary>
@@ -454,7 +454,7 @@ namespace RenbeRel.Services
         /// </summary>
         private FWPM_FILTER0 CreatePacketDeEncapFilter()
         {
-            var t = new FWPM_FILTER0
+            var filter = new FWPM_FILTER0
             {
                 filterKey = MPA_PACKET_DEENCAPS_FILTER_V4,
                 layerKey = FWPM_LAYER_INBOUND_IPPACKET_V4,
@@ -497,10 +497,10 @@ namespace RenbeRel.Services
                 count++;
             }
 
-            t.filterConditions = InteropExtensions.MarshalToPtr(filterConditions, Marshal.AllocCoTaskMem, out _);
-            t.numFilterConditions = (uint)count;
+            filter.filterConditions = InteropExtensions.MarshalToPtr(filterConditions, Marshal.AllocCoTaskMem, out _);
+            filter.numFilterConditions = (uint)count;
 
-            return t;
+            return filter;
         }
 
         /// <summary>
@@ -510,28 +510,28 @@ namespace RenbeRel.Services
         private FWPM_FILTER0 CreateDnsFlowFilter(System.Guid layer, System.Guid calloutKey, string applicationId, System.Guid providerContextKey, List<string> servers)
         {
             _logService.LogInfo("Start create DNS flow filter for " + applicationId + "!!!");
-            var t = new FWPM_FILTER0 
+            var filter = new FWPM_FILTER0 
             {
                 layerKey = layer,
             };
-            t.displayData.name = "MPA DNS filter " + applicationId;
-            t.action = new FWPM_ACTION0
+            filter.displayData.name = "MPA DNS filter " + applicationId;
+            filter.action = new FWPM_ACTION0
             {
                 type = FWP_ACTION_TYPE.CALLOUT_UNKNOWN,
                 calloutKey = calloutKey
             };
-            t.subLayerKey = SUBLAYER_KEY;
+            filter.subLayerKey = SUBLAYER_KEY;
             // EMPTY weight lets the filter engine assign the weight itself, unlike the other
             // filters here, which use UInt64.MaxValue.
-            t.weight = new FWP_VALUE0
+            filter.weight = new FWP_VALUE0
             {
                 type = FWP_DATA_TYPE.EMPTY
             };
             // With HAS_PROVIDER_CONTEXT set, the callout receives the provider context referenced
             // by providerContextKey.
-            t.flags = FWPM_FILTER_FLAG.FWPM_FILTER_FLAG_HAS_PROVIDER_CONTEXT;
-            t.providerKey = InteropExtensions.MarshalToPtr(PROVIDER_KEY, Marshal.AllocCoTaskMem, out _);
-            t.context.providerContextKey = providerContextKey;
+            filter.flags = FWPM_FILTER_FLAG.FWPM_FILTER_FLAG_HAS_PROVIDER_CONTEXT;
+            filter.providerKey = InteropExtensions.MarshalToPtr(PROVIDER_KEY, Marshal.AllocCoTaskMem, out _);
+            filter.context.providerContextKey = providerContextKey;
 
             // One slot for the port condition plus one per server. With an empty server list, only
             // the port 53 condition remains, so any DNS destination matches.
@@ -573,10 +573,10 @@ namespace RenbeRel.Services
                 };
             }
 
-            t.filterConditions = InteropExtensions.MarshalToPtr(filterConditions, Marshal.AllocCoTaskMem, out _);
-            t.numFilterConditions=(uint)filterConditions.Length;
+            filter.filterConditions = InteropExtensions.MarshalToPtr(filterConditions, Marshal.AllocCoTaskMem, out _);
+            filter.numFilterConditions=(uint)filterConditions.Length;
             _logService.LogInfo("Create DNS flow filter for " + applicationId + " done!!!");
-            return t;
+            return filter;
         }
     }
 }

@@ -386,7 +386,7 @@ namespace RenbeRel.Services
 
         private void InitMpaFilteringPlatform()
         {          
-            var completedTransaction = false;
+            var inTransaction = false;
             var openedEngine = false;
             Win32Error err = 0;
 
@@ -404,7 +404,7 @@ namespace RenbeRel.Services
                     if (err != Win32Error.ERROR_SUCCESS) 
                     {
                         _logService.LogError($"Open Filter Engine failed with error code: {err}");
-                        HandleInitFailed(completedTransaction, openedEngine);
+                        HandleInitFailed(inTransaction, openedEngine);
                         return;
                     }
                     openedEngine = true;
@@ -413,13 +413,13 @@ namespace RenbeRel.Services
                     if (err != Win32Error.ERROR_SUCCESS)
                     {
                         _logService.LogError($"Start Transaction failed with error code: {err}");
-                        HandleInitFailed(completedTransaction, openedEngine);
+                        HandleInitFailed(inTransaction, openedEngine);
                         return;
                     }
                     // From here until the commit below, this flag means a transaction is open. It
                     // is passed to HandleInitFailed together with openedEngine so the failure
                     // handler knows what state exists.
-                    completedTransaction = true;
+                    inTransaction = true;
                     
                     // This runs inside the transaction, before the sublayer, callouts and provider
                     // are created.
@@ -429,7 +429,7 @@ namespace RenbeRel.Services
                     if (err != Win32Error.ERROR_SUCCESS)
                     {
                         _logService.LogError($"Create or get Sublayer failed with error code: {err}");
-                        HandleInitFailed(completedTransaction, openedEngine);
+                        HandleInitFailed(inTransaction, openedEngine);
                         return;
                     }
 
@@ -437,7 +437,7 @@ namespace RenbeRel.Services
                     if (err != Win32Error.ERROR_SUCCESS)
                     {
                         _logService.LogError($"Add/Get Callout failed with error code: {err}");
-                        HandleInitFailed(completedTransaction, openedEngine);
+                        HandleInitFailed(inTransaction, openedEngine);
                         return;
                     }
 
@@ -445,7 +445,7 @@ namespace RenbeRel.Services
                     if (err != Win32Error.ERROR_SUCCESS)
                     {
                         _logService.LogError($"Create or get Provider failed with error code: {err}");
-                        HandleInitFailed(completedTransaction, openedEngine);
+                        HandleInitFailed(inTransaction, openedEngine);
                         return;
                     }
 
@@ -455,12 +455,12 @@ namespace RenbeRel.Services
                     if (err != Win32Error.ERROR_SUCCESS)
                     {
                         _logService.LogError($"Create Provider failed with error code: {err}");
-                        HandleInitFailed(completedTransaction, openedEngine);
+                        HandleInitFailed(inTransaction, openedEngine);
                         return;
                     }
                     // Cleared after a successful commit, so a later exception is not reported to
                     // the failure handler as an open transaction.
-                    completedTransaction = false;
+                    inTransaction = false;
 
                     _logService.LogInfo($"Done init Mpa filtering flatform: {err}");
                 }
@@ -469,7 +469,7 @@ namespace RenbeRel.Services
                     // The last Win32 status is logged alongside the exception, because the
                     // exception may come from a step that ran after a successful call.
                     _logService.LogError($"Fail to init Mpa filtering flatform. Exception: {ex}. Last error {err}");
-                    HandleInitFailed(completedTransaction, openedEngine);
+                    HandleInitFailed(inTransaction, openedEngine);
                 }
             }
         }

@@ -87,9 +87,9 @@ namespace RenbeRel.Services
                     endPoint.port = 0;
                     endPoint.portEnd = 0;
                 }
-                else if (ushort.TryParse(destinationData.ports, out var port1))
+                else if (ushort.TryParse(destinationData.ports, out var singlePort))
                 {
-                    endPoint.port = port1;
+                    endPoint.port = singlePort;
                     endPoint.portEnd = 0;
                 }
                 else
@@ -98,10 +98,10 @@ namespace RenbeRel.Services
                     if (destinationData.ports.Contains("-"))
                     {
                         var ports = destinationData.ports.Split("-");
-                        var first1 = ushort.TryParse(ports[0], out var port);
-                        var secondRes1 = ushort.TryParse(ports[1], out var portend);
+                        var firstResult = ushort.TryParse(ports[0], out var port);
+                        var secondResult = ushort.TryParse(ports[1], out var portend);
 
-                        if (first1 && secondRes1)
+                        if (firstResult && secondResult)
                         {
                             endPoint.port = port;
                             endPoint.portEnd = portend;
@@ -201,9 +201,9 @@ namespace RenbeRel.Services
                 }
 
                 // Parse the port range
-                if (ushort.TryParse(destinationData.ports, out var port1))
+                if (ushort.TryParse(destinationData.ports, out var singlePort))
                 {
-                    endPoint.port = port1;
+                    endPoint.port = singlePort;
                     endPoint.portEnd = 0;
                 }
                 else
@@ -226,11 +226,11 @@ namespace RenbeRel.Services
 
             // Each exempted network is in "address/prefix" form, or a plain address, which is
             // taken as a single host (/32). Entries whose address doesn't parse are skipped.
-            foreach (var n in exemptedNetworks)
+            foreach (var network in exemptedNetworks)
             {
-                var n0 = n.Split("/");
-                var ipadr = IPAddress.TryParse(n0[0], out var ipadread);
-                if (ipadr)
+                var networkParts = network.Split("/");
+                var isValidAddress = IPAddress.TryParse(networkParts[0], out var ipadread);
+                if (isValidAddress)
                 {
                     // Exempted entries carry no ports and use the IPv4 protocol value.
                     EndPoint endPoint = new EndPoint
@@ -239,7 +239,7 @@ namespace RenbeRel.Services
                             UlongByteSwap(BitConverter.ToUInt32(ipadread.GetAddressBytes()
                                 )),
                         addressEnd = 0,
-                        subnet = (ushort)(n0.Length > 1 ? short.Parse(n0[1]) : 0x20),
+                        subnet = (ushort)(networkParts.Length > 1 ? short.Parse(networkParts[1]) : 0x20),
                         port = 0,
                         portEnd = 0,
                         protocol = PROTOCOL_TYPE.IPv4,
