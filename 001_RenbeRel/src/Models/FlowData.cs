@@ -86,9 +86,9 @@ namespace RenbeRel.Models
                     // the same path.
                     if(flow.DnsInfoInUse?.servers != null)
                     {
-                        foreach (var ip_ in flow.DnsInfoInUse.servers)
+                        foreach (var server in flow.DnsInfoInUse.servers)
                         {
-                            var ip = ip_;
+                            var ip = server;
                             if (!ip.Contains('/'))
                             {
                                 ip += "/32";
