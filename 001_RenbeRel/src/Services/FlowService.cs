@@ -33,7 +33,7 @@ namespace RenbeRel.Services
                 {
                     endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipadr.GetAddressBytes()));
                     endPoint.addressEnd = 0;
-                    endPoint.subnet = (ushort)0x20;
+                    endPoint.subnet = 0x20;
                 }
                 else
                 {
@@ -47,7 +47,7 @@ namespace RenbeRel.Services
                         {
                             endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipstart.GetAddressBytes()));
                             endPoint.addressEnd = UlongByteSwap(BitConverter.ToUInt32(ipendr.GetAddressBytes()));
-                            endPoint.subnet = (ushort)0x20;
+                            endPoint.subnet = 0x20;
                         }
                         else
                         {
@@ -87,9 +87,9 @@ namespace RenbeRel.Services
                     endPoint.port = 0;
                     endPoint.portEnd = 0;
                 }
-                else if (ushort.TryParse(destinationData.ports, out var port1))
+                else if (ushort.TryParse(destinationData.ports, out var singlePort))
                 {
-                    endPoint.port = port1;
+                    endPoint.port = singlePort;
                     endPoint.portEnd = 0;
                 }
                 else
@@ -98,10 +98,10 @@ namespace RenbeRel.Services
                     if (destinationData.ports.Contains("-"))
                     {
                         var ports = destinationData.ports.Split("-");
-                        var first1 = ushort.TryParse(ports[0], out var port);
-                        var secondRes1 = ushort.TryParse(ports[1], out var portend);
+                        var firstResult = ushort.TryParse(ports[0], out var port);
+                        var secondResult = ushort.TryParse(ports[1], out var portend);
 
-                        if (first1 && secondRes1)
+                        if (firstResult && secondResult)
                         {
                             endPoint.port = port;
                             endPoint.portEnd = portend;
@@ -150,7 +150,7 @@ namespace RenbeRel.Services
                     endPoint.port = 53;
                     endPoint.portEnd = 0;
                     endPoint.protocol = PROTOCOL_TYPE.UDP;
-                    endPoint.subnet = (ushort)0x20;
+                    endPoint.subnet = 0x20;
 
                     data.Add(endPoint);
                 }
@@ -178,14 +178,14 @@ namespace RenbeRel.Services
                 {
                     endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipadr.GetAddressBytes()));
                     endPoint.addressEnd = 0;
-                    endPoint.subnet = (ushort)0x20;
+                    endPoint.subnet = 0x20;
                 }
                 else if (destinationData.destination.Contains("-") && IPAddress.TryParse(destinationData.destination.Split("-")[0], out var ipstart) &&
                     IPAddress.TryParse(destinationData.destination.Split("-")[1], out var ipendr))
                 {
                     endPoint.address = UlongByteSwap(BitConverter.ToUInt32(ipstart.GetAddressBytes()));
                     endPoint.addressEnd = UlongByteSwap(BitConverter.ToUInt32(ipendr.GetAddressBytes()));
-                    endPoint.subnet = (ushort)0x20;
+                    endPoint.subnet = 0x20;
                 }
                 else if (destinationData.destination.Contains("/") && IPAddress.TryParse(destinationData.destination.Split("/")[0], out var ipadread) &&
                     ushort.TryParse(destinationData.destination.Split("/")[1], out var subParsing))
@@ -201,9 +201,9 @@ namespace RenbeRel.Services
                 }
 
                 // Parse the port range
-                if (ushort.TryParse(destinationData.ports, out var port1))
+                if (ushort.TryParse(destinationData.ports, out var singlePort))
                 {
-                    endPoint.port = port1;
+                    endPoint.port = singlePort;
                     endPoint.portEnd = 0;
                 }
                 else
@@ -226,11 +226,11 @@ namespace RenbeRel.Services
 
             // Each exempted network is in "address/prefix" form, or a plain address, which is
             // taken as a single host (/32). Entries whose address doesn't parse are skipped.
-            foreach (var n in exemptedNetworks)
+            foreach (var network in exemptedNetworks)
             {
-                var n0 = n.Split("/");
-                var ipadr = IPAddress.TryParse(n0[0], out var ipadread);
-                if (ipadr)
+                var networkParts = network.Split("/");
+                var isValidAddress = IPAddress.TryParse(networkParts[0], out var ipadread);
+                if (isValidAddress)
                 {
                     // Exempted entries carry no ports and use the IPv4 protocol value.
                     EndPoint endPoint = new EndPoint
@@ -239,9 +239,9 @@ namespace RenbeRel.Services
                             UlongByteSwap(BitConverter.ToUInt32(ipadread.GetAddressBytes()
                                 )),
                         addressEnd = 0,
-                        subnet = (ushort)(n0.Length > 1 ? short.Parse(n0[1]) : 0x20),
-                        port = (ushort)0,
-                        portEnd = (ushort)0,
+                        subnet = (ushort)(networkParts.Length > 1 ? short.Parse(networkParts[1]) : 0x20),
+                        port = 0,
+                        portEnd = 0,
                         protocol = PROTOCOL_TYPE.IPv4,
                         flags = 16
                     };
@@ -258,8 +258,7 @@ namespace RenbeRel.Services
         {
             if (IPAddress.TryParse(ControllerBase<DeviceManager>.GetInstance.LocalInterfaceAddress, out var ipadr))
             {
-                var adr = BitConverter.ToUInt32(ipadr.GetAddressBytes());
-                return adr;
+                return BitConverter.ToUInt32(ipadr.GetAddressBytes());
             }
 
             return 0;
@@ -274,7 +273,7 @@ namespace RenbeRel.Services
             // A zero MTU is returned unchanged. Otherwise 1500 becomes 1444 − WIREGUARD_OVERHEAD.
             if (mtu > 0)
             {
-                mtu -= WIREGUARD_OVERHEAD + 56;
+                mtu -= WIREGUARD_OVERHEAD + SYTEVIK_ENCAPSULATION_OVERHEAD;
             }
 
             return mtu;
