@@ -29,19 +29,19 @@ public static class TextBoxHelpers
     /// </summary>
     private static void OnTextBoxCommandChanged(DependencyObject target, DependencyPropertyChangedEventArgs e)
     {
-        (target as TextBox).TextChanged -= HandlePasswordChanged;
+        (target as TextBox).TextChanged -= HandleTextChanged;
         var box = target as TextBox;
         var newText = (string)e.NewValue;
 
         box.Text = newText;
-        box.TextChanged += HandlePasswordChanged;
+        box.TextChanged += HandleTextChanged;
     }
 
     /// <summary>
     /// Setting the property calls OnTextBoxCommandChanged, which writes the same text back to the
     /// box.
     /// </summary>
-    private static void HandlePasswordChanged(object sender, RoutedEventArgs e)
+    private static void HandleTextChanged(object sender, RoutedEventArgs e)
     {
         var box = sender as TextBox;
 
