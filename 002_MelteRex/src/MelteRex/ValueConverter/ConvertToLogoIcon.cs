@@ -31,19 +31,19 @@ namespace MelteRex.ValueConverter
                     string filePath = Path.Combine(_storagePath, values[0].ToString() + ".png");
                     if (File.Exists(filePath))
                     {
-                        BitmapImage b = new BitmapImage();
+                        BitmapImage image = new BitmapImage();
                         // FileShare.ReadWrite lets the file be opened while another process is
                         // rewriting it.
                         using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
-                            b.BeginInit();
-                            b.StreamSource = fs;
+                            image.BeginInit();
+                            image.StreamSource = fs;
                             // OnLoad reads the whole image before EndInit, so the stream can be
                             // disposed when the using block ends without losing the image.
-                            b.CacheOption = BitmapCacheOption.OnLoad;
-                            b.EndInit();
+                            image.CacheOption = BitmapCacheOption.OnLoad;
+                            image.EndInit();
                         }
-                        return b;
+                        return image;
                     }
                 }
 

@@ -18,23 +18,23 @@ namespace MelteRex.ValueConverter
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Try and find the container in which the item is stored.
-            ComboBoxItem listBoxItem = value as ComboBoxItem;
+            ComboBoxItem comboBoxItem = value as ComboBoxItem;
 
-            if (listBoxItem == null)
+            if (comboBoxItem == null)
                 return false;
 
-            CustomCheckBoxItemViewModel vm = listBoxItem.DataContext as CustomCheckBoxItemViewModel;
+            CustomCheckBoxItemViewModel vm = comboBoxItem.DataContext as CustomCheckBoxItemViewModel;
             // Get the ItemsControl in which our item resides.
             if (vm != null)
             {
-                // Assumes the container belongs to a ComboBox; any other owner leaves c null and
-                // the next line throws.
-                ComboBox c = ItemsControl.ItemsControlFromItemContainer(listBoxItem) as ComboBox;
+                // Assumes the container belongs to a ComboBox; any other owner leaves comboBox null
+                // and the next line throws.
+                ComboBox comboBox = ItemsControl.ItemsControlFromItemContainer(comboBoxItem) as ComboBox;
 
                 // Get the index in the ItemsSource.
-                int thisIndex = c.Items.IndexOf(vm);
+                int thisIndex = comboBox.Items.IndexOf(vm);
 
-                int itemCount = c.Items.Count;
+                int itemCount = comboBox.Items.Count;
 
                 // IndexOf returns -1 when the view model is not found, and with an empty list
                 // Count - 1 is also -1, so that case yields true.

@@ -97,20 +97,20 @@ namespace MelteRex.UI.Section
 
         private void BtnMore_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is Button b)
+            if (sender is Button button)
             {
                 // This is the page's single Popup resource, shared by every item in both GridApp
                 // and ListApp, so its menu data is replaced on each open.
                 var popup = FindResource("MenuPopup") as System.Windows.Controls.Primitives.Popup;
                 var menu = popup.Child as MenuApplicationSectionPopup;
 
-                menu.MenuData = (AppData)b.DataContext;
+                menu.MenuData = (AppData)button.DataContext;
 
                 // Removing before adding keeps one subscription across the opens of the shared popup.
                 menu.ClosePopupRequested -= this.MenuPopup_ClosePopupRequested;
                 menu.ClosePopupRequested += this.MenuPopup_ClosePopupRequested;
 
-                popup.PlacementTarget = b;
+                popup.PlacementTarget = button;
                 popup.IsOpen = true;
             }
         }
@@ -123,9 +123,9 @@ namespace MelteRex.UI.Section
 
         private void BtnUnmetClick(object sender, RoutedEventArgs e)
         {
-            if (sender is Button b)
+            if (sender is Button button)
             {
-                var dlg = new UnmetRequirementsDialog((AppData)b.DataContext);
+                var dlg = new UnmetRequirementsDialog((AppData)button.DataContext);
                 dlg.ShowDialog();
             }
         }
