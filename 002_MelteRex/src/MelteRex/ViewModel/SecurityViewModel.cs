@@ -83,9 +83,9 @@ namespace MelteRex.ViewModel
         private string inputPassword { get; set; }
         private string passwordWrongMessage { get; set; }
 
-        public SecurityViewModel(SecurityEvent tunnelStatus)
+        public SecurityViewModel(SecurityEvent tunnelEvent)
         {
-            _tunnelEvent = tunnelStatus;
+            _tunnelEvent = tunnelEvent;
             // This subscription keeps the view model reachable from the IPC instance, so
             // HandleViewClosed must be called when the view closes.
             IPC.GetInstance.ConfigurationChange += HandleConfigurationChange;
@@ -103,10 +103,10 @@ namespace MelteRex.ViewModel
         void HandleConfigurationChange(object sender, IPCEventArgs e)
         {
             //Parse back the changed configuration
-            ObdeVio.Models.Configuration ConfigurationData = IPC.Deserialize<ObdeVio.Models.Configuration>(e.Json);
+            ObdeVio.Models.Configuration configuration = IPC.Deserialize<ObdeVio.Models.Configuration>(e.Json);
 
             //A logo update changes nothing this dialog depends on
-            if (ConfigurationData.logosChanged?.Count > 0)
+            if (configuration.logosChanged?.Count > 0)
             {
                 return;
             }
@@ -119,7 +119,7 @@ namespace MelteRex.ViewModel
                 // dialog's outcome is already settled.
                 if(ViewProcessor.connectionViewModel.WaitingOnSecurity)
                 {
-                    var connectionProfile = ConfigurationData?.ts?.connection_profile;
+                    var connectionProfile = configuration?.ts?.connection_profile;
                     if(connectionProfile == null)
                     {
                         System.Diagnostics.Trace.TraceInformation("Connection profile is null , close security dialog");
