@@ -27,10 +27,10 @@ namespace MelteRex.UI
 
         public static void LoadResources()
         {
-            var dics = Application.LoadComponent(LanguageDictUri) as ResourceDictionary;
+            var languageDictionary = Application.LoadComponent(LanguageDictUri) as ResourceDictionary;
             // Replaces slot zero of the merged dictionaries, so a dictionary must already exist at
             // index zero.
-            Application.Current.Resources.MergedDictionaries[0] = dics;
+            Application.Current.Resources.MergedDictionaries[0] = languageDictionary;
         }
         /// <summary>
         /// Device matches the installed UI culture name; any other code matches its EnumMember
