@@ -58,7 +58,7 @@ namespace RenbeRel
             // Unknown arguments are ignored rather than failing the parse; on a parse error no
             // mode is started and Main returns.
             Parser parser = new Parser(with => with.IgnoreUnknownArguments = true);
-            ParserResult<CommandLineOptions> parserResult = parser.ParseArguments<CommandLineOptions>(args).WithParsed(options =>
+            parser.ParseArguments<CommandLineOptions>(args).WithParsed(options =>
             {
                 if (options.Console)
                 {
