@@ -94,12 +94,12 @@ namespace RenbeRel
                 return;
             }
 
-            var meservice = new Service(options);
+            var service = new Service(options);
             new Thread(() => TamperProofingManager.GetInstance.StartTheManagers()).Start();
             // Waits on its own process, so this returns only when the process is ending; Stop is
             // reached only then.
             System.Diagnostics.Process.GetCurrentProcess().WaitForExit();
-            meservice.Stop();
+            service.Stop();
         }
 
         private static void RunAsService(CommandLineOptions options)
