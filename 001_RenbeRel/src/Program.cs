@@ -124,7 +124,7 @@ namespace RenbeRel
             }
             catch (Exception e)
             {
-                _logService.LogError($"Exception getting RenbeRel Status: {e.Message.ToString()}", nameof(IsServiceRunning));
+                _logService.LogError($"Exception getting RenbeRel Status: {e.Message}", nameof(IsServiceRunning));
             }
 
             return isRunning;

@@ -120,14 +120,14 @@ namespace RenbeRel
                         }
                         catch (Exception e)
                         {
-                            _logService.LogError($"ProcessMessages Invoke Exception {e.Message.ToString()}", nameof(ProcessMessages));
+                            _logService.LogError($"ProcessMessages Invoke Exception {e.Message}", nameof(ProcessMessages));
                         }
                     }
                 }
             }
             catch (OperationCanceledException oce)
             {
-                _logService.LogInfo($"ProcessMessages CanceledException {oce.Message.ToString()}", nameof(ProcessMessages));
+                _logService.LogInfo($"ProcessMessages CanceledException {oce.Message}", nameof(ProcessMessages));
             }
         }
 
