@@ -324,13 +324,13 @@ namespace RenbeRel
                             // case secure storage is never consulted. With no such token, an empty
                             // result means there is no stored token or it has run out, which
                             // forces a sign-out.
-                            var sessionTokenCheckFlag = Service.Options.Token ?? CheckIfSessionTokenIsExpire();
-                            if (string.IsNullOrEmpty(sessionTokenCheckFlag))
+                            var sessionToken = Service.Options.Token ?? CheckIfSessionTokenIsExpire();
+                            if (string.IsNullOrEmpty(sessionToken))
                             {
                                 ForceSignOut = true ;
                                 break ;
                             }
-                            AuthenticationData.Token = sessionTokenCheckFlag ;
+                            AuthenticationData.Token = sessionToken ;
                             break ;
 
                         // Passwords were saved to disk as "#", so the real values are put back
