@@ -434,7 +434,7 @@ namespace RenbeRel
             
             // This mirrors the timeout handling for ConfigUpdate, but here the flag is read
             // without null checks. session_expiry is stored as seconds since the Unix epoch, which
-            // is the form IsSessionExpire compares against.
+            // is the form IsBeforeSessionExpiry compares against.
             if (registerResponse.config.ts.connection_profile.reauthentication_timeout.no_timeout) 
             {
                 if (_secureStorageService.Exist("SytevikService/SessionTimeout")) {
@@ -497,7 +497,7 @@ namespace RenbeRel
                 if (_secureStorageService.Exist("SytevikService/SessionTimeout")) 
                 {
                         _logService.LogInfo("Session have timeout");
-                        return IsSessionExpire(_secureStorageService.Get("SytevikService/SessionTimeout")) 
+                        return IsBeforeSessionExpiry(_secureStorageService.Get("SytevikService/SessionTimeout")) 
                             ? _secureStorageService.RetrieveValueFromMultiFragements("SytevikService/SessionToken") 
                             : string.Empty;
                 }
@@ -511,7 +511,7 @@ namespace RenbeRel
             return string.Empty ;
         }
 
-        private static bool IsSessionExpire(string sessionExpireTime) 
+        private static bool IsBeforeSessionExpiry(string sessionExpireTime) 
         {
             try 
             {
