@@ -290,13 +290,13 @@ namespace RenbeRel
         {
             _logService.LogInfo($"Handle Login Command from UI {e.Message.Command},{e.Message.Id}");
 
-            PubSubEventArgs<UICommandLoginMessage> uiCommandLogoutEvent = new PubSubEventArgs<UICommandLoginMessage>(e.Message, "");
+            PubSubEventArgs<UICommandLoginMessage> uiCommandLoginEvent = new PubSubEventArgs<UICommandLoginMessage>(e.Message, "");
             CommandResponse commandResponse = new CommandResponse() { Error = new Error(), Result = new CommandResult(), Id = e.Message.Id };
 
             // nothing to check, just send back a success
             IPC.GetInstance.SendResponse(commandResponse);
 
-            Publish(uiCommandLogoutEvent);
+            Publish(uiCommandLoginEvent);
         }
 
         /// <summary>
