@@ -145,16 +145,16 @@ namespace RenbeRel
             // see if we have a matching pending response for a tunnel
             foreach (KeyValuePair<string, CommandResponse> item in myTunnel.Info._commandResponses)
             {
-                if (_pendingTunnelResponses.TryGetValue(item.Key, out UICommandTunnelMessage pendingHandler))
+                if (_pendingTunnelResponses.TryGetValue(item.Key, out UICommandTunnelMessage pendingCommand))
                 {
                     _pendingTunnelResponses.Remove(item.Key);
 
                     IPC.GetInstance.SendResponse(item.Value);
      
-                    _logService.LogInfo($"Publish response sent for {pendingHandler.Id}");
+                    _logService.LogInfo($"Publish response sent for {pendingCommand.Id}");
 
                     // A new message, so the command StateStore keeps for recovery stays as it was.
-                    UICommandTunnelMessage responseSent = new UICommandTunnelMessage(new UICommandTunnel() { Type = "response_sent" }) { Id = pendingHandler.Id };
+                    UICommandTunnelMessage responseSent = new UICommandTunnelMessage(new UICommandTunnel() { Type = "response_sent" }) { Id = pendingCommand.Id };
 
                     PubSubEventArgs<UICommandTunnelMessage> uiCommandTunnelEvent = new PubSubEventArgs<UICommandTunnelMessage>(responseSent, "");
                     Publish(uiCommandTunnelEvent);
