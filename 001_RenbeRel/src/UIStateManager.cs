@@ -364,7 +364,7 @@ namespace RenbeRel
                 else
                 {
                     commandResponse.Result.PathFolder = LogService.GetInstance.UserLogFilePath;
-                    commandResponse.Error.Code = 500;
+                    commandResponse.Error.Code = Error.BUNDLE_CREATION_FAILED;
                     commandResponse.Error.Message = "BUNDLE_CREATION_FAILED";
                     _logService.LogInfo("Log bundle creation failed");
                 }
