@@ -52,15 +52,15 @@ namespace RenbeRel
         /// </summary>
         public virtual void StartProcessing(bool restart = false)
         {
-            var q = Channel.CreateUnbounded<BasePubSubEventArgs>();
-            _notifyQueueWriter = q.Writer;
-            _notifyQueueReader = q.Reader;
+            var channel = Channel.CreateUnbounded<BasePubSubEventArgs>();
+            _notifyQueueWriter = channel.Writer;
+            _notifyQueueReader = channel.Reader;
             _cancelTokenSource = new CancellationTokenSource();
             var token = _cancelTokenSource.Token;
             // The reader loop runs on the thread pool; StartProcessing returns before any message
             // is handled. It takes this start's reader and token, not the fields, which a later
             // start or stop may have changed by the time it runs.
-            Task.Run(() => HandleEvent(q.Reader, token));
+            Task.Run(() => HandleEvent(channel.Reader, token));
         }
 
         /// <summary>
