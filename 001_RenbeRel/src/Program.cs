@@ -58,7 +58,7 @@ namespace RenbeRel
             // Unknown arguments are ignored rather than failing the parse; on a parse error no
             // mode is started and Main returns.
             Parser parser = new Parser(with => with.IgnoreUnknownArguments = true);
-            ParserResult<CommandLineOptions> parserResult = parser.ParseArguments<CommandLineOptions>(args).WithParsed(options =>
+            parser.ParseArguments<CommandLineOptions>(args).WithParsed(options =>
             {
                 if (options.Console)
                 {
@@ -94,12 +94,12 @@ namespace RenbeRel
                 return;
             }
 
-            var meservice = new Service(options);
+            var service = new Service(options);
             new Thread(() => TamperProofingManager.GetInstance.StartTheManagers()).Start();
             // Waits on its own process, so this returns only when the process is ending; Stop is
             // reached only then.
             System.Diagnostics.Process.GetCurrentProcess().WaitForExit();
-            meservice.Stop();
+            service.Stop();
         }
 
         private static void RunAsService(CommandLineOptions options)
@@ -124,7 +124,7 @@ namespace RenbeRel
             }
             catch (Exception e)
             {
-                _logService.LogError($"Exception getting RenbeRel Status: {e.Message.ToString()}", nameof(IsServiceRunning));
+                _logService.LogError($"Exception getting RenbeRel Status: {e.Message}", nameof(IsServiceRunning));
             }
 
             return isRunning;

@@ -145,16 +145,16 @@ namespace RenbeRel
             // see if we have a matching pending response for a tunnel
             foreach (KeyValuePair<string, CommandResponse> item in myTunnel.Info._commandResponses)
             {
-                if (_pendingTunnelResponses.TryGetValue(item.Key, out UICommandTunnelMessage pendingHandler))
+                if (_pendingTunnelResponses.TryGetValue(item.Key, out UICommandTunnelMessage pendingCommand))
                 {
                     _pendingTunnelResponses.Remove(item.Key);
 
                     IPC.GetInstance.SendResponse(item.Value);
      
-                    _logService.LogInfo($"Publish response sent for {pendingHandler.Id}");
+                    _logService.LogInfo($"Publish response sent for {pendingCommand.Id}");
 
                     // A new message, so the command StateStore keeps for recovery stays as it was.
-                    UICommandTunnelMessage responseSent = new UICommandTunnelMessage(new UICommandTunnel() { Type = "response_sent" }) { Id = pendingHandler.Id };
+                    UICommandTunnelMessage responseSent = new UICommandTunnelMessage(new UICommandTunnel() { Type = "response_sent" }) { Id = pendingCommand.Id };
 
                     PubSubEventArgs<UICommandTunnelMessage> uiCommandTunnelEvent = new PubSubEventArgs<UICommandTunnelMessage>(responseSent, "");
                     Publish(uiCommandTunnelEvent);
@@ -290,13 +290,13 @@ namespace RenbeRel
         {
             _logService.LogInfo($"Handle Login Command from UI {e.Message.Command},{e.Message.Id}");
 
-            PubSubEventArgs<UICommandLoginMessage> uiCommandLogoutEvent = new PubSubEventArgs<UICommandLoginMessage>(e.Message, "");
+            PubSubEventArgs<UICommandLoginMessage> uiCommandLoginEvent = new PubSubEventArgs<UICommandLoginMessage>(e.Message, "");
             CommandResponse commandResponse = new CommandResponse() { Error = new Error(), Result = new CommandResult(), Id = e.Message.Id };
 
             // nothing to check, just send back a success
             IPC.GetInstance.SendResponse(commandResponse);
 
-            Publish(uiCommandLogoutEvent);
+            Publish(uiCommandLoginEvent);
         }
 
         /// <summary>
@@ -364,7 +364,7 @@ namespace RenbeRel
                 else
                 {
                     commandResponse.Result.PathFolder = LogService.GetInstance.UserLogFilePath;
-                    commandResponse.Error.Code = 500;
+                    commandResponse.Error.Code = Error.BUNDLE_CREATION_FAILED;
                     commandResponse.Error.Message = "BUNDLE_CREATION_FAILED";
                     _logService.LogInfo("Log bundle creation failed");
                 }
