@@ -77,7 +77,7 @@ namespace RenbeRel
         /// <summary>
         /// Signalled by the first posture event. It stays set afterward, because it is never reset.
         /// </summary>
-        private readonly System.Threading.ManualResetEvent mre = new System.Threading.ManualResetEvent(false);
+        private readonly System.Threading.ManualResetEvent _firstPostureReceived = new System.Threading.ManualResetEvent(false);
 
         #region DeviceStatus properties
         private DeviceStatus _deviceStatus;
@@ -464,7 +464,7 @@ namespace RenbeRel
                 _posture = e.State;
                 // Releases StartPolling, which may be waiting for the first posture data before it
                 // registers.
-                mre.Set();
+                _firstPostureReceived.Set();
                 if (_authenticationState.State == "AUTHENTICATED" ||
                     (_authenticationState.State == "REAUTHENTICATE" && _authenticationState.Timeout > 0))
                 {
@@ -841,7 +841,7 @@ namespace RenbeRel
             // For ServiceOptions.Token case, wait if it takes time to get posture data.
             if (_posture?.posture_details == null && !string.IsNullOrEmpty(Service.Options.Token) && Service.Options.ApiVersion != 1)
             {
-                mre.WaitOne();
+                _firstPostureReceived.WaitOne();
             }
 
             regRequest.posture_details = _posture?.posture_details;
@@ -871,7 +871,7 @@ namespace RenbeRel
             {
                 while (true)
                 {
-                    var (_reqResponse, errorResponse) = await Register(regRequest, _authToken, _apiVersion, _registerCancelTokenSource.Token, reuseKeys);
+                    var (registerResponse, errorResponse) = await Register(regRequest, _authToken, _apiVersion, _registerCancelTokenSource.Token, reuseKeys);
 
                     // A 422 means the server rejected the public key. A new pair is made and
                     // registration retries after 5 s, for as long as the server keeps answering
@@ -892,16 +892,16 @@ namespace RenbeRel
                     }
                     else
                     {
-                        if (_reqResponse != null)
+                        if (registerResponse != null)
                         {
-                            CheckConflictingIp(_reqResponse.config.client_ip);
+                            CheckConflictingIp(registerResponse.config.client_ip);
 
-                            _sessionToken = _reqResponse.session_token;
+                            _sessionToken = registerResponse.session_token;
                             // The proxy used to register is stored with the response, so later
                             // sessions can reuse it without bootstrapping.
-                            _reqResponse.ProxyUrl = HttpService.GetInstance.ProxyUrl;
-                            _provisioningService.SessionToken = _reqResponse.session_token;
-                            _configurationState = _reqResponse.config;
+                            registerResponse.ProxyUrl = HttpService.GetInstance.ProxyUrl;
+                            _provisioningService.SessionToken = registerResponse.session_token;
+                            _configurationState = registerResponse.config;
                             _configurationState._keyPair = keyPair;
                             _configurationState.Status = "Registered";
                             // Seconds since the Unix epoch, as a fractional double, saved per
@@ -918,21 +918,21 @@ namespace RenbeRel
                                     await UpdateApplicationInfo(_configurationState, _registerCancelTokenSource.Token);
                                     UpdateStsApp();
                                     // Notify Tunnel manager about change in config
-                                    var tunnelState = new PubSubEventArgs<RegisterResponse>(_reqResponse, "");
+                                    var tunnelState = new PubSubEventArgs<RegisterResponse>(registerResponse, "");
                                     Publish(tunnelState);
                                     await UpdateLogoInfo(_configurationState, _registerCancelTokenSource.Token);
                                 }
                                 else
                                 {
                                     UpdateStsApp();
-                                    var tunnelState = new PubSubEventArgs<RegisterResponse>(_reqResponse, "");
+                                    var tunnelState = new PubSubEventArgs<RegisterResponse>(registerResponse, "");
                                     Publish(tunnelState);
                                 }
                             }
                             else
                             {
                                 // Notify Tunnel manager about change in config
-                                var tunnelState = new PubSubEventArgs<RegisterResponse>(_reqResponse, "");
+                                var tunnelState = new PubSubEventArgs<RegisterResponse>(registerResponse, "");
                                 Publish(tunnelState);
                             }
 
@@ -1511,10 +1511,10 @@ namespace RenbeRel
                         throw new OperationCanceledException(token);
                     }
 
-                    PubSubEventArgs<Configuration> state1 = new PubSubEventArgs<Configuration>(
+                    PubSubEventArgs<Configuration> sessionErrorState = new PubSubEventArgs<Configuration>(
                                                         statevalue,
                                                         TunnelUpdateSettings.SessionError);
-                    Publish(state1);
+                    Publish(sessionErrorState);
 
                     // Throw cancellation exception since we are registering
                     // now and can't continue with old parameters.
@@ -1523,10 +1523,10 @@ namespace RenbeRel
 
                 // Other error codes are reported as network errors. The null pair makes
                 // StartPolling wait one polling interval and register again.
-                PubSubEventArgs<Configuration> state2 = new PubSubEventArgs<Configuration>(
+                PubSubEventArgs<Configuration> networkErrorState = new PubSubEventArgs<Configuration>(
                                                new Configuration { Status = "NetworkError" },
                                                TunnelUpdateSettings.NetworkError);
-                Publish(state2);
+                Publish(networkErrorState);
 
                 return (null, null);
             }
@@ -1712,15 +1712,15 @@ namespace RenbeRel
 
             if (response != null && response.Item2.httpErrorCode == 200)
             {
-                foreach (var i in response.Item1)
+                foreach (var availableApp in response.Item1)
                 {
                     var app = new AppData()
                     {
-                        id = i.id,
-                        name = i.name,
-                        logo_hash = i.logo_hash,
+                        id = availableApp.id,
+                        name = availableApp.name,
+                        logo_hash = availableApp.logo_hash,
                         IsApplicable = false,
-                        postures = i.postures
+                        postures = availableApp.postures
                     };
 
                     if (configuration.applications != null)
@@ -1923,14 +1923,14 @@ namespace RenbeRel
 
             applicationAccess.sts_access.destination_details = destinationDetailList;
 
-            var stsApps = _configurationState.applications.Find(i => i.id == stsApp.id);
-            if (stsApps == null)
+            var existingStsApp = _configurationState.applications.Find(i => i.id == stsApp.id);
+            if (existingStsApp == null)
             {
                 _configurationState.applications.Add(stsApp);
             }
             else
             {
-                stsApps.application_access = applicationAccess;
+                existingStsApp.application_access = applicationAccess;
             }
 
             return true;
@@ -2090,11 +2090,11 @@ namespace RenbeRel
 
         private bool IsNoSessionExpiredTimeOut()
         {
-            ProfileModeType res;
-            // If parsing fails, res keeps the enum default. That default is then matched by the
-            // switch like any parsed value.
-            Enum.TryParse(_configurationState.ts.connection_profile.profile_mode, out res);
-            switch (res)
+            ProfileModeType profileMode;
+            // If parsing fails, profileMode keeps the enum default. That default is then matched by
+            // the switch like any parsed value.
+            Enum.TryParse(_configurationState.ts.connection_profile.profile_mode, out profileMode);
+            switch (profileMode)
             {
                 case ProfileModeType.all:
                 case ProfileModeType.ts:
