@@ -808,7 +808,7 @@ namespace RenbeRel
                 {
                     // A bootstrap proxy is used for this session only. ProxyUrl still prefers the
                     // command line and the registry on later calls.
-                    proxyUrl = RedactProxyUrl(bootstrapResponse.proxy);
+                    proxyUrl = NormalizeProxyUrl(bootstrapResponse.proxy);
                 }
             }
 
@@ -2077,7 +2077,7 @@ namespace RenbeRel
             }
         }
 
-        private static string RedactProxyUrl(string proxy)
+        private static string NormalizeProxyUrl(string proxy)
         {
             var proxyUrl = proxy.StartsWith("http") ? proxy : "http://" + proxy;
             UriBuilder uriBuilder = new UriBuilder(proxyUrl);
