@@ -446,7 +446,7 @@ namespace RenbeRel
                 }
                 catch (OperationCanceledException ex)
                 {
-                    _logService.LogInfo($"CanceledException " + ex.Message?.ToString());
+                    _logService.LogInfo($"CanceledException " + ex.Message);
                 }
                 catch (Exception ex)
                 {
@@ -606,7 +606,7 @@ namespace RenbeRel
                 }
                 catch (OperationCanceledException ex)
                 {
-                    _logService.LogInfo($"CanceledException {ex.Message.ToString()}");
+                    _logService.LogInfo($"CanceledException {ex.Message}");
                     // exit the loop if cancellation token is canceled
                     break;
                 }
@@ -952,7 +952,7 @@ namespace RenbeRel
             }
             catch (OperationCanceledException ex)
             {
-                _logService.LogInfo($"CanceledException Polling {ex.Message.ToString()}");
+                _logService.LogInfo($"CanceledException Polling {ex.Message}");
                 // exit the loop if cancellation token is canceled
                 return;
             }
@@ -1097,7 +1097,7 @@ namespace RenbeRel
             }
             catch (OperationCanceledException ex)
             {
-                _logService.LogInfo($"CanceledException IpRenewTimer {ex.Message.ToString()}");
+                _logService.LogInfo($"CanceledException IpRenewTimer {ex.Message}");
                 // exit the loop if cancellation token is canceled
             }
             catch (Exception ex)
@@ -1131,7 +1131,7 @@ namespace RenbeRel
                 }
                 catch (OperationCanceledException ex)
                 {
-                    _logService.LogInfo($"CanceledException {ex.Message.ToString()}");
+                    _logService.LogInfo($"CanceledException {ex.Message}");
                     // exit the loop if cancellation token is canceled
                     break;
                 }
@@ -1206,7 +1206,7 @@ namespace RenbeRel
             }
             catch (OperationCanceledException ex)
             {
-                _logService.LogInfo($"CanceledException {ex.Message.ToString()}");
+                _logService.LogInfo($"CanceledException {ex.Message}");
                 // cancel session recover if canceled
             }
             catch (Exception ex)
@@ -1425,7 +1425,7 @@ namespace RenbeRel
             }
             catch (OperationCanceledException ex)
             {
-                _logService.LogInfo($"CanceledException {ex.Message.ToString()}");
+                _logService.LogInfo($"CanceledException {ex.Message}");
                 // exit the loop if cancellation token is canceled
             }
             catch (Exception ex)
