@@ -356,7 +356,7 @@ namespace RenbeRel
                             // The token is taken here rather than in the task, which could find the
                             // source already cancelled, disposed or replaced by another event.
                             CancellationToken cancellationToken = _reauthTimerCancelTokenSource.Token;
-                            Task.Run(() => ReauthCpsTimer(Convert.ToInt32(reauthTimerInterval), cancellationToken));
+                            Task.Run(() => ReauthCpsTimer(reauthTimerInterval, cancellationToken));
                         }
                     }
                 }
