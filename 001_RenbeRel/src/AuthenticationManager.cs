@@ -721,8 +721,8 @@ namespace RenbeRel
                 _authenticationState.State = State.REAUTHENTICATE;
                 CalculateRemaingTimeOfAllSessions(_authenticationState, true, false);
                 _authenticationState.Timeout = 0;
-                var publish2 = new PubSub.PubSubEventArgs<Models.Authentication>(_authenticationState);
-                this.Publish(publish2);
+                var expiredPublish = new PubSub.PubSubEventArgs<Models.Authentication>(_authenticationState);
+                this.Publish(expiredPublish);
                 RemoveSecureStorageAuthentication();
                 SafeCancelCancellationToken(_reauthTimerCancelTokenSource);
                 _logService.LogInfo("Publish un-auth cps event success");
