@@ -125,8 +125,7 @@ namespace RenbeRel
         {
             _logService.LogInfo($"App login successfully with cps state " +
                 $"{_authenticationState.State} -  mpa state {_authenticationState.mpa_state_info.mpa_state}");
-            var token = e.State.Params.Token;
-            _authenticationState.Token = token;
+            _authenticationState.Token = e.State.Params.Token;
             _authenticationState.State = Models.State.AUTHENTICATED;
             _authenticationState.Timeout = 0;
             _authenticationState.lastAuthetincationTime = 0;
