@@ -17,12 +17,10 @@ namespace RenbeRel.Models
         /// </summary>
         public override bool Equals(object obj)
         {
-            var o = obj;
-
-            if (o == null || GetType() != o.GetType())
+            if (obj == null || GetType() != obj.GetType())
                 return false;
-            var u = (DestinationDetails)o;
-            return destination == u.destination && protocol == u.protocol && ports == u.ports;
+            var other = (DestinationDetails)obj;
+            return destination == other.destination && protocol == other.protocol && ports == other.ports;
         }
         /// <summary>
         /// Hashes the same three fields Equals compares, keeping hash-based sets consistent with
