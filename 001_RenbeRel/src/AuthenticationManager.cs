@@ -125,8 +125,7 @@ namespace RenbeRel
         {
             _logService.LogInfo($"App login successfully with cps state " +
                 $"{_authenticationState.State} -  mpa state {_authenticationState.mpa_state_info.mpa_state}");
-            var token = e.State.Params.Token;
-            _authenticationState.Token = token;
+            _authenticationState.Token = e.State.Params.Token;
             _authenticationState.State = Models.State.AUTHENTICATED;
             _authenticationState.Timeout = 0;
             _authenticationState.lastAuthetincationTime = 0;
@@ -356,7 +355,7 @@ namespace RenbeRel
                             // The token is taken here rather than in the task, which could find the
                             // source already cancelled, disposed or replaced by another event.
                             CancellationToken cancellationToken = _reauthTimerCancelTokenSource.Token;
-                            Task.Run(() => ReauthCpsTimer(Convert.ToInt32(reauthTimerInterval), cancellationToken));
+                            Task.Run(() => ReauthCpsTimer(reauthTimerInterval, cancellationToken));
                         }
                     }
                 }
@@ -721,8 +720,8 @@ namespace RenbeRel
                 _authenticationState.State = State.REAUTHENTICATE;
                 CalculateRemaingTimeOfAllSessions(_authenticationState, true, false);
                 _authenticationState.Timeout = 0;
-                var publish2 = new PubSub.PubSubEventArgs<Models.Authentication>(_authenticationState);
-                this.Publish(publish2);
+                var expiredPublish = new PubSub.PubSubEventArgs<Models.Authentication>(_authenticationState);
+                this.Publish(expiredPublish);
                 RemoveSecureStorageAuthentication();
                 SafeCancelCancellationToken(_reauthTimerCancelTokenSource);
                 _logService.LogInfo("Publish un-auth cps event success");
