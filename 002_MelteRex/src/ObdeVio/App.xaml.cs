@@ -42,11 +42,10 @@ namespace ObdeVio
             Process currentProcess = Process.GetCurrentProcess();
             Trace.TraceInformation($"Application start PID={currentProcess.Id}");
             RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
-            Process proc = Process.GetCurrentProcess();
             Trace.TraceInformation($"Checking if process {currentProcess.ProcessName} is already running");
              // The list includes this process, so a length above one means another process with
              // the same name is already running.
-             Process[] running = Process.GetProcessesByName(proc.ProcessName);
+             Process[] running = Process.GetProcessesByName(currentProcess.ProcessName);
             if(running.Length > 1)
             {
                 Trace.TraceInformation($"Already running {running.Length} Exit");
@@ -72,8 +71,6 @@ namespace ObdeVio
                 Shutdown(ERROR_BAD_ARGUMENTS);
                 return;
             }
-            var mainModule = currentProcess.MainModule;
-            string processFullPath = mainModule.FileName;
             // Standalone runs skip the parent check entirely.
             if(!options.Standalone && !IsStartedByProcess(currentProcess,RENBEREL_PROCESS_NAME))
             {
@@ -83,7 +80,7 @@ namespace ObdeVio
                     // shutdown
                     System.Environment.Exit(ERROR_ACCESS_DENIED);
                 }, TaskScheduler.FromCurrentSynchronizationContext());
-                MessageBoxResult msgresult = MessageBox.Show("Sytevik Security Client Service Not Running", "Sytevik Security Client", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Sytevik Security Client Service Not Running", "Sytevik Security Client", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             if (!string.IsNullOrEmpty(options.AuthenticationServer))
