@@ -136,7 +136,7 @@ public partial class AuthDialog : Window
 
         // Enter always closes the dialog. The result is true only when both fields are non-empty;
         // otherwise it counts as a cancel.
-        DialogResult = passwordBox.Password != string.Empty && textBoxEmail.Text != string.Empty ? true : false;
+        DialogResult = passwordBox.Password != string.Empty && textBoxEmail.Text != string.Empty;
 
         Close();
     }
