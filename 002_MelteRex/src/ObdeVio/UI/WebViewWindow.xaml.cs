@@ -192,7 +192,7 @@ namespace ObdeVio.UI
             if (IsLoginRequest(e.Request.Uri, true))
             {
                 Trace.TraceInformation($"OnWebResourceResponseReceived found login response, HttpStatusCode {e.Response.StatusCode}");
-                if (e.Response.StatusCode == 200 && !e.Request.Uri.ToString().EndsWith(loginSAMLExternalIdentification))
+                if (e.Response.StatusCode == 200 && !e.Request.Uri.EndsWith(loginSAMLExternalIdentification))
                 {
                     string script = @"document.getElementById('vpn_auth_token').textContent;";
                     await WebView.ExecuteScriptAsync(script);
@@ -221,7 +221,7 @@ namespace ObdeVio.UI
                 else if (e.Response.StatusCode > 499)
                 {
                     Trace.TraceInformation(string.Format("AuthenticationFailedClosed: Login errors, HttpStatusCode {0}", e.Response.StatusCode));
-                    AuthenticationFailedClosed?.Invoke(null, e.Response.ReasonPhrase?.ToString() + " (" + e.Response.StatusCode.ToString() + ")");
+                    AuthenticationFailedClosed?.Invoke(null, e.Response.ReasonPhrase + " (" + e.Response.StatusCode.ToString() + ")");
                 }
                 UrlRequestCert = String.Empty;
             }
@@ -236,7 +236,7 @@ namespace ObdeVio.UI
             WebView.Visibility = Visibility.Hidden;
             Cover.Visibility = Visibility.Visible;
             WebView.UpdateWindowPos();
-            Trace.TraceInformation($"OnNavigationStarting Id={e.NavigationId}, Uri={e.Uri.ToString()}");
+            Trace.TraceInformation($"OnNavigationStarting Id={e.NavigationId}, Uri={e.Uri}");
             try
             {
                 var req = new TrackedRequest()
@@ -377,7 +377,7 @@ namespace ObdeVio.UI
 
         private void OnServerCertificateErrorDetected(object sender, CoreWebView2ServerCertificateErrorDetectedEventArgs e)
         {
-            Trace.TraceInformation("OnServerCertificateErrorDetected Uri="+e.RequestUri.ToString()+", error="+e.ErrorStatus.ToString());
+            Trace.TraceInformation("OnServerCertificateErrorDetected Uri="+e.RequestUri+", error="+e.ErrorStatus.ToString());
             foreach (var navigation in navigatedUrls)
             {
                 if (e.RequestUri.Equals(navigation.Value.RequestUri))
@@ -424,7 +424,7 @@ namespace ObdeVio.UI
                     if (authDialog.ShowDialog() == true)
                     {
                         e.Response.UserName = authDialog.textBoxEmail.Text;
-                        e.Response.Password = authDialog.passwordBox.Password.ToString();
+                        e.Response.Password = authDialog.passwordBox.Password;
                         clickedOK = true;
                     }
                     if (!clickedOK)
