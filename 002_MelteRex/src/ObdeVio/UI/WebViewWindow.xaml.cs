@@ -605,9 +605,8 @@ namespace ObdeVio.UI
             {
                 Trace.TraceInformation("WebViewWindow_LoadError load error page");
                 string error = $"{httpStatusCode} {webErrorStatus.ToString()}";
-                string userMessage = failedUri;
                 WebView.CoreWebView2.NavigateToString(string.Format(htmlErrorContent,
-                    userMessage, error,
+                    failedUri, error,
                     MelteRex.Properties.Languages.Resources.WebView_ErrorPage_title,
                     MelteRex.Properties.Languages.Resources.WebView_ErrorPage_desc,
                     MelteRex.Properties.Languages.Resources.WebView_ErrorPage_error,
