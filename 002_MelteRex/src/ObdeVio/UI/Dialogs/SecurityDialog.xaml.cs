@@ -19,11 +19,11 @@ public partial class SecurityDialog : Window
 
     readonly SecurityViewModel _viewModel;
 
-    public SecurityDialog(SecurityEvent tunnelStatus)
+    public SecurityDialog(SecurityEvent tunnelEvent)
     {
         InitializeComponent();
-        TbContent.Text = SecurityDialogLoader.GetTbContent(tunnelStatus);
-        LbEventTunnel.Content = SecurityDialogLoader.GetLbAccept(tunnelStatus);
+        TbContent.Text = SecurityDialogLoader.GetTbContent(tunnelEvent);
+        LbEventTunnel.Content = SecurityDialogLoader.GetLbAccept(tunnelEvent);
         // The home page owns the prompt only when it is loaded, visible and active; otherwise the
         // registered dialog owns it.
         if (ViewProcessor.homePage != null && ViewProcessor.homePage.IsLoaded && ViewProcessor.homePage.IsVisible && ViewProcessor.homePage.IsActive)
@@ -47,7 +47,7 @@ public partial class SecurityDialog : Window
         ViewProcessor.DialogIsOpen.Activated += DialogIsOpen_Activated;
 
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        _viewModel = new SecurityViewModel(tunnelStatus);
+        _viewModel = new SecurityViewModel(tunnelEvent);
         DataContext = _viewModel;
         _viewModel.RequestClose += (_, _) =>
         {
