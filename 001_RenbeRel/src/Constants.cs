@@ -3,7 +3,8 @@ using RenbeRel.Models;
 namespace RenbeRel
 {
     /// <summary>
-    /// Message actions, states and registry names that several controllers compare against.
+    /// Message actions, states and registry names that several controllers compare against, and
+    /// the list comparison they share.
     /// </summary>
     public static class Constants
     {
@@ -34,5 +35,14 @@ namespace RenbeRel
         public const string REGISTRY_KEY_NLASVC_ACTIVE_WEB_PROBE_HOST = "ActiveWebProbeHost";
         public const string REGISTRY_KEY_NLASVC_ACTIVE_WEB_PROBE_PATH = "ActiveWebProbePath";
         public const string REGISTRY_KEY_NLASVC_ACTIVE_WEB_PROBE_CONTENT = "ActiveWebProbeContent";
+
+        /// <summary>
+        /// True when the two lists do not hold the same entries, in any order. A null list counts
+        /// as empty, so a list that was never set equals an empty one.
+        /// </summary>
+        public static bool ListChanged(List<string> previous, List<string> current)
+        {
+            return !(previous ?? new List<string>()).ToHashSet().SetEquals(current ?? new List<string>());
+        }
     }
 }

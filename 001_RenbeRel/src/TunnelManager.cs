@@ -878,7 +878,7 @@ namespace RenbeRel
             List<string> currentRoutes = TunnelService.GetAddedRoutes() ?? new List<string>();
             // Added gateway routes are compared on every device event, so the UI sees route
             // changes even when no other action follows.
-            if (Constant.ListChanged(currentRoutes, _tunnelState.Info.AddedRoutes))
+            if (Constants.ListChanged(currentRoutes, _tunnelState.Info.AddedRoutes))
             {
                 _logService.LogInfo($"Added routes have changed, publish state");
 
@@ -1162,7 +1162,7 @@ namespace RenbeRel
             }
 
             // Check if routing exempted hosts is changed
-            if (Constant.ListChanged(other.ts.connection_profile.routing.exempted_networks, configuration.ts.connection_profile.routing.exempted_networks))
+            if (Constants.ListChanged(other.ts.connection_profile.routing.exempted_networks, configuration.ts.connection_profile.routing.exempted_networks))
             {
                 changes |= TunnelConfig.Changes.RouteChange;
             }
